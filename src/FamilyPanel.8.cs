@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace ZalvaTor
+{
+    public sealed partial class FamilyPanel : MonoBehaviour
+    {
+    }
+}
