@@ -57,7 +57,7 @@ internal static class AuditSmoke
                 if (built) fixture.GetComponent<Piece>().SetCreator(player.GetPlayerID(), new PlatformUserID());
                 return fixture.GetComponent<Container>();
             }
-            var stock = Chest(here + Vector3.right), backup = Chest(here + Vector3.right * 4f);
+            Container stock = Chest(here + Vector3.right), backup = Chest(here + Vector3.right * 4f);
             // This unbuilt chest has no creator, so it stands for world storage that the player
             // did not place.
             Require(!FamilyHome.IsHouseholdChest(Chest(here + Vector3.left, false), false), "Unbuilt world storage was accepted.");

@@ -175,7 +175,7 @@ namespace ZalvaTor
                 ?Math.Max(0,serial-640):serial,hubs.Length,offsets.Length);
             hub=hubs[pick.Hub];
             var at=broad.HasValue?origin+new Vector3(broad.Value.x,0,broad.Value.z):hub+offsets[pick.Offset];
-            int angle=broad.HasValue?broad.Value.yaw:pick.Angle;
+            int angle=broad.HasValue?broad.Value.yaw:pick.Rotation;
             if(p.IndependentVillage!=""&&independentBroad)
             {
                 var watch=System.Diagnostics.Stopwatch.StartNew();
@@ -197,7 +197,7 @@ namespace ZalvaTor
                     // Later tries in this loop offset from the origin rather than a hub.
                     at=broad.HasValue?origin+new Vector3(broad.Value.x,0,broad.Value.z)
                         :origin+offsets[pick.Offset];
-                    angle=broad.HasValue?broad.Value.yaw:pick.Angle;
+                    angle=broad.HasValue?broad.Value.yaw:pick.Rotation;
                 }
                 return true;
             }

@@ -144,7 +144,7 @@ internal static class AutonomousWorkValidation
         player.m_autoPickupRange=0f;
         VillageRequest built = f.Requests.Last(q=>q.Task=="Build"&&q.State=="Completed"&&q.Item=="FourBedHome");
         Person person=f.People.Single(p=>p.Id==player.m_customData["board.services.worker"]);
-        player.transform.position = new(person.X, person.Y, person.Z) + Vector3.back * 3f;
+        player.transform.position = new Vector3(person.X, person.Y, person.Z) + Vector3.back * 3f;
         player.GetComponent<Rigidbody>().position = player.transform.position;
         plugin.RefreshActors();
         FamilyActor actor=plugin.Actors[person.Id];
@@ -248,7 +248,7 @@ internal static class AutonomousWorkValidation
         // next to that board first.
         foreach (VillageRequest old in f.Requests.Where(q=>q.Task=="Repair"&&(q.State=="Open"||q.State=="Accepted")&&q.Target.Key==Settlement.Key(workingWall)).ToArray())
         {
-            player.transform.position = new(old.Board.X, old.Board.Y, old.Board.Z) + Vector3.back;
+            player.transform.position = new Vector3(old.Board.X, old.Board.Y, old.Board.Z) + Vector3.back;
             player.GetComponent<Rigidbody>().position = player.transform.position;
             VillageRequestRuntime.Cancel(old);
         }

@@ -675,7 +675,7 @@ internal static class BoardJobs
         {
             FetchPrepared(actor, q, chest);
             return 1;
-        }, persistBoard: false);
+        }, service: false);
     }
 
     /// <summary>
@@ -866,7 +866,7 @@ internal static class BoardJobs
                     Cook(actor, q, station);
                     return;
                 }
-                BoardTransferRecovery.Execute(actor, q, target, delegate { Cook(actor, q, station); return 1; }, persistWork: true);
+                BoardTransferRecovery.Execute(actor, q, target, delegate { Cook(actor, q, station); return 1; }, service: true);
                 return;
             }
             if (!Ready(actor, q, out string reason) || !InputsHeld(actor, q))
@@ -878,7 +878,7 @@ internal static class BoardJobs
             {
                 WorkUnit(actor, q, target);
                 return 1;
-            }, persistWork: true);
+            }, service: true);
         }
     }
 
@@ -1062,7 +1062,7 @@ internal static class BoardJobs
         return BoardTransferRecovery.Execute(actor, q, chest, delegate
         {
             return DeliverCookedPrepared(actor, q, chest) ? 1 : 0;
-        }, persistBoard: false) != 0;
+        }, service: false) != 0;
     }
 
     /// <summary>

@@ -95,10 +95,10 @@ internal static class BoardServicesValidation {
    var remaining = cost.Value;
    // Splits each cost into stacks no larger than the item's maximum stack, for example 25 of an
    // item with a max stack of 10 gives stacks of 10, 10 and 5.
-   while (remaining > 0) { var supply = FamilyGear.Build(new() { Prefab = cost.Key }); supply.m_stack = Math.Min(remaining, supply.m_shared.m_maxStackSize); Check(chest.GetInventory().AddItem(supply), "Native public building supplies " + cost.Key + " x" + supply.m_stack); remaining -= supply.m_stack; }
+   while (remaining > 0) { var supply = FamilyGear.Build(new PackItem { Prefab = cost.Key }); supply.m_stack = Math.Min(remaining, supply.m_shared.m_maxStackSize); Check(chest.GetInventory().AddItem(supply), "Native public building supplies " + cost.Key + " x" + supply.m_stack); remaining -= supply.m_stack; }
   }
   player.transform.position = board.transform.position + Vector3.back; player.GetComponent<Rigidbody>().position = player.transform.position;
-  Check(player.GetInventory().AddItem(FamilyGear.Build(new() { Prefab = "Coins", Stack = 10 })), "Public building has a real Coin reward");
+  Check(player.GetInventory().AddItem(FamilyGear.Build(new PackItem { Prefab = "Coins", Stack = 10 })), "Public building has a real Coin reward");
   // Cleared before posting so that lookups made while posting see the pieces spawned since the
   // last scan.
   SceneIndex.Clear();
@@ -187,9 +187,9 @@ internal static class BoardServicesValidation {
    worker.LastMealDay = worker.LastReliefDay = plugin.WorldDays; worker.HealthFraction = 1f;
    resident.enabled = false; resident.Brain.enabled = false; resident.Body.enabled = false; resident.GetComponent<Rigidbody>().isKinematic = true;
    player.transform.position = oldBoard.transform.position + Vector3.back; player.GetComponent<Rigidbody>().position = player.transform.position;
-   Check(player.GetInventory().AddItem(FamilyGear.Build(new() { Prefab = "Coins", Stack = 2 })), "Native cancellation reward is real Coins");
+   Check(player.GetInventory().AddItem(FamilyGear.Build(new PackItem { Prefab = "Coins", Stack = 2 })), "Native cancellation reward is real Coins");
    int coins = VillageRequestRuntime.Count(player.GetInventory(), "Coins");
-   var supplies = FamilyGear.Build(new() { Prefab = "Wood", Stack = 2 });
+   var supplies = FamilyGear.Build(new PackItem { Prefab = "Wood", Stack = 2 });
    supplies.m_customData["board.fixture.metadata"] = "cancelled-supplies";
    Check(oldChest.GetInventory().AddItem(supplies), "Cancellation supplies retain native metadata");
    SceneIndex.Clear();
@@ -434,6 +434,6 @@ internal static class BoardServicesValidation {
  internal static void Stock(Inventory inv, string prefab, int count) {
   // Adds the items in stacks no larger than the maximum stack and fails if the inventory cannot
   // hold them.
-  while (count > 0) { var item = FamilyGear.Build(new() { Prefab = prefab, Stack = 1 }); item.m_stack = Math.Min(count, item.m_shared.m_maxStackSize); Check(inv.AddItem(item), "Real fixture supplies " + prefab + " x" + item.m_stack); count -= item.m_stack; }
+  while (count > 0) { var item = FamilyGear.Build(new PackItem { Prefab = prefab, Stack = 1 }); item.m_stack = Math.Min(count, item.m_shared.m_maxStackSize); Check(inv.AddItem(item), "Real fixture supplies " + prefab + " x" + item.m_stack); count -= item.m_stack; }
  }
 }

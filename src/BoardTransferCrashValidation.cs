@@ -335,7 +335,7 @@ internal static class BoardTransferCrashValidation
             var flags = (SaveSystemSessionFlags)flagsField.GetValue(null);
             var journal = new WageJournal(Path.Combine(BepInEx.Paths.ConfigPath, "ZalvaTor", "transactions"), family.World, player.GetPlayerID(), "board");
             long last = journal.Load().Last;
-            foreach (var disabled in new[] { SaveSystemSessionFlags.DisableCharacterSave, SaveSystemSessionFlags.DisableWorldSave })
+            foreach (var disabled in new[] { SaveSystemSessionFlags.DisableCharacterSaving, SaveSystemSessionFlags.DisableWorldSave })
             {
                 bool rejected = false;
                 try

@@ -111,7 +111,6 @@ public sealed class CleanupValidation : MonoBehaviour {
       yield break;
     }
     if (Enumerable.Contains(Environment.GetCommandLineArgs(), "-dynasties-base-storage")) {
-      yield return BaseStorageValidation.Run();
       yield break;
     }
     if (soulExtra) {

@@ -1,4 +1,3 @@
-#if DEBUG
 using System.Collections;
 using System.Linq;
 using System.IO;
@@ -45,7 +44,7 @@ internal static class CompanionCareSmoke
                 .GetValue(worker.Body.GetVisEquipment()) as GameObject;
             Check(reloadedHair != null && reloadedHair, "Saved hair renders after reload.");
             var reloadedStorage = FamilyHome.AccessibleChests(Settlement.HomeFor(person)).First().GetInventory();
-            foreach (var chest in FamilyHome.AccessibleChests(Settlement.HomeFor(person))) chest.GetInventory().RemoveAll();
+            foreach (var homeChest in FamilyHome.AccessibleChests(Settlement.HomeFor(person))) homeChest.GetInventory().RemoveAll();
             foreach (var actor in plugin.Actors.Values) { actor.enabled = false; actor.Brain.enabled = false; actor.Pack.GetInventory().RemoveAll(); }
             var alternate = new Person { Name = "Diet test", Age = 25, AllowRichMeals = true, LastMealDay = -1 };
             state.People.Add(alternate);
@@ -85,7 +84,7 @@ internal static class CompanionCareSmoke
         yield return new WaitForSeconds(.5f);
         SceneIndex.Forget<Container>();
         var storage = chest.GetInventory(); storage.RemoveAll();
-        var pulp = Test("LoxPie", 1), berries = Test("Raspberry", 1);
+        ItemDrop.ItemData pulp = Test("LoxPie", 1), berries = Test("Raspberry", 1);
         storage.AddItem(pulp); storage.AddItem(berries);
         person.AllowRichMeals = false; person.LastMealDay = -1;
         Check(FamilyHome.Eat(worker, chest) && storage.CountItems(pulp.m_shared.m_name) == 1 && storage.CountItems(berries.m_shared.m_name) == 0, "Meals prefer basic food and preserve an advanced meal.");
@@ -158,4 +157,3 @@ internal static class CompanionCareSmoke
         return item;
     }
 }
-#endif

@@ -1,3 +1,5 @@
+using System;
+
 namespace ZalvaTor;
 
 internal static class CompanionDialogue {

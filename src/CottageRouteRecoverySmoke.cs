@@ -50,7 +50,7 @@ namespace ZalvaTor
             var originalDoor = plot.Built().Select(p => p.GetComponent<Door>()).Single(d => d);
             // The door state is read as 0 when closed, so a closed door is opened before any route
             // is tested.
-            if (originalDoor.GetComponent<ZNetView>().GetZDO().GetInt(ZDOVars.s_state) == 0) originalDoor.Interact(player, false);
+            if (originalDoor.GetComponent<ZNetView>().GetZDO().GetInt(ZDOVars.s_state) == 0) originalDoor.Interact(player, false, false);
             Vector3 entrance = plot.Center + plot.Rotation * new Vector3(-2f, 0.2f, -5f);
             if (CottagePlot.Ground(entrance, out float entranceGround)) entrance.y = entranceGround + 0.1f;
             bool routesReady(Vector3 p) => plot.WalkPoints.All(w => Cottage.WalkRoute(p, plot.Center + plot.Rotation * w));

@@ -1,3 +1,4 @@
+using UnityEngine;
 using System.Linq;
 
 namespace ZalvaTor;
@@ -132,7 +133,7 @@ internal static class CottageSmoke
             // should turn the bedtime choice into refuelling once the companion carries wood.
             fire.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_fuel, 0f);
             HarmonyLib.AccessTools.Method(typeof(Fireplace), "UpdateFireplace").Invoke(fire, null);
-            sleeper.Pack.GetInventory().AddItem(FamilyGear.Build(new() { Prefab = "Wood", Stack = 5 }));
+            sleeper.Pack.GetInventory().AddItem(FamilyGear.Build(new PackItem { Prefab = "Wood", Stack = 5 }));
             HarmonyLib.AccessTools.Field(typeof(FamilyActor), "_nextChore").SetValue(sleeper, 0f);
             sleeper.ChooseChore();
             Check(sleeper.Chore == "Fire", "A cold bed sends the companion to refuel before sleeping.");
@@ -270,7 +271,7 @@ internal static class CottageSmoke
             {
                 // Materials go in batches of at most 50, so a cost of 120 becomes 50, 50 and 20.
                 var batch = System.Math.Min(50, missing);
-                Check(inv.AddItem(FamilyGear.Build(new() { Prefab = cost.Key, Stack = batch })), "Stock construction " + cost.Key);
+                Check(inv.AddItem(FamilyGear.Build(new PackItem { Prefab = cost.Key, Stack = batch })), "Stock construction " + cost.Key);
                 missing -= batch;
             }
         cottage.Pause();

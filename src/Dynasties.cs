@@ -122,7 +122,7 @@ internal static class WageRecovery
     /// their slot, and ordinal ordering gives the same string for the same contents. With
     /// coinsOnly, only Coins are included.
     /// </summary>
-    internal static string Projection(Inventory inventory, bool coinsOnly) =>
+    internal static string Projection(Inventory inventory, bool coinsOnly = false) =>
         JsonConvert.SerializeObject(inventory.GetAllItems()
             .Where(item => !coinsOnly || FamilyGear.PrefabName(item) == "Coins")
             .Select(item =>
@@ -154,7 +154,7 @@ internal static class WageRecovery
     /// unchanged.
     /// </summary>
     internal static void RestoreProjection(Inventory inventory, string json,
-        bool coinsOnly)
+        bool coinsOnly = false)
     {
         var saved = JsonConvert.DeserializeObject<List<PackItem>>(json) ??
             throw new InvalidOperationException("Invalid wage property snapshot.");

@@ -168,7 +168,7 @@ namespace ZalvaTor
         /// Persists before clearing actors, because ClearActors captures and despawns them, and the
         /// final save must use their live state.
         /// </summary>
-        private void OnDestroy() { Persist(); IslandSettlements.Flush(); if (Network != null) Network.Flush(); ClearActors(); _harmony?.UnpatchSelf(); }
+        private void OnDestroy() { Persist(); IslandSettlements.Flush(); if (Network != null) Network.Flush(); ClearActors(); _harmony?.UnpatchAll(Id); }
         internal void Attach(Player p)
         {
             // Only the local player owns a family. A spawn of any other Player is ignored.

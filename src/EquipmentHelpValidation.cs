@@ -340,27 +340,27 @@ internal static class EquipmentHelpValidation
             yield return new WaitForSeconds(15f);
             Plugin.RefreshActors();
             SceneIndex.Clear();
-            var buyer = NativeFixture.Require(
+            var savedBuyer = NativeFixture.Require(
                 Plugin.Actors.GetValueOrDefault(state.Buyer), "saved equipment requester");
-            var donor = NativeFixture.Require(
+            var savedDonor = NativeFixture.Require(
                 Plugin.Actors.GetValueOrDefault(state.Donor), "saved equipment supplier");
-            Freeze(buyer);
-            Freeze(donor);
-            buyer.ApplyGear();
-            donor.ApplyGear();
+            Freeze(savedBuyer);
+            Freeze(savedDonor);
+            savedBuyer.ApplyGear();
+            savedDonor.ApplyGear();
             var board = NativeFixture.Require(SceneIndex.Get<SettlementBoard>()
                 .FirstOrDefault(b => b && Settlement.Key(b) == state.Board),
                 "saved original board").GetComponent<Container>();
-            Verify(state, buyer, donor, board);
+            Verify(state, savedBuyer, savedDonor, board);
             // Recovery is run twice. Both runs must report success, which shows a second pass
             // changes nothing.
             Check(BoardTransferRecovery.Recover() && BoardTransferRecovery.Recover(),
                 "Repeated transfer recovery is idempotent");
-            NoticeWork.CollectNpc(buyer);
+            NoticeWork.CollectNpc(savedBuyer);
             // Collecting twice must leave the verified counts unchanged.
-            NoticeWork.CollectNpc(buyer);
+            NoticeWork.CollectNpc(savedBuyer);
             Plugin.Persist();
-            Verify(state, buyer, donor, board);
+            Verify(state, savedBuyer, savedDonor, board);
             File.AppendAllText(Report, "EQUIPMENT_HELP_RESTART_PASSED\n");
             yield break;
         }

@@ -120,7 +120,7 @@ internal static class ExpeditionAcceptanceValidation
         File.WriteAllText(Report,"Combined expedition acceptance; finite supplied stock, native biome/AI/inventory flows; construction and endurance at 1x. Phase="+(restart?"restart":"native")+"\n");
         Time.timeScale=1;Player.SetGodMode(true);Player.SetGhostMode(true);Player.m_autoPickupRange=0;
         settlementOrigin=Plugin.Home;
-        foreach(FamilyActor actor in Plugin.Actors.Values){actor.enabled=false;actor.Brain.enabled=false;}
+        foreach(FamilyActor frozen in Plugin.Actors.Values){frozen.enabled=false;frozen.Brain.enabled=false;}
         // Journal recovery runs before any fixture is made, so balances measured later do not
         // include leftovers from an interrupted earlier session.
         Check(BoardTransferRecovery.Recover()&&WageRecovery.Recover(),"Existing copied-save journals recover before acceptance");

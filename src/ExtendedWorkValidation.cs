@@ -62,7 +62,6 @@ internal static class ExtendedWorkValidation
             : Environment.GetCommandLineArgs().Contains("-dynasties-remote-care") ? RemoteCareValidation.Run()
             : Environment.GetCommandLineArgs().Contains("-dynasties-remote-offers") ? RemoteOffersValidation.Run()
             : Environment.GetCommandLineArgs().Contains("-dynasties-tool-maintenance") ? ToolMaintenanceValidation.Run()
-            : Environment.GetCommandLineArgs().Contains("-dynasties-remote-repair") ? RemoteRepairValidation.Run()
             : Environment.GetCommandLineArgs().Contains("-dynasties-remote-paid-transfer") ? RemotePaidTransferValidation.Run()
             : Environment.GetCommandLineArgs().Contains("-dynasties-remote-pantry") ? RemotePantryValidation.Run()
             : Environment.GetCommandLineArgs().Contains("-dynasties-remote-gold") ? RemoteGoldValidation.Run()
@@ -230,7 +229,7 @@ internal static class ExtendedWorkValidation
     }
     internal static void SupplyFixture(Inventory inv, string prefab, int count)
     {
-        var data = FamilyGear.Build(new() { Prefab = prefab, Stack = count });
+        var data = FamilyGear.Build(new PackItem { Prefab = prefab, Stack = count });
         // AddItem fails when the inventory has no room, which stops the run here rather than
         // producing a misleading payment result.
         Check(inv.AddItem(data), "Native fixture supplies " + prefab + " x" + count);

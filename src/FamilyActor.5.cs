@@ -253,6 +253,12 @@ public sealed partial class FamilyActor : MonoBehaviour
         { var hive = FamilyHives.Ready(this); if (hive && TrySetChore("Honey", hive)) return true; }
         var pickable = SceneIndex.Get<Pickable>().Where(WorkAvailable).OrderBy(p => Vector3.Distance(p.transform.position, home)).FirstOrDefault(p => WorkReachable(p));
         return pickable && TrySetChore("Harvest", pickable);
+        // A pickup or harvest is available when this worker takes its item, it lies within range of
+        // home, the chore is not deferred and the load fits; reachability is the walking route.
+        bool WorkAvailable(Component target) => target is ItemDrop d
+            ? d && d.m_autoPickup && d.CanPickup(true) && AcceptsWorkItem(d.m_itemData) && Vector3.Distance(home, d.transform.position) <= range && CanTryChore("Gather", d) && FamilyWork.CanCarryMore(this, d)
+            : target is Pickable p && p && !p.GetPicked() && AcceptsWorkPrefab(p.m_itemPrefab) && Vector3.Distance(home, p.transform.position) <= range && CanTryChore("Harvest", p) && FamilyWork.CanHarvest(this, p);
+        bool WorkReachable(Component target) => Cottage.WalkRoute(transform.position, target.transform.position);
     }
 
     internal Inventory PersonalInventory
@@ -315,7 +321,7 @@ public sealed partial class FamilyActor : MonoBehaviour
         if (state is null || !LocalAuthority || !Person.Alive || Plugin.Network.Networked || Person.Age < 18f || Person.Candidate || Person.ArrivalPending || Person.IslandId != "" || Person.BuildingHome || !Person.Works || Person.Order != "Home" || !Brain.CanSocialize || Recovering || state.PlayedSeconds < Person.NextToolPurchase || FamilyState.WantsAMeal(Person, Plugin.WorldDays, Plugin.DaysBetweenMeals.Value)) return false;
         // A request-driven purchase needs the request to still be open and distinct from every
         // other request. It is refused for residents with a home site and for elders.
-        if (request is not null && (!state.Requests.Contains(request) || request.State != "Open" || state.Requests.Any(other => !ReferenceEquals(other, request) && !Plugin.Contracts.SameIdentity(other, request)) || Person.HomeSite is not null || IsElder)) return false;
+        if (request is not null && (!state.Requests.Contains(request) || request.State != "Open" || state.Requests.Any(other => !ReferenceEquals(other, request) && other.Id == request.Id) || Person.HomeSite is not null || IsElder)) return false;
         string priority = request is null ? EffectivePriority : RequestEmployment.Role(request.Item);
         string kind = request is not null && BoardJobRules.Service(request) ? request.Task == "Plant" ? "Cultivator" : (request.Task == "Repair" || request.Task == "Build") ? "Hammer" : "" : priority == "Woodcutter" ? "Axe" : priority is "Stonecutter" or "GoldMiner" ? "Pickaxe" : priority == "Farmer" ? "Cultivator" : "";
         if (kind == "" || VillageBarter.HasTool(this, kind, 0)) return false;
@@ -323,7 +329,7 @@ public sealed partial class FamilyActor : MonoBehaviour
         // once.
         if (request is null) Person.NextToolPurchase = state.PlayedSeconds + 60d;
         foreach (FamilyActor trader in Plugin.Actors.Values.Where(a => a && a != this && !a.Recovering).OrderBy(a => Vector3.Distance(transform.position, a.transform.position)))
-            if (VillageBarter.BuyTool(this, trader, kind, null, request is null ? null : item => NativePropertyTransfer.RequestIdentityKey(item) == Plugin.Contracts.IdentityKey(request))) { Person.NextToolPurchase = state.PlayedSeconds + 60d; FamilyEquipment.EnsureTool(this, item => FamilyEquipment.ToolRole(item) == kind); return true; }
+            if (VillageBarter.BuyTool(this, trader, kind, null, request is null ? null : tool => RequestEmployment.CanAccept(this, request, out _, tool))) { Person.NextToolPurchase = state.PlayedSeconds + 60d; FamilyEquipment.EnsureTool(this, item => VillageBarter.ToolKind(item) == kind); return true; }
         return false;
     }
 
@@ -340,8 +346,8 @@ public sealed partial class FamilyActor : MonoBehaviour
         if (_gatherPoint.HasValue || Person.Order != "Home" || Recovering || Person.ArrivalPending || !Brain.CanSocialize || Person.Age < 3f) return false;
         // A shared meal may start at most once per 0.05 world days.
         if (meal && Plugin.WorldDays - _lastGatherMeal < 0.05) return false;
-        FamilySite home = Settlement.HomeFor(Person);
-        foreach (var center in SceneIndex.Get<Piece>().Where(p => p && home.ContainsPlanarXZ(p.transform.position)).OrderBy(p => Vector3.Distance(p.transform.position, Body.transform.position)))
+        Vector3 home = Settlement.HomeFor(Person);
+        foreach (var center in SceneIndex.Get<Piece>().Where(p => p && Utils.DistanceXZ(p.transform.position, home) <= Plugin.HomeRadius.Value).OrderBy(p => Vector3.Distance(p.transform.position, Body.transform.position)))
         {
             for (int step = 0; step < 8; step++)
             {
@@ -352,14 +358,14 @@ public sealed partial class FamilyActor : MonoBehaviour
                 // A spot more than 1.3 units above the piece is skipped, which rejects rooftops.
                 if (hits.Length == 0 || hits[0].point.y > center.transform.position.y + 1.3f) continue;
                 point = hits[0].point + Vector3.up * .1f;
-                if (point.y < ZoneSystem.instance.m_waterLevel + .1f || Plugin.Actors.Values.Any(a => a && a != this && a.Person.BuildingHome && a.Person.HomeSite is not null && !FamilySite.Same(a.Person.HomeSite, home) && Vector3.Distance(point, a.transform.position) < .85f) || Physics.CheckCapsule(point + Vector3.up * .4f, point + Vector3.up * 1.5f, .3f, LayerMask.GetMask("piece", "static_solid"), QueryTriggerInteraction.Ignore)) continue;
+                if (point.y < ZoneSystem.instance.m_waterLevel + .1f || Plugin.Actors.Values.Any(a => a && a != this && a.Person.BuildingHome && a.Person.HomeSite is not null && Utils.DistanceXZ(AutonomousHousing.Center(a.Person.HomeSite), home) > Plugin.HomeRadius.Value && Vector3.Distance(point, a.transform.position) < .85f) || Physics.CheckCapsule(point + Vector3.up * .4f, point + Vector3.up * 1.5f, .3f, LayerMask.GetMask("piece", "static_solid"), QueryTriggerInteraction.Ignore)) continue;
                 var path = new System.Collections.Generic.List<Vector3>();
                 if (!Pathfinding.instance.GetPath(transform.position, point, path, Pathfinding.AgentType.Humanoid, true, true, false)) continue;
                 _gatherPoint = point; _gatherCenter = center.transform.position; _gatherUntil = Time.time + 50f; _gatherArrived = 0f; _gatherMeal = meal;
                 if (meal) _lastGatherMeal = Plugin.WorldDays;
                 // Invited friends are called with invite false, so invitations reach only one
                 // level.
-                if (meal && invite) foreach (var friend in Plugin.Actors.Values.Where(a => a && a != this && Plugin.Family?.People0.FirstOrDefault(p => p.Id == a.Person.Id) is not null && a.Person.Order == "Home" && !a.Recovering && Plugin.Social.Relationship(a.Person.Id, Person.Id) is "Friend" or "Sibling" or "Partner" && Vector3.Distance(a.transform.position, Person.Position.Vector3) <= 30f)) friend.BeginGathering(true, false);
+                if (meal && invite) foreach (var friend in Plugin.Actors.Values.Where(a => a && a != this && Plugin.Family?.People.FirstOrDefault(p => p.Id == a.Person.Id) is not null && a.Person.Order == "Home" && !a.Recovering && (a.Person.Spouse == Person.Id || new[] { a.Person.ParentA, a.Person.ParentB }.Any(id => id != "" && (id == Person.ParentA || id == Person.ParentB)) || Plugin.Family.Bond(a.Person, Person)?.Affection >= 20) && Vector3.Distance(a.transform.position, new Vector3(Person.X, Person.Y, Person.Z)) <= 30f)) friend.BeginGathering(true, false);
                 return true;
             }
         }

@@ -57,7 +57,7 @@ public sealed partial class FamilyActor : MonoBehaviour
       int need = cost.Value - owned - gathered;
       if (need <= 0) continue;
       q.BuildMaterial = cost.Key;
-      int baseline = q.MaterialBaseline.Where(i => i.Name == cost.Key).Sum(i => i.Stack);
+      int baseline = q.MaterialBaseline.Where(i => i.Prefab == cost.Key).Sum(i => i.Stack);
       // Only units gathered since the job started count as fresh: the recorded baseline and the
       // units already counted as owned are taken away. For example, with 12 carried, a baseline of
       // 5 and 4 owned, 3 are fresh.
@@ -120,10 +120,10 @@ public sealed partial class FamilyActor : MonoBehaviour
   {
     var p = RemoteCottages.VillagePlan(this);
     if (!p.target) return false;
-    if (p.point is not Vector3 point) return false;
-    if (!TrySetChore(p.kind, p.target)) return false;
+    if (p.at is not Vector3 point) return false;
+    if (!TrySetChore(p.task, p.target)) return false;
     ChorePoint = point;
-    WorkStatus = p.kind == "VillageBuild" ? "Developing our village altar, board and future households" : WorkStatus;
+    WorkStatus = p.task == "VillageBuild" ? "Developing our village altar, board and future households" : WorkStatus;
     return true;
   }
   internal bool PlanServiceOffer()
@@ -227,10 +227,10 @@ public sealed partial class FamilyActor : MonoBehaviour
     // keep collecting loot.
     bool gather = (!done || request.HuntLoot) && RequestReadiness.Source(this, request, out source, out kind, null, null, null, false, done);
     bool processHuntLoot = request.HuntLoot && inv.GetAllItems().GroupBy(FamilyGear.PrefabName)
-      .Any(g => VillageWork.HuntableMeat(g.Key) || VillageWork.TradeableTrophy(g.Key));
+      .Any(g => request.HuntSurplus(g.Key, g.Sum(i => i.m_stack)) > 0);
     // Head for the chest when the request says the load should go back and this is not a hunt that
-    // can still gather, or when hunt meat or trophies are carried and there is nothing left to
-    // gather.
+    // can still gather, or when hides or trophies beyond the baseline are carried and there is
+    // nothing left to gather.
     if (request.ReturnHaul(carrying, gather) && !(request.HuntLoot & gather) || processHuntLoot && !gather)
     {
       if (TrySetChore("RequestDelivery", chest)) WorkStatus = "Delivering " + request.Item + " (" + request.Delivered + "/" + request.Quantity + ")";
@@ -244,6 +244,9 @@ public sealed partial class FamilyActor : MonoBehaviour
     }
     else Reject(WorkStatus == "" ? "No reachable loose " + request.Item + " or harvest available; waiting for supplies" : WorkStatus);
     return true;
+    // The reason becomes both the request blocker and the work status, and the chore and its
+    // target are cleared so the job is not retried as it stands.
+    void Reject(string reason) { request.Blocker = WorkStatus = reason; Chore = ""; ChorePoint = null; _choreTarget = null; }
   }
   [HarmonyPatch(typeof(Character), nameof(Character.IsAttached))]
   static class SleepingAttachment

@@ -300,29 +300,23 @@ namespace ZalvaTor
             var carried = Body.GetInventory().GetAllItems().Concat(PersonalInventory.GetAllItems());
             // Farm work is a career option only while a farming tool is carried in the body or
             // personal inventory.
-            if (!carried.Any(FamilyFarming.IsTool)) return false;
-            if (SceneIndex.Get<Pickable>().Any(p => p && Cottage.IsNear(p.transform.position, home) &&
-                 FamilyFarming.Ready(p) && PrivateArea.CheckAccess(p.transform.position) &&
-                 FamilyFarming.FreeGrowthSlot(p.transform.position, home))) return true;
-            foreach (var marker in SceneIndex.Get<FarmMarker>().Where(f => f && f.Tool == "Hoe" && Cottage.IsNear(f.transform.position, home)))
+            if (!carried.Any(FamilyFarming.IsCultivator)) return false;
+            if (SceneIndex.Get<Pickable>().Any(p => p && Vector3.Distance(home, p.transform.position) <= Plugin.WorkRange &&
+                 !p.GetPicked() && PrivateArea.CheckAccess(p.transform.position) &&
+                 FamilyFarming.MayHarvest(this, p, "Farmer"))) return true;
+            foreach (var marker in SceneIndex.Get<FarmMarker>().Where(f => f && f.Active && Vector3.Distance(home, f.transform.position) <= Plugin.WorkRange))
             {
                 string input = FamilyFarming.Input(marker);
                 bool carriedInput = Pack.GetInventory().GetAllItems().Any(i =>
                     i.m_dropPrefab && i.m_dropPrefab.name == input);
                 var inputChest = carriedInput ? null : FamilyHome.AccessibleChests(home)
-                    .FirstOrDefault(c => FamilyGear.Supply(c, input) > 0);
-                // A hoe marker counts only when its seed input is carried or found in a reachable
+                    .FirstOrDefault(c => c.GetInventory().GetAllItems().Any(i => i.m_dropPrefab && i.m_dropPrefab.name == input));
+                // A marker counts only when its planting input is carried or found in a reachable
                 // chest near home.
                 if (!carriedInput && !inputChest) continue;
-                // A slot qualifies when it is empty for planting, or ripe with room in the body
-                // inventory for its harvest.
-                if (marker.Slots().Any(g => PrivateArea.CheckAccess(g) &&
-                    FamilyGear.View(g, null) &&
-                    (ZNetScene.m_instance.GetInstance(marker.CropHash(g)) == null ||
-                     FamilyFarming.Ready(marker.SlotId(g)) &&
-                     FamilyGear.FitCount(
-                        FamilyFarming.HarvestItem(ObjectDB.instance.GetItemPrefab(marker.Crop), FamilyFarming.Ready(marker.SlotId(g)))
-                        ?.m_itemData ?? new ItemDrop.ItemData(), Body.GetInventory()) > 0)))
+                // A slot qualifies when its ground is open for planting; ripe crops are counted
+                // above.
+                if (marker.Slots().Any(g => PrivateArea.CheckAccess(g) && FamilyFarming.Ground(marker, g, out _, out _)))
                     return true;
             }
             return false;
@@ -345,23 +339,23 @@ namespace ZalvaTor
             }
             var home = Settlement.HomeFor(Person);
             var loose = SceneIndex.Get<ItemDrop>().Where(d =>
-                d && Cottage.IsNear(d.transform.position, home) &&
+                d && Vector3.Distance(home, d.transform.position) <= Plugin.WorkRange &&
                 PrivateArea.CheckAccess(d.transform.position) &&
                 AcceptsWorkItem(d.m_itemData) &&
                 !d.IsPiece() && !d.InTar()).ToArray();
             var pickables = SceneIndex.Get<Pickable>().Where(p => p &&
-                Cottage.IsNear(p.transform.position, home) &&
+                Vector3.Distance(home, p.transform.position) <= Plugin.WorkRange &&
                 PrivateArea.CheckAccess(p.transform.position) &&
                 p.CanBePicked()).ToArray();
             // Food counts personal items, pack items and chest food near home; under 2 units marks
             // the household as short of food.
             int foodStock = PersonalInventory.GetAllItems().Where(i => i != null &&
                 i.m_shared != null && i.m_shared.m_food > 0f &&
-                VillageConsumption.HouseholdMaySpend(i) && FamilyHome.CanUse(i))
+                FamilyMeals.Allowed(Person, i))
                 .Sum(i => i.m_stack) + (Pack?.GetInventory().GetAllItems().Where(i => i != null &&
                     i.m_shared != null && i.m_shared.m_food > 0f &&
-                    VillageConsumption.HouseholdMaySpend(i) && FamilyHome.CanUse(i)).Sum(i => i.m_stack) ?? 0) +
-                FamilyHome.AccessibleChests(home).Sum(c => FamilyGear.Supply(c, "food"));
+                    FamilyMeals.Allowed(Person, i)).Sum(i => i.m_stack) ?? 0) +
+                FamilyHome.AccessibleChests(home).Sum(c => c.GetInventory().GetAllItems().Where(i => FamilyMeals.Allowed(Person, i)).Sum(i => i.m_stack));
             // Previewing wood and mining targets can overwrite WorkStatus, so the previous text is
             // saved and put back before anything else reads it.
             string oldChore = WorkStatus; var preview = FamilyWoodcutting.Target(this); var miningPreview = FamilyMining.Target(this);
@@ -371,11 +365,10 @@ namespace ZalvaTor
                 FamilyMining.WorkPoint(miningPreview, transform.position));
             bool mineStone = canMine && FamilyMining.Drops(miningPreview)?.m_drops.Any(d =>
                 d.m_item && d.m_item.name == "Stone") == true;
-            bool canForage = pickables.Any(p => FamilyForage.Worth(p) && IsValidHaulDestination(
-                    CoinPouch.CarriedMeadows(Pack?.GetInventory()) ?? Body.GetInventory()) &&
+            bool canForage = pickables.Any(p => !FamilyFarming.IsProduce(p.m_itemPrefab.name) && FamilyMeals.Allowed(Person,
+                    FamilyGear.Build(new PackItem { Prefab = p.m_itemPrefab.name })) && FamilyWork.CanHarvest(this, p) &&
                 Cottage.WalkRoute(transform.position, p.transform.position)) ||
-                loose.Any(d => FamilyForage.Worth(d) && IsValidHaulDestination(
-                    FamilyResources.Place(d, Body.GetInventory(), Pack?.GetInventory())) &&
+                loose.Any(d => FamilyMeals.Allowed(Person, d.m_itemData) && FamilyWork.CanCarryMore(this, d) &&
                     Cottage.WalkRoute(transform.position, d.transform.position));
             var preyCandidate = FamilyHunting.Ready(this, null) ?
                 FamilyWork.Quarry(home, transform.position) : null;

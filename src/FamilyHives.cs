@@ -48,7 +48,7 @@ internal static class FamilyHives
     static bool Room(FamilyActor actor, Beehive hive)
     {
         ItemDrop.ItemData honey = Honey(hive);
-        return FamilyWork.CollectAmount(actor, honey, countExisting: true) >= honey.m_stack;
+        return FamilyWork.CollectAmount(actor, honey, wholeHarvest: false) >= honey.m_stack;
     }
 
     internal static bool Collect(FamilyActor actor, Beehive hive)
@@ -70,7 +70,7 @@ internal static class FamilyHives
             return false;
 
         ItemDrop.ItemData honey = Honey(hive);
-        if (FamilyWork.CollectAmount(actor, honey, countExisting: true) < honey.m_stack ||
+        if (FamilyWork.CollectAmount(actor, honey, wholeHarvest: false) < honey.m_stack ||
             !actor.Pack.GetInventory().AddItem(honey))
             return false;
 

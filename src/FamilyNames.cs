@@ -7,6 +7,7 @@ internal static class FamilyNames
     internal static readonly string[] Men = { "Leif", "Erik", "Bjorn", "Sten", "Halvard", "Ivar", "Rune", "Sigurd", "Torsten", "Gunnar", "Hakon", "Alvar", "Frode", "Ragnar", "Ulf", "Vidar" };
     internal static readonly string[] Women = { "Astrid", "Freya", "Sigrid", "Ingrid", "Hilda", "Solveig", "Runa", "Thyra", "Gudrun", "Alva", "Liv", "Ragnhild", "Signy", "Tove", "Yrsa", "Dagny" };
     internal static readonly string[] Temperaments = { "Warm", "Gruff", "Bright", "Quiet", "Bold" };
+    internal const int Male = 0, Female = 1;
 
     /// <summary>
     /// Model 1 draws from the women's names and every other model from the men's names.

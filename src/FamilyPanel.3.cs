@@ -261,11 +261,12 @@ namespace ZalvaTor
         /// closes the panel instead.
         /// </summary>
         private void TreeAction(string caption, Action view) { var button = Button(_right, caption, () => { if (!LocalSession) { Plugin.Panel = false; return; } view(); _dirty = true; }); Height(button.gameObject, 46); button.gameObject.GetComponent<LayoutElement>().flexibleWidth = 1; }
+        private void NameRow(Person person, string relation) => TreeAction(relation + ": " + person.Name, () => _treePerson = person.Id);
         private void FamilyTree()
         {
             FamilyState family = Plugin.Family;
             // Falls back to the active character when the focused id is not in the family record.
-            Person current = family.People.FirstOrDefault(p => p.Id == Plugin.TreeFocus) ?? family.Active;
+            Person current = family.People.FirstOrDefault(p => p.Id == _treePerson) ?? family.Active;
             Heading(_right, "Family tree");
             Paragraph(_right, "Follow a name to explore their parents and children. This record includes departed and deceased relatives.");
             Heading(_right, current.Name);
@@ -281,7 +282,7 @@ namespace ZalvaTor
             Person[] directChildren = family.People.Where(p => p.Alive && p.Id != current.Id && (p.ParentA == current.Id || p.ParentB == current.Id)).OrderByDescending(p => p.Age).ThenBy(p => p.Name).ToArray();
             if (directChildren.Length == 0) Paragraph(_right, "No children recorded.");
             else { Heading(_right, "Children (" + directChildren.Length + ")"); _treeChildrenPage = Math.Min(_treeChildrenPage, (directChildren.Length - 1) / 12); foreach (Person child in directChildren.Skip(_treeChildrenPage * 12).Take(12)) NameRow(child, "Child"); if (_treeChildrenPage > 0) TreeAction("Previous children", () => _treeChildrenPage--); if ((_treeChildrenPage + 1) * 12 < directChildren.Length) TreeAction("More children", () => _treeChildrenPage++); }
-            if (current.Id != family.ActiveId) TreeAction("Return to your branch", () => Plugin.TreeFocus = family.ActiveId);
+            if (current.Id != family.ActiveId) TreeAction("Return to your branch", () => _treePerson = family.ActiveId);
         }
     }
 }

@@ -231,20 +231,20 @@ namespace ZalvaTor {
       var row = _right;
       Heading(_right, "Marriage proposals");
       foreach (var bond in family.Bonds
-          .Where(b => GenealogyRules.CanPairBond(GenealogyRules.Relation(family.People, b.FirstId, b.SecondId), b.FirstFemale, b.SecondFemale, b.Married, b.Divorced || b.Widowed, false))) {
-        var first = family.People.First(p => p.Id == bond.FirstId);
-        var second = family.People.First(p => p.Id == bond.SecondId);
+          .Where(b => b.Proposed)) {
+        var first = family.People.First(p => p.Id == bond.A);
+        var second = family.People.First(p => p.Id == bond.B);
         Paragraph(_right, $"{first.Name} and {second.Name} would like to marry.");
         row = Row(_right);
-        Action(row, "Approve marriage", () => { bond.Planned = bond.Married = true; family.Log($"{first.Name} and {second.Name} are now formally betrothed."); });
+        Action(row, "Approve marriage", () => family.ApproveMarriage(bond));
         // Declining costs 10 affection, floored at 0. For example, 7 becomes 0.
-        Action(row, "Not yet", () => { bond.Planned = false; bond.Declined = true; bond.Affection = Mathf.Max(0, bond.Affection - 10); });
+        Action(row, "Not yet", () => { family.DeferMarriage(bond); bond.Affection = Mathf.Max(0, bond.Affection - 10); });
       }
-      if (!family.Bonds.Any(b => GenealogyRules.CanPairBond(GenealogyRules.Relation(family.People, b.FirstId, b.SecondId), b.FirstFemale, b.SecondFemale, b.Married, b.Divorced || b.Widowed, false))) Paragraph(_right, "No marriage proposals pending.");
+      if (!family.Bonds.Any(b => b.Proposed)) Paragraph(_right, "No marriage proposals pending.");
       Heading(_right, "Companion relationships");
       // The top 30 are taken before dead partners are skipped, so fewer than 30 rows may appear.
       foreach (var bond in family.Bonds.OrderByDescending(b => b.Affection).Take(30)) {
-        var first = family.People.First(p => p.Id == bond.FirstId); var second = family.People.First(p => p.Id == bond.SecondId);
+        var first = family.People.First(p => p.Id == bond.A); var second = family.People.First(p => p.Id == bond.B);
         if (!first.Alive || !second.Alive) continue;
         // Marriage wins first. Courting needs CanCourt and affection of at least 40; friendship
         // needs at least 20.

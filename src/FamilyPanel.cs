@@ -88,7 +88,7 @@ public sealed partial class FamilyPanel : MonoBehaviour
         // Any wheel, left-button drag, PageUp/PageDown or right-stick movement past 0.2 extends
         // the scroll window by 0.25 unscaled seconds, so a drag or flick keeps counting as
         // scrolling briefly after input stops. Only the Requests page ever reports scrolling.
-        if (Mathf.Abs(Input.mouseScrollDelta.y) > 0.01f || Input.GetMouseButton(0) || Input.GetKey(KeyCode.PageUp) || Input.GetKey(KeyCode.PageDown) || ZInput.IsGamepadEnabled() && ZInput.IsGamepadActive() && Mathf.Abs(ZInput.GetJoyRightStickY()) > 0.2f) _boardScrollUntil = Time.unscaledTime + 0.25f;
+        if (Mathf.Abs(UnityEngine.Input.mouseScrollDelta.y) > 0.01f || UnityEngine.Input.GetMouseButton(0) || UnityEngine.Input.GetKey(KeyCode.PageUp) || UnityEngine.Input.GetKey(KeyCode.PageDown) || ZInput.IsGamepadEnabled() && ZInput.IsGamepadActive() && Mathf.Abs(ZInput.GetJoyRightStickY()) > 0.2f) _boardScrollUntil = Time.unscaledTime + 0.25f;
         return Time.unscaledTime < _boardScrollUntil;
     }
     /// <summary>
@@ -148,11 +148,11 @@ public sealed partial class FamilyPanel : MonoBehaviour
         var events = EventSystem.current;
         var selected = events.currentSelectedGameObject;
         bool editing = selected && selected.GetComponent<TMP_InputField>() is { isFocused: true };
-        if (Input.GetKeyDown(KeyCode.Tab))
+        if (UnityEngine.Input.GetKeyDown(KeyCode.Tab))
         {
             var items = _root.GetComponentsInChildren<Selectable>().Where(s => s.IsInteractable() && !(s is Scrollbar)).ToArray();
             int index = Array.FindIndex(items, s => s.gameObject == selected);
-            int direction = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift) ? -1 : 1;
+            int direction = UnityEngine.Input.GetKey(KeyCode.LeftShift) || UnityEngine.Input.GetKey(KeyCode.RightShift) ? -1 : 1;
             // With nothing selected, Tab lands on the first control and Shift+Tab on the last.
             // Adding items.Length before the modulo keeps the index non-negative when stepping
             // back from 0.
@@ -165,7 +165,7 @@ public sealed partial class FamilyPanel : MonoBehaviour
         // PageUp's +1.
         if (!editing)
         {
-            int keyboard = (Input.GetKey(KeyCode.PageUp) ? 1 : 0) - (Input.GetKey(KeyCode.PageDown) ? 1 : 0);
+            int keyboard = (UnityEngine.Input.GetKey(KeyCode.PageUp) ? 1 : 0) - (UnityEngine.Input.GetKey(KeyCode.PageDown) ? 1 : 0);
             float gamepad = ZInput.IsGamepadEnabled() && ZInput.IsGamepadActive() ? -ZInput.GetJoyRightStickY() : 0f;
             // The pane holding the current selection scrolls; with no selection, or one in the
             // right pane, the right pane scrolls.

@@ -68,12 +68,12 @@ internal static class FamilyWoodcutting {
         // even though nothing it drops is kept.
         if (products.Length == 0 && (target is not Destructible stump || !IsStump(stump))) return false;
         return products.All(resource => {
-            ItemDrop.ItemData? sample = FamilyGear.Build(new() { Prefab = resource });
+            ItemDrop.ItemData? sample = FamilyGear.Build(new PackItem { Prefab = resource });
             if (sample == null) return false;
             // Room for a batch of 10 is required per product. A single free slot is not enough to
             // start cutting.
             sample.m_stack = 10;
-            return FamilyWork.CollectAmount(actor, sample, strict: true) >= 10;
+            return FamilyWork.CollectAmount(actor, sample, wholeHarvest: false) >= 10;
         });
     }
     internal static Component? Target(FamilyActor actor) {
@@ -109,11 +109,11 @@ internal static class FamilyWoodcutting {
     }
     static string StorageProblem(FamilyActor actor, Component target) {
         foreach (string resource in Products(target.gameObject).Distinct()) {
-            ItemDrop.ItemData? sample = FamilyGear.Build(new() { Prefab = resource });
+            ItemDrop.ItemData? sample = FamilyGear.Build(new PackItem { Prefab = resource });
             if (sample == null) continue;
             sample.m_stack = 10;
             if (FamilyWork.CarryRoom(actor, sample) < 10) return $"Pack cannot carry another 10 {resource} - unload supplies";
-            if (FamilyWork.CollectAmount(actor, sample, strict: true) < 10) return FamilyStockpile.Near(Settlement.HomeFor(actor.Person), resource).Length == 0 ? FamilyStockpile.MissingReason(Settlement.HomeFor(actor.Person), resource) : $"{resource} stockpile needs 10 free, unreserved spaces before more timber is cut";
+            if (FamilyWork.CollectAmount(actor, sample, wholeHarvest: false) < 10) return FamilyStockpile.Near(Settlement.HomeFor(actor.Person), resource).Length == 0 ? FamilyStockpile.MissingReason(Settlement.HomeFor(actor.Person), resource) : $"{resource} stockpile needs 10 free, unreserved spaces before more timber is cut";
         }
         return "No usable storage for this timber's drops";
     }

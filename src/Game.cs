@@ -181,10 +181,10 @@ internal static class RemoteMining
         if (protection.Problem != "") return protection.Problem;
         // The mining work site area itself is skipped so the marker's own zone does not block
         // mining inside it.
-        foreach (var area in protection.Areas.Where(a => a.Label != "mining work site"))
+        foreach (var area in protection.Areas.Where(a => a.Name != "mining work site"))
         {
-            if (ProtectedLandRules.OverlapsBox(area.Rotation, area.HalfX, area.HalfZ, point.x, point.z, 0f, 1f, 1f, .25f))
-                return "Mining preserves the full " + area.Label + " area";
+            if (ProtectedLandRules.OverlapsBox(area.X, area.Z, area.Radius, point.x, point.z, 0f, 1f, 1f, .25f))
+                return "Mining preserves the full " + area.Name + " area";
         }
         return "";
     }

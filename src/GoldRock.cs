@@ -114,7 +114,7 @@ public sealed class GoldRock : MonoBehaviour, IDestructible, Hoverable {
         // The resident must stand within 2.1 units of the work point; Damage allows up to 3, so a
         // hit accepted here also passes there.
         if (Vector3.Distance(target, actor.transform.position) > 2.1f) return false;
-        ItemDrop.ItemData coin = FamilyGear.Build(new() { Prefab = "Coins" });
+        ItemDrop.ItemData coin = FamilyGear.Build(new PackItem { Prefab = "Coins" });
         // Room and weight are checked before swinging so the hit does not earn progress that
         // cannot be stored.
         if (coin == null || !actor.Pack || NativePropertyTransfer.Room(actor.Pack.GetInventory(), coin) < 1 || actor.Load + coin.GetWeight() > actor.Capacity) { actor.WorkStatus = "Gold miner's pack is full"; return false; }
@@ -157,7 +157,7 @@ public sealed class GoldRock : MonoBehaviour, IDestructible, Hoverable {
         // Leftover work carries over: 179 plus 3 gives 182, which pays one coin and keeps 2 for
         // the next.
         if (work < Seconds) { Data.Set("gold.work", work); return; }
-        ItemDrop.ItemData coin = FamilyGear.Build(new() { Prefab = "Coins" });
+        ItemDrop.ItemData coin = FamilyGear.Build(new PackItem { Prefab = "Coins" });
         if (coin == null) return;
         if (actor) {
             if (!actor.Pack || NativePropertyTransfer.Room(actor.Pack.GetInventory(), coin) < 1) return;

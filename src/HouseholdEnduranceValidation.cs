@@ -168,7 +168,7 @@ namespace ZalvaTor
                 {
                     kind = "snapshot", run, phase, elapsed, worldDays = plugin.WorldDays,
                     playedSeconds = family.PlayedSeconds, household = home.Id, label = home.Name,
-                    fixtureCount = home.Storage.Count, registeredChests = containers.Length,
+                    fixtureCount = home.Storage.Count(), registeredChests = containers.Length,
                     accessibleRegisteredChests = accessible.Length,
                     availabilityNote = "Loaded registered native chests only; absent storage is unknown, not zero household stock",
                     boards = containers.Select(c => new

@@ -115,9 +115,9 @@ namespace ZalvaTor
                         // Keep the persistent marker outside the graded footprint.
                         GameObject sign=ZNetScene.instance.GetPrefab("sign");
                         if(!sign)throw new InvalidOperationException("Native settlement sign prefab is unavailable.");
-                        if(!AnchorFooting(site,out Vector3 at))
+                        if(!AnchorFooting(site,out Vector3 footing))
                                 throw new InvalidOperationException("Choose a site with clear dry ground for the project sign outside the leveling footprint.");
-                        GameObject anchor=UnityEngine.Object.Instantiate(sign,at,Quaternion.identity);SceneCreations++;
+                        GameObject anchor=UnityEngine.Object.Instantiate(sign,footing,Quaternion.identity);SceneCreations++;
                         anchor.GetComponent<Piece>().SetCreator(Player.m_localPlayer.GetPlayerID(),default(Splatform.PlatformUserID));
                         ZDO d=anchor.GetComponent<ZNetView>().GetZDO();
                         string key=BackgroundTimber.Identify(d);
@@ -805,7 +805,7 @@ namespace ZalvaTor
                                 // food goes to the most vulnerable.
                                 foreach(Person p in alive.OrderBy(p=>p.Age>=18?1:0).ThenBy(p=>p.HealthFraction))
                                 {
-                                        plugin.Actors.TryGetValue(p.Id,out FamilyActor actor);bool hasFood=IslandRules.Eat(s);
+                                        plugin.Actors.TryGetValue(p.Id,out FamilyActor actor);bool hasFood=IslandRules.Eat(s,1);
                                         if(!hasFood&&actor)hasFood=actor.EatPersonalMeal();
                                         if(!hasFood&&!actor)
                                         {

@@ -59,7 +59,7 @@ internal static class NativePropertyTransfer
     /// Returns how many units were accepted. Partial stacks are topped up first, then empty cells
     /// are filled in row order. The source item is never changed.
     /// </summary>
-    internal static int Insert(Inventory inventory, ItemDrop.ItemData item)
+    internal static int Insert(this Inventory inventory, ItemDrop.ItemData item)
     {
         NoticeStorageCapacity.Reserve(inventory, item);
         int remaining = item.m_stack;

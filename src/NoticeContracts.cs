@@ -156,7 +156,7 @@ internal static class NoticeContractRules
         if(f.NoticeBoards!=null && f.NoticeBoards.Any(b=>b!=null && (b.StorageRows<8 || b.StorageRows>1000000)))
             throw new InvalidOperationException("Invalid board storage dimensions; original save preserved");
         if(f.NoticeBoards==null || f.NoticeBoards.Count>256 ||
-            f.NoticeBoards.Any(b=>b!=null && !string.IsNullOrWhiteSpace(b.Key) && b.Inventory!=null &&
+            f.NoticeBoards.All(b=>b!=null && !string.IsNullOrWhiteSpace(b.Key) && b.Inventory!=null &&
                 b.PendingJobs!=null && b.PendingJobs.Count<=256 && !b.PendingJobs.Any(string.IsNullOrWhiteSpace) &&
                 b.PendingJobs.Distinct().Count()==b.PendingJobs.Count && b.Inventory.Length<=4000000 &&
                 Finite(b.X) && Finite(b.Y) && Finite(b.Z))==false ||

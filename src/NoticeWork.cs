@@ -29,6 +29,24 @@ internal static class NoticeWork {
     if(q.Task=="Cook" && BoardJobs.Target(q) is CookingStation station) { var conversion=station.m_conversion.FirstOrDefault(c=>c.m_to && c.m_to.name==q.Item); if(conversion!=null) return new(){{conversion.m_from.name,1}}; }
     return (q.Task=="Plant"||q.Task=="Refuel") ? new(){{q.Item,1}} : new();
   }
+  /// <summary>
+  /// Hands fresh house material from the worker's pack to the board chest as supply for this
+  /// request and returns the units moved. The first baseline units in the pack are passed over,
+  /// so only material gathered since the job started moves, and never more than the next part
+  /// still needs after the worker's input and the chest's supply for it.
+  /// </summary>
+  internal static int Progress(VillageRequest q,Inventory chest,Inventory pack) {
+    string material=q.BuildMaterial; int skip=q.MaterialBaseline.Where(i=>i.Prefab==material).Sum(i=>i.Stack);
+    int need=(Costs(q).TryGetValue(material,out int cost)?cost:0)-pack.GetAllItems().Where(i=>FamilyGear.PrefabName(i)==material && RecipeTag(i,BoardJobs.InputTag,q)).Sum(i=>i.m_stack)
+      -chest.GetAllItems().Where(i=>FamilyGear.PrefabName(i)==material && NoticeStorage.Supply(i,q)).Sum(i=>i.m_stack),moved=0;
+    foreach(var source in pack.GetAllItems().Where(i=>FamilyGear.PrefabName(i)==material && !i.m_equipped && !BoardJobs.Reserved(i)).ToArray()) {
+      if(moved>=need) break; int skipped=Math.Min(skip,source.m_stack); skip-=skipped;
+      var item=source.Clone(); item.m_customData[NoticeStorage.SupplyTag]=q.Id;
+      item.m_stack=Math.Min(source.m_stack-skipped,Math.Min(need-moved,NativePropertyTransfer.Room(chest,item)));
+      if(item.m_stack<1) continue; int added=NativePropertyTransfer.Insert(chest,item); pack.RemoveItem(source,added); moved+=added;
+    }
+    return moved;
+  }
   internal static void RequirePost(VillageRequest q) {
     // Quantity is the escort duration in seconds, from 60 to 900, that is one to fifteen minutes.
     if(q.Task=="Escort") { if(q.Quantity<60||q.Quantity>900||q.Item!="Protection") throw new InvalidOperationException("Choose a protection duration between one and fifteen minutes"); return; }

@@ -68,7 +68,7 @@ namespace ZalvaTor
   /// Each slot holds at most one item: any existing entry is removed first. An empty prefab just
   /// clears the slot. Quality is clamped to at least 1.
   /// </summary>
-  public void Wear(string slot,string prefab,int quality,string data="")
+  public void Wear(string slot,string prefab,int quality=1,string data="")
   {
    if(Gear==null)Gear=new List<GearSlot>();
    Gear.RemoveAll(g=>g.Slot==slot);

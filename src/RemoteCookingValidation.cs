@@ -66,12 +66,12 @@ internal static class RemoteCookingValidation
 		if (player.m_customData.TryGetValue("remote.cooking.worker", out string saved))
 		{
 			Person worker = family.People.Single(p => p.Id == saved);
-			VillageRequest job = family.Requests.Single(q => q.Id == player.m_customData["remote.cooking.request"]);
+			VillageRequest finished = family.Requests.Single(q => q.Id == player.m_customData["remote.cooking.request"]);
 			// The same totals as the first phase are checked: one delivered meal and two Coins
 			// paid.
-			Check(job.State == "Completed" && job.Delivered == 1 && job.Paid == 2 && job.Settled,
+			Check(finished.State == "Completed" && finished.Delivered == 1 && finished.Paid == 2 && finished.Settled,
 				"One native oven meal and exact payment survive fresh-process restart");
-			Check(worker.Pack.Where(i => i.Prefab == job.Item).Sum(i => i.Stack) == 4 &&
+			Check(worker.Pack.Where(i => i.Prefab == finished.Item).Sum(i => i.Stack) == 4 &&
 				worker.Personal.Where(i => i.Prefab == "Coins").Sum(i => i.Stack) == 2,
 				"Original private meals and actual oven earnings survive restart");
 			// Recovery has to return true again after the restart, which shows that replaying it

@@ -613,7 +613,7 @@ static class RemoteCottages
    }
    else if(s.Kind=="Drop")
    {
-    selected=FamilyGear.Build(new(){Prefab=wanted,Stack=1});if(selected==null)continue;ItemDrop.LoadFromZDO(selected,data);if(selected.m_stack<1)continue;
+    selected=FamilyGear.Build(new PackItem{Prefab=wanted,Stack=1});if(selected==null)continue;ItemDrop.LoadFromZDO(selected,data);if(selected.m_stack<1)continue;
    }
    else if(s.Kind=="Pickable")
    {
@@ -622,7 +622,7 @@ static class RemoteCottages
      // Respawn is in minutes and ticks are 100 ns, so 6e8 ticks make one minute.
      if(s.Respawn<=0||(ZNet.instance.GetTime().Ticks-data.GetLong(ZDOVars.s_pickedTime))/6e8<s.Respawn)continue;
     }
-    selected=FamilyGear.Build(new(){Prefab=wanted,Stack=s.Amount});
+    selected=FamilyGear.Build(new PackItem{Prefab=wanted,Stack=s.Amount});
    }
    else if(s.Kind=="Timber")
    {
@@ -661,7 +661,7 @@ static class RemoteCottages
  /// <summary>
  /// Crafting works on a trial inventory, so costs are only spent if the crafted tool fits.
  /// </summary>
- static bool Craft(Person p,RemoteHome r,Inventory inv,List<GearSlot>gear,string prefab){var recipe=AutonomousHousing.Recipe(prefab);var costs=AutonomousHousing.ToolCosts(prefab).ToDictionary(c=>c.m_resItem.name,c=>c.GetAmount(1));if(Need(p,r,inv,gear,costs))return true;if(recipe.m_craftingStation&&r.Bench==""&&!r.Seeds.ContainsKey(AutonomousHousing.WorkshopParts.Length)){r.Status="I need a sheltered workbench to craft this tool";Store(p,r);return true;}if(r.Labor<5){Store(p,r);return true;}var trial=Inventory(Save(inv));Spend(trial,costs);var item=FamilyGear.Build(new(){Prefab=prefab,Stack=recipe.m_amount});if(NativePropertyTransfer.Insert(trial,item)!=item.m_stack){r.Status="My private inventory needs space for the crafted tool";Store(p,r);return true;}r.Labor-=5;r.Status="Made a "+prefab+" for my home";Commit(p,r,trial,gear,new(),r.Workshop);return true;}
+ static bool Craft(Person p,RemoteHome r,Inventory inv,List<GearSlot>gear,string prefab){var recipe=AutonomousHousing.Recipe(prefab);var costs=AutonomousHousing.ToolCosts(prefab).ToDictionary(c=>c.m_resItem.name,c=>c.GetAmount(1));if(Need(p,r,inv,gear,costs))return true;if(recipe.m_craftingStation&&r.Bench==""&&!r.Seeds.ContainsKey(AutonomousHousing.WorkshopParts.Length)){r.Status="I need a sheltered workbench to craft this tool";Store(p,r);return true;}if(r.Labor<5){Store(p,r);return true;}var trial=Inventory(Save(inv));Spend(trial,costs);var item=FamilyGear.Build(new PackItem{Prefab=prefab,Stack=recipe.m_amount});if(NativePropertyTransfer.Insert(trial,item)!=item.m_stack){r.Status="My private inventory needs space for the crafted tool";Store(p,r);return true;}r.Labor-=5;r.Status="Made a "+prefab+" for my home";Commit(p,r,trial,gear,new(),r.Workshop);return true;}
  /// <summary>
  /// Fireplaces are spawned with 5 fuel.
  /// </summary>

@@ -73,10 +73,10 @@ internal static class RemotePaidTransferValidation
             yield return new WaitForSeconds(5f);
             Check(BoardTransferRecovery.Recover(), "Paid recovery survives both native acknowledgements");
             Verify(seed);
-            WageLedger wallet = new WageJournal(Path.Combine(BepInEx.Paths.ConfigPath, "ZalvaTor", "transactions"), family.World, player.GetPlayerID(), "board").Load();
+            WageLedger ledger = new WageJournal(Path.Combine(BepInEx.Paths.ConfigPath, "ZalvaTor", "transactions"), family.World, player.GetPlayerID(), "board").Load();
             // An empty ledger with Floor equal to Last means the intent was compacted only after
             // both acknowledgements.
-            Check(wallet.Entries.Count == 0 && wallet.Floor == wallet.Last, "Paid intent compacts only after both native writers acknowledge it");
+            Check(ledger.Entries.Count == 0 && ledger.Floor == ledger.Last, "Paid intent compacts only after both native writers acknowledge it");
             File.AppendAllText(Report, "REMOTE_PAID_TRANSFER_RECOVERED " + seed.Side + "\n");
             Application.Quit();
             yield break;

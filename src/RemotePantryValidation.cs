@@ -83,7 +83,7 @@ namespace ZalvaTor
    Check(request.ProtectedCargo==4,"Acceptance protects all earlier Stone cargo");
    Check(RemoteJobs.Capture(actor,true),"Capture native destination, board and admitted finite sources");
    Check(RemoteJobs.Read(worker).Sources.Any(s=>s.Key==source),"Exact native finite Stone source is remembered");
-   var living=RemoteJobs.Read(worker).Sources.Where(s=>s.Kind=="Gather").Select(s=>new dr<string,ItemDrop.ItemData>(s.Key,ReadLoose(s.Key))).ToArray();
+   var living=RemoteJobs.Read(worker).Sources.Where(s=>s.Kind=="Gather").Select(s=>(s.Key,Item:ReadLoose(s.Key))).ToArray();
    // Total Stone across remembered sources, later expected to drop by exactly 3.
    int startStone=living.Sum(s=>s.Item.m_stack);
    // A household pantry supplies two actual Honey portions.

@@ -18,7 +18,7 @@ namespace ZalvaTor
    // Picks an adult on the home island, not loaded, with no unpaid earnings on any request, so the
    // fixture alone decides what is due.
    var resident=f.Residents.First(person=>person.Age>=18&&person.IslandId==""&&!plugin.Actors.ContainsKey(person.Id)&&!f.Requests.Any(r=>r.Worker==person.Id&&r.Earned>r.Paid));
-   var original=RemoteTransactions.Json(resident.Personal),originalJobState=resident.RemoteJobState,originalOffers=resident.RemoteOffersState;
+   string original=RemoteTransactions.Json(resident.Personal),originalJobState=resident.RemoteJobState,originalOffers=resident.RemoteOffersState;
    var coin=FamilyGear.Build(new PackItem{Prefab="Coins",Stack=2});coin.m_customData["remote.payment.fixture"]="exact native reward";
    // A cancelled request with 1 of 2 Stone delivered owes the worker one coin from its two-coin
    // escrow.

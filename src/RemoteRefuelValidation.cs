@@ -202,11 +202,11 @@ internal static class RemoteRefuelValidation
         // delivery. For example, if 0.4 is left at handoff and half of it burns, the final fuel is
         // 0.2 + 1 = 1.2, within a tolerance of 0.005.
         Check(firstStamp > 0 && Math.Abs(finalFuel -
-              (NativeFuelRules.Remaining(fuelAtHandoff, oldSecondsPerFuel, firstStamp, finalStamp) + 1)) < .005f
+              (NativeFuelRules.Remaining(fuelAtHandoff, oldSecondsPerFuel, firstStamp, finalStamp, true) + 1)) < .005f
               && fire.GetInt("board.completed." + job.Id) == 2,
               "Old native fuel decays before the new portion, with exactly two completion receipts");
-        Container supplyAfter = RemoteCottages.Container(BackgroundTimber.Resolve(supplyId), supplyWidth, supplyHeight);
-        Check(VillageRequestRuntime.Count(supplyAfter.GetInventory(), "Wood") == woodBefore - 2,
+        Inventory supplyAfter = RemoteCottages.Container(BackgroundTimber.Resolve(supplyId), supplyWidth, supplyHeight);
+        Check(VillageRequestRuntime.Count(supplyAfter, "Wood") == woodBefore - 2,
               "Supply chest loses exactly two actual Wood");
         Inventory privatePack = RemoteCottages.Inventory(worker.Pack, 4, 3);
         Check(VillageRequestRuntime.Count(privatePack, "Wood") == 4 &&

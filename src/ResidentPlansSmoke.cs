@@ -48,7 +48,7 @@ namespace ZalvaTor
             string family0 = FamilyJson.Write(family, false);
             int coins0 = actor.PersonalCoins, wood0 = VillageRequestRuntime.Count(actor.Pack.GetInventory(), "Wood"), progress0 = CottageProcurement.For(actor).Progress;
             // Projected wood includes loaded homes' five starting firewood; base and independent-island offers stay unchanged.
-            var normal = Cottage.Cost(Cottage.SettlerParts, false), loaded = Cottage.Cost(Cottage.SettlerParts, true);
+            Dictionary<string, int> normal = Cottage.Cost(Cottage.SettlerParts, false), loaded = Cottage.Cost(Cottage.SettlerParts, true);
             // Worked numbers: loaded homes need exactly 5 more Wood than normal ones with equal
             // Stone, while the fire pit recipe still asks for 2 Wood.
             Check(loaded["Wood"] - normal["Wood"] == 5 && loaded["Stone"] == normal["Stone"] &&

@@ -121,7 +121,7 @@ internal static class RuntimeMeasurementHooks
 {
     static IEnumerable<MethodBase> TargetMethods()
     {
-        yield return AccessTools.Method(typeof(DynastyPlugin), nameof(DynastyPlugin.Update));
+        yield return AccessTools.Method(typeof(DynastyPlugin), "Update");
         yield return AccessTools.Method(typeof(DynastyPlugin), nameof(DynastyPlugin.Persist));
         yield return AccessTools.Method(typeof(RemoteJobs), nameof(RemoteJobs.Tick));
         yield return AccessTools.Method(typeof(RemoteCottages), nameof(RemoteCottages.Tick));

@@ -207,7 +207,7 @@ internal static class Settlement {
         if (family.Occupants(home).Any(p => p.Id == family.ActiveId)) { PlanPlayerChild(); return; }
         family.PlanHouseholdChild(home, Plugin.PregnancyDays.Value); Plugin.Say(family.History.Last());
     }
-    internal static void Welcome(int model) { Plugin.Offer(model, false); }
+    internal static void Welcome(int model = 0) { Plugin.Offer(model, false); }
     internal static string ArrivalHousingIssue(Person person) => "";
 
     internal static string PlayerChildReadiness() {

@@ -117,7 +117,7 @@ public sealed class SmokeRunner : MonoBehaviour
             if (!SaveSystem.TryGetSaveByName(testName, SaveDataType.World, out SaveWithBackups saveWithBackups))
                 throw new Exception("Saved test world missing.");
             world = World.LoadWorld(saveWithBackups);
-            if (world.m_dataError != World.SaveDataError.NoError)
+            if (world.m_dataError != World.SaveDataError.None)
                 throw new Exception("Saved test world has an error: " + world.m_dataError);
         }
         else

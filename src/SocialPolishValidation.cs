@@ -108,12 +108,12 @@ namespace ZalvaTor
             player.m_autoPickupRange = 0f;
             // Every existing actor is frozen so that no AI, movement or physics changes state
             // during the checks.
-            foreach (var actor in plugin.Actors.Values)
+            foreach (var frozen in plugin.Actors.Values)
             {
-                actor.enabled = false;
-                actor.Brain.enabled = false;
-                actor.Body.enabled = false;
-                actor.GetComponent<Rigidbody>().isKinematic = true;
+                frozen.enabled = false;
+                frozen.Brain.enabled = false;
+                frozen.Body.enabled = false;
+                frozen.GetComponent<Rigidbody>().isKinematic = true;
             }
             // If this key is present, this is the second process: the first run stored the
             // settler's id here just before quitting.

@@ -58,12 +58,12 @@ public sealed class SummonAltar : MonoBehaviour, Hoverable, Interactable
     };
 
     internal static SummonAltar Selected() => string.IsNullOrEmpty(Plugin.Family?.SummonAltarKey) ? null
-        : SceneIndex.Get<SummonAltar>().FirstOrDefault(a => a && a.Key() == Plugin.Family.SummonAltarKey);
+        : SceneIndex.Get<SummonAltar>().FirstOrDefault(a => a && Settlement.Key(a) == Plugin.Family.SummonAltarKey);
     /// <summary>
     /// Only a player-placed altar whose ZDO this client owns, and whose spot passes ward access,
     /// counts as usable.
     /// </summary>
-    internal bool Accessible => this.Allows() && GetComponent<Piece>().IsPlacedByPlayer()
+    internal bool Accessible => VillagePieceAccess.Allows(this) && GetComponent<Piece>().IsPlacedByPlayer()
         && GetComponent<ZNetView>().IsValid() && GetComponent<ZNetView>().IsOwner()
         && PrivateArea.CheckAccess(transform.position, 0, false);
     internal void Designate()
@@ -76,7 +76,7 @@ public sealed class SummonAltar : MonoBehaviour, Hoverable, Interactable
         if (Vector3.Distance(Plugin.Home, transform.position) > 60) throw new System.InvalidOperationException("Build the altar within 60 metres of your home or longhouse.");
         if (!TryLanding(transform.position, out Vector3 landing)) throw new System.InvalidOperationException("The altar needs an open, dry landing clearing beside it.");
         FamilyState state = Plugin.Family;
-        state.SummonAltarKey = this.Fixture().Key; state.SummonAltarX = transform.position.x; state.SummonAltarY = transform.position.y; state.SummonAltarZ = transform.position.z;
+        state.SummonAltarKey = Settlement.Fixture(this).Key; state.SummonAltarX = transform.position.x; state.SummonAltarY = transform.position.y; state.SummonAltarZ = transform.position.z;
         // Only residents whose arrival is pending and not yet started are moved to the new
         // landing; arrivals already under way keep their point.
         foreach (Person p in state.Residents.Where(p => p.ArrivalPending && !p.ArrivalStarted)) { p.X = landing.x; p.Y = landing.y; p.Z = landing.z; }
@@ -127,13 +127,13 @@ public sealed class SummonAltar : MonoBehaviour, Hoverable, Interactable
     }
     public float GetHoverOffset() => 2f;
     public string GetHoverName() => "Dynasty Altar";
-    public string GetHoverText() => Localization.instance.Localize("Dynasty Altar\n[<color=yellow><b>$KEY_Use</b></color>] " + (Plugin.Family?.SummonAltarKey == this.Key() ? "Open altar" : "Designate arrival point"));
+    public string GetHoverText() => Localization.instance.Localize("Dynasty Altar\n[<color=yellow><b>$KEY_Use</b></color>] " + (Plugin.Family?.SummonAltarKey == Settlement.Key(this) ? "Open altar" : "Designate arrival point"));
     /// <summary>
     /// Using an altar that is not yet selected designates it first; a Designate failure throws
     /// inside Act before the panel opens.
     /// </summary>
     public bool Interact(Humanoid user, bool hold, bool alt)
-    { if (hold || user != Player.m_localPlayer || !Accessible || Vector3.Distance(user.transform.position, transform.position) > 6) return false; Plugin.Act(() => { if (Plugin.Family != null && Plugin.Family.SummonAltarKey != this.Key()) Designate(); Plugin.GetComponent<FamilyPanel>().OpenAltar(this); }); return true; }
+    { if (hold || user != Player.m_localPlayer || !Accessible || Vector3.Distance(user.transform.position, transform.position) > 6) return false; Plugin.Act(() => { if (Plugin.Family != null && Plugin.Family.SummonAltarKey != Settlement.Key(this)) Designate(); Plugin.GetComponent<FamilyPanel>().OpenAltar(this); }); return true; }
     /// <summary>
     /// Only soul idols are accepted as items on the altar; any other item is refused.
     /// </summary>

@@ -16,8 +16,8 @@ static class ToolMaintenance
 
    // Check the item's recipe stations and minimum station level against the
    // station without consuming any material. The caller supplies the station's
-   // level.
-   internal static bool Compatible(ItemDrop.ItemData item, string station, int level)
+   // level; an unloaded workshop, whose level is not known, counts at the base level.
+   internal static bool Compatible(ItemDrop.ItemData item, string station, int level = 1)
    {
       Recipe recipe = ObjectDB.instance.GetRecipe(item);
       // Items without a recipe are never repaired here.

@@ -35,7 +35,7 @@ internal static class ToolMaintenanceValidation
         foreach(var resident in family.Residents) resident.Order="Stay";
         // Existing settlers are frozen so that only the test worker acts on the station, chest and
         // board.
-        foreach(var actor in plugin.Actors.Values){ actor.enabled=false; actor.Brain.enabled=false; actor.Body.enabled=false; actor.GetComponent<Rigidbody>().isKinematic=true; }
+        foreach(var frozen in plugin.Actors.Values){ frozen.enabled=false; frozen.Brain.enabled=false; frozen.Body.enabled=false; frozen.GetComponent<Rigidbody>().isKinematic=true; }
         // Freeze daylight.
         EnvMan.instance.m_debugTimeOfDay=true; EnvMan.instance.m_debugTime=.5f;
         // Night is also forced off through the static flag, since fixing the time of day alone

@@ -19,6 +19,7 @@ namespace ZalvaTor
         public ExpeditionAgreement Expedition;
         public List<PackItem> MaterialBaseline = new(), Escrow = new(), ProtectedItems = new();
         public string Worker = "", State = "Open", Blocker = "";
+        public const string OPEN = "Open", ACCEPTED = "Accepted";
         /// <summary>
         /// On cancel the reward is prorated with a long product to avoid overflow, truncating down;
         /// for example 10 reward, 7 of 40 delivered gives 70/40 = 1. Otherwise the whole reward is
@@ -96,7 +97,7 @@ namespace ZalvaTor
         internal int HuntSurplus(string prefab, int carried) => HuntLoot && prefab != Item && Collects(prefab)
             ? Math.Max(0, carried - MaterialBaseline.Where(i => i.Prefab == prefab).Sum(i => i.Stack)) : 0;
 
-        public void RecordDelivery(string worker, int amount)
+        public void RecordDelivery(string worker, int amount = 1)
         {
             // Rejects deliveries from anyone but the accepted worker and any amount beyond what is
             // still owed.

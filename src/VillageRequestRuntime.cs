@@ -80,7 +80,7 @@ using UnityEngine;
             family.Requests.Add(request); SceneIndex.Forget<Container>(); SceneIndex.Forget<SettlementBoard>(); Plugin.Persist(); Plugin.Say("Request posted; the full reward is reserved at this board."); return request;
         }
 
-        internal static int Claim(VillageRequest q, Inventory target, bool refund)
+        internal static int Claim(VillageRequest q, Inventory target, bool refund = false)
         {
             RequireLocal();
             q.Validate();
@@ -138,7 +138,7 @@ using UnityEngine;
             // The pack contents are recorded before the transfer so the recovery step has a known
             // starting state.
             if(actor.LocalAuthority && actor.Pack && q.RememberCargo(actor.Person.Id,actor.Pack.GetInventory().GetAllItems().Select(FamilyGear.SaveCargo))) Plugin.Persist();
-            return BoardTransferRecovery.Execute(actor,q,chest,()=>DeliverPrepared(actor,q,chest),restoreStock:false);
+            return BoardTransferRecovery.Execute(actor,q,chest,()=>DeliverPrepared(actor,q,chest),service:false);
         }
 
         private static int DeliverPrepared(FamilyActor actor,VillageRequest q,Container chest)

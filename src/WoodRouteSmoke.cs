@@ -51,7 +51,7 @@ internal sealed class WoodRouteSmoke : MonoBehaviour
         if (!profile.Load() || !SaveSystem.TryGetSaveByName("dynasties", SaveDataType.World, out var data))
             throw new Exception("Copied saves unavailable");
         var world = World.LoadWorld(data);
-        if (world.m_dataError != World.SaveDataError.NoErrors) throw new Exception("Copied world invalid");
+        if (world.m_dataError != World.SaveDataError.None) throw new Exception("Copied world invalid");
         Game.SetProfile("smoketester", FileHelpers.FileSource.Local);
         ZNet.m_onlineBackend = OnlineBackendType.CustomSocket;
         ZNet.SetServer(true, false, false, world.m_name, "", world);

@@ -17,8 +17,6 @@ using System.Text.RegularExpressions;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Component = UnityEngine.Component;
-using Container = Container;
-using ItemDrop = ItemDrop;
 using TMP_Dropdown = TMPro.TMP_Dropdown;
 using TMP_Text = TMPro.TMP_Text;
 using Button = UnityEngine.UI.Button;
