@@ -37,6 +37,11 @@ public static class GameContent
             AddItem(name, token, ItemDrop.ItemData.ItemType.Material, stack, weight, itemMaterial);
         // The stand-in's item types have no consumable, utility or tool: those items stay of type None.
         AddItem("Carrot", "$item_carrot", ItemDrop.ItemData.ItemType.None, 50, 0.3f, itemMaterial, s => { s.m_food = 10f; s.m_foodStamina = 32f; });
+        // The altar's offering: a deer trophy, cooked deer meat and raspberries (mushrooms for a resident's).
+        AddItem("TrophyDeer", "$item_trophy_deer", ItemDrop.ItemData.ItemType.Trophy, 20, 2f, itemMaterial);
+        foreach (var (name, token, health, stamina) in new[] { ("CookedDeerMeat", "$item_deer_meat_cooked", 35f, 12f),
+            ("Raspberry", "$item_raspberries", 7f, 20f), ("Mushroom", "$item_mushroomcommon", 15f, 15f) })
+            AddItem(name, token, ItemDrop.ItemData.ItemType.None, 50, 0.1f, itemMaterial, s => { s.m_food = health; s.m_foodStamina = stamina; });
         AddItem("BeltStrength", "$item_beltstrength", ItemDrop.ItemData.ItemType.None, 1, 1f, itemMaterial);
         AddItem("ArmorRagsChest", "$item_chest_rags", ItemDrop.ItemData.ItemType.Chest, 1, 5f, itemMaterial, s => { s.m_armor = 1f; s.m_useDurability = true; s.m_maxDurability = 200f; });
         AddItem("ArmorRagsLegs", "$item_legs_rags", ItemDrop.ItemData.ItemType.Legs, 1, 5f, itemMaterial, s => { s.m_armor = 1f; s.m_useDurability = true; s.m_maxDurability = 200f; });

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 using ZalvaTor;
@@ -38,6 +39,28 @@ public sealed class TestGame : IDisposable
     public static FamilyState Family => DynastyPlugin.Instance.Family;
 
     public void Run(float seconds) => Host.Run(seconds);
+
+    /// <summary>Places a registered piece near the player, as building it with the hammer does.</summary>
+    public static GameObject Build(string prefab, Vector3 offset)
+    {
+        var piece = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), Player.transform.position + offset, Quaternion.identity);
+        piece.GetComponent<Piece>()?.SetCreator(Player.GetPlayerID());
+        return piece;
+    }
+
+    /// <summary>The player uses the object (E, or Shift+E with alt), as the game's interaction does.</summary>
+    public static bool Use(Component target, bool alt = false) =>
+        (bool)target.GetType().GetMethod("Interact", new[] { typeof(Humanoid), typeof(bool), typeof(bool) })
+            .Invoke(target, new object[] { Player, false, alt });
+
+    /// <summary>Clicks the active button of that caption (the plug-in names a button after its caption).</summary>
+    public static void Click(string caption)
+    {
+        var button = UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Button>(FindObjectsSortMode.None)
+            .FirstOrDefault(b => b.name == caption && b.gameObject.activeInHierarchy);
+        Assert.True(button != null, "No button \"" + caption + "\" is shown.");
+        button.onClick.Invoke();
+    }
 
     /// <summary>Saves and quits as on logout, then starts the game again on the same folder.</summary>
     public void Restart(bool enterWorld = true)

@@ -126,7 +126,9 @@ namespace UnityEngine
         public T[] GetComponents<T>() => components.OfType<T>().ToArray();
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-        public T GetComponentInChildren<T>(bool includeInactive) => Below(includeInactive).SelectMany(g => g.components).OfType<T>().FirstOrDefault();
+        // The single search starts at this object even when it is inactive, and descends into the children
+        // that are active under it (the plug-in reads a hidden button's label this way).
+        public T GetComponentInChildren<T>(bool includeInactive) => Below(includeInactive, true).SelectMany(g => g.components).OfType<T>().FirstOrDefault();
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Below(includeInactive).SelectMany(g => g.components).OfType<T>().ToArray();
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
@@ -135,12 +137,13 @@ namespace UnityEngine
 
         // This object and its descendants depth first (the engine's search order), skipping inactive ones
         // unless asked for them.
-        IEnumerable<GameObject> Below(bool includeInactive)
+        IEnumerable<GameObject> Below(bool includeInactive, bool fromHere = false)
         {
-            if (!includeInactive && !activeInHierarchy) yield break;
+            if (!includeInactive && !fromHere && !activeInHierarchy) yield break;
             yield return this;
             foreach (Transform child in unityTransform.children.ToArray())
-                foreach (GameObject g in child.unityGameObject.Below(includeInactive)) yield return g;
+                if (includeInactive || !fromHere || child.unityGameObject.unityActiveSelf)
+                    foreach (GameObject g in child.unityGameObject.Below(includeInactive, fromHere)) yield return g;
         }
         IEnumerable<GameObject> Above(bool includeInactive)
         {

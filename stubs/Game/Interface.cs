@@ -215,6 +215,7 @@ public class InventoryGui : MonoBehaviour
             m_recipeName = InterfaceParts.Label("RecipeName", m_crafting, "");
             m_recipeDecription = InterfaceParts.Label("RecipeDescription", m_crafting, "");
             m_craftButton = InterfaceParts.Rect("CraftButton", m_crafting).gameObject.AddComponent<Button>();
+            m_craftButton.targetGraphic = m_craftButton.gameObject.AddComponent<Image>();
         }
     }
     void OnDestroy() { if (instance == this) instance = null; }
