@@ -127,13 +127,13 @@ public sealed class SummonAltar : MonoBehaviour, Hoverable, Interactable
     }
     public float GetHoverOffset() => 2f;
     public string GetHoverName() => "Dynasty Altar";
-    public string GetHoverText() => Localization.instance.Localize("Dynasty Altar\n[<color=yellow><b>$KEY_Use</b></color>] " + (Plugin.Family?.SummonAltarKey == Settlement.Key(this) ? "Open altar" : "Designate arrival point"));
+    public string GetHoverText() => Localization.instance.Localize("Dynasty Altar\n[<color=yellow><b>$KEY_Use</b></color>] " + (Settlement.Key(this) != "" && Plugin.Family?.SummonAltarKey == Settlement.Key(this) ? "Open altar" : "Designate arrival point"));
     /// <summary>
     /// Using an altar that is not yet selected designates it first; a Designate failure throws
     /// inside Act before the panel opens.
     /// </summary>
     public bool Interact(Humanoid user, bool hold, bool alt)
-    { if (hold || user != Player.m_localPlayer || !Accessible || Vector3.Distance(user.transform.position, transform.position) > 6) return false; Plugin.Act(() => { if (Plugin.Family != null && Plugin.Family.SummonAltarKey != Settlement.Key(this)) Designate(); Plugin.GetComponent<FamilyPanel>().OpenAltar(this); }); return true; }
+    { if (hold || user != Player.m_localPlayer || !Accessible || Vector3.Distance(user.transform.position, transform.position) > 6) return false; Plugin.Act(() => { if (Plugin.Family != null && (Settlement.Key(this) == "" || Plugin.Family.SummonAltarKey != Settlement.Key(this))) Designate(); Plugin.GetComponent<FamilyPanel>().OpenAltar(this); }); return true; }
     /// <summary>
     /// Only soul idols are accepted as items on the altar; any other item is refused.
     /// </summary>
