@@ -78,7 +78,7 @@ public sealed partial class FamilyPanel : MonoBehaviour
         // A "Next offering" blocker is not repeated, since the countdown line above already shows
         // it. An empty blocker means the offering is ready.
         var easyBlocker = Offering.Readiness(false); if (!easyBlocker.StartsWith("Next offering")) Paragraph(_right, easyBlocker == "" ? "Ready: an offering reserves a bed and invites one adult." : easyBlocker);
-        Action(_right, "Offer hospitality - welcome a settler", () => Plugin.Offer(_arrivalChoice)).interactable = easyBlocker == "";
+        Action(_right, "Offer hospitality - welcome a settler", () => Plugin.Offer(_arrivalChoice, false)).interactable = easyBlocker == "";
         // The courtship invitation is shown only to an unpartnered active member aged 18 or over.
         if (f.Partner == null && f.Active.Age >= 18f) { var courtBlocker = Offering.Readiness(true); Action(_right, "Offer hospitality - invite a courtship guest", () => Plugin.Offer(_arrivalChoice, true)).interactable = courtBlocker == ""; }
 	}
