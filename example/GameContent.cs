@@ -70,7 +70,7 @@ public static class GameContent
         fire.m_name = "$piece_firepit"; fire.m_fuelItem = s_itemsByName["Wood"].GetComponent<ItemDrop>(); fire.m_secPerFuel = 5000f;
         GameObject flames = Child(firePit, "fire");
         flames.AddComponent<ParticleSystem>();
-        flames.AddComponent<ParticleSystemRenderer>().sharedMaterial = new Material(Shader.Find("Particles/Standard")) { name = "flame" };
+        flames.GetComponent<ParticleSystemRenderer>().sharedMaterial = new Material(Shader.Find("Particles/Standard")) { name = "flame" };
         PieceTable hammerPieces = Child(holder, "_HammerPieceTable").AddComponent<PieceTable>();
         hammerPieces.m_pieces.AddRange(new[] { workbench, beam, woodStack, sign, chest, ward, firePit });
         foreach (var (category, label) in new[] { (Piece.PieceCategory.Misc, "$hud_misc"), (Piece.PieceCategory.Crafting, "$hud_crafting"),

@@ -115,6 +115,9 @@ namespace UnityEngine
                 Debug.LogError("AddComponent: " + componentType + " is not a component that can be added");
                 return null;
             }
+            // Components a type requires are added with it, as the engine does.
+            foreach (RequireComponent r in componentType.GetCustomAttributes(typeof(RequireComponent), true))
+                if (!components.Any(r.m_Type0.IsInstanceOfType)) AddComponent(r.m_Type0);
             var c = (Component)Activator.CreateInstance(componentType, true);
             Attach(c);
             if (activeInHierarchy) ObjectRegistry.Activate(c);
@@ -264,6 +267,12 @@ namespace UnityEngine
     {
         public DefaultExecutionOrder(int order) { this.order = order; }
         public int order { get; }
+    }
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class RequireComponent : Attribute
+    {
+        public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
+        public Type m_Type0;
     }
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }

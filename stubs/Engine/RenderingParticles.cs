@@ -8,6 +8,8 @@ namespace UnityEngine
 
     public sealed class ParticleSystemRenderer : Renderer { }
 
+    // A system is drawn by the renderer added with it.
+    [RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed class ParticleSystem : Component
     {
         // A new system plays on awake, as the engine's default does.
