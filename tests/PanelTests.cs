@@ -204,6 +204,34 @@ public class PanelTests
         Assert.DoesNotContain(actor.Body.GetInventory().GetAllItems(), i => i.m_dropPrefab.name == "AxeStone");
     }
 
+    // J12: a companion backpack dropped on the backpack slot doubles the resident's pack (24 slots) and
+    // carrying weight; the player cannot wear it, and it stays on while the pack holds more than 12 stacks.
+    [Fact]
+    public void ACompanionBackpackDoublesTheResidentsPackAndStaysOnWhileItIsFull()
+    {
+        using var game = new TestGame();
+        FamilyActor actor = Settle(game);
+        Inventory mine = TestGame.Player.GetInventory();
+        ItemDrop.ItemData backpack = mine.AddItem(ZNetScene.instance.GetPrefab("Dynasties_Backpack"), 1);
+        Assert.False(TestGame.Player.EquipItem(backpack));
+        float capacity = actor.Capacity;
+        TestGame.Use(actor.GetComponent<Container>());
+        game.Run(0.1f);
+        PickUp(backpack, mine);
+        DropOn("Backpack");
+        Inventory pack = actor.Pack.GetInventory();
+        Assert.Equal((8, 3), (pack.GetWidth(), pack.GetHeight()));
+        Assert.Equal(capacity * 2f, actor.Capacity);
+        game.Run(0.1f);
+        Assert.Contains("Carry 0 / " + (int)(capacity * 2f) + "    Storage 0 / 24", Shown("main"));
+
+        for (int i = 0; i < 13; i++) pack.AddItem(Item("Stone"), 1, i % 8, i / 8);
+        TestGame.Click("Backpack");
+        Assert.Equal("Dynasties_Backpack", actor.Person.Worn("Backpack")?.Prefab);
+        Assert.Contains("Unload to 12 occupied slots before removing the backpack.", Shown("main"));
+        Assert.Equal(24, pack.GetWidth() * pack.GetHeight());
+    }
+
     // J12: which kit slot an item goes in: weapons, tools (an axe or pickaxe may also be wielded, a hammer
     // not), garments by their own slot; materials fit none.
     [Fact]
