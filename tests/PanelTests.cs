@@ -11,9 +11,7 @@ using ZalvaTor;
 
 public class PanelTests
 {
-    // J9: once the family is loaded, a resident near the player stands in the world as a body built from
-    // the player's prefab (a Humanoid with the family's brain and a pack, dressed in rags); far from the
-    // player the body is saved and unloaded, and it comes back when the player returns.
+    // J9: resident bodies stand near the player (Humanoid, family brain, pack, rags) and unload far away.
     [Fact]
     public void ResidentsStandInTheWorldNearThePlayerAndAreUnloadedFarAway()
     {
@@ -43,9 +41,7 @@ public class PanelTests
         Assert.Equal(person.HealthFraction, back.Body.GetHealthPercentage(), 3);
     }
 
-    // J10: the altar opens the family panel on its pages (Settlement: homes, storage, construction,
-    // arrivals; Family: memorials and the record with the tree) and a notice board on its requests; each
-    // page builds without an exception logged and shows its own content.
+    // J10: the altar and a board open the panel; each page they offer builds its own content, no exception.
     [Fact]
     public void TheAltarAndTheBoardOpenThePanelAndEachPageShowsItsOwnContent()
     {
@@ -80,8 +76,7 @@ public class PanelTests
         Assert.DoesNotContain("Exception", log);
     }
 
-    // J10: Escape first steps back within the panel (a request being composed returns to the board's
-    // list) and closes the panel only when there is nothing left to step back from.
+    // J10: Escape steps back within the panel (composing a request) before it closes the panel.
     [Fact]
     public void EscapeStepsBackWithinThePanelBeforeClosingIt()
     {
@@ -105,8 +100,7 @@ public class PanelTests
         Assert.Empty(Shown("DynastiesFamilyPanel"));
     }
 
-    // J10: the "advance one year" test tool shows on the family record only with the test tools enabled,
-    // and ages the whole family by one year.
+    // J10: the "advance one year" test tool shows only with test tools on and ages the family a year.
     [Fact]
     public void TheTestToolAdvancesTheFamilyByOneYear()
     {
@@ -129,9 +123,7 @@ public class PanelTests
         Assert.Equal(settler + 1f, resident.Age, 2);
     }
 
-    // J11: Shift+E on a resident beside the player opens the conversation; a topic's choice acts (spending a
-    // moment together raises affection) or answers why it cannot, and Escape walks back to the main topics,
-    // then closes and releases the resident.
+    // J11: Shift+E beside a resident opens the conversation; choices act or say why not; Escape steps back.
     [Fact]
     public void ShiftEOnAResidentOpensAConversationWhoseChoicesActAndEscapeStepsBack()
     {
@@ -167,8 +159,7 @@ public class PanelTests
         Assert.False(actor.Brain.HoldingInteraction);
     }
 
-    // J12: E on a resident opens their pack beside an equipment panel; an item the player picks up and
-    // drops on a slot is worn by the resident, and clicking the slot hands it back.
+    // J12: E on a resident opens pack and equipment panel; gear dropped on a slot is worn, a click returns it.
     [Fact]
     public void EOnAResidentOpensTheirPackAndGearDroppedOnASlotIsWornUntilClickedBack()
     {
@@ -204,8 +195,7 @@ public class PanelTests
         Assert.DoesNotContain(actor.Body.GetInventory().GetAllItems(), i => i.m_dropPrefab.name == "AxeStone");
     }
 
-    // J12: a companion backpack dropped on the backpack slot doubles the resident's pack (24 slots) and
-    // carrying weight; the player cannot wear it, and it stays on while the pack holds more than 12 stacks.
+    // J12: the companion backpack doubles pack and carry weight, and stays on while over 12 stacks are packed.
     [Fact]
     public void ACompanionBackpackDoublesTheResidentsPackAndStaysOnWhileItIsFull()
     {
@@ -232,8 +222,7 @@ public class PanelTests
         Assert.Equal(24, pack.GetWidth() * pack.GetHeight());
     }
 
-    // J12: which kit slot an item goes in: weapons, tools (an axe or pickaxe may also be wielded, a hammer
-    // not), garments by their own slot; materials fit none.
+    // J12: each kit slot takes only its own kind of item (an axe may be wielded, a hammer not).
     [Fact]
     public void EachKitSlotTakesOnlyItsOwnKindOfItem()
     {
@@ -252,9 +241,7 @@ public class PanelTests
         Assert.False(FamilyEquipment.Fits("Backpack", Item("Club")));
     }
 
-    // J12: the kit is saved as it is worn (wear and quality) and rebuilt from its record; a plain record
-    // builds a fresh item, and one that cannot be read (corrupt, from a newer game, of an unknown item)
-    // builds nothing.
+    // J12: kit records keep wear and quality through capture and rebuild; unreadable records build nothing.
     [Fact]
     public void TheKitIsSavedAsItIsWornAndRebuiltFromItsRecord()
     {
@@ -313,8 +300,7 @@ public class PanelTests
         Assert.Equal("Club", person.Worn("Weapon")?.Prefab);
     }
 
-    // J12: a resident's gear does not wear away while merely carried, nor when they block with it; the
-    // player's own gear does.
+    // J12: a resident's gear does not wear while carried or blocking (FamilyGearDurability); the player's does.
     [Fact]
     public void AResidentsGearDoesNotWearWhileCarriedOrBlocking()
     {
@@ -333,9 +319,7 @@ public class PanelTests
         Assert.True(mine.m_durability <= myDurability - 2f);
     }
 
-    // J37: while the panel or a conversation is open the player's input is held back through the plug-in's
-    // patches (the wheel does not zoom the camera, the cursor stays free); it returns a moment after the
-    // last one closes.
+    // J37: an open panel or conversation holds back the player's input (zoom, cursor) until shortly after.
     [Fact]
     public void AnOpenPanelOrConversationHoldsBackThePlayersInput()
     {
@@ -368,8 +352,7 @@ public class PanelTests
         Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
     }
 
-    // J37: the Homes page's "Locate" button shows a designated home in the world and closes the panel, so
-    // the overlay can be seen.
+    // J37: the Homes page's "Locate" button shows the home in the world and closes the panel.
     [Fact]
     public void LocatingAHomeShowsItInTheWorldAndClosesThePanel()
     {
@@ -398,8 +381,7 @@ public class PanelTests
         Assert.StartsWith("Showing Longhouse: gold marker, blue beds, green chest, red problems.", TestGame.Plugin.Notice);
     }
 
-    // J37: with LogPerformance on, a frame that takes too long is reported as a [Perf] line; off, nothing is.
-    // Without -dynasties-profile on the command line no measurement is taken (no component, no hooks).
+    // J37: LogPerformance reports slow frames only when on; without -dynasties-profile nothing is measured.
     [Fact]
     public void LogPerformanceReportsSlowFramesOnlyWhenItIsOn()
     {
@@ -419,8 +401,7 @@ public class PanelTests
         Assert.Contains("[Perf] Frame spike 200 ms (residents loaded 0)", parts[1]);
     }
 
-    // J10/J37: the panel opens only beside its board or altar (6 metres inclusive, accessible, with a
-    // finite distance), and each place offers its own pages.
+    // J10/J37: the panel works only beside an accessible board or altar, within 6 metres (inclusive).
     [Theory]
     [InlineData(6.0, true, true, true)]
     [InlineData(6.01, true, true, false)]
@@ -432,9 +413,7 @@ public class PanelTests
     public void ThePanelIsUsedOnlyBesideAnAccessibleBoardOrAltar(double distance, bool available, bool allowed, bool inRange) =>
         Assert.Equal(inRange, LocalInteractionRules.InRange(distance, available, allowed));
 
-    // J10: the altar offers arrivals and memorials, a notice board requests, work areas and settings, both
-    // the homes, storage, construction and the family record; the resident pages belong to the
-    // conversation and the resident's own inventory.
+    // J10: the altar and a board each offer their own panel pages; resident pages are not panel pages there.
     [Theory]
     [InlineData("Homes", true, true)]
     [InlineData("Family record", true, true)]
@@ -463,8 +442,7 @@ public class PanelTests
     public void EachConversationTopicStepsBackToItsParent(string topic, string parent) =>
         Assert.Equal(parent, ConversationNavigation.Parent(topic));
 
-    // J11/J10: the conversation and the panel fit any screen, their response area stays within its
-    // bounds and scrolls by keys or stick but not past its ends.
+    // J11/J10: conversation and panel layouts fit the screen and scroll by keys or stick within their ends.
     [Fact]
     public void TheConversationAndPanelLayoutFitsTheScreenAndScrollsWithinItsEnds()
     {
