@@ -113,8 +113,8 @@ namespace ZalvaTor
             if (hungry)
             {
                 // If the person has no pack, this counts as carrying no fuel, so they go looking
-                // for a supply.
-                var own = Pack?.GetInventory().HaveItem(hungry.m_fuelItem.m_itemData.m_shared.m_name) ?? false;
+                // for a supply. Fuel reserved for board jobs is not theirs to burn.
+                var own = Pack != null && FamilyHome.UnreservedCount(Pack.GetInventory(), hungry.m_fuelItem.name) > 0;
                 if (own)
                 {
                     if (TrySetChore("Fire", hungry)) return true;
