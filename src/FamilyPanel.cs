@@ -210,7 +210,7 @@ public sealed partial class FamilyPanel : MonoBehaviour
         var targets = NoticeTargets(board);
         // Choosing a new target clears the product so a product picked for the previous target is
         // not kept.
-        NoticeChoices(targets.Select(target => ((_serviceTarget == Settlement.Key(target) ? "> " : "") + NoticeTargetLabel(target), new Action(() => { _serviceTarget = Settlement.Fixture(target).Key; _serviceProduct = ""; }))));
+        NoticeChoices(targets.Select(target => ((_serviceTarget != "" && _serviceTarget == Settlement.Key(target) ? "> " : "") + NoticeTargetLabel(target), new Action(() => { _serviceTarget = Settlement.Fixture(target).Key; _serviceProduct = ""; }))));
         var selected = targets.FirstOrDefault(t => t && _serviceTarget != "" && Settlement.Key(t) == _serviceTarget);
         if (selected is FarmMarker farm) _serviceProduct = FamilyFarming.Input(farm);
         if (selected is Fireplace fire) _serviceProduct = fire.m_fuelItem.name;
