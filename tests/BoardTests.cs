@@ -50,8 +50,10 @@ public class BoardTests
         button.onClick.Invoke();
     }
 
-    static bool Shown(string caption) => UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Button>(FindObjectsSortMode.None)
-        .Any(b => b.name == caption && b.gameObject.activeInHierarchy);
+    static bool Shown(string caption) => ShownStarting(caption, exact: true);
+
+    static bool ShownStarting(string prefix, bool exact = false) => UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Button>(FindObjectsSortMode.None)
+        .Any(b => (exact ? b.name == prefix : b.name.StartsWith(prefix)) && b.gameObject.activeInHierarchy);
 
     // Runs frames until the condition holds, at most the given game seconds.
     static bool RunUntil(TestGame game, Func<bool> done, float seconds)
@@ -60,8 +62,9 @@ public class BoardTests
         return done();
     }
 
-    // J16: at a notice board the player composes a gathering request, posts it (the full reward is
-    // reserved), finds it on the board, cancels it, gets the reward back and archives it.
+    // J16: at a notice board the player composes a gathering request and posts it (the full reward
+    // is reserved); after a save and reload they find it on the board, cancel it, get the reward
+    // back and archive it.
     [Fact]
     public void APostedRequestReservesItsRewardAndCancellingRefundsIt()
     {
@@ -82,6 +85,15 @@ public class BoardTests
         Assert.Equal(100 - request.RewardQuantity, Count(TestGame.Player.GetInventory(), "Coins"));
         Assert.True(Shown("Available (1)"));
 
+        int reward = request.RewardQuantity;
+        game.Restart();
+        request = Assert.Single(TestGame.Family.Requests);
+        Assert.Equal(("Open", reward), (request.State, request.Escrow.Sum(i => i.Stack)));
+        board = UnityEngine.Object.FindObjectsByType<SettlementBoard>(FindObjectsSortMode.None).Single();
+        game.Run(3.1f);
+        Assert.True(TestGame.Use(board));
+        game.Run(0.1f);
+        ClickStarting("<b>Bring 40 "); game.Run(0.1f);
         TestGame.Click("Cancel request?"); game.Run(0.1f);
         TestGame.Click("Confirm cancellation"); game.Run(0.1f);
         Assert.Equal("Cancelled", request.State);
@@ -110,12 +122,52 @@ public class BoardTests
         Assert.Equal(5, Count(worker.PersonalInventory, "Coins"));
         Assert.Equal(5, board.GetComponent<Container>().GetInventory().GetAllItems().Where(i => NoticeStorage.Delivery(i, request)).Sum(i => i.m_stack));
 
+        game.Restart();
+        board = UnityEngine.Object.FindObjectsByType<SettlementBoard>(FindObjectsSortMode.None).Single();
+        game.Run(3.1f);
         Assert.True(TestGame.Use(board));
         game.Run(0.1f);
         TestGame.Click("Ready to collect (1)"); game.Run(0.1f);
         ClickStarting("<b>Bring 5 "); game.Run(0.1f);
         TestGame.Click("Collect deliveries / returned supplies"); game.Run(0.1f);
         Assert.Equal(5, Count(TestGame.Player.GetInventory(), "Wood"));
+        Assert.Equal(0, Count(board.GetComponent<Container>().GetInventory(), "Wood"));
+    }
+
+    // J17: the player composes a refuelling job for a household fire at the board (no fire counts as
+    // chosen until they pick one) and supplies its fuel there; a resident fetches the reserved wood,
+    // feeds the fire with it rather than treating it as their own, and is paid.
+    [Fact]
+    public void AResidentFeedsAFireForABoardJobWithFuelSuppliedAtTheBoard()
+    {
+        using var game = new TestGame();
+        Daylight();
+        TestGame.Plugin.StartFamily();
+        var fire = TestGame.Build("fire_pit", new Vector3(4f, 0f, 4f)).GetComponent<ZNetView>();
+        TestGame.Player.GetInventory().AddItem(ZNetScene.instance.GetPrefab("Wood"), 10);
+        var board = BoardWithCoins(game, 20);
+        float fuel = fire.GetZDO().GetFloat(ZDOVars.s_fuel, 0f);
+        Assert.True(TestGame.Use(board));
+        game.Run(0.1f);
+        TestGame.Click("Create request"); game.Run(0.1f);
+        TestGame.Click("Refuel"); game.Run(0.1f);
+        Assert.False(ShownStarting("> $piece_firepit"));
+        ClickStarting("$piece_firepit | "); game.Run(0.1f);
+        Assert.True(ShownStarting("> $piece_firepit"));
+        TestGame.Click("+1"); game.Run(0.1f);
+        TestGame.Click("Next: payment and review"); game.Run(0.1f);
+        ClickStarting("Post request | reserve "); game.Run(0.1f);
+        var job = Assert.Single(TestGame.Family.Requests);
+        Assert.Equal(("Refuel", "Wood", 2, Settlement.Key(fire)), (job.Task, job.Item, job.Quantity, job.Target.Key));
+        TestGame.Click("Supply up to 2 $item_wood"); game.Run(0.1f);
+        Assert.Equal(8, Count(TestGame.Player.GetInventory(), "Wood"));
+        TestGame.Plugin.Panel = false;
+
+        var worker = Spouse();
+        Assert.True(RunUntil(game, () => job.Settled, 25f), "State " + job.State + ", status " + worker.WorkStatus);
+        Assert.Equal((worker.Person.Id, 2), (job.Worker, job.Delivered));
+        Assert.InRange(fire.GetZDO().GetFloat(ZDOVars.s_fuel, 0f) - fuel, 1.9f, 2f);
+        Assert.Equal(job.RewardQuantity, Count(worker.PersonalInventory, "Coins"));
         Assert.Equal(0, Count(board.GetComponent<Container>().GetInventory(), "Wood"));
     }
 
@@ -188,5 +240,107 @@ public class BoardTests
         Assert.Equal(0, Count(chest.GetInventory(), "Coins"));
         Assert.True(RunUntil(game, () => settler.Order == "Home", 12f));
         Assert.Equal(2 * due, Count(actor.PersonalInventory, "Coins"));
+    }
+
+    // J16: posting refuses a reward the player lacks and a far chest; a cancelled half-done
+    // request refunds the poster's share at once and holds the worker's share until it fits, pays
+    // it once, and only then may the board be dismantled.
+    [Fact]
+    public void ClaimPaysTheWorkersShareOnceAndCancelRefundsOnlyTheRest()
+    {
+        using var game = new TestGame();
+        Daylight();
+        TestGame.Plugin.StartFamily();
+        var board = BoardWithCoins(game, 30);
+        var storage = board.GetComponent<Container>();
+        var player = TestGame.Player.GetInventory();
+        var far = TestGame.Build("piece_chest_wood", new Vector3(0f, 0f, 20f)).GetComponent<Container>();
+        Assert.Throws<InvalidOperationException>(() => VillageRequestRuntime.Post(board, storage, "Wood", 40, "Coins", 31));
+        Assert.Throws<InvalidOperationException>(() => VillageRequestRuntime.Post(board, far, "Wood", 40, "Coins", 10));
+        Assert.Empty(TestGame.Family.Requests);
+        Assert.Equal(30, Count(player, "Coins"));
+
+        var request = VillageRequestRuntime.Post(board, storage, "Wood", 40, "Coins", 10);
+        Assert.Equal(20, Count(player, "Coins"));
+        Assert.False(board.GetComponent<WearNTear>().CanBeRemoved());
+        request.Accept("absent worker", 0);
+        request.RecordDelivery("absent worker", 20);
+        VillageRequestRuntime.Cancel(request);
+        Assert.Equal((5, 0, 5), (request.Refunded, request.Paid, request.Escrow.Sum(i => i.Stack)));
+        Assert.Equal(25, Count(player, "Coins"));
+        Assert.Equal(0, VillageRequestRuntime.Claim(request, player, true));
+
+        var full = new Inventory("Full purse", null, 1, 1);
+        full.AddItem(ZNetScene.instance.GetPrefab("Hammer"), 1);
+        Assert.Equal(0, VillageRequestRuntime.Claim(request, full, false));
+        var purse = new Inventory("Purse", null, 2, 1);
+        Assert.Equal(5, VillageRequestRuntime.Claim(request, purse, false));
+        Assert.Equal(0, VillageRequestRuntime.Claim(request, purse, false));
+        Assert.Equal(5, Count(purse, "Coins"));
+        Assert.True(request.Settled);
+        Assert.Empty(request.Escrow);
+        Assert.True(board.GetComponent<WearNTear>().CanBeRemoved());
+    }
+
+    // J17: a resident refuses a contract while off duty, away from home, hungry, already holding
+    // one, or waiting for an earlier payment; ready, they accept it and protect what they carry.
+    [Fact]
+    public void AResidentRefusesContractsTheyMayNotTake()
+    {
+        using var game = new TestGame();
+        Daylight();
+        TestGame.Plugin.StartFamily();
+        Drop("Wood", 10, new Vector3(6f, 0f, -4f));
+        var board = BoardWithCoins(game, 20);
+        var worker = Spouse();
+        var person = worker.Person;
+        game.Run(0.1f);
+        var first = VillageRequestRuntime.Post(board, board.GetComponent<Container>(), "Wood", 5, "Coins", 5);
+        var second = VillageRequestRuntime.Post(board, board.GetComponent<Container>(), "Wood", 5, "Coins", 5);
+        bool Accepts(VillageRequest q) => RequestEmployment.CanAccept(worker, q, out _);
+
+        person.Works = false; Assert.False(Accepts(first)); person.Works = true;
+        person.Order = "Stay"; Assert.False(Accepts(first)); person.Order = "Home";
+        person.LastMealDay = -1; Assert.False(Accepts(first)); person.LastMealDay = TestGame.Plugin.WorldDays;
+        Assert.True(RequestEmployment.CanAccept(worker, first, out var reason), reason);
+
+        worker.Pack.GetInventory().AddItem(ZNetScene.instance.GetPrefab("Wood"), 3);
+        Assert.True(RequestEmployment.Accept(worker, first, out reason), reason);
+        Assert.Equal((person.Id, 3), (first.Worker, first.ProtectedCargo));
+        Assert.False(Accepts(first));
+        Assert.False(Accepts(second));
+        first.RecordDelivery(person.Id, 5);
+        Assert.False(Accepts(second));
+        Assert.Equal(5, VillageRequestRuntime.Claim(first, worker.PersonalInventory));
+        Assert.True(Accepts(second));
+    }
+
+    // J19: a wage snapshot reads the same however the coins lie in the slots; restoring one
+    // checks the room first and leaves the inventory as it was when it does not fit.
+    [Fact]
+    public void AWageSnapshotIgnoresSlotsAndRestoringItNeverOverfills()
+    {
+        using var game = new TestGame();
+        GameObject coins = ZNetScene.instance.GetPrefab("Coins"), wood = ZNetScene.instance.GetPrefab("Wood");
+        var one = new Inventory("One", null, 4, 1);
+        one.AddItem(coins, 30); one.AddItem(wood, 5);
+        var other = new Inventory("Other", null, 4, 1);
+        other.AddItem(wood, 5);
+        var split = other.AddItem(coins, 20).Clone();
+        other.AddItem(split, 10, 3, 0);
+        Assert.Equal(2, other.GetAllItems().Count(i => i.m_shared.m_name == "$item_coins"));
+        Assert.Equal(WageRecovery.Projection(one), WageRecovery.Projection(other));
+        Assert.DoesNotContain("Wood", WageRecovery.Projection(one, true));
+
+        var small = new Inventory("Small", null, 1, 1);
+        small.AddItem(ZNetScene.instance.GetPrefab("Hammer"), 1);
+        string before = WageRecovery.Projection(small);
+        Assert.Throws<InvalidOperationException>(() => WageRecovery.RestoreProjection(small, WageRecovery.Projection(one)));
+        Assert.Equal(before, WageRecovery.Projection(small));
+
+        var treasury = new Inventory("Treasury", null, 4, 1);
+        treasury.AddItem(wood, 3); treasury.AddItem(coins, 1);
+        WageRecovery.RestoreProjection(treasury, WageRecovery.Projection(one, true), true);
+        Assert.Equal((3, 30), (Count(treasury, "Wood"), Count(treasury, "Coins")));
     }
 }
