@@ -254,7 +254,7 @@ internal static class EquipmentRequests
             // Arrows go into the pack, where Satisfied counts them; other items go to personal
             // possessions.
             var destination = q.Item == "ArrowWood" ? a.Pack.GetInventory() : a.PersonalInventory;
-            var moved = NoticeStorage.Move(board.GetInventory(), destination, i => NoticeStorage.Delivery(i, q));
+            var moved = NoticeStorage.Move(board.GetInventory(), destination, i => NoticeStorage.Delivery(i, q), strip: true);
             a.SavePack(); a.SavePersonal(); return moved;
         });
         FamilyEquipment.EquipRequested(a, q.Item);

@@ -251,6 +251,6 @@ internal static class NoticeWork {
       // might still need them.
       Container chest=VillageRequestRuntime.Chest(q); if(!chest || !NoticeStorage.Available(q,chest) || Vector3.Distance(actor.transform.position,chest.transform.position)>3 || !chest.GetInventory().GetAllItems().Any(i=>NoticeStorage.Delivery(i,q)||((q.State=="Completed" || q.State=="Cancelled") && NoticeStorage.Supply(i,q)))) continue;
       if(q.Task=="Equipment") EquipmentRequests.Collect(actor,q,chest);
-      else BoardTransferRecovery.Execute(actor,q,chest,()=>{ int moved=NoticeStorage.Move(chest.GetInventory(),actor.Pack.GetInventory(),i=>NoticeStorage.Delivery(i,q)||((q.State=="Completed" || q.State=="Cancelled") && NoticeStorage.Supply(i,q))); actor.SavePack(); Plugin.Persist(); return moved; },false); }
+      else BoardTransferRecovery.Execute(actor,q,chest,()=>{ int moved=NoticeStorage.Move(chest.GetInventory(),actor.Pack.GetInventory(),i=>NoticeStorage.Delivery(i,q)||((q.State=="Completed" || q.State=="Cancelled") && NoticeStorage.Supply(i,q)),strip:true); actor.SavePack(); Plugin.Persist(); return moved; },false); }
   }
 }
