@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using HarmonyLib;
 using UnityEngine;
 using Xunit;
 using ZalvaTor;
@@ -38,6 +39,23 @@ public class BoardTests
         var drop = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
         drop.GetComponent<ItemDrop>().m_itemData.m_stack = stack;
         return drop;
+    }
+
+    // Leather armour, as the game's data has it, for the slot of the given rag piece.
+    static void RegisterArmour(string name, string rags)
+    {
+        var source = ZNetScene.instance.GetPrefab(rags);
+        var item = new GameObject(name);
+        item.transform.SetParent(source.transform.parent, false);
+        item.AddComponent<ZNetView>().m_persistent = true;
+        var drop = item.AddComponent<ItemDrop>();
+        ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared, from = source.GetComponent<ItemDrop>().m_itemData.m_shared;
+        shared.m_name = "$item_" + name.ToLowerInvariant(); shared.m_itemType = from.m_itemType; shared.m_icons = from.m_icons;
+        shared.m_maxStackSize = 1; shared.m_weight = 5f; shared.m_armor = 6f; shared.m_useDurability = true; shared.m_maxDurability = 400f;
+        drop.m_itemData.m_durability = 400f; drop.m_itemData.m_dropPrefab = item;
+        ZNetScene.AddPrefab(item);
+        ObjectDB.instance.m_items.Add(item);
+        AccessTools.Method(typeof(ObjectDB), "UpdateRegisters").Invoke(ObjectDB.instance, null);
     }
 
     static int Count(Inventory inventory, string prefab) => VillageRequestRuntime.Count(inventory, prefab);
@@ -201,6 +219,39 @@ public class BoardTests
         Assert.Equal(("Accepted", resident.Person.Id, offer.Item, offer.Quantity), (hire.State, hire.Worker, hire.Item, hire.Quantity));
         Assert.Equal(offer.Price, hire.Escrow.Sum(i => i.Stack));
         Assert.Equal(100 - offer.Price, Count(TestGame.Player.GetInventory(), "Coins"));
+    }
+
+    // J18: a resident without armour asks the board for help; the player volunteers and brings it,
+    // and at their next board visit the resident takes it and wears it, then asks for the next piece.
+    [Fact]
+    public void AResidentWearsTheArmourThePlayerBroughtForTheirHelpRequest()
+    {
+        using var game = new TestGame();
+        Daylight();
+        RegisterArmour("ArmorLeatherChest", "ArmorRagsChest");
+        RegisterArmour("ArmorLeatherLegs", "ArmorRagsLegs");
+        TestGame.Plugin.StartFamily();
+        TestGame.Player.GetInventory().AddItem(ZNetScene.instance.GetPrefab("ArmorLeatherChest"), 1);
+        var board = BoardWithCoins(game, 0);
+        var resident = Spouse();
+        var family = TestGame.Family;
+        Assert.True(RunUntil(game, () => family.Requests.Count > 0, 10f), resident.WorkStatus);
+        var help = Assert.Single(family.Requests);
+        Assert.Equal(("Equipment", "ArmorLeatherChest", 0), (help.Task, help.Item, help.RewardQuantity));
+
+        Assert.True(TestGame.Use(board));
+        game.Run(0.1f);
+        ClickStarting("<b>Help wanted: 1 "); game.Run(0.1f);
+        TestGame.Click("Volunteer to help"); game.Run(0.1f);
+        TestGame.Click("Deliver goods from my inventory"); game.Run(0.1f);
+        Assert.Equal("Completed", help.State);
+        Assert.Equal(0, Count(TestGame.Player.GetInventory(), "ArmorLeatherChest"));
+        TestGame.Plugin.Panel = false;
+
+        resident.transform.position = board.transform.position + Vector3.forward;
+        EquipmentRequests.Visit(resident, board);
+        Assert.Equal("ArmorLeatherChest", resident.Person.Worn("Chest")?.Prefab);
+        Assert.DoesNotContain(family.Requests, q => q != help && q.Item == "ArmorLeatherChest");
     }
 
     // J19: the player makes a chest the treasury on the altar's Arrivals page; an unrelated settler
