@@ -22,8 +22,7 @@ public class BoardRulesTests
         Reward = "Coins", RewardQuantity = 5, Escrow = { new PackItem { Prefab = "Coins", Stack = 5 } },
     };
 
-    // J16/J17: a request is taken by one worker other than its employer, accepts deliveries only from
-    // that worker up to its quota, completes at the quota and cannot be cancelled once ended.
+    // J16/J17: VillageRequest.Accept and RecordDelivery refusals and completion.
     [Fact]
     public void ARequestTakesDeliveriesOnlyFromItsWorkerUpToItsQuota()
     {
@@ -48,8 +47,7 @@ public class BoardRulesTests
         Assert.Throws<InvalidOperationException>(() => q.Cancel());
     }
 
-    // J16: cancelling pays the worker for the share delivered (rounded down) and refunds the rest;
-    // the request is settled only when both are paid out.
+    // J16: VillageRequest.Earned and Refund on cancellation, and Settled.
     [Theory]
     [InlineData(10, 40, 7, 1, 9)]
     [InlineData(10, 40, 0, 0, 10)]
@@ -67,8 +65,7 @@ public class BoardRulesTests
         Assert.True(q.Settled);
     }
 
-    // J17: goods the worker carried before taking the contract stay theirs: they are remembered
-    // once, never shrink, and only what is carried beyond them counts toward the quota.
+    // J17: VillageRequest.RememberCargo and CollectionNeeded protect cargo carried before the contract.
     [Fact]
     public void CargoCarriedBeforeTheContractIsProtectedFromDelivery()
     {
@@ -90,7 +87,7 @@ public class BoardRulesTests
         Assert.Throws<InvalidOperationException>(() => bad.RememberCargo("worker", new[] { new PackItem { Prefab = "Wood", Stack = 0 } }));
     }
 
-    // J16: a saved request that does not add up is refused at load, so the save is preserved.
+    // J16: VillageRequest.Validate refuses a saved request that does not add up.
     [Theory]
     [InlineData("escrow short of the unpaid reward")]
     [InlineData("open with a worker")]
@@ -124,9 +121,7 @@ public class BoardRulesTests
         Assert.Throws<InvalidOperationException>(() => q.Validate());
     }
 
-    // J17: board service jobs name a known task and a finite target, repairs and single blueprint
-    // pieces are one unit; duplicate tickets for one target queue behind the first; world receipts
-    // count cumulatively, so a repeated receipt adds nothing.
+    // J17: BoardJobRules.Validate, QueuedBehind and Reconcile.
     [Fact]
     public void BoardJobsAreValidatedQueuedPerTargetAndReconciledFromReceipts()
     {
@@ -159,8 +154,7 @@ public class BoardRulesTests
         Assert.Equal(("Completed", 5), (plant.State, plant.Delivered));
     }
 
-    // J16: the board's filters show each request to whoever must act on it; hunts file under Hunt,
-    // a missing board's requests are recovered only by their poster; amounts snap to whole batches.
+    // J16: NoticeBoardRules.Visible, Amount, Pages and ClampPage.
     [Fact]
     public void BoardFiltersShowEachRequestToWhoeverMustActOnIt()
     {
@@ -195,8 +189,7 @@ public class BoardRulesTests
         Assert.Equal((1, 0), (NoticeBoardRules.ClampPage(9, 7), NoticeBoardRules.ClampPage(-1, 7)));
     }
 
-    // J16: board storage grows in blocks of eight rows and never shrinks; contract quotes scale
-    // escorts by danger, stay within 1 to 1000 and refuse impossible terms.
+    // J16: NoticeContractRules.StorageRows, Quote, ServeEscort and CanRestore.
     [Fact]
     public void BoardStorageGrowsInBlocksAndQuotesStayWithinBounds()
     {
@@ -221,8 +214,7 @@ public class BoardRulesTests
         Assert.False(NoticeContractRules.CanRestore(new NoticeBoardRecord(), 5f, false, true));
     }
 
-    // J16/J18: a saved board registry or offer list that is out of bounds or repeats a key or a
-    // person is refused as a whole.
+    // J16/J18: NoticeContractRules.Validate refuses broken board records and service offers.
     [Theory]
     [InlineData("too few storage rows")]
     [InlineData("a board key twice")]
@@ -252,8 +244,7 @@ public class BoardRulesTests
         Assert.Throws<InvalidOperationException>(() => NoticeContractRules.Validate(family));
     }
 
-    // J18: a resident funds an equipment request only with four coins to spare; a help notice takes
-    // exactly the item's price in coins, and nothing else.
+    // J18: EquipmentRequestRules.Funded and FundHelp.
     [Fact]
     public void EquipmentHelpIsFundedOnlyByItsExactPrice()
     {
@@ -277,8 +268,7 @@ public class BoardRulesTests
         Assert.Throws<InvalidOperationException>(() => EquipmentRequestRules.FundHelp(help, coins));
     }
 
-    // J18: distant households scan the open offers in a bounded window that wraps around, and a
-    // remembered offer matches only the very same open delivery, repair or refuel request.
+    // J18: RemoteOfferRules.Scan and Matches.
     [Fact]
     public void RemoteOfferDiscoveryIsBoundedAndMatchesOnlyTheSameOpenRequest()
     {
@@ -301,8 +291,7 @@ public class BoardRulesTests
         Assert.False(Matches());
     }
 
-    // J19: family follows for free; anyone else is paid until their paid day ends, and a new day
-    // always lies ahead of today; wage credits for mining are clamped.
+    // J19: HireRules.
     [Fact]
     public void FamilyFollowsFreelyAndOthersOnlyForTheirPaidDay()
     {
@@ -319,9 +308,7 @@ public class BoardRulesTests
         Assert.Equal(new[] { 0d, 0d, 3d, 0d, 1.5d }, new[] { double.NaN, double.PositiveInfinity, 10, -2, 1.5 }.Select(HireRules.MiningCredit));
     }
 
-    // J19: each side of a wage (treasury and wallet) is applied only while its receipt lags the
-    // entry and its property still matches the journal; the journal runs without gaps, each entry
-    // extends the paid time, and a missing primary file with its backup present stops payment.
+    // J19: WageLedger.ApplySide, ValidateReceipt and Validate, and the WageJournal's append, compact and load.
     [Fact]
     public void TheWageJournalReplaysEachSideOnceAndRefusesConflicts()
     {

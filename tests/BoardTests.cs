@@ -80,9 +80,7 @@ public class BoardTests
         return done();
     }
 
-    // J16: at a notice board the player composes a gathering request and posts it (the full reward
-    // is reserved); after a save and reload they find it on the board, cancel it, get the reward
-    // back and archive it.
+    // J16: compose and post at the board, reload, cancel, refund, archive.
     [Fact]
     public void APostedRequestReservesItsRewardAndCancellingRefundsIt()
     {
@@ -121,8 +119,7 @@ public class BoardTests
         Assert.Empty(TestGame.Family.Requests);
     }
 
-    // J17: a resident takes an open contract by themself, picks up the goods, delivers them to the
-    // board and is paid into their own purse; the poster collects the delivery at the board.
+    // J17: a resident takes a delivery contract, delivers to the board, is paid; the poster collects after a reload.
     [Fact]
     public void AResidentTakesAContractDeliversToTheBoardAndIsPaid()
     {
@@ -152,9 +149,7 @@ public class BoardTests
         Assert.Equal(0, Count(board.GetComponent<Container>().GetInventory(), "Wood"));
     }
 
-    // J17: the player composes a refuelling job for a household fire at the board (no fire counts as
-    // chosen until they pick one) and supplies its fuel there; a resident fetches the reserved wood,
-    // feeds the fire with it rather than treating it as their own, and is paid.
+    // J17: a board service job (refuel) composed at the board, supplied there and done by a resident.
     [Fact]
     public void AResidentFeedsAFireForABoardJobWithFuelSuppliedAtTheBoard()
     {
@@ -189,8 +184,7 @@ public class BoardTests
         Assert.Equal(0, Count(board.GetComponent<Container>().GetInventory(), "Wood"));
     }
 
-    // J18: a resident with missing equipment posts a help request of their own and offers their
-    // work at the board; the player hires them there and the hire becomes their accepted contract.
+    // J18: a resident's own help request and service offer; the player hires them at the board.
     [Fact]
     public void AResidentPostsTheirOwnRequestAndAnOfferThatThePlayerHiresAtTheBoard()
     {
@@ -221,8 +215,7 @@ public class BoardTests
         Assert.Equal(100 - offer.Price, Count(TestGame.Player.GetInventory(), "Coins"));
     }
 
-    // J18: a resident without armour asks the board for help; the player volunteers and brings it,
-    // and at their next board visit the resident takes it and wears it, then asks for the next piece.
+    // J18: a resident wears the armour the player brought for their help request.
     [Fact]
     public void AResidentWearsTheArmourThePlayerBroughtForTheirHelpRequest()
     {
@@ -254,9 +247,7 @@ public class BoardTests
         Assert.DoesNotContain(family.Requests, q => q != help && q.Item == "ArmorLeatherChest");
     }
 
-    // J19: the player makes a chest the treasury on the altar's Arrivals page; an unrelated settler
-    // who agrees to follow is paid a day's wage from it, paid again when the day ends, and goes home
-    // when the treasury cannot pay.
+    // J19: treasury chosen on the Arrivals page pays an unrelated follower daily until it runs dry.
     [Fact]
     public void AnUnrelatedFollowerIsPaidDailyFromTheTreasuryAndGoesHomeWhenItRunsDry()
     {
@@ -293,9 +284,7 @@ public class BoardTests
         Assert.Equal(2 * due, Count(actor.PersonalInventory, "Coins"));
     }
 
-    // J16: posting refuses a reward the player lacks and a far chest; a cancelled half-done
-    // request refunds the poster's share at once and holds the worker's share until it fits, pays
-    // it once, and only then may the board be dismantled.
+    // J16: Post refusals, and Claim's payment and refund branches after a cancel of half-done work.
     [Fact]
     public void ClaimPaysTheWorkersShareOnceAndCancelRefundsOnlyTheRest()
     {
@@ -333,8 +322,7 @@ public class BoardTests
         Assert.True(board.GetComponent<WearNTear>().CanBeRemoved());
     }
 
-    // J17: a resident refuses a contract while off duty, away from home, hungry, already holding
-    // one, or waiting for an earlier payment; ready, they accept it and protect what they carry.
+    // J17: RequestEmployment.CanAccept refusals and Accept's protected cargo.
     [Fact]
     public void AResidentRefusesContractsTheyMayNotTake()
     {
@@ -366,8 +354,7 @@ public class BoardTests
         Assert.True(Accepts(second));
     }
 
-    // J19: a wage snapshot reads the same however the coins lie in the slots; restoring one
-    // checks the room first and leaves the inventory as it was when it does not fit.
+    // J19: WageRecovery projections and their restore.
     [Fact]
     public void AWageSnapshotIgnoresSlotsAndRestoringItNeverOverfills()
     {
