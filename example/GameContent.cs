@@ -260,6 +260,7 @@ public static class GameContent
         world.AddComponent<ZoneSystem>().m_terrainCompilerPrefab = terrain;
         world.AddComponent<EnvMan>();
         world.AddComponent<ClutterSystem>();
+        world.AddComponent<Pathfinding>();
         GameObject gui = Child(main, "GUI", typeof(RectTransform));
         gui.AddComponent<Canvas>();
         gui.AddComponent<CanvasScaler>();

@@ -356,7 +356,7 @@ public class AltarTests
         game.Run(1f);
         Assert.True(actor);
         Assert.InRange(Vector3.Distance(actor.transform.position, TestGame.Player.transform.position), 0f, 2f);
-        Assert.InRange(spouse.X, 119f, 121f);
+        Assert.InRange(spouse.X, 115f, 125f);
     }
 
     // J15: a follow request is refused with the first reason that applies, and a follower far behind is

@@ -7,10 +7,9 @@ using ZalvaTor;
 
 public class BoardTests
 {
-    // The game's path finder (a part of its main scene, which the start leaves out) and daylight.
+    // Daylight.
     static void Daylight()
     {
-        if (!Pathfinding.instance) new GameObject("_Pathfinding").AddComponent<Pathfinding>();
         EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = 0.5f;
     }
 
