@@ -88,9 +88,7 @@ public class PersistenceTests
         game.Run(1f);
         ZDO compiler = TerrainCompilerAt(site);
         Assert.Null(ZNetScene.instance.FindInstance(compiler));
-        byte[] saved = compiler.GetByteArray(ZDOVars.s_TCData);
-        var terrain = RemoteTerrainData.Read(saved, 65);
-        Assert.Equal(saved, terrain.Write());
+        var terrain = RemoteTerrainData.Read(compiler.GetByteArray(ZDOVars.s_TCData), 65);
         int vertex = 32 * 65 + 40;
         terrain.Cut(vertex, terrain.Level[vertex], terrain.Smooth[vertex], 3f, 2f, site.x, site.z);
         var patch = new RemotePatch { Key = BackgroundTimber.Identify(compiler), Field = "terrain", After = Convert.ToBase64String(terrain.Write()) };
@@ -360,5 +358,266 @@ public class PersistenceTests
         data[SoloWorldFamilies.Key(DynastyPlugin.SaveKey, 5)] = data[DynastyPlugin.SaveKey];
         data.Remove(DynastyPlugin.SaveKey);
         Assert.Throws<InvalidOperationException>(() => SoloWorldFamilies.Select(data, DynastyPlugin.SaveKey, 5));
+    }
+
+    // J32: hosted villages are opt-in. Off by default, a closed local world keeps the dynasty local and an
+    // openly hosted world refuses it; with the option on, the host answers the village request itself,
+    // and the village's pieces stay locked until its answer makes the village ready.
+    [Fact]
+    public void HostedVillagesAreOptInAndTheHostAnswersItsOwnVillageRequest()
+    {
+        using var game = new TestGame();
+        HostedVillageNetwork network = TestGame.Plugin.Network;
+        var altar = TestGame.Build(SummonAltar.PrefabName, new Vector3(2f, 0f, 0f)).GetComponent<SummonAltar>();
+        TestGame.Plugin.StartFamily();
+        Assert.False(network.Enabled);
+        Assert.False(network.Networked);
+        Assert.NotNull(TestGame.Family);
+        try
+        {
+            ZNet.SetServer(true, true, false, "Hosted", "", ZNet.instance.GetWorld());
+            TestGame.Plugin.Attach(TestGame.Player);
+            Assert.True(network.Networked);
+            Assert.False(TestGame.Plugin.IsSupported);
+            Assert.Null(TestGame.Family);
+
+            TestGame.Plugin.Config["Multiplayer", "EnableHostedAlpha"].BoxedValue = true;
+            TestGame.Plugin.Attach(TestGame.Player);
+            game.Run(0.5f);
+            // The stand-in has no Steam account, so the host's handler refuses to authenticate its own player.
+            Assert.Equal("Steam player identity is not ready.", TestGame.Plugin.LoadError);
+            Assert.False(network.Ready);
+            Assert.False(TestGame.Use(altar));
+        }
+        finally { ZNet.SetServer(true, false, false, "", "", ZNet.instance.GetWorld()); }
+    }
+
+    // J32: the host's village store keeps each world's villages in one file, falls back to the previous file
+    // when the current one is damaged (keeping the damaged one aside), and refuses a registry that breaks the
+    // village rules.
+    [Fact]
+    public void TheHostsVillageStoreKeepsVillagesSafelyAndRefusesBrokenRegistries()
+    {
+        string folder = TemporaryFolder();
+        var chieftain = new VillagePlayer { Account = "76561190000000001", Character = 11 };
+        var registry = VillageRegistry.Create(7);
+        VillageRecord village = registry.Found(chieftain, " Founder's village ", FamilyState.Create(7, "Founder", FamilyNames.Male));
+        Assert.Equal("Founder's village", village.Name);
+        Assert.Throws<InvalidOperationException>(() => registry.Found(chieftain, "Second", FamilyState.Create(7, "Other", FamilyNames.Male)));
+        Assert.Throws<InvalidOperationException>(() => registry.Found(new VillagePlayer { Account = "other", Character = 11 }, "Third", FamilyState.Create(7, "Other", FamilyNames.Male)));
+        Assert.Throws<InvalidOperationException>(() => registry.Found(new VillagePlayer { Account = "a:b", Character = 12 }, "Fourth", FamilyState.Create(7, "Other", FamilyNames.Male)));
+        Assert.Throws<InvalidOperationException>(() => registry.Found(new VillagePlayer { Account = "other", Character = 12 }, "Elsewhere", FamilyState.Create(8, "Other", FamilyNames.Male)));
+
+        var store = new VillageStore(folder, 7);
+        store.Save(registry);
+        village.Revision = 2;
+        store.Save(registry);
+        Assert.Equal(2, new VillageStore(folder, 7).Load().Get(village.Id).Revision);
+        string file = Path.Combine(folder, "7.villages.json");
+        File.WriteAllText(file, "{ damaged");
+        var messages = new List<string>();
+        var recovering = new VillageStore(folder, 7);
+        Assert.Equal(1, recovering.Load(messages.Add).Get(village.Id).Revision);
+        Assert.Single(messages);
+        recovering.Save(registry);
+        Assert.Single(Directory.GetFiles(folder, "7.villages.json.damaged.*"));
+        Assert.Equal(2, new VillageStore(folder, 7).Load().Get(village.Id).Revision);
+        Assert.Throws<InvalidOperationException>(() => new VillageStore(folder, 8).Save(registry));
+        Assert.Throws<InvalidOperationException>(() => VillageStore.Decode(File.ReadAllText(file), 8));
+
+        village.Family.Active.Order = "Follow";
+        village.Followers.Add(new VillageFollower { Person = village.Family.ActiveId, Controller = chieftain.Key });
+        Assert.Throws<InvalidOperationException>(() => store.Save(registry));
+        Assert.Equal(2, new VillageStore(folder, 7).Load().Get(village.Id).Revision);
+        Directory.Delete(folder, true);
+    }
+
+    static int Count(Inventory inventory, string prefab) => inventory.GetAllItems().Where(i => FamilyGear.PrefabName(i) == prefab).Sum(i => i.m_stack);
+
+    // J36: a resident's item transfer is prepared without any save being written, committed after a native
+    // baseline save, and its journal entry is dropped only once both the character and the world saves
+    // hold it; with native saving disabled it is refused before anything moves.
+    [Fact]
+    public void AnItemTransferIsJournalledAndCompactedOnlyOnceBothSavesHoldIt()
+    {
+        using var game = new TestGame();
+        TestGame.Plugin.StartFamily();
+        Person settler = TestGame.Family.WelcomeSettler(FamilyNames.Male);
+        TestGame.Plugin.RefreshActors();
+        FamilyActor actor = TestGame.Plugin.Actors[settler.Id];
+        Container chest = TestGame.Build("piece_chest_wood", new Vector3(0f, 0f, 2f)).GetComponent<Container>();
+        game.Run(3f);
+        Assert.True(actor.PersonalInventory.AddItem(FamilyGear.Build(new PackItem { Prefab = "Wood", Stack = 5 })));
+        ZNet.instance.Save(true);
+        string character = Game.instance.GetPlayerProfile().GetPath(), world = ZNet.instance.GetWorld().GetDBPath();
+        DateTime characterWritten = File.GetLastWriteTimeUtc(character), worldWritten = File.GetLastWriteTimeUtc(world);
+        long worldId = TestGame.Family.World, player = TestGame.Player.GetPlayerID();
+
+        int moved = BoardTransferRecovery.ExecuteProperty(actor, chest, () =>
+        {
+            Game.instance.SavePlayerProfile(true);
+            ZNet.instance.Save(true);
+            Assert.Equal(characterWritten, File.GetLastWriteTimeUtc(character));
+            Assert.Equal(worldWritten, File.GetLastWriteTimeUtc(world));
+            ItemDrop.ItemData wood = actor.PersonalInventory.GetAllItems().Single();
+            actor.PersonalInventory.RemoveItem(wood, 3);
+            Assert.True(chest.GetInventory().AddItem(FamilyGear.Build(new PackItem { Prefab = "Wood", Stack = 3 })));
+            return 3;
+        });
+        Assert.Equal(3, moved);
+        Assert.Equal(3, Count(chest.GetInventory(), "Wood"));
+        Assert.Equal(2, Count(actor.PersonalInventory, "Wood"));
+        Assert.NotEqual(characterWritten, File.GetLastWriteTimeUtc(character));
+        Assert.NotEqual(worldWritten, File.GetLastWriteTimeUtc(world));
+        var journal = new WageJournal(Path.Combine(BepInEx.Paths.ConfigPath, "ZalvaTor", "transactions"), worldId, player, "board");
+        Assert.Equal(1, journal.Load().Entries.Single().Sequence);
+        Assert.Equal("1", TestGame.Player.m_customData["dynasties.board.receipt." + worldId]);
+        Assert.Equal(0, NativeTransactionAcknowledgements.Floor(worldId, player, "board"));
+
+        ZNet.instance.Save(true);
+        Assert.Equal(0, NativeTransactionAcknowledgements.Floor(worldId, player, "board"));
+        Game.instance.SavePlayerProfile(true);
+        Assert.Equal(1, NativeTransactionAcknowledgements.Floor(worldId, player, "board"));
+        Assert.True(BoardTransferRecovery.Recover());
+        WageLedger compacted = journal.Load();
+        Assert.Empty(compacted.Entries);
+        Assert.Equal(1, compacted.Floor);
+
+        try
+        {
+            SaveSystem.SetSessionFlags(SaveSystemSessionFlags.SessionSaveDisabled);
+            bool prepared = false;
+            Assert.Contains("Native saving is disabled", Assert.Throws<InvalidOperationException>(() =>
+                BoardTransferRecovery.ExecuteProperty(actor, chest, () => { prepared = true; return 0; })).Message);
+            Assert.False(prepared);
+        }
+        finally { SaveSystem.SetSessionFlags(SaveSystemSessionFlags.None); }
+    }
+
+    // A sapling as the game has it: a networked piece that grows.
+    static GameObject Sapling()
+    {
+        var sapling = new GameObject("sapling_test");
+        sapling.SetActive(false);
+        sapling.AddComponent<ZNetView>().m_persistent = true;
+        sapling.AddComponent<Piece>();
+        sapling.AddComponent<Plant>();
+        ZNetScene.AddPrefab(sapling);
+        return sapling;
+    }
+
+    // J31: an unloaded-household transaction whose world writes are out of shape is refused before anything
+    // is written: a construction or planting must go from absent to present with a finite unit rotation,
+    // bounded values and the right kind of prefab, each participant appears once, and only known fields pass.
+    [Fact]
+    public void RemoteWorkWithBadlyShapedWorldWritesIsRefusedBeforeAnythingIsWritten()
+    {
+        using var game = new TestGame();
+        Person worker = DistantSettler();
+        int sapling = Sapling().name.GetStableHashCode();
+        string wallet = RemoteTransactions.Json(RemoteTransactions.Capture(worker));
+        Vector3 site = new Vector3(worker.X, worker.Y, worker.Z);
+        RemotePatch Spawn() => new RemotePatch { Key = Guid.NewGuid().ToString("N"), Field = "spawn", Before = "absent", After = "present",
+            Prefab = "wood_beam".GetStableHashCode(), Project = Guid.NewGuid().ToString("N"), Fixture = Guid.NewGuid().ToString("N"), Position = site };
+        RemotePatch Plant() => new RemotePatch { Key = Guid.NewGuid().ToString("N"), Field = "plant", Before = "absent", After = "present",
+            Prefab = sapling, Project = Guid.NewGuid().ToString("N"), Position = site, FireTime = 1000 };
+        string Replay(params RemotePatch[] patches)
+        {
+            var entry = new WageEntry { Treasury = "remote:" + worker.Id, Person = worker.Id, SourceAfter = RemoteTransactions.Json(patches), WalletBefore = wallet, WalletAfter = wallet };
+            try { RemoteTransactions.Replay(entry, false, false); return "written"; }
+            catch (InvalidOperationException refused) { Assert.All(patches, p => Assert.Null(BackgroundTimber.Resolve(p.Key))); return refused.Message; }
+        }
+
+        RemotePatch built = Spawn();
+        Assert.Equal("written", Replay(built));
+        Assert.Equal("wood_beam".GetStableHashCode(), BackgroundTimber.Resolve(built.Key).GetPrefab());
+        const string construction = "Invalid native remote construction intent";
+        RemotePatch p = Spawn(); p.Before = "present"; Assert.Equal(construction, Replay(p));
+        p = Spawn(); p.Prefab = "Wood".GetStableHashCode(); Assert.Equal(construction, Replay(p));
+        p = Spawn(); p.Fixture = "short"; Assert.Equal(construction, Replay(p));
+        p = Spawn(); p.Rotation = new Quaternion(0f, 0f, 0f, 2f); Assert.Equal(construction, Replay(p));
+        p = Spawn(); p.Fuel = -1f; Assert.Equal(construction, Replay(p));
+        p = Spawn(); p.Floats["fuel"] = float.NaN; Assert.Equal(construction, Replay(p));
+        p = Spawn(); for (int i = 0; i < 65; i++) p.Ints["part" + i] = i; Assert.Equal(construction, Replay(p));
+
+        Assert.StartsWith("Surveyed planting site changed", Replay(Plant()));
+        const string planting = "Invalid surveyed native planting intent";
+        p = Plant(); p.Prefab = "wood_beam".GetStableHashCode(); Assert.Equal(planting, Replay(p));
+        p = Plant(); p.Part = 1; Assert.Equal(planting, Replay(p));
+        p = Plant(); p.FireTime = 0; Assert.Equal(planting, Replay(p));
+        p = Plant(); p.Rotation = new Quaternion(float.NaN, 0f, 0f, 1f); Assert.Equal(planting, Replay(p));
+        p = Plant(); p.Project = "not a project"; Assert.Equal(planting, Replay(p));
+
+        p = Spawn(); p.Key = "short"; Assert.Equal("Invalid remote work bounds", Replay(p));
+        p = Spawn(); Assert.Equal("Duplicate remote world participant", Replay(p, p));
+        p = Spawn(); p.Field = "int:anything"; Assert.Equal("Unknown remote patch field", Replay(p));
+        Assert.Equal("Invalid remote work bounds", Replay());
+    }
+
+    static void Unchanged<T>(T[] before, T[] after, params int[] except) =>
+        Assert.All(Enumerable.Range(0, before.Length).Where(i => !except.Contains(i)), i => Assert.Equal(before[i], after[i]));
+
+    // J31: a terrain compiler's saved data reads and writes back to the same bytes without the terrain
+    // loaded; levelling a vertex or painting a path changes that vertex and the operation count only; data of
+    // another shape is refused.
+    [Fact]
+    public void SavedTerrainDataRoundTripsAndAnEditChangesOnlyItsVertex()
+    {
+        using var game = new TestGame();
+        Vector3 at = TestGame.Player.transform.position + new Vector3(6f, 0f, 6f);
+        EditTerrain(at);
+        byte[] saved = TerrainCompilerAt(at).GetByteArray(ZDOVars.s_TCData);
+        var terrain = RemoteTerrainData.Read(saved, 65);
+        Assert.Equal(saved, terrain.Write());
+        // A vertex the edit levelled and paved, and one it left alone.
+        int levelled = Enumerable.Range(0, terrain.Height.Length).First(i => terrain.Height[i] && terrain.Color[i * 4 + 2] == 1f);
+        int plain = Array.IndexOf(terrain.Height, false);
+
+        var cut = RemoteTerrainData.Read(saved, 65);
+        cut.Cut(levelled, terrain.Level[levelled], terrain.Smooth[levelled], 5f, 4f, at.x, at.z);
+        cut = RemoteTerrainData.Read(cut.Write(), 65);
+        Assert.Equal(4f - (5f - terrain.Level[levelled] - terrain.Smooth[levelled]), cut.Level[levelled], 4);
+        Assert.Equal(0f, cut.Smooth[levelled]);
+        Assert.Equal(terrain.Operations + 1, cut.Operations);
+        Unchanged(terrain.Level, cut.Level, levelled);
+        Unchanged(terrain.Smooth, cut.Smooth, levelled);
+        Unchanged(terrain.Height, cut.Height);
+        Unchanged(terrain.Color, cut.Color);
+
+        var path = RemoteTerrainData.Read(saved, 65);
+        path.Path(new AccessPaintRef { Index = plain }, at.x, at.y, at.z);
+        path = RemoteTerrainData.Read(path.Write(), 65);
+        Assert.Equal(new[] { 1f, 0f, 0f, 1f }, path.Color.Skip(plain * 4).Take(4));
+        Assert.Equal(terrain.Operations + 1, path.Operations);
+        Unchanged(terrain.Color, path.Color, Enumerable.Range(plain * 4, 4).ToArray());
+        Unchanged(terrain.Height, path.Height);
+        Unchanged(terrain.Level, path.Level);
+
+        Assert.Empty(RemoteTerrainData.Read(Array.Empty<byte>(), 65).Height.Where(h => h));
+        Assert.Equal("Invalid terrain grid", Assert.Throws<InvalidOperationException>(() => RemoteTerrainData.Read(saved, 1)).Message);
+        Assert.Equal("Terrain data does not match its grid", Assert.Throws<InvalidOperationException>(() => RemoteTerrainData.Read(saved, 33)).Message);
+        Assert.Equal("Truncated terrain data", Assert.Throws<InvalidOperationException>(() => RemoteTerrainData.Read(saved[..^3], 65)).Message);
+        byte[] future = (byte[])saved.Clone(); future[0] = 2;
+        Assert.Equal("Unknown terrain data version", Assert.Throws<InvalidOperationException>(() => RemoteTerrainData.Read(future, 65)).Message);
+    }
+
+    // J36: a character save that claims a transfer the journal never held pauses recovery, and with it the
+    // village, and the pause holds with its first reason.
+    [Fact]
+    public void ASaveOutOfStepWithTheJournalPausesTheVillageWithItsReason()
+    {
+        using var game = new TestGame();
+        TestGame.Plugin.StartFamily();
+        game.Run(1.5f);
+        string receipt = "dynasties.board.receipt." + TestGame.Family.World;
+        TestGame.Player.m_customData[receipt] = "5";
+        double played = TestGame.Family.PlayedSeconds;
+        Assert.True(played > 0);
+        game.Run(2f);
+        Assert.Equal(played, TestGame.Family.PlayedSeconds);
+        string reason = Assert.Throws<InvalidOperationException>(() => BoardTransferRecovery.Recover()).Message;
+        Assert.Equal("Board recovery paused: Wage receipt is outside its matching journal.", reason);
+        TestGame.Player.m_customData[receipt] = "0";
+        Assert.Equal(reason, Assert.Throws<InvalidOperationException>(() => BoardTransferRecovery.Recover()).Message);
     }
 }
