@@ -620,4 +620,57 @@ public class PersistenceTests
         TestGame.Player.m_customData[receipt] = "0";
         Assert.Equal(reason, Assert.Throws<InvalidOperationException>(() => BoardTransferRecovery.Recover()).Message);
     }
+
+    // The start, built beside the tests (example/bin/<configuration>/<framework>/Example.dll), run as the
+    // game's process in a folder of its own with the given command line; returns its exit code and output.
+    static (int Exit, string Output) Start(string folder, params string[] args)
+    {
+        var build = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+        string start = Path.Combine(build.Parent.Parent.Parent.Parent.FullName, "example", "bin", build.Parent.Name, build.Name, "Example.dll");
+        Directory.CreateDirectory(folder);
+        var info = new System.Diagnostics.ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardOutput = true, RedirectStandardError = true };
+        info.ArgumentList.Add(start);
+        foreach (string arg in new[] { "--root", Path.Combine(folder, "game"), "--seconds", "120" }.Concat(args)) info.ArgumentList.Add(arg);
+        using var process = System.Diagnostics.Process.Start(info);
+        var error = process.StandardError.ReadToEndAsync();
+        string output = process.StandardOutput.ReadToEnd();
+        Assert.True(process.WaitForExit(180000), "The start did not quit.");
+        return (process.ExitCode, output + error.Result);
+    }
+
+    // J38: `-dynasties-smoke` on an isolated save folder starts the in-game runner: it enters its own world
+    // through the start menu, saves it in that folder, and reports each scenario it passes.
+    [Fact]
+    public void TheSmokeRunnerPlaysItsScenarioInAnIsolatedWorldAndReportsIt()
+    {
+        string folder = TemporaryFolder(), saves = Path.Combine(folder, "dynasties-test");
+        var (exit, output) = Start(folder, "-dynasties-smoke", "-dynasties-smoke-exit", "-dynasties-isolated", "-savedir", saves);
+        _out.WriteLine(output);
+        Assert.Equal(0, exit);
+        Assert.Contains("DYNASTIES_SMOKE: loading isolated world, reload=False", output);
+        Assert.True(File.Exists(Path.Combine(saves, "worlds_local", "DynastiesSmoke.fwl")));
+        Assert.True(File.Exists(Path.Combine(saves, "characters_local", "DynastiesSmoke.fch")));
+        string report = File.ReadAllText(Path.Combine(folder, "game", "dynasties-smoke.txt"));
+        _out.WriteLine(report);
+        Assert.StartsWith("Integration test started.", report);
+        Assert.Contains("Family actors, courtship, birth, coming-of-age and serialization passed.", report);
+        Directory.Delete(folder, true);
+    }
+
+    // J38: the in-game runners refuse to run on anything but their own test save folders: the smoke runner
+    // and the wood route report why and quit, and the cleanup validation does not start at all.
+    [Fact]
+    public void TheInGameRunnersRefuseToRunOutsideTheirTestSaveFolders()
+    {
+        string folder = TemporaryFolder(), saves = Path.Combine(folder, "my-saves");
+        var (exit, output) = Start(folder, "-dynasties-smoke", "-dynasties-smoke-exit", "-dynasties-wood-route", "-dynasties-cleanup-test",
+            "-dynasties-isolated", "-savedir", saves);
+        _out.WriteLine(output);
+        Assert.Equal(0, exit);
+        Assert.Contains("An isolated -savedir containing dynasties-test is required.", File.ReadAllText(Path.Combine(folder, "game", "dynasties-smoke.txt")));
+        Assert.Contains("A separate dynasties-test-dagny copied-save directory is required.", File.ReadAllText(Path.Combine(folder, "game", "wood-route.txt")));
+        Assert.False(File.Exists(Path.Combine(folder, "game", "cleanup-validation.txt")));
+        Assert.False(Directory.Exists(saves));
+        Directory.Delete(folder, true);
+    }
 }
