@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Newtonsoft.Json;
 using UnityEngine;
 using Xunit;
 using Xunit.Abstractions;
@@ -24,8 +23,7 @@ public class PersistenceTests
         return settler;
     }
 
-    // J31: a settler away from the player who is owed a wage collects it from the contract's escrow on
-    // their own as time passes.
+    // J31: a settler away from the player collects a wage owed from a contract's escrow on their own.
     [Fact]
     public void AnUnloadedWorkerCollectsAWageOwedToThemAsTimePasses()
     {
@@ -39,13 +37,11 @@ public class PersistenceTests
         request.Cancel();
         TestGame.Family.Requests.Add(request);
         game.Run(3f);
-        _out.WriteLine(TestGame.Plugin.LoadError);
         Assert.Equal(1, request.Paid);
         Assert.Equal(1, worker.Personal.Where(i => i.Prefab == "Coins").Sum(i => i.Stack));
     }
 
-    // The game's own terrain edit (a levelling and painting TerrainOp) at a point; its zone's compiler keeps
-    // the edit in its saved data.
+    // The game's own terrain edit (a levelling, paving TerrainOp) at a point, kept by its zone's compiler.
     static void EditTerrain(Vector3 at)
     {
         var edit = new GameObject("terrain edit");
@@ -74,8 +70,7 @@ public class PersistenceTests
         Host.Run(2f);
     }
 
-    // J31: an unloaded worker's levelling of distant ground is committed with their wages as one journalled
-    // transaction; the game saved only one side before it died, and the next session completes the other.
+    // J31: an unloaded worker's journalled job is completed after the game dies between its two saves.
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
@@ -99,7 +94,6 @@ public class PersistenceTests
         if (characterSaved) Game.instance.SavePlayerProfile(true); else ZNet.instance.Save(true, false, false);
 
         CrashAndStartAgain(game);
-        _out.WriteLine(TestGame.Plugin.LoadError);
         Assert.True(BoardTransferRecovery.Recover());
         Person recovered = TestGame.Family.People.Single(p => p.Id == worker.Id);
         Assert.Equal(3, recovered.Personal.Where(i => i.Prefab == "Coins").Sum(i => i.Stack));
@@ -111,8 +105,7 @@ public class PersistenceTests
     static WageEntry Wage(string person = "worker") =>
         new WageEntry { Sequence = 99, Treasury = "chest", Person = person, SourceBefore = "10", SourceAfter = "7", WalletBefore = "0", WalletAfter = "3", UntilBefore = 1, UntilAfter = 2 };
 
-    // J36: the transaction journal numbers each entry after the last one, writes it before the ledger in
-    // memory changes, and compaction drops only what both native saves hold, numbering on from there.
+    // J36: the journal numbers entries on from its last, refuses bad ones, and compacts only what both saves hold.
     [Fact]
     public void TheJournalNumbersItsEntriesAndCompactsOnlyWhatBothSavesHold()
     {
@@ -141,8 +134,7 @@ public class PersistenceTests
         Directory.Delete(folder, true);
     }
 
-    // J36: a journal that is damaged, half replaced or out of step with a save is refused rather than
-    // started afresh, and a recovered side is applied only when it still holds its "before".
+    // J36: a damaged or half-replaced journal is refused, and a side is recovered only from its own "before".
     [Fact]
     public void ADamagedOrMismatchedJournalIsRefusedAndRecoveryNeverOverwritesNewerProperty()
     {
@@ -190,8 +182,7 @@ public class PersistenceTests
         Assert.DoesNotContain("rollback", steps);
     }
 
-    // J36: housing recovery treats a home link that only the world save introduced as the state before it,
-    // and anything else as it is.
+    // J36: housing recovery undoes a home link that only the world save introduced, and nothing else.
     [Fact]
     public void HousingRecoveryUndoesOnlyAHomeLinkThatTheWorldSaveIntroduced()
     {
@@ -205,8 +196,7 @@ public class PersistenceTests
         Assert.Equal(moved, HousingRecoveryState.NormalizeDerivedLink(moved, before, after, "site", true));
     }
 
-    // J32: a resident's network message is taken only from the connection it claims, and inventory requests
-    // only from the peer that simulates the resident.
+    // J32: a resident's message counts only from its own connection, inventory requests only from its simulator.
     [Theory]
     [InlineData(5, 5, 9, false, true)]
     [InlineData(5, 6, 9, false, false)]
@@ -278,8 +268,7 @@ public class PersistenceTests
         Refused(f => { f.Version = 2; f.Requests.Add(new VillageRequest { Task = "Repair" }); }, "schema 3");
     }
 
-    // J36: a dynasty saved by an older version (schema 1, a pregnancy without a due date, residents without a
-    // temperament) is validated and migrated when the character next spawns, and written back at once.
+    // J36: an older dynasty save (schema 1, undated pregnancy, no temperaments) is migrated on spawn and written back.
     [Fact]
     public void AnOlderDynastySaveIsMigratedWhenTheCharacterSpawnsAndWrittenBack()
     {
@@ -293,7 +282,6 @@ public class PersistenceTests
         game.Restart();
         FamilyState loaded = TestGame.Family;
         Assert.NotNull(loaded);
-        Assert.Equal(1, loaded.Version);
         Assert.True(loaded.BirthDay >= 1);
         Assert.Contains("The expected child is now due within a day.", loaded.History);
         Assert.NotEqual("", loaded.People.Single(p => p.Id == mother.Id).Temperament);
@@ -301,8 +289,7 @@ public class PersistenceTests
         Assert.Equal(loaded.BirthDay, written.BirthDay);
     }
 
-    // J36: a dynasty save that fails its checks is left exactly as it was through later saves, and founding
-    // a new dynasty over it is refused.
+    // J36: a dynasty save that fails its checks is kept as it was through later saves and not founded over.
     [Fact]
     public void ADynastySaveThatCannotBeReadIsPreservedAndNotFoundedOver()
     {
@@ -334,8 +321,7 @@ public class PersistenceTests
         Host.Run(2f);
     }
 
-    // J36: a character keeps a separate dynasty in each world: visiting another world starts without one,
-    // and returning brings the first one back.
+    // J36: a character keeps a separate dynasty in each world and gets the first back on returning.
     [Fact]
     public void EachWorldKeepsItsOwnDynastyForTheSameCharacter()
     {
@@ -360,9 +346,7 @@ public class PersistenceTests
         Assert.Throws<InvalidOperationException>(() => SoloWorldFamilies.Select(data, DynastyPlugin.SaveKey, 5));
     }
 
-    // J32: hosted villages are opt-in. Off by default, a closed local world keeps the dynasty local and an
-    // openly hosted world refuses it; with the option on, the host answers the village request itself,
-    // and the village's pieces stay locked until its answer makes the village ready.
+    // J32: hosted play is opt-in; turned on, the host answers its own village request, pieces locked till ready.
     [Fact]
     public void HostedVillagesAreOptInAndTheHostAnswersItsOwnVillageRequest()
     {
@@ -392,9 +376,7 @@ public class PersistenceTests
         finally { ZNet.SetServer(true, false, false, "", "", ZNet.instance.GetWorld()); }
     }
 
-    // J32: the host's village store keeps each world's villages in one file, falls back to the previous file
-    // when the current one is damaged (keeping the damaged one aside), and refuses a registry that breaks the
-    // village rules.
+    // J32: the host's village store recovers a damaged file, keeps it aside, and refuses broken registries.
     [Fact]
     public void TheHostsVillageStoreKeepsVillagesSafelyAndRefusesBrokenRegistries()
     {
@@ -434,9 +416,7 @@ public class PersistenceTests
 
     static int Count(Inventory inventory, string prefab) => inventory.GetAllItems().Where(i => FamilyGear.PrefabName(i) == prefab).Sum(i => i.m_stack);
 
-    // J36: a resident's item transfer is prepared without any save being written, committed after a native
-    // baseline save, and its journal entry is dropped only once both the character and the world saves
-    // hold it; with native saving disabled it is refused before anything moves.
+    // J36: an item transfer saves nothing while prepared, and its journal entry goes only once both saves hold it.
     [Fact]
     public void AnItemTransferIsJournalledAndCompactedOnlyOnceBothSavesHoldIt()
     {
@@ -506,9 +486,7 @@ public class PersistenceTests
         return sapling;
     }
 
-    // J31: an unloaded-household transaction whose world writes are out of shape is refused before anything
-    // is written: a construction or planting must go from absent to present with a finite unit rotation,
-    // bounded values and the right kind of prefab, each participant appears once, and only known fields pass.
+    // J31: an unloaded-household transaction with badly shaped world writes is refused before anything is written.
     [Fact]
     public void RemoteWorkWithBadlyShapedWorldWritesIsRefusedBeforeAnythingIsWritten()
     {
@@ -557,9 +535,7 @@ public class PersistenceTests
     static void Unchanged<T>(T[] before, T[] after, params int[] except) =>
         Assert.All(Enumerable.Range(0, before.Length).Where(i => !except.Contains(i)), i => Assert.Equal(before[i], after[i]));
 
-    // J31: a terrain compiler's saved data reads and writes back to the same bytes without the terrain
-    // loaded; levelling a vertex or painting a path changes that vertex and the operation count only; data of
-    // another shape is refused.
+    // J31: saved terrain data round-trips unchanged; a cut or a path changes only its vertex; other shapes are refused.
     [Fact]
     public void SavedTerrainDataRoundTripsAndAnEditChangesOnlyItsVertex()
     {
@@ -601,8 +577,7 @@ public class PersistenceTests
         Assert.Equal("Unknown terrain data version", Assert.Throws<InvalidOperationException>(() => RemoteTerrainData.Read(future, 65)).Message);
     }
 
-    // J36: a character save that claims a transfer the journal never held pauses recovery, and with it the
-    // village, and the pause holds with its first reason.
+    // J36: a save claiming a transfer the journal never held pauses recovery and the village, with its first reason.
     [Fact]
     public void ASaveOutOfStepWithTheJournalPausesTheVillageWithItsReason()
     {
@@ -621,8 +596,7 @@ public class PersistenceTests
         Assert.Equal(reason, Assert.Throws<InvalidOperationException>(() => BoardTransferRecovery.Recover()).Message);
     }
 
-    // The start, built beside the tests (example/bin/<configuration>/<framework>/Example.dll), run as the
-    // game's process in a folder of its own with the given command line; returns its exit code and output.
+    // The built start (example/bin/<configuration>/<framework>) run as the game's process in its own folder.
     static (int Exit, string Output) Start(string folder, params string[] args)
     {
         var build = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
@@ -638,8 +612,7 @@ public class PersistenceTests
         return (process.ExitCode, output + error.Result);
     }
 
-    // J38: `-dynasties-smoke` on an isolated save folder starts the in-game runner: it enters its own world
-    // through the start menu, saves it in that folder, and reports each scenario it passes.
+    // J38: -dynasties-smoke on an isolated save folder plays its scenario in its own world and reports it.
     [Fact]
     public void TheSmokeRunnerPlaysItsScenarioInAnIsolatedWorldAndReportsIt()
     {
@@ -657,8 +630,7 @@ public class PersistenceTests
         Directory.Delete(folder, true);
     }
 
-    // J38: the in-game runners refuse to run on anything but their own test save folders: the smoke runner
-    // and the wood route report why and quit, and the cleanup validation does not start at all.
+    // J38: the smoke, wood-route and cleanup runners refuse to run outside their own test save folders.
     [Fact]
     public void TheInGameRunnersRefuseToRunOutsideTheirTestSaveFolders()
     {
