@@ -100,6 +100,53 @@ public class PersistenceTests
         Assert.Equal(patch.After, Convert.ToBase64String(TerrainCompilerAt(site).GetByteArray(ZDOVars.s_TCData)));
     }
 
+    // An oven as the game has it: fuelled, no fire needed, four slots, dough baking to bread, burnt to coal.
+    static CookingStation Oven()
+    {
+        ItemDrop Item(string name) { var go = new GameObject(name); go.SetActive(false); return go.AddComponent<ItemDrop>(); }
+        var oven = new GameObject("piece_oven");
+        oven.SetActive(false);
+        CookingStation station = oven.AddComponent<CookingStation>();
+        station.m_useFuel = true; station.m_requireFire = false; station.m_maxFuel = 10;
+        station.m_slots = Enumerable.Range(0, 4).Select(i => new GameObject("slot" + i).transform).ToArray();
+        station.m_conversion.Add(new CookingStation.ItemConversion { m_from = Item("BreadDough"), m_to = Item("Bread") });
+        station.m_overCookedItem = Item("Coal");
+        return station;
+    }
+
+    // J31: an unloaded oven's saved state reads back as written, and a state the oven could not hold is refused.
+    [Fact]
+    public void AnUnloadedOvensSavedStateReadsBackAsWrittenAndImpossibleStatesAreRefused()
+    {
+        using var game = new TestGame();
+        CookingStation oven = Oven();
+        RemoteOvenState State() => new RemoteOvenState { Fuel = 3f, Clock = 1000, Slots = {
+            new RemoteOvenSlot { Item = "BreadDough", Time = 5f, Reservation = Guid.NewGuid().ToString("N") },
+            new RemoteOvenSlot { Item = "Bread", Time = 30f, Status = 1 }, new RemoteOvenSlot { Item = "Coal", Time = 70f, Status = 2 }, new RemoteOvenSlot() } };
+        RemoteOvenState state = State();
+        ZDO data = ZDOMan.instance.CreateNewZDO(TestGame.Player.transform.position + new Vector3(400f, 0f, 0f), "piece_oven".GetStableHashCode());
+        RemoteOvens.Write(data, RemoteOvens.Parse(RemoteTransactions.Json(state), oven));
+        Assert.Equal(RemoteTransactions.Json(state), RemoteTransactions.Json(RemoteOvens.Read(data, oven)));
+
+        void Refused(Action<RemoteOvenState> change)
+        {
+            RemoteOvenState wrong = State();
+            change(wrong);
+            Assert.Throws<InvalidOperationException>(() => RemoteOvens.Parse(RemoteTransactions.Json(wrong), oven));
+        }
+        Refused(s => s.Fuel = 11f);
+        Refused(s => s.Clock = -1);
+        Refused(s => s.Slots.RemoveAt(3));
+        Refused(s => s.Slots[0].Item = "Bread");
+        Refused(s => s.Slots[1].Item = "BreadDough");
+        Refused(s => s.Slots[2].Item = "Bread");
+        Refused(s => s.Slots[3].Time = 5f);
+        Refused(s => s.Slots[1].Status = 3);
+        Refused(s => s.Slots[0].Reservation = "mine");
+        oven.m_requireFire = true;
+        Assert.Throws<InvalidOperationException>(() => RemoteOvens.Parse(RemoteTransactions.Json(state), oven));
+    }
+
     static string TemporaryFolder() => Path.Combine(Path.GetTempPath(), "zalvator-tests", Guid.NewGuid().ToString("N"));
 
     static WageEntry Wage(string person = "worker") =>
