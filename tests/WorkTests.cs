@@ -103,4 +103,123 @@ public class WorkTests
         Assert.Equal("Turnip", SceneIndex.Get<FarmMarker>().Single().Crop);
         Assert.All(SceneIndex.Get<MiningMarker>(), m => Assert.False(m.Active));
     }
+
+    // J21: the golden boulder is on the hammer's build list; built, each pickaxe blow adds work time
+    // (one second for the first, at most three later), and each full measure of work seconds yields
+    // one Coin, the rest carried over. A resident's blows count only for an accepted Coins request.
+    [Fact]
+    public void TheGoldenBoulderTurnsSustainedPickaxeWorkIntoCoins()
+    {
+        using var game = new TestGame();
+        FamilyActor actor = Settler(game);
+        PieceTable hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
+        Assert.Contains(hammer.m_pieces, p => p.name == GoldRock.PrefabName);
+        TestGame.Plugin.Config.Bind("Economy", "GoldRockSecondsPerCoin", 180f).Value = 30f;
+        GoldRock rock = TestGame.Build(GoldRock.PrefabName, new Vector3(3f, 0f, 0f)).GetComponent<GoldRock>();
+        game.Run(0.2f);
+        ZDO vein = rock.GetComponent<ZNetView>().GetZDO();
+        vein.Set("gold.work", 27.5f);
+
+        void Strike(Character miner)
+        {
+            var hit = new HitData { m_point = rock.WorkPoint(miner.transform.position) };
+            hit.m_damage.m_pickaxe = 20f;
+            hit.SetAttacker(miner);
+            rock.Damage(hit);
+        }
+        actor.transform.position = TestGame.Player.transform.position;
+        Strike(actor.Body);
+        Assert.Equal(27.5f, vein.GetFloat("gold.work"));
+        Strike(TestGame.Player);
+        Assert.Equal(28.5f, vein.GetFloat("gold.work"));
+        Assert.DoesNotContain(UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None), d => d.name.StartsWith("Coins"));
+        game.Run(5f);
+        Strike(TestGame.Player);
+        Assert.Equal(1.5f, vein.GetFloat("gold.work"), 3);
+        Assert.Contains(UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None), d => d.name.StartsWith("Coins") && d.m_itemData.m_stack == 1);
+    }
+
+    // Clicks the one shown button whose caption starts so (captions that carry counts or values).
+    static void ClickStarting(string start)
+    {
+        var button = UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Button>(FindObjectsSortMode.None)
+            .Single(b => b.name.StartsWith(start, StringComparison.Ordinal) && b.gameObject.activeInHierarchy);
+        button.onClick.Invoke();
+    }
+
+    // J25: in conversation the player trades personal goods with a resident: four Coins for two of
+    // her Flint, at their reference prices, reviewed and then confirmed.
+    [Fact]
+    public void ThePlayerTradesPersonalGoodsWithAResidentAtFairReferencePrices()
+    {
+        using var game = new TestGame();
+        FamilyActor actor = Settler(game);
+        Assert.True(actor.PersonalInventory.AddItem(Item("Flint", 5)));
+        Inventory mine = TestGame.Player.GetInventory();
+        Assert.True(mine.AddItem(Item("Coins", 10)));
+
+        Assert.True(TestGame.Use(actor.GetComponent<Container>(), alt: true));
+        TestGame.Click("Talk & trade");
+        TestGame.Click("Trade personal goods");
+        TestGame.Click("You give: choose a stack");
+        ClickStarting(VillageBarter.Label(Item("Coins", 1)) + " |");
+        TestGame.Click("You receive: choose a stack");
+        ClickStarting(VillageBarter.Label(Item("Flint", 1)) + " |");
+        for (int i = 0; i < 3; i++) TestGame.Click("Give one more");
+        ClickStarting("More choices");
+        TestGame.Click("Receive one more");
+        TestGame.Click("Review full exchange");
+        TestGame.Click("Confirm this exchange");
+
+        Assert.Equal(6, VillageRequestRuntime.Count(mine, "Coins"));
+        Assert.Equal(2, VillageRequestRuntime.Count(mine, "Flint"));
+        Assert.Equal(4, actor.PersonalCoins);
+        Assert.Equal(3, VillageRequestRuntime.Count(actor.PersonalInventory, "Flint"));
+        Assert.Equal(1, actor.Person.TradeRevision);
+    }
+
+    // J24: a hungry resident eats from her own possessions, then feeds the home's low fire from the
+    // wood in her pack (at most five at a time).
+    [Fact]
+    public void AHungryResidentEatsHerOwnFoodAndFeedsTheLowHomeFire()
+    {
+        using var game = new TestGame();
+        FamilyActor actor = Settler(game);
+        Fireplace fire = TestGame.Build("fire_pit", new Vector3(4f, 0f, 0f)).GetComponent<Fireplace>();
+        ZDO hearth = fire.GetComponent<ZNetView>().GetZDO();
+        Assert.True(actor.PersonalInventory.AddItem(Item("Raspberry", 3)));
+        Assert.True(actor.Pack.GetInventory().AddItem(Item("Wood", 10)));
+        actor.Person.LastMealDay = -100;
+        float fuel = hearth.GetFloat(ZDOVars.s_fuel);
+
+        game.Run(8f);
+        Assert.InRange(actor.Person.LastMealDay, 0d, TestGame.Plugin.WorldDays);
+        Assert.Equal(2, VillageRequestRuntime.Count(actor.PersonalInventory, "Raspberry"));
+        Assert.Equal(5, VillageRequestRuntime.Count(actor.Pack.GetInventory(), "Wood"));
+        Assert.InRange(hearth.GetFloat(ZDOVars.s_fuel), fuel + 4.9f, fuel + 5f);
+    }
+
+    // J23: a resident on duty takes a funded Stone request from the board, mines the boulder inside
+    // a mining marker with her pickaxe, gathers the stone and delivers it to the board for her pay.
+    [Fact]
+    public void AResidentMinesAMarkedBoulderForABoardRequestAndDeliversTheStone()
+    {
+        using var game = new TestGame();
+        FamilyActor actor = Settler(game);
+        Person wife = actor.Person;
+        wife.Affection = 60; TestGame.Family.Marry(wife);
+        wife.Wear("Weapon", "PickaxeAntler", 1); actor.ApplyGear();
+        TestGame.Build(MiningMarker.Prefab, new Vector3(0f, 0f, 6f));
+        UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("rock4"), new Vector3(0f, 0f, 10f), Quaternion.identity);
+        var board = TestGame.Build(SettlementBoard.Prefab, new Vector3(3f, 0f, 0f)).GetComponent<SettlementBoard>();
+        Assert.True(TestGame.Player.GetInventory().AddItem(Item("Coins", 5)));
+        game.Run(3f);
+        VillageRequest request = VillageRequestRuntime.Post(board, board.GetComponent<Container>(), "Stone", 5, "Coins", 5);
+
+        for (int second = 0; second < 40 && request.Delivered < 5; second++) game.Run(1f);
+        Assert.Equal(wife.Id, request.Worker);
+        Assert.Equal(5, request.Delivered);
+        Assert.Equal(5, VillageRequestRuntime.Count(board.GetComponent<Container>().GetInventory(), "Stone"));
+        Assert.Equal(5, actor.PersonalCoins);
+    }
 }
