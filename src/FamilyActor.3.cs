@@ -568,7 +568,7 @@ namespace ZalvaTor
             if (!Person.Alive) return;
             CaptureState();
             SavePack();
-            if (!Plugin.Family.RecordDeath(Person, ofAge)) return;
+            if (!Plugin.Family.RecordDeath(Person, ofAge, false)) return;
             ExpeditionMemoryRuntime.WitnessDeath(this);
             FamilyAudio.Death(Body);
             DropPack();
