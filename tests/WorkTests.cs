@@ -222,4 +222,30 @@ public class WorkTests
         Assert.Equal(5, VillageRequestRuntime.Count(board.GetComponent<Container>().GetInventory(), "Stone"));
         Assert.Equal(5, actor.PersonalCoins);
     }
+
+    // J8/J20: a spouse who sees a resident die remembers witnessing the loss, not hearing of it.
+    [Fact]
+    public void ASpouseWhoWitnessesADeathRemembersSeeingItNotHearingOfIt()
+    {
+        using var game = new TestGame();
+        FamilyActor deceased = Settler(game);
+        FamilyState family = TestGame.Family;
+        Person widower = family.WelcomeSettler(FamilyNames.Male, TestGame.Plugin.WorldDays + 1);
+        widower.LastMealDay = TestGame.Plugin.WorldDays;
+        var bond = new CompanionBond { A = deceased.Person.Id, B = widower.Id, Proposed = true };
+        family.Bonds.Add(bond);
+        family.ApproveMarriage(bond);
+        TestGame.Plugin.RefreshActors();
+        FamilyActor witness = TestGame.Plugin.Actors[widower.Id];
+        witness.transform.position = deceased.transform.position + new Vector3(0f, 0f, -2f);
+        witness.transform.rotation = Quaternion.identity;
+
+        var hit = new HitData();
+        hit.m_damage.m_damage = 100000f;
+        deceased.Body.Damage(hit);
+        game.Run(0.5f);
+        Assert.False(deceased.Person.Alive);
+        Assert.Equal(1, widower.ExpeditionMemories.Count("WitnessedLoss"));
+        Assert.Equal(0, widower.ExpeditionMemories.Count("HeardLoss"));
+    }
 }
