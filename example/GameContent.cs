@@ -207,7 +207,8 @@ public static class GameContent
         return equipment;
     }
 
-    // The player: a networked humanoid with skills and controls; dead, it leaves a ragdoll and a tombstone.
+    // The player: a networked humanoid on the player layer with skills and controls; dead, it leaves a ragdoll and a
+    // tombstone.
     static GameObject PlayerPrefab(Material material)
     {
         GameObject ragdoll = Prefab("Player_ragdoll");
@@ -225,6 +226,7 @@ public static class GameContent
         ZNetScene.AddPrefab(tombstone);
 
         GameObject go = Prefab("Player");
+        go.layer = LayerMask.NameToLayer("player");
         go.AddComponent<ZNetView>();
         go.AddComponent<Rigidbody>();
         CapsuleCollider body = go.AddComponent<CapsuleCollider>();
