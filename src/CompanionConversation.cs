@@ -421,7 +421,7 @@ namespace ZalvaTor
    if(_topic=="ExpeditionMemories"){choices.Clear();var relationship=ExpeditionTrust.Find(actor.Person,Plugin.Family.ActiveId);words=ExpeditionPersonality.Summary(actor.Person)+"\nTrust: "+(relationship?.Trust??0)+". Honoured outings: "+(relationship?.Honoured??0)+". Broken promises: "+(relationship?.Breaches??0)+".\n"+actor.Person.ExpeditionMemories.Summary()+"\nDynasty reputation: "+Plugin.Family.ExpeditionReputation+".";if(Plugin.Family.ExpeditionStories.Count>0)words+="\n"+Plugin.Family.ExpeditionStories.Last();choices.Add(("Back",()=>Go("Daily")));}
    if(_topic==""){if(actor.Person.Expedition?.State=="Warned")choices.Insert(0,("About your expedition warning",()=>Go("ExpeditionWarning")));}
    if(_topic=="ExpeditionAgreement"){
-    choices.Clear();bool free=HireRules.FamilyMember(Plugin.Family,actor.Person);words=ExpeditionPersonality.Summary(actor.Person)+" "+(free?"I'll come freely if we agree on the danger.":"Price is for one paid day from the treasury, earned on hire.")+" Choose our hardest biome.";
+    choices.Clear();bool free=HireRules.FamilyMember(Plugin.Family,actor.Person);words=(_reply!=""?_reply+"\n\n":"")+ExpeditionPersonality.Summary(actor.Person)+" "+(free?"I'll come freely if we agree on the danger.":"Price is for one paid day from the treasury, earned on hire.")+" Choose our hardest biome.";
     foreach(string biome in ExpeditionRules.Biomes){string choice=biome;
      // A confirmed agreement that has not ended offers only its current danger level. Otherwise
      // every biome is listed with its price.
@@ -429,13 +429,13 @@ namespace ZalvaTor
     }
     choices.Add(("Back",()=>Go("Daily")));
    }
-   if(_topic=="ExpeditionWarning"){choices.Clear();words=ExpeditionRuntime.Status(actor.Person);
+   if(_topic=="ExpeditionWarning"){choices.Clear();words=(_reply!=""?_reply+"\n\n":"")+ExpeditionRuntime.Status(actor.Person);
     // The response choices appear only when the rules allow the player to answer the agreement.
     // "Back" is always available.
     if(agreement!=null&&ExpeditionRules.MayRespond(agreement,NoticeWork.PlayerWorker)){choices.Add(("We'll turn back",()=>{ExpeditionRuntime.Respond(actor.Person,"TurnBack");_reply="We'll turn back. Your agreement stays unchanged.";}));choices.Add(("Discuss a higher danger limit",()=>Go("ExpeditionRenegotiate")));choices.Add(("I respect your refusal. Head home",()=>{ExpeditionRuntime.Respond(actor.Person,"Respect");Close();}));choices.Add(("I insist we continue",()=>{ExpeditionRuntime.Respond(actor.Person,"Insist");Close();}));}
     choices.Add(("Back",()=>Go("Daily")));
    }
-   if(_topic=="ExpeditionRenegotiate"){choices.Clear();words="Choose a new limit. Paid upgrades are a one-time risk premium earned immediately; the existing service duration stays in force.";
+   if(_topic=="ExpeditionRenegotiate"){choices.Clear();words=(_reply!=""?_reply+"\n\n":"")+"Choose a new limit. Paid upgrades are a one-time risk premium earned immediately; the existing service duration stays in force.";
     // Only biomes ranked above the current limit are offered. If a quote throws, its message
     // replaces the page text and no further biomes are listed.
     if(agreement!=null&&ExpeditionRules.MayRespond(agreement,NoticeWork.PlayerWorker))foreach(string biome in ExpeditionRules.Biomes)if(ExpeditionRules.Rank(biome)>ExpeditionRules.Rank(agreement.Danger)){string chosen=biome;try{int price=ExpeditionRuntime.QuoteUpgrade(actor.Person,chosen);choices.Add((chosen+(price==0?" — free":" — pay "+price+" Coins"),()=>{ExpeditionRuntime.Renegotiate(actor.Person,chosen,price);Go("ExpeditionWarning");}));}catch(InvalidOperationException e){words=e.Message;break;}}
