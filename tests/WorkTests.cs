@@ -248,4 +248,156 @@ public class WorkTests
         Assert.Equal(1, widower.ExpeditionMemories.Count("WitnessedLoss"));
         Assert.Equal(0, widower.ExpeditionMemories.Count("HeardLoss"));
     }
+
+    static bool Says(string words) => UnityEngine.Object.FindObjectsByType<TMPro.TextMeshProUGUI>(FindObjectsSortMode.None)
+        .Any(t => t.gameObject.activeInHierarchy && t.text.Contains(words));
+
+    // J20: a companion refuses an agreement beyond her willingness, and one below the biome the
+    // party stands in; she follows on an agreement she can keep.
+    [Fact]
+    public void ACompanionAgreesOnlyToADangerSheIsWillingToFaceFromWhereThePartyStands()
+    {
+        using var game = new TestGame();
+        FamilyActor actor = Settler(game);
+        Person wife = actor.Person;
+        wife.Affection = 60; TestGame.Family.Marry(wife);
+        wife.Courage = 0; wife.Ambition = "Security";
+        WorldGenerator.instance.GroundBiome = (x, z) => x > 30f ? Heightmap.Biome.BlackForest : Heightmap.Biome.Meadows;
+        TestGame.Player.transform.position = new Vector3(60f, 0f, 0f);
+        actor.transform.position = new Vector3(61f, 0f, 0f);
+
+        Assert.True(TestGame.Use(actor.GetComponent<Container>(), alt: true));
+        TestGame.Click("Travel & equipment");
+        TestGame.Click("Would you come with me?");
+        TestGame.Click("Up to Swamp — free");
+        Assert.True(Says("I value security over a dangerous expedition. Agree to BlackForest or safer"));
+        TestGame.Click("Up to Meadows — free");
+        Assert.True(Says("Return to the agreed biome before starting this outing"));
+        Assert.Equal("Home", wife.Order);
+        Assert.Null(wife.Expedition);
+        TestGame.Click("Up to BlackForest — free");
+        Assert.Equal("Follow", wife.Order);
+        Assert.Equal(("BlackForest", true), (wife.Expedition.Danger, wife.Expedition.Confirmed));
+    }
+
+    // J23: what a resident picks up of a loose stack: haul batches of fifty resources (not for
+    // stonecutters), the weight she can still carry, all the loot she can carry, and at home no more
+    // than her household storage can take.
+    [Fact]
+    public void ResidentsPickUpOnlyWhatTheirBatchWeightAndStorageAllow()
+    {
+        using var game = new TestGame();
+        FamilyActor actor = Settler(game);
+        Person p = actor.Person;
+        Assert.True(actor.Pack.GetInventory().AddItem(Item("Wood", 20)));
+        p.Order = "Stay";
+        Assert.Equal(30, FamilyWork.CollectAmount(actor, Item("Wood", 45)));
+        p.WorkPriority = "Stonecutter";
+        Assert.Equal(45, FamilyWork.CollectAmount(actor, Item("Stone", 45)));
+        Assert.Equal(55, FamilyWork.CollectAmount(actor, Item("Stone", 80)));
+        p.WorkPriority = "General"; p.Order = "Home";
+        Assert.Equal(0, FamilyWork.CollectAmount(actor, Item("Wood", 45)));
+        Assert.Equal(10, FamilyWork.CollectAmount(actor, Item("LeatherScraps", 10)));
+    }
+
+    // J22/J23: a stonecutter's boulder must lie within twenty metres of an active boulder marker;
+    // pausing it, or an ore chest marker instead, leaves the boulder alone, as does a missing pickaxe.
+    [Fact]
+    public void OnlyAnActiveBoulderMarkerOpensItsBouldersToMining()
+    {
+        using var game = new TestGame();
+        FamilyActor actor = Settler(game);
+        Person p = actor.Person;
+        p.Order = "Stay";
+        MiningMarker marker = TestGame.Build(MiningMarker.Prefab, new Vector3(0f, 0f, 6f)).GetComponent<MiningMarker>();
+        TestGame.Build(MiningMarker.OrePrefab, new Vector3(2f, 0f, 6f));
+        GameObject near = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("rock4"), new Vector3(0f, 0f, 12f), Quaternion.identity);
+        UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("rock4"), new Vector3(0f, 0f, 32f), Quaternion.identity);
+        game.Run(3.1f);
+        p.Order = "Stay";
+        Assert.Null(FamilyMining.Target(actor));
+        Assert.Equal("Stonecutter needs an equipped pickaxe", actor.WorkStatus);
+        p.Wear("Weapon", "PickaxeAntler", 1); actor.ApplyGear();
+        Collider target = FamilyMining.Target(actor);
+        Assert.NotNull(target);
+        Assert.True(target.transform.IsChildOf(near.transform));
+        Assert.True(TestGame.Use(marker));
+        Assert.Null(FamilyMining.Target(actor));
+    }
+
+    // J25: a resident sells only what she can spare (two meals and her last axe stay), an unfair or
+    // oversized offer is refused with its reason, and a quote goes stale once an inventory changes.
+    [Fact]
+    public void BarterRefusesReservedGoodsUnfairOffersAndStaleQuotes()
+    {
+        using var game = new TestGame();
+        FamilyActor actor = Settler(game);
+        Inventory personal = actor.PersonalInventory, mine = TestGame.Player.GetInventory();
+        Assert.True(personal.AddItem(Item("Raspberry", 3)));
+        Assert.True(personal.AddItem(Item("AxeStone", 1)));
+        Assert.True(mine.AddItem(Item("Wood", 10)));
+        ItemDrop.ItemData berries = personal.GetAllItems().Single(i => i.m_dropPrefab.name == "Raspberry");
+        ItemDrop.ItemData axe = personal.GetAllItems().Single(i => i.m_dropPrefab.name == "AxeStone");
+        ItemDrop.ItemData wood = mine.GetAllItems().Single();
+        Assert.Equal(1, VillageBarter.Sellable(actor, berries));
+        Assert.Equal(0, VillageBarter.Sellable(actor, axe));
+        Assert.True(actor.Pack.GetInventory().AddItem(Item("AxeStone", 1)));
+        Assert.Equal(1, VillageBarter.Sellable(actor, axe));
+
+        var unfair = Assert.Throws<InvalidOperationException>(() => VillageBarter.Quote(actor, wood, 1, berries, 1));
+        Assert.Equal("Offer at least 2 in reference value. Your offer is worth 1.", unfair.Message);
+        Assert.Throws<InvalidOperationException>(() => VillageBarter.Quote(actor, wood, 10, berries, 2));
+        BarterQuote quote = VillageBarter.Quote(actor, wood, 2, berries, 1);
+        Assert.True(mine.AddItem(Item("Stone", 1)));
+        Assert.Throws<InvalidOperationException>(() => VillageBarter.Confirm(actor, quote));
+        Assert.Equal(3, VillageRequestRuntime.Count(personal, "Raspberry"));
+        Assert.Equal(10, VillageRequestRuntime.Count(mine, "Wood"));
+        VillageBarter.Confirm(actor, VillageBarter.Quote(actor, wood, 2, berries, 1));
+        Assert.Equal((2, 8, 1), (VillageRequestRuntime.Count(personal, "Raspberry"), VillageRequestRuntime.Count(mine, "Wood"), VillageRequestRuntime.Count(mine, "Raspberry")));
+    }
+
+    // J25: a hungry resident buys a meal from a neighbour at its reference price only with coins in
+    // one stack, never while carrying food, and never the seller's last two meals.
+    [Fact]
+    public void AHungryResidentBuysAMealFromANeighbourButNotTheirLastTwo()
+    {
+        using var game = new TestGame();
+        FamilyActor seller = Settler(game);
+        Person buyerPerson = TestGame.Family.WelcomeSettler(FamilyNames.Male, TestGame.Plugin.WorldDays + 1);
+        TestGame.Plugin.RefreshActors();
+        FamilyActor buyer = TestGame.Plugin.Actors[buyerPerson.Id];
+        buyer.transform.position = seller.transform.position + new Vector3(1.5f, 0f, 0f);
+        buyerPerson.LastMealDay = -100;
+        Assert.True(seller.PersonalInventory.AddItem(Item("Raspberry", 3)));
+        Assert.True(buyer.PersonalInventory.AddItem(Item("Coins", 1)));
+
+        Assert.False(VillageBarter.BuyMeal(buyer, seller));
+        Assert.True(buyer.PersonalInventory.AddItem(Item("Coins", 3)));
+        Assert.True(VillageBarter.BuyMeal(buyer, seller));
+        Assert.Equal((2, 2, 1), (buyer.PersonalCoins, seller.PersonalCoins, VillageRequestRuntime.Count(buyer.PersonalInventory, "Raspberry")));
+        Assert.False(VillageBarter.BuyMeal(buyer, seller));
+        Assert.True(buyer.EatPersonalMeal());
+        buyerPerson.LastMealDay = -100;
+        Assert.False(VillageBarter.BuyMeal(buyer, seller));
+        Assert.Equal((2, 2), (buyer.PersonalCoins, VillageRequestRuntime.Count(seller.PersonalInventory, "Raspberry")));
+    }
+
+    // J23/J24: a seed farm keeps its planting stock of its crop out of meals and trade; other crops
+    // stay spare in full.
+    [Fact]
+    public void ASeedFarmKeepsItsPlantingStockOutOfMeals()
+    {
+        using var game = new TestGame();
+        FamilyActor actor = Settler(game);
+        Inventory pack = actor.Pack.GetInventory();
+        Assert.True(pack.AddItem(Item("Carrot", 10)));
+        ItemDrop.ItemData carrots = pack.GetAllItems().Single();
+        Assert.Equal(10, FamilyFarming.EdibleSurplus(actor.Person, pack, carrots));
+        FarmMarker farm = TestGame.Build(FarmMarker.SeedPrefab, new Vector3(0f, 0f, 4f)).GetComponent<FarmMarker>();
+        game.Run(3.1f);
+        Assert.Equal(8, farm.Capacity);
+        Assert.Equal(2, FamilyFarming.EdibleSurplus(actor.Person, pack, carrots));
+        Assert.True(TestGame.Use(farm, alt: true));
+        Assert.Equal(10, FamilyFarming.EdibleSurplus(actor.Person, pack, carrots));
+    }
 }
