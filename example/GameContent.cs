@@ -247,8 +247,8 @@ public static class GameContent
         return go;
     }
 
-    // The main scene, as the start menu loads it: the world's session, network and databases, the interface
-    // and the camera. Inactive: FejdStartup.LoadMainScene makes it live.
+    // The main scene, as the start menu loads it: the world's session, network, databases and navigation, the
+    // interface and the camera. Inactive: FejdStartup.LoadMainScene makes it live.
     static GameObject MainScene(GameObject player, GameObject terrain)
     {
         var main = new GameObject("main");
@@ -262,6 +262,7 @@ public static class GameContent
         world.AddComponent<ZoneSystem>().m_terrainCompilerPrefab = terrain;
         world.AddComponent<EnvMan>();
         world.AddComponent<ClutterSystem>();
+        world.AddComponent<Pathfinding>();
         GameObject gui = Child(main, "GUI", typeof(RectTransform));
         gui.AddComponent<Canvas>();
         gui.AddComponent<CanvasScaler>();
