@@ -10,11 +10,9 @@ public class WorkTests
     readonly ITestOutputHelper _out;
     public WorkTests(ITestOutputHelper o) { _out = o; }
 
-    // The game's main scene holds the navigation service and it is daytime; the family is founded
-    // and one settler, fed, has arrived and stands beside the player.
+    // It is daytime; the family is founded and one settler, fed, has arrived beside the player.
     static FamilyActor Settler(TestGame game)
     {
-        new GameObject("_Pathfinding").AddComponent<Pathfinding>();
         EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = 0.5f;
         TestGame.Plugin.StartFamily();
         Person settler = TestGame.Family.WelcomeSettler(FamilyNames.Female, TestGame.Plugin.WorldDays);
