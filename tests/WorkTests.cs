@@ -2,14 +2,13 @@ using System;
 using System.Linq;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 using ZalvaTor;
 
+// Expeditions, the gold vein, work markers, daily work, meals and fires, and barter (J20-J25), run
+// through the game as it is joined: the conversation, the markers' use, the board and the residents'
+// own frames. The job tests come first, then the tests of the rules they rest on.
 public class WorkTests
 {
-    readonly ITestOutputHelper _out;
-    public WorkTests(ITestOutputHelper o) { _out = o; }
-
     // It is daytime; the family is founded and one settler, fed, has arrived beside the player.
     static FamilyActor Settler(TestGame game)
     {
@@ -22,6 +21,37 @@ public class WorkTests
         return TestGame.Plugin.Actors[settler.Id];
     }
 
+    // A settler married to the player: a member of the player's household, who follows freely and
+    // needs no home of her own.
+    static FamilyActor Wife(TestGame game)
+    {
+        FamilyActor actor = Settler(game);
+        actor.Person.Affection = 60;
+        TestGame.Family.Marry(actor.Person);
+        return actor;
+    }
+
+    // A stack of a registered item, as the game makes one from its prefab.
+    static ItemDrop.ItemData Item(string prefab, int stack)
+    {
+        GameObject source = ObjectDB.instance.GetItemPrefab(prefab);
+        ItemDrop.ItemData item = source.GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_stack = stack; item.m_dropPrefab = source;
+        return item;
+    }
+
+    // Clicks the one shown button whose caption starts so (captions that carry counts or values).
+    static void ClickStarting(string start)
+    {
+        var button = UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Button>(FindObjectsSortMode.None)
+            .Single(b => b.name.StartsWith(start, StringComparison.Ordinal) && b.gameObject.activeInHierarchy);
+        button.onClick.Invoke();
+    }
+
+    // The open conversation shows these words.
+    static bool Says(string words) => UnityEngine.Object.FindObjectsByType<TMPro.TextMeshProUGUI>(FindObjectsSortMode.None)
+        .Any(t => t.gameObject.activeInHierarchy && t.text.Contains(words));
+
     // J20: a companion agrees to follow up to Meadows; when the player leads on into the Black Forest
     // she warns, and insisting breaks the agreement: trust and the dynasty's reputation fall and she
     // heads home.
@@ -29,10 +59,9 @@ public class WorkTests
     public void InsistingBeyondTheAgreedBiomeBreaksTheExpeditionAndSendsTheCompanionHome()
     {
         using var game = new TestGame();
-        FamilyActor actor = Settler(game);
+        FamilyActor actor = Wife(game);
         Person wife = actor.Person;
         FamilyState family = TestGame.Family;
-        wife.Affection = 60; family.Marry(wife);
         WorldGenerator.instance.GroundBiome = (x, z) => x > 30f ? Heightmap.Biome.BlackForest : Heightmap.Biome.Meadows;
 
         Assert.True(TestGame.Use(actor.GetComponent<Container>(), alt: true));
@@ -57,12 +86,32 @@ public class WorkTests
         Assert.Equal(-2, family.ExpeditionReputation);
     }
 
-    static ItemDrop.ItemData Item(string prefab, int stack)
+    // J21: the golden boulder is on the hammer's build list; built, a resident on duty with a pickaxe
+    // takes a Coins request from the board, mines the vein until it yields a Coin and delivers it.
+    [Fact]
+    public void AResidentMinesTheGoldenBoulderForACoinsRequestAndDeliversTheCoin()
     {
-        GameObject source = ObjectDB.instance.GetItemPrefab(prefab);
-        ItemDrop.ItemData item = source.GetComponent<ItemDrop>().m_itemData.Clone();
-        item.m_stack = stack; item.m_dropPrefab = source;
-        return item;
+        using var game = new TestGame();
+        FamilyActor actor = Wife(game);
+        Person wife = actor.Person;
+        wife.Wear("Weapon", "PickaxeAntler", 1); actor.ApplyGear();
+        PieceTable hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
+        Assert.Contains(hammer.m_pieces, p => p.name == GoldRock.PrefabName);
+        TestGame.Plugin.Config.Bind("Economy", "GoldRockSecondsPerCoin", 180f).Value = 30f;
+        GoldRock rock = TestGame.Build(GoldRock.PrefabName, new Vector3(0f, 0f, 8f)).GetComponent<GoldRock>();
+        var board = TestGame.Build(SettlementBoard.Prefab, new Vector3(3f, 0f, 0f)).GetComponent<SettlementBoard>();
+        Assert.True(TestGame.Player.GetInventory().AddItem(Item("Coins", 2)));
+        game.Run(3f);
+        ZDO vein = rock.GetComponent<ZNetView>().GetZDO();
+        vein.Set("gold.work", 25f);
+        VillageRequest request = VillageRequestRuntime.Post(board, board.GetComponent<Container>(), "Coins", 1, "Coins", 2);
+
+        for (int second = 0; second < 30 && request.State != "Completed"; second++) game.Run(1f);
+        Assert.Equal(wife.Id, request.Worker);
+        Assert.Equal("Completed", request.State);
+        Assert.InRange(vein.GetFloat("gold.work"), 0f, 3f);
+        Assert.Equal(1, VillageRequestRuntime.Count(board.GetComponent<Container>().GetInventory(), "Coins"));
+        Assert.Equal(2, actor.PersonalCoins);
     }
 
     // J22: the player places the work markers; E pauses an area (or opens the ore chest) and Shift+E
@@ -102,47 +151,48 @@ public class WorkTests
         Assert.All(SceneIndex.Get<MiningMarker>(), m => Assert.False(m.Active));
     }
 
-    // J21: the golden boulder is on the hammer's build list; built, each pickaxe blow adds work time
-    // (one second for the first, at most three later), and each full measure of work seconds yields
-    // one Coin, the rest carried over. A resident's blows count only for an accepted Coins request.
+    // J23: a resident on duty takes a funded Stone request from the board, mines the boulder inside
+    // a mining marker with her pickaxe, gathers the stone and delivers it to the board for her pay.
     [Fact]
-    public void TheGoldenBoulderTurnsSustainedPickaxeWorkIntoCoins()
+    public void AResidentMinesAMarkedBoulderForABoardRequestAndDeliversTheStone()
+    {
+        using var game = new TestGame();
+        FamilyActor actor = Wife(game);
+        Person wife = actor.Person;
+        wife.Wear("Weapon", "PickaxeAntler", 1); actor.ApplyGear();
+        TestGame.Build(MiningMarker.Prefab, new Vector3(0f, 0f, 6f));
+        UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("rock4"), new Vector3(0f, 0f, 10f), Quaternion.identity);
+        var board = TestGame.Build(SettlementBoard.Prefab, new Vector3(3f, 0f, 0f)).GetComponent<SettlementBoard>();
+        Assert.True(TestGame.Player.GetInventory().AddItem(Item("Coins", 5)));
+        game.Run(3f);
+        VillageRequest request = VillageRequestRuntime.Post(board, board.GetComponent<Container>(), "Stone", 5, "Coins", 5);
+
+        for (int second = 0; second < 40 && request.Delivered < 5; second++) game.Run(1f);
+        Assert.Equal(wife.Id, request.Worker);
+        Assert.Equal(5, request.Delivered);
+        Assert.Equal(5, VillageRequestRuntime.Count(board.GetComponent<Container>().GetInventory(), "Stone"));
+        Assert.Equal(5, actor.PersonalCoins);
+    }
+
+    // J24: a hungry resident eats from her own possessions, then feeds the home's low fire from the
+    // wood in her pack (at most five at a time).
+    [Fact]
+    public void AHungryResidentEatsHerOwnFoodAndFeedsTheLowHomeFire()
     {
         using var game = new TestGame();
         FamilyActor actor = Settler(game);
-        PieceTable hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
-        Assert.Contains(hammer.m_pieces, p => p.name == GoldRock.PrefabName);
-        TestGame.Plugin.Config.Bind("Economy", "GoldRockSecondsPerCoin", 180f).Value = 30f;
-        GoldRock rock = TestGame.Build(GoldRock.PrefabName, new Vector3(3f, 0f, 0f)).GetComponent<GoldRock>();
-        game.Run(0.2f);
-        ZDO vein = rock.GetComponent<ZNetView>().GetZDO();
-        vein.Set("gold.work", 27.5f);
+        Fireplace fire = TestGame.Build("fire_pit", new Vector3(4f, 0f, 0f)).GetComponent<Fireplace>();
+        ZDO hearth = fire.GetComponent<ZNetView>().GetZDO();
+        Assert.True(actor.PersonalInventory.AddItem(Item("Raspberry", 3)));
+        Assert.True(actor.Pack.GetInventory().AddItem(Item("Wood", 10)));
+        actor.Person.LastMealDay = -100;
+        float fuel = hearth.GetFloat(ZDOVars.s_fuel);
 
-        void Strike(Character miner)
-        {
-            var hit = new HitData { m_point = rock.WorkPoint(miner.transform.position) };
-            hit.m_damage.m_pickaxe = 20f;
-            hit.SetAttacker(miner);
-            rock.Damage(hit);
-        }
-        actor.transform.position = TestGame.Player.transform.position;
-        Strike(actor.Body);
-        Assert.Equal(27.5f, vein.GetFloat("gold.work"));
-        Strike(TestGame.Player);
-        Assert.Equal(28.5f, vein.GetFloat("gold.work"));
-        Assert.DoesNotContain(UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None), d => d.name.StartsWith("Coins"));
-        game.Run(5f);
-        Strike(TestGame.Player);
-        Assert.Equal(1.5f, vein.GetFloat("gold.work"), 3);
-        Assert.Contains(UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None), d => d.name.StartsWith("Coins") && d.m_itemData.m_stack == 1);
-    }
-
-    // Clicks the one shown button whose caption starts so (captions that carry counts or values).
-    static void ClickStarting(string start)
-    {
-        var button = UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Button>(FindObjectsSortMode.None)
-            .Single(b => b.name.StartsWith(start, StringComparison.Ordinal) && b.gameObject.activeInHierarchy);
-        button.onClick.Invoke();
+        game.Run(8f);
+        Assert.InRange(actor.Person.LastMealDay, 0d, TestGame.Plugin.WorldDays);
+        Assert.Equal(2, VillageRequestRuntime.Count(actor.PersonalInventory, "Raspberry"));
+        Assert.Equal(5, VillageRequestRuntime.Count(actor.Pack.GetInventory(), "Wood"));
+        Assert.InRange(hearth.GetFloat(ZDOVars.s_fuel), fuel + 4.9f, fuel + 5f);
     }
 
     // J25: in conversation the player trades personal goods with a resident: four Coins for two of
@@ -176,49 +226,31 @@ public class WorkTests
         Assert.Equal(1, actor.Person.TradeRevision);
     }
 
-    // J24: a hungry resident eats from her own possessions, then feeds the home's low fire from the
-    // wood in her pack (at most five at a time).
+    // J20: a companion refuses an agreement beyond her willingness, and one below the biome the
+    // party stands in; she follows on an agreement she can keep.
     [Fact]
-    public void AHungryResidentEatsHerOwnFoodAndFeedsTheLowHomeFire()
+    public void ACompanionAgreesOnlyToADangerSheIsWillingToFaceFromWhereThePartyStands()
     {
         using var game = new TestGame();
-        FamilyActor actor = Settler(game);
-        Fireplace fire = TestGame.Build("fire_pit", new Vector3(4f, 0f, 0f)).GetComponent<Fireplace>();
-        ZDO hearth = fire.GetComponent<ZNetView>().GetZDO();
-        Assert.True(actor.PersonalInventory.AddItem(Item("Raspberry", 3)));
-        Assert.True(actor.Pack.GetInventory().AddItem(Item("Wood", 10)));
-        actor.Person.LastMealDay = -100;
-        float fuel = hearth.GetFloat(ZDOVars.s_fuel);
-
-        game.Run(8f);
-        Assert.InRange(actor.Person.LastMealDay, 0d, TestGame.Plugin.WorldDays);
-        Assert.Equal(2, VillageRequestRuntime.Count(actor.PersonalInventory, "Raspberry"));
-        Assert.Equal(5, VillageRequestRuntime.Count(actor.Pack.GetInventory(), "Wood"));
-        Assert.InRange(hearth.GetFloat(ZDOVars.s_fuel), fuel + 4.9f, fuel + 5f);
-    }
-
-    // J23: a resident on duty takes a funded Stone request from the board, mines the boulder inside
-    // a mining marker with her pickaxe, gathers the stone and delivers it to the board for her pay.
-    [Fact]
-    public void AResidentMinesAMarkedBoulderForABoardRequestAndDeliversTheStone()
-    {
-        using var game = new TestGame();
-        FamilyActor actor = Settler(game);
+        FamilyActor actor = Wife(game);
         Person wife = actor.Person;
-        wife.Affection = 60; TestGame.Family.Marry(wife);
-        wife.Wear("Weapon", "PickaxeAntler", 1); actor.ApplyGear();
-        TestGame.Build(MiningMarker.Prefab, new Vector3(0f, 0f, 6f));
-        UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("rock4"), new Vector3(0f, 0f, 10f), Quaternion.identity);
-        var board = TestGame.Build(SettlementBoard.Prefab, new Vector3(3f, 0f, 0f)).GetComponent<SettlementBoard>();
-        Assert.True(TestGame.Player.GetInventory().AddItem(Item("Coins", 5)));
-        game.Run(3f);
-        VillageRequest request = VillageRequestRuntime.Post(board, board.GetComponent<Container>(), "Stone", 5, "Coins", 5);
+        wife.Courage = 0; wife.Ambition = "Security";
+        WorldGenerator.instance.GroundBiome = (x, z) => x > 30f ? Heightmap.Biome.BlackForest : Heightmap.Biome.Meadows;
+        TestGame.Player.transform.position = new Vector3(60f, 0f, 0f);
+        actor.transform.position = new Vector3(61f, 0f, 0f);
 
-        for (int second = 0; second < 40 && request.Delivered < 5; second++) game.Run(1f);
-        Assert.Equal(wife.Id, request.Worker);
-        Assert.Equal(5, request.Delivered);
-        Assert.Equal(5, VillageRequestRuntime.Count(board.GetComponent<Container>().GetInventory(), "Stone"));
-        Assert.Equal(5, actor.PersonalCoins);
+        Assert.True(TestGame.Use(actor.GetComponent<Container>(), alt: true));
+        TestGame.Click("Travel & equipment");
+        TestGame.Click("Would you come with me?");
+        TestGame.Click("Up to Swamp — free");
+        Assert.True(Says("I value security over a dangerous expedition. Agree to BlackForest or safer"));
+        TestGame.Click("Up to Meadows — free");
+        Assert.True(Says("Return to the agreed biome before starting this outing"));
+        Assert.Equal("Home", wife.Order);
+        Assert.Null(wife.Expedition);
+        TestGame.Click("Up to BlackForest — free");
+        Assert.Equal("Follow", wife.Order);
+        Assert.Equal(("BlackForest", true), (wife.Expedition.Danger, wife.Expedition.Confirmed));
     }
 
     // J8/J20: a spouse who sees a resident die remembers witnessing the loss, not hearing of it.
@@ -247,55 +279,37 @@ public class WorkTests
         Assert.Equal(0, widower.ExpeditionMemories.Count("HeardLoss"));
     }
 
-    static bool Says(string words) => UnityEngine.Object.FindObjectsByType<TMPro.TextMeshProUGUI>(FindObjectsSortMode.None)
-        .Any(t => t.gameObject.activeInHierarchy && t.text.Contains(words));
-
-    // J20: a companion refuses an agreement beyond her willingness, and one below the biome the
-    // party stands in; she follows on an agreement she can keep.
+    // J21: the first blow counts one second of work, later ones at most three; a full measure of work
+    // seconds yields one Coin and the rest carries over. A resident's blows count only for her
+    // accepted Coins request.
     [Fact]
-    public void ACompanionAgreesOnlyToADangerSheIsWillingToFaceFromWhereThePartyStands()
+    public void TheGoldenBoulderCreditsAtMostThreeSecondsABlowAndCarriesOverTheRest()
     {
         using var game = new TestGame();
         FamilyActor actor = Settler(game);
-        Person wife = actor.Person;
-        wife.Affection = 60; TestGame.Family.Marry(wife);
-        wife.Courage = 0; wife.Ambition = "Security";
-        WorldGenerator.instance.GroundBiome = (x, z) => x > 30f ? Heightmap.Biome.BlackForest : Heightmap.Biome.Meadows;
-        TestGame.Player.transform.position = new Vector3(60f, 0f, 0f);
-        actor.transform.position = new Vector3(61f, 0f, 0f);
+        TestGame.Plugin.Config.Bind("Economy", "GoldRockSecondsPerCoin", 180f).Value = 30f;
+        GoldRock rock = TestGame.Build(GoldRock.PrefabName, new Vector3(3f, 0f, 0f)).GetComponent<GoldRock>();
+        game.Run(0.2f);
+        ZDO vein = rock.GetComponent<ZNetView>().GetZDO();
+        vein.Set("gold.work", 27.5f);
 
-        Assert.True(TestGame.Use(actor.GetComponent<Container>(), alt: true));
-        TestGame.Click("Travel & equipment");
-        TestGame.Click("Would you come with me?");
-        TestGame.Click("Up to Swamp — free");
-        Assert.True(Says("I value security over a dangerous expedition. Agree to BlackForest or safer"));
-        TestGame.Click("Up to Meadows — free");
-        Assert.True(Says("Return to the agreed biome before starting this outing"));
-        Assert.Equal("Home", wife.Order);
-        Assert.Null(wife.Expedition);
-        TestGame.Click("Up to BlackForest — free");
-        Assert.Equal("Follow", wife.Order);
-        Assert.Equal(("BlackForest", true), (wife.Expedition.Danger, wife.Expedition.Confirmed));
-    }
-
-    // J23: what a resident picks up of a loose stack: haul batches of fifty resources (not for
-    // stonecutters), the weight she can still carry, all the loot she can carry, and at home no more
-    // than her household storage can take.
-    [Fact]
-    public void ResidentsPickUpOnlyWhatTheirBatchWeightAndStorageAllow()
-    {
-        using var game = new TestGame();
-        FamilyActor actor = Settler(game);
-        Person p = actor.Person;
-        Assert.True(actor.Pack.GetInventory().AddItem(Item("Wood", 20)));
-        p.Order = "Stay";
-        Assert.Equal(30, FamilyWork.CollectAmount(actor, Item("Wood", 45)));
-        p.WorkPriority = "Stonecutter";
-        Assert.Equal(45, FamilyWork.CollectAmount(actor, Item("Stone", 45)));
-        Assert.Equal(55, FamilyWork.CollectAmount(actor, Item("Stone", 80)));
-        p.WorkPriority = "General"; p.Order = "Home";
-        Assert.Equal(0, FamilyWork.CollectAmount(actor, Item("Wood", 45)));
-        Assert.Equal(10, FamilyWork.CollectAmount(actor, Item("LeatherScraps", 10)));
+        void Strike(Character miner)
+        {
+            var hit = new HitData { m_point = rock.WorkPoint(miner.transform.position) };
+            hit.m_damage.m_pickaxe = 20f;
+            hit.SetAttacker(miner);
+            rock.Damage(hit);
+        }
+        actor.transform.position = TestGame.Player.transform.position;
+        Strike(actor.Body);
+        Assert.Equal(27.5f, vein.GetFloat("gold.work"));
+        Strike(TestGame.Player);
+        Assert.Equal(28.5f, vein.GetFloat("gold.work"));
+        Assert.DoesNotContain(UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None), d => d.name.StartsWith("Coins"));
+        game.Run(5f);
+        Strike(TestGame.Player);
+        Assert.Equal(1.5f, vein.GetFloat("gold.work"), 3);
+        Assert.Contains(UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None), d => d.name.StartsWith("Coins") && d.m_itemData.m_stack == 1);
     }
 
     // J22/J23: a stonecutter's boulder must lie within twenty metres of an active boulder marker;
@@ -321,6 +335,62 @@ public class WorkTests
         Assert.True(target.transform.IsChildOf(near.transform));
         Assert.True(TestGame.Use(marker));
         Assert.Null(FamilyMining.Target(actor));
+    }
+
+    // J23: what a resident picks up of a loose stack: haul batches of fifty resources (not for
+    // stonecutters), the weight she can still carry, all the loot she can carry, and at home no more
+    // than her household storage can take.
+    [Fact]
+    public void ResidentsPickUpOnlyWhatTheirBatchWeightAndStorageAllow()
+    {
+        using var game = new TestGame();
+        FamilyActor actor = Settler(game);
+        Person p = actor.Person;
+        Assert.True(actor.Pack.GetInventory().AddItem(Item("Wood", 20)));
+        p.Order = "Stay";
+        Assert.Equal(30, FamilyWork.CollectAmount(actor, Item("Wood", 45)));
+        p.WorkPriority = "Stonecutter";
+        Assert.Equal(45, FamilyWork.CollectAmount(actor, Item("Stone", 45)));
+        Assert.Equal(55, FamilyWork.CollectAmount(actor, Item("Stone", 80)));
+        p.WorkPriority = "General"; p.Order = "Home";
+        Assert.Equal(0, FamilyWork.CollectAmount(actor, Item("Wood", 45)));
+        Assert.Equal(10, FamilyWork.CollectAmount(actor, Item("LeatherScraps", 10)));
+    }
+
+    // J23/J24: a seed farm keeps its planting stock of its crop out of meals and trade; other crops
+    // stay spare in full.
+    [Fact]
+    public void ASeedFarmKeepsItsPlantingStockOutOfMeals()
+    {
+        using var game = new TestGame();
+        FamilyActor actor = Settler(game);
+        Inventory pack = actor.Pack.GetInventory();
+        Assert.True(pack.AddItem(Item("Carrot", 10)));
+        ItemDrop.ItemData carrots = pack.GetAllItems().Single();
+        Assert.Equal(10, FamilyFarming.EdibleSurplus(actor.Person, pack, carrots));
+        FarmMarker farm = TestGame.Build(FarmMarker.SeedPrefab, new Vector3(0f, 0f, 4f)).GetComponent<FarmMarker>();
+        game.Run(3.1f);
+        Assert.Equal(8, farm.Capacity);
+        Assert.Equal(2, FamilyFarming.EdibleSurplus(actor.Person, pack, carrots));
+        Assert.True(TestGame.Use(farm, alt: true));
+        Assert.Equal(10, FamilyFarming.EdibleSurplus(actor.Person, pack, carrots));
+    }
+
+    // J24: a hungry resident with no food of her own and no pantry walks to loose berries nearby,
+    // picks up one and eats it.
+    [Fact]
+    public void AHungryResidentWithoutFoodGathersAndEatsLooseBerries()
+    {
+        using var game = new TestGame();
+        FamilyActor actor = Settler(game);
+        GameObject berries = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Raspberry"), actor.transform.position + new Vector3(5f, 0f, 0f), Quaternion.identity);
+        ItemDrop drop = berries.GetComponent<ItemDrop>();
+        drop.m_itemData.m_stack = 3;
+        actor.Person.LastMealDay = -100;
+        game.Run(3.1f);
+        for (int second = 0; second < 10 && actor.Person.LastMealDay < 0; second++) game.Run(1f);
+        Assert.InRange(actor.Person.LastMealDay, 0d, TestGame.Plugin.WorldDays);
+        Assert.Equal(2, drop.m_itemData.m_stack);
     }
 
     // J25: a resident sells only what she can spare (two meals and her last axe stay), an unfair or
@@ -378,24 +448,5 @@ public class WorkTests
         buyerPerson.LastMealDay = -100;
         Assert.False(VillageBarter.BuyMeal(buyer, seller));
         Assert.Equal((2, 2), (buyer.PersonalCoins, VillageRequestRuntime.Count(seller.PersonalInventory, "Raspberry")));
-    }
-
-    // J23/J24: a seed farm keeps its planting stock of its crop out of meals and trade; other crops
-    // stay spare in full.
-    [Fact]
-    public void ASeedFarmKeepsItsPlantingStockOutOfMeals()
-    {
-        using var game = new TestGame();
-        FamilyActor actor = Settler(game);
-        Inventory pack = actor.Pack.GetInventory();
-        Assert.True(pack.AddItem(Item("Carrot", 10)));
-        ItemDrop.ItemData carrots = pack.GetAllItems().Single();
-        Assert.Equal(10, FamilyFarming.EdibleSurplus(actor.Person, pack, carrots));
-        FarmMarker farm = TestGame.Build(FarmMarker.SeedPrefab, new Vector3(0f, 0f, 4f)).GetComponent<FarmMarker>();
-        game.Run(3.1f);
-        Assert.Equal(8, farm.Capacity);
-        Assert.Equal(2, FamilyFarming.EdibleSurplus(actor.Person, pack, carrots));
-        Assert.True(TestGame.Use(farm, alt: true));
-        Assert.Equal(10, FamilyFarming.EdibleSurplus(actor.Person, pack, carrots));
     }
 }
