@@ -148,7 +148,9 @@ public class WorkTests
         Assert.False(SceneIndex.Get<LoggingMarker>().Single().Active);
         Assert.True(SceneIndex.Get<LoggingMarker>().Single().AllowPlanted);
         Assert.Equal("Turnip", SceneIndex.Get<FarmMarker>().Single().Crop);
-        Assert.All(SceneIndex.Get<MiningMarker>(), m => Assert.False(m.Active));
+        MiningMarker[] reloaded = SceneIndex.Get<MiningMarker>();
+        Assert.Equal(2, reloaded.Length);
+        Assert.All(reloaded, m => Assert.False(m.Active));
     }
 
     // J23: a resident on duty takes a funded Stone request from the board, mines the boulder inside
