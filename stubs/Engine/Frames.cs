@@ -59,13 +59,14 @@ namespace UnityEngine
         }
         internal static double Now => inFixedStep ? fixedTime : time;
 
-        // Destroys every live object and starts the clocks, the inputs and the random numbers afresh.
+        // Destroys every live object and starts the inputs and the random numbers afresh. The clocks and the
+        // frame count run on, as the engine's do for the whole process: its statics outlive any one session.
         public static void Reset()
         {
             ObjectRegistry.DestroyAll();
             Scheduler.Clear();
-            time = unscaledTime = fixedTime = 0; deltaTime = unscaledDeltaTime = 0f;
-            timeScale = 1f; fixedDeltaTime = 0.02f; frameCount = 0;
+            deltaTime = unscaledDeltaTime = 0f;
+            timeScale = 1f; fixedDeltaTime = 0.02f;
             QuitRequested = false; quitSent = false;
             ResetInput();
             Random.Seed(0);
