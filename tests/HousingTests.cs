@@ -206,8 +206,9 @@ public class HousingTests
         Assert.True(Shown("Bed 1: claimed by a player."));
     }
 
-    // J27: on the Construction page the player designates a chest as a cottage plot, rotates it (which shows
-    // its preview) and approves it for a settler waiting for a home, whose home project it becomes.
+    // J27: on the Construction page the player designates a chest as a cottage plot, whose outline shows
+    // nearby; rotates it (which shows its preview) and approves it for a settler waiting for a home, whose home
+    // project it becomes.
     [Fact]
     public void ACottagePlotIsDesignatedRotatedPreviewedAndApprovedOnTheConstructionPage()
     {
@@ -223,6 +224,7 @@ public class HousingTests
         var plot = chest.GetComponent<CottagePlot>();
         Assert.NotNull(plot);
         Assert.Equal(3, plot.BedCount);
+        Assert.True(chest.GetComponent<CottagePlotBoundary>().Visible);
         float yaw = plot.Rotation.eulerAngles.y;
 
         TestGame.Click("Rotate 90 degrees"); game.Run(0.2f);
@@ -274,6 +276,48 @@ public class HousingTests
         Cottage.Designate(second.GetComponent<Container>(), true);
         game.Run(0.5f);
         Assert.Equal("Another cottage already reserves this space.", second.GetComponent<CottagePlot>().SiteIssue(true));
+    }
+
+    // J27: on a slope with a boulder a plot passes only with ground preparation, never over 1.5 metres of
+    // lowering; approved, it keeps a plan that clears the boulder with a pickaxe first, then lowers the ground
+    // to the lowest surveyed point, with the floor just above it.
+    [Fact]
+    public void ASlopedPlotWithABoulderIsApprovedWithAPlanToClearAndLowerIt()
+    {
+        using var game = new TestGame();
+        FoundWithLonghouse(game);
+        var settler = TestGame.Family.WelcomeSettler(0);
+        TestGame.Plugin.RefreshActors();
+        var chest = Place("piece_chest_wood", new Vector3(8f, 0f, 0f));
+        TestGame.Player.transform.position = new Vector3(5f, 0f, 2f);
+        game.Run(Settle);
+        Cottage.Designate(chest.GetComponent<Container>(), false);
+        game.Run(0.5f);
+        var plot = chest.GetComponent<CottagePlot>();
+        void Slope(float rise)
+        {
+            WorldGenerator.instance.GroundHeight = (x, z) => Math.Max(0f, x - 9f) * rise;
+            Heightmap.FindHeightmap(plot.Center).Regenerate();
+        }
+        Slope(.4f);
+        Assert.Equal("Choose dry ground requiring no more than 1.5 metres of lowering.", plot.SiteIssue(true));
+        Slope(.15f);
+        Assert.Equal("Choose flatter ground; the cottage will not alter terrain.", plot.SiteIssue(false));
+        Assert.Equal("", plot.SiteIssue(true));
+        var boulder = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("rock4"), plot.Center + new Vector3(1f, 0f, 0f), Quaternion.identity);
+        Assert.Equal("", plot.SiteIssue(true));
+
+        plot.Approve(settler);
+        Assert.True(plot.Approved);
+        var plan = CottageGroundPreparation.Read(plot);
+        Assert.Equal(0f, plan.Floor, 3);
+        Assert.Equal(.1f, plot.Center.y, 3);
+        Assert.Equal(new[] { BackgroundTimber.Identify(boulder.GetComponent<ZNetView>().GetZDO()) }, plan.Clearance);
+        Assert.True(CottageClearance.Pending(plot));
+        Assert.Equal("Pickaxe", CottageProcurement.RequiredTool(plot));
+        Assert.True(CottageGroundPreparation.Pending(plot));
+        Assert.All(plan.Cells, c => Assert.Equal(c.Original - plan.Floor < .025f, c.Applied));
+        Assert.Contains(plan.Cells, c => !c.Applied && c.Original > 1f);
     }
 
     // J28: a settler without a home, with loose wood and stone nearby, surveys a site with an access path
@@ -359,7 +403,8 @@ public class HousingTests
     }
 
     // J29: the player hurts a resident three times, a few seconds apart; the resident warns, then leaves and
-    // founds an independent village on a surveyed site of its own.
+    // founds an independent village on a surveyed site of its own, takes no more orders, and its pack is its
+    // own (E on it opens a conversation instead).
     [Fact]
     public void AResidentHurtThreeTimesLeavesAndFoundsAnIndependentVillage()
     {
@@ -386,6 +431,11 @@ public class HousingTests
         Assert.Equal(settler.Id, village.Founder);
         Assert.NotNull(settler.HomeSite);
         Assert.Throws<InvalidOperationException>(() => TestGame.Family.RequireCanCommand(settler));
+        TestGame.Player.transform.position = actor.transform.position + Vector3.back * 2f;
+        Assert.True(TestGame.Use(actor.GetComponent<Container>()));
+        game.Run(0.2f);
+        Assert.True(TestGame.Plugin.ConversationOpen);
+        Assert.False(InventoryGui.IsVisible());
     }
 
     // J30: in conversation the player asks a free settler to establish an independent settlement; its state
