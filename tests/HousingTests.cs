@@ -61,10 +61,9 @@ public class HousingTests
         ZNetScene.AddPrefab(go);
     }
 
-    // The main scene's navigation, which the stand-in's start leaves out, and daylight.
+    // Daylight.
     static void Daylight()
     {
-        if (!Pathfinding.instance) new GameObject("_Pathfinding").AddComponent<Pathfinding>();
         EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = .5f;
     }
 
