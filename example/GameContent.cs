@@ -53,7 +53,7 @@ public static class GameContent
         // Buildings: each is a networked piece with its costs, wear and a model of the given material.
         GameObject workbench = AddPiece("piece_workbench", "$piece_workbench", Piece.PieceCategory.Crafting, wood, ("Wood", 10));
         CraftingStation station = workbench.AddComponent<CraftingStation>();
-        station.m_name = "$piece_workbench";
+        station.m_name = "$piece_workbench"; station.m_roofCheckPoint = Child(workbench, "roof_check").transform;
         GameObject beam = AddPiece("wood_beam", "$piece_woodbeam", Piece.PieceCategory.BuildingWorkbench, wood, ("Wood", 2));
         GameObject woodStack = AddPiece("wood_stack", "$piece_woodstack", Piece.PieceCategory.Misc, wood, ("Wood", 10));
         GameObject sign = AddPiece("sign", "$piece_sign", Piece.PieceCategory.Furniture, wood, ("FineWood", 1));
@@ -166,6 +166,7 @@ public static class GameContent
     static GameObject AddPiece(string name, string token, Piece.PieceCategory category, Material material, params (string item, int amount)[] costs)
     {
         GameObject go = Prefab(name);
+        go.layer = LayerMask.NameToLayer("piece");
         go.AddComponent<ZNetView>().m_persistent = true;
         Model(go, material, Vector3.one);
         Piece piece = go.AddComponent<Piece>();
