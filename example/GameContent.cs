@@ -207,7 +207,8 @@ public static class GameContent
         return equipment;
     }
 
-    // The player: a networked humanoid with skills and controls; dead, it leaves a ragdoll and a tombstone.
+    // The player: a networked humanoid on the character layer with skills and controls; dead, it leaves a
+    // ragdoll and a tombstone.
     static GameObject PlayerPrefab(Material material)
     {
         GameObject ragdoll = Prefab("Player_ragdoll");
@@ -225,6 +226,7 @@ public static class GameContent
         ZNetScene.AddPrefab(tombstone);
 
         GameObject go = Prefab("Player");
+        go.layer = LayerMask.NameToLayer("character");
         go.AddComponent<ZNetView>();
         go.AddComponent<Rigidbody>();
         CapsuleCollider body = go.AddComponent<CapsuleCollider>();
@@ -245,7 +247,7 @@ public static class GameContent
         return go;
     }
 
-    // The main scene, as the start menu loads it: the world's session, network and databases, the interface
+    // The main scene, as the start menu loads it: the world's session, network, databases and navigation, the interface
     // and the camera. Inactive: FejdStartup.LoadMainScene makes it live.
     static GameObject MainScene(GameObject player, GameObject terrain)
     {
@@ -260,6 +262,7 @@ public static class GameContent
         world.AddComponent<ZoneSystem>().m_terrainCompilerPrefab = terrain;
         world.AddComponent<EnvMan>();
         world.AddComponent<ClutterSystem>();
+        world.AddComponent<Pathfinding>();
         GameObject gui = Child(main, "GUI", typeof(RectTransform));
         gui.AddComponent<Canvas>();
         gui.AddComponent<CanvasScaler>();
