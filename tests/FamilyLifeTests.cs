@@ -97,6 +97,8 @@ public class FamilyLifeTests
         Converse(game, guest, "Talk & trade", "Spend a moment together", "Give a raspberry (+20 affection)");
         Assert.Equal(60, guest.Affection);
         Assert.Equal(0, Count(TestGame.Player.GetInventory(), "Raspberry"));
+        TestGame.Click("More choices (1/2)");
+        game.Run(0.02f);
         TestGame.Click("Discuss marriage (60 affection)");
         game.Run(0.02f);
         TestGame.Click("Ask to marry");
