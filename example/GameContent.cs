@@ -29,7 +29,7 @@ public static class GameContent
 
         foreach (var (name, token, stack, weight) in new[] {
             ("Wood", "$item_wood", 50, 2f), ("Stone", "$item_stone", 50, 2f), ("Flint", "$item_flint", 50, 1f),
-            ("RoundLog", "$item_roundlog", 50, 2f), ("FineWood", "$item_finewood", 50, 2f), ("Resin", "$item_resin", 50, 0.3f),
+            ("RoundLog", "$item_roundlog", 50, 2f), ("Iron", "$item_iron", 30, 1f), ("FineWood", "$item_finewood", 50, 2f), ("Resin", "$item_resin", 50, 0.3f),
             ("Coins", "$item_coins", 999, 0.01f), ("GreydwarfEye", "$item_greydwarfeye", 50, 0.2f),
             ("LeatherScraps", "$item_leatherscraps", 50, 0.5f), ("DeerHide", "$item_deerhide", 50, 1f),
             ("HardAntler", "$item_hardantler", 50, 1f), ("GoblinTotem", "$item_goblintotem", 50, 0.1f),
@@ -46,6 +46,7 @@ public static class GameContent
         AddItem("ArmorRagsChest", "$item_chest_rags", ItemDrop.ItemData.ItemType.Chest, 1, 5f, itemMaterial, s => { s.m_armor = 1f; s.m_useDurability = true; s.m_maxDurability = 200f; });
         AddItem("ArmorRagsLegs", "$item_legs_rags", ItemDrop.ItemData.ItemType.Legs, 1, 5f, itemMaterial, s => { s.m_armor = 1f; s.m_useDurability = true; s.m_maxDurability = 200f; });
         AddItem("Club", "$item_club", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 2f, itemMaterial, s => { s.m_skillType = Skills.SkillType.Clubs; s.m_damages.m_blunt = 12f; s.m_useDurability = true; });
+        AddItem("SwordIron", "$item_sword_iron", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 1.5f, itemMaterial, s => { s.m_skillType = Skills.SkillType.Swords; s.m_useDurability = true; });
         AddItem("AxeStone", "$item_axe_stone", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 2f, itemMaterial, s => { s.m_skillType = Skills.SkillType.Axes; s.m_damages.m_chop = 15f; s.m_damages.m_blunt = 5f; s.m_useDurability = true; });
         AddItem("PickaxeAntler", "$item_pickaxe_antler", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1, 2f, itemMaterial, s => { s.m_skillType = Skills.SkillType.Pickaxes; s.m_damages.m_pickaxe = 20f; s.m_toolTier = 1; s.m_useDurability = true; });
         GameObject hammer = AddItem("Hammer", "$item_hammer", ItemDrop.ItemData.ItemType.None, 1, 2f, itemMaterial, s => { s.m_skillType = Skills.SkillType.None; s.m_useDurability = true; });

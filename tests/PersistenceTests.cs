@@ -659,7 +659,8 @@ public class PersistenceTests
         return (process.ExitCode, output + error.Result);
     }
 
-    // J38: -dynasties-smoke on an isolated save folder plays its scenario in its own world and reports it.
+    // J38: -dynasties-smoke on an isolated save folder plays its scenario (a family, then the player's death and
+    // the heir's succession) in its own world and reports it.
     [Fact]
     public void TheSmokeRunnerPlaysItsScenarioInAnIsolatedWorldAndReportsIt()
     {
@@ -674,6 +675,7 @@ public class PersistenceTests
         _out.WriteLine(report);
         Assert.StartsWith("Integration test started.", report);
         Assert.Contains("Family actors, courtship, birth, coming-of-age and serialization passed.", report);
+        Assert.Contains("DYNASTIES_SMOKE_PASSED: actual death and succession", output);
         Directory.Delete(folder, true);
     }
 
