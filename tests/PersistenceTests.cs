@@ -616,7 +616,7 @@ public class PersistenceTests
         Unchanged(terrain.Height, path.Height);
         Unchanged(terrain.Level, path.Level);
 
-        Assert.Empty(RemoteTerrainData.Read(Array.Empty<byte>(), 65).Height.Where(h => h));
+        Assert.DoesNotContain(true, RemoteTerrainData.Read(Array.Empty<byte>(), 65).Height);
         Assert.Equal("Invalid terrain grid", Assert.Throws<InvalidOperationException>(() => RemoteTerrainData.Read(saved, 1)).Message);
         Assert.Equal("Terrain data does not match its grid", Assert.Throws<InvalidOperationException>(() => RemoteTerrainData.Read(saved, 33)).Message);
         Assert.Equal("Truncated terrain data", Assert.Throws<InvalidOperationException>(() => RemoteTerrainData.Read(saved[..^3], 65)).Message);

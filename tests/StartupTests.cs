@@ -25,4 +25,17 @@ public class StartupTests
         Assert.NotNull(plugin.GetComponent<CompanionConversation>());
         Assert.NotNull(plugin.GetComponent<HostedVillageNetwork>());
     }
+
+    // J1: a value edited in the .cfg file is what the plug-in reads on its next load; one outside its
+    // allowed range comes back clamped to the range.
+    [Fact]
+    public void ConfigurationEditedInItsFileIsReadOnTheNextLoadWithinItsRange()
+    {
+        using var game = new TestGame(enterWorld: false);
+        string path = Path.Combine(BepInEx.Paths.ConfigPath, DynastyPlugin.Id + ".cfg");
+        File.WriteAllText(path, File.ReadAllText(path).Replace("PopulationLimit = 20", "PopulationLimit = 7").Replace("DaysPerYear = 1", "DaysPerYear = 500"));
+        game.Restart(enterWorld: false);
+        Assert.Equal(7, TestGame.Plugin.PopulationLimit.Value);
+        Assert.Equal(50f, TestGame.Plugin.DaysPerYear.Value);
+    }
 }
