@@ -393,9 +393,10 @@ public class PersistenceTests
         Assert.Throws<InvalidOperationException>(() => SoloWorldFamilies.Select(data, DynastyPlugin.SaveKey, 5));
     }
 
-    // J32: hosted play is opt-in; turned on, the host answers its own village request, pieces locked till ready.
+    // J32: hosted play is opt-in; turned on, the host signs its player in, founds the village in its own store
+    // and serves it back, and its pieces open once the village is ready.
     [Fact]
-    public void HostedVillagesAreOptInAndTheHostAnswersItsOwnVillageRequest()
+    public void HostedVillagesAreOptInAndTheHostServesItsOwnVillageFromItsStore()
     {
         using var game = new TestGame();
         HostedVillageNetwork network = TestGame.Plugin.Network;
@@ -415,10 +416,12 @@ public class PersistenceTests
             TestGame.Plugin.Config["Multiplayer", "EnableHostedAlpha"].BoxedValue = true;
             TestGame.Plugin.Attach(TestGame.Player);
             game.Run(0.5f);
-            // The stand-in has no Steam account, so the host's handler refuses to authenticate its own player.
-            Assert.Equal("Steam player identity is not ready.", TestGame.Plugin.LoadError);
-            Assert.False(network.Ready);
-            Assert.False(TestGame.Use(altar));
+            Assert.Equal("", TestGame.Plugin.LoadError);
+            Assert.True(network.Ready);
+            Assert.NotNull(TestGame.Family);
+            string store = Path.Combine(BepInEx.Paths.ConfigPath, "ZalvaTor", "server-villages", ZNet.instance.GetWorldUID() + ".villages.json");
+            Assert.Contains(network.VillageId, File.ReadAllText(store));
+            Assert.True(TestGame.Use(altar));
         }
         finally { ZNet.SetServer(true, false, false, "", "", ZNet.instance.GetWorld()); }
     }
