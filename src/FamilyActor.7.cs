@@ -50,9 +50,10 @@ public sealed partial class FamilyActor : MonoBehaviour
     if (!chest) { q.Blocker = WorkStatus = "House work pauses until its notice board is available"; return true; }
     foreach (var cost in NoticeWork.Costs(q))
     {
-      int owned = Pack.GetInventory().GetAllItems().Where(i => i.m_dropPrefab && i.m_dropPrefab.name == cost.Key).Sum(i => i.m_stack);
-      int gathered = chest.GetInventory().GetAllItems().Where(i => i.m_dropPrefab && i.m_dropPrefab.name == cost.Key).Sum(i => i.m_stack);
-      // Units the worker carries and units already in the board chest both count against the cost.
+      int owned = Pack.GetInventory().GetAllItems().Where(i => FamilyGear.PrefabName(i) == cost.Key && i.m_customData.TryGetValue(BoardJobs.InputTag, out string owner) && owner == q.Id).Sum(i => i.m_stack);
+      int gathered = chest.GetInventory().GetAllItems().Where(i => FamilyGear.PrefabName(i) == cost.Key && NoticeStorage.Supply(i, q)).Sum(i => i.m_stack);
+      // Units the worker carries as this request's board input and units already supplied to it in the
+      // board chest both count against the cost.
       // Zero or below means this material is covered and the next one is checked.
       int need = cost.Value - owned - gathered;
       if (need <= 0) continue;
