@@ -290,7 +290,7 @@ public static class GameContent
         root.AddComponent<Canvas>();
         GameObject menu = Child(root, "Menu", typeof(RectTransform));
         Image logo = Child(menu, "Logo", typeof(RectTransform)).AddComponent<Image>();
-        logo.sprite = Icon("valheim_logo");
+        logo.sprite = Icon("game_logo");
         logo.rectTransform.sizeDelta = new Vector2(800f, 300f);
         TextMeshProUGUI version = Child(menu, "Version", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
         version.font = new TMP_FontAsset { name = "AveriaSerifLibre-Bold SDF" };
