@@ -135,8 +135,17 @@ namespace UnityEngine
         internal static bool Ray(Bounds b, Vector3 origin, Vector3 dir, float maxDistance, out float distance, out Vector3 normal)
         {
             distance = 0f; normal = Vector3.zero;
+            if (!Slab(b, origin, dir, out float near, out float far, out int axis) || axis < 0 || near > far || near < 0f || near > maxDistance) return false;
+            distance = near;
+            normal[axis] = dir[axis] > 0 ? -1f : 1f;
+            return true;
+        }
+        // The distances at which a ray (unit direction) enters and leaves a box's slabs, and the axis it enters
+        // by last (-1 when it runs parallel to every axis); false when it runs parallel outside a slab.
+        static bool Slab(Bounds b, Vector3 origin, Vector3 dir, out float near, out float far, out int axis)
+        {
             Vector3 lo = b.min, hi = b.max;
-            float near = float.NegativeInfinity, far = float.PositiveInfinity; int axis = -1;
+            near = float.NegativeInfinity; far = float.PositiveInfinity; axis = -1;
             for (int i = 0; i < 3; i++)
             {
                 if (Math.Abs(dir[i]) < 1e-12f)
@@ -149,9 +158,6 @@ namespace UnityEngine
                 if (t1 > near) { near = t1; axis = i; }
                 far = Math.Min(far, t2);
             }
-            if (axis < 0 || near > far || near < 0f || near > maxDistance) return false;
-            distance = near;
-            normal[axis] = dir[axis] > 0 ? -1f : 1f;
             return true;
         }
         // Where a ray first comes down onto a height field inside its box: the ray is walked in 0.1 m steps
@@ -159,13 +165,8 @@ namespace UnityEngine
         internal static bool Surface(Func<float, float, float> height, Bounds b, Vector3 origin, Vector3 dir, float maxDistance, out float distance)
         {
             distance = 0f;
-            float near = 0f, far = maxDistance;
-            for (int i = 0; i < 3; i++)
-            {
-                if (Math.Abs(dir[i]) < 1e-12f) { if (origin[i] < b.min[i] || origin[i] > b.max[i]) return false; continue; }
-                float t1 = (b.min[i] - origin[i]) / dir[i], t2 = (b.max[i] - origin[i]) / dir[i];
-                near = Math.Max(near, Math.Min(t1, t2)); far = Math.Min(far, Math.Max(t1, t2));
-            }
+            if (!Slab(b, origin, dir, out float entry, out float exit, out _)) return false;
+            float near = Math.Max(0f, entry), far = Math.Min(maxDistance, exit);
             if (near > far) return false;
             float Above(float t) { Vector3 p = origin + dir * t; return p.y - height(p.x, p.z); }
             if (Above(near) < -1e-3f) return false;
