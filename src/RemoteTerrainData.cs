@@ -18,6 +18,7 @@ namespace ZalvaTor
         /// <summary>Four channels per vertex: red is dirt, green cultivated ground, blue paving.</summary>
         public float[] Color;
         bool[] _painted;
+        int _pitch;
 
         /// <summary>
         /// Empty data is a compiler with no edits yet. Anything that is not a whole record of a
@@ -27,7 +28,7 @@ namespace ZalvaTor
         {
             if (pitch < 2) throw new InvalidOperationException("Invalid terrain grid");
             int n = pitch * pitch;
-            var terrain = new RemoteTerrainData { Height = new bool[n], Level = new float[n], Smooth = new float[n], Color = new float[n * 4], _painted = new bool[n] };
+            var terrain = new RemoteTerrainData { Height = new bool[n], Level = new float[n], Smooth = new float[n], Color = new float[n * 4], _painted = new bool[n], _pitch = pitch };
             if (data == null || data.Length == 0) return terrain;
             try
             {
@@ -50,7 +51,7 @@ namespace ZalvaTor
         {
             var package = new ZPackage();
             int n = Height.Length;
-            package.Write(1); package.Write(Operations); package.Write((int)Math.Round(Math.Sqrt(n)) - 1); package.Write(n);
+            package.Write(1); package.Write(Operations); package.Write(_pitch - 1); package.Write(n);
             for (int i = 0; i < n; i++)
             {
                 package.Write(Height[i]);
