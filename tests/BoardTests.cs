@@ -7,12 +7,6 @@ using ZalvaTor;
 
 public class BoardTests
 {
-    // Daylight.
-    static void Daylight()
-    {
-        EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = 0.5f;
-    }
-
     // A notice board built beside the player, who carries coins; the scene's lookups see it after a few seconds.
     static SettlementBoard BoardWithCoins(TestGame game, int coins)
     {
@@ -84,7 +78,7 @@ public class BoardTests
     public void APostedRequestReservesItsRewardAndCancellingRefundsIt()
     {
         using var game = new TestGame();
-        Daylight();
+        TestGame.Daylight();
         TestGame.Plugin.StartFamily();
         var board = BoardWithCoins(game, 100);
         Assert.True(TestGame.Use(board));
@@ -123,7 +117,7 @@ public class BoardTests
     public void AResidentTakesAContractDeliversToTheBoardAndIsPaid()
     {
         using var game = new TestGame();
-        Daylight();
+        TestGame.Daylight();
         TestGame.Plugin.StartFamily();
         var board = BoardWithCoins(game, 20);
         var worker = Spouse();
@@ -153,7 +147,7 @@ public class BoardTests
     public void AResidentFeedsAFireForABoardJobWithFuelSuppliedAtTheBoard()
     {
         using var game = new TestGame();
-        Daylight();
+        TestGame.Daylight();
         TestGame.Plugin.StartFamily();
         var fire = TestGame.Build("fire_pit", new Vector3(4f, 0f, 4f)).GetComponent<ZNetView>();
         TestGame.Player.GetInventory().AddItem(ZNetScene.instance.GetPrefab("Wood"), 10);
@@ -188,7 +182,7 @@ public class BoardTests
     public void AResidentPostsTheirOwnRequestAndAnOfferThatThePlayerHiresAtTheBoard()
     {
         using var game = new TestGame();
-        Daylight();
+        TestGame.Daylight();
         TestGame.Plugin.StartFamily();
         var board = BoardWithCoins(game, 100);
         var resident = Spouse();
@@ -219,7 +213,7 @@ public class BoardTests
     public void AResidentWearsTheArmourThePlayerBroughtForTheirHelpRequest()
     {
         using var game = new TestGame();
-        Daylight();
+        TestGame.Daylight();
         RegisterArmour("ArmorLeatherChest", "ArmorRagsChest");
         RegisterArmour("ArmorLeatherLegs", "ArmorRagsLegs");
         TestGame.Plugin.StartFamily();
@@ -251,7 +245,7 @@ public class BoardTests
     public void AnUnrelatedFollowerIsPaidDailyFromTheTreasuryAndGoesHomeWhenItRunsDry()
     {
         using var game = new TestGame();
-        Daylight();
+        TestGame.Daylight();
         var altar = TestGame.Build(SummonAltar.PrefabName, new Vector3(2f, 0f, 0f)).GetComponent<SummonAltar>();
         var chest = TestGame.Build("piece_chest_wood", new Vector3(-2f, 0f, 0f)).GetComponent<Container>();
         TestGame.Plugin.StartFamily();
@@ -288,7 +282,7 @@ public class BoardTests
     public void ClaimPaysTheWorkersShareOnceAndCancelRefundsOnlyTheRest()
     {
         using var game = new TestGame();
-        Daylight();
+        TestGame.Daylight();
         TestGame.Plugin.StartFamily();
         var board = BoardWithCoins(game, 30);
         var storage = board.GetComponent<Container>();
@@ -326,7 +320,7 @@ public class BoardTests
     public void AResidentRefusesContractsTheyMayNotTake()
     {
         using var game = new TestGame();
-        Daylight();
+        TestGame.Daylight();
         TestGame.Plugin.StartFamily();
         Drop("Wood", 10, new Vector3(6f, 0f, -4f));
         var board = BoardWithCoins(game, 20);

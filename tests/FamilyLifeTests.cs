@@ -8,35 +8,6 @@ using ZalvaTor;
 // of a resident (J8).
 public class FamilyLifeTests
 {
-    static GameObject s_prefabs;
-
-    // The game's bed and roof pieces, which the start does not register.
-    static void RegisterHousePieces()
-    {
-        if (!s_prefabs) { s_prefabs = new GameObject("_FamilyLifePrefabs"); s_prefabs.SetActive(false); Object.DontDestroyOnLoad(s_prefabs); }
-        Piece(s_prefabs, "wood_roof", new Vector3(2f, 0.2f, 2f));
-        GameObject bed = Piece(s_prefabs, "bed", new Vector3(1f, 0.5f, 2f));
-        bed.GetComponent<Piece>().m_comfort = 1;
-        var spawn = new GameObject("spawnpoint");
-        spawn.transform.SetParent(bed.transform, false);
-        spawn.transform.localPosition = new Vector3(0f, 0.5f, 0f);
-        bed.AddComponent<Bed>().m_spawnPoint = spawn.transform;
-    }
-
-    static GameObject Piece(GameObject holder, string name, Vector3 size)
-    {
-        var go = new GameObject(name);
-        go.transform.SetParent(holder.transform, false);
-        go.AddComponent<ZNetView>().m_persistent = true;
-        var model = new GameObject("model");
-        model.transform.SetParent(go.transform, false);
-        var box = model.AddComponent<BoxCollider>();
-        box.center = new Vector3(0f, size.y / 2f, 0f); box.size = size;
-        go.AddComponent<Piece>().m_name = "$piece_" + name;
-        ZNetScene.AddPrefab(go);
-        return go;
-    }
-
     // A room of 6 x 6 metres under a roof at the given point, with beds along its back and a chest.
     static Container House(Vector3 center, int beds)
     {
@@ -70,6 +41,20 @@ public class FamilyLifeTests
     }
 
     // The player stands beside the resident, opens the conversation (Shift+E) and picks the choices.
+    // At midday, the family founded where the player stands, in a longhouse with the given beds around them;
+    // returns that spot.
+    static Vector3 Longhouse(TestGame game, int beds)
+    {
+        TestGame.Daylight();
+        TestGame.RegisterHousePieces();
+        TestGame.Plugin.StartFamily();
+        var start = TestGame.Player.transform.position;
+        House(start, beds);
+        game.Run(3.1f);
+        VillageLife.DesignateHere(true);
+        return start;
+    }
+
     static void Converse(TestGame game, Person person, params string[] choices)
     {
         var actor = TestGame.Plugin.Actors[person.Id];
@@ -114,13 +99,8 @@ public class FamilyLifeTests
     public void SettledResidentsWhoMeetOftenEnoughMarryAndAskForAHome()
     {
         using var game = new TestGame();
-        EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = 0.5f;
-        RegisterHousePieces();
-        TestGame.Plugin.StartFamily();
+        Longhouse(game, 2);
         var family = TestGame.Family;
-        House(TestGame.Player.transform.position, 2);
-        game.Run(3.1f);
-        VillageLife.DesignateHere(true);
         var a = family.WelcomeSettler(FamilyNames.Male, 0);
         var b = family.WelcomeSettler(FamilyNames.Female, 1);
         a.LastMealDay = b.LastMealDay = TestGame.Plugin.WorldDays;
@@ -147,16 +127,10 @@ public class FamilyLifeTests
     {
         using var game = new TestGame();
         var plugin = TestGame.Plugin;
-        EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = 0.5f;
         EnvMan.instance.m_dayLengthSec = 20;
         plugin.PregnancyDays.Value = 0.05f;
-        RegisterHousePieces();
-        plugin.StartFamily();
+        var start = Longhouse(game, 1);
         var family = TestGame.Family;
-        var start = TestGame.Player.transform.position;
-        House(start, 1);
-        game.Run(3.1f);
-        VillageLife.DesignateHere(true);
         var spouse = Spouse(family);
         spouse.LastMealDay = plugin.WorldDays;
         var homeAt = start + new Vector3(7f, 0f, 0f);
@@ -189,16 +163,10 @@ public class FamilyLifeTests
     {
         using var game = new TestGame();
         var plugin = TestGame.Plugin;
-        EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = 0.5f;
         EnvMan.instance.m_dayLengthSec = 20;
         plugin.PregnancyDays.Value = 0.05f;
-        RegisterHousePieces();
-        plugin.StartFamily();
+        var start = Longhouse(game, 1);
         var family = TestGame.Family;
-        var start = TestGame.Player.transform.position;
-        House(start, 1);
-        game.Run(3.1f);
-        VillageLife.DesignateHere(true);
         var husband = family.WelcomeSettler(FamilyNames.Male, 0);
         var wife = family.WelcomeSettler(FamilyNames.Female, 1);
         family.Socialize(husband, wife);

@@ -7,41 +7,6 @@ using ZalvaTor;
 
 public class HousingTests
 {
-    // The hammer's pieces that homes and cottages are built from, registered as the game's data: each is a
-    // networked piece on the piece layer with a box model and a small wood cost; the bed has its spawn point.
-    static void RegisterPieces()
-    {
-        var holder = new GameObject("_HousingPrefabs");
-        holder.SetActive(false);
-        var wood = ZNetScene.instance.GetPrefab("Wood").GetComponent<ItemDrop>();
-        foreach (var (name, size) in new[] { ("wood_pole", new Vector3(.2f, 1f, .2f)), ("wood_pole2", new Vector3(.2f, 2f, .2f)),
-            ("wood_floor_1x1", new Vector3(1f, .2f, 1f)), ("wood_floor", new Vector3(2f, .2f, 2f)), ("woodwall", new Vector3(2f, 2f, .2f)),
-            ("wood_wall_half", new Vector3(2f, 1f, .2f)), ("wood_wall_roof_a", new Vector3(2f, 1f, .2f)), ("wood_wall_roof_top", new Vector3(2f, 1f, .2f)),
-            ("wood_roof", new Vector3(2f, .2f, 2f)), ("wood_roof_top", new Vector3(2f, .2f, 2f)), ("wood_door", new Vector3(2f, 2f, .2f)), ("bed", new Vector3(1f, .5f, 2f)) })
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(holder.transform, false);
-            go.AddComponent<ZNetView>().m_persistent = true;
-            var model = new GameObject("model") { layer = LayerMask.NameToLayer("piece") };
-            model.transform.SetParent(go.transform, false);
-            var box = model.AddComponent<BoxCollider>();
-            box.center = new Vector3(0f, size.y / 2f, 0f); box.size = size;
-            model.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name, bounds = new Bounds(box.center, size) };
-            model.AddComponent<MeshRenderer>();
-            var piece = go.AddComponent<Piece>();
-            piece.m_name = "$piece_" + name; piece.m_resources = new[] { new Piece.Requirement { m_resItem = wood, m_amount = 2 } };
-            go.AddComponent<WearNTear>().m_new = model;
-            if (name == "wood_door") go.AddComponent<Door>();
-            if (name == "bed")
-            {
-                var spawn = new GameObject("spawnpoint").transform;
-                spawn.SetParent(go.transform, false); spawn.localPosition = new Vector3(0f, .5f, 0f);
-                go.AddComponent<Bed>().m_spawnPoint = spawn;
-            }
-            ZNetScene.AddPrefab(go);
-        }
-    }
-
     // The hoe, an item of the game that the plug-in's residents use for paths and ground work.
     static void RegisterHoe()
     {
@@ -61,21 +26,15 @@ public class HousingTests
         ZNetScene.AddPrefab(go);
     }
 
-    // Daylight.
-    static void Daylight()
-    {
-        EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = .5f;
-    }
-
     // Long enough for the plug-in's scene caches (3 s) and its home storage survey (every 2 s) to see a new piece.
     const float Settle = 5.5f;
 
     // A settler, carrying a hammer, an axe and wood, reserves a site of its own and sets down its storage.
     static (FamilyActor, CottagePlot) SettlerWithStorage(TestGame game)
     {
-        RegisterPieces();
+        TestGame.RegisterHousePieces();
         TestGame.Plugin.StartFamily();
-        Daylight();
+        TestGame.Daylight();
         var settler = TestGame.Family.WelcomeSettler(0);
         settler.LastMealDay = TestGame.Plugin.WorldDays + 10;
         foreach (var tool in new[] { "Hammer", "AxeStone" }) settler.Personal.Add(new PackItem { Prefab = tool });
@@ -120,7 +79,7 @@ public class HousingTests
     // room as the longhouse on the Homes page.
     static (SummonAltar, Bed) LonghouseDraft(TestGame game)
     {
-        RegisterPieces();
+        TestGame.RegisterHousePieces();
         var altar = TestGame.Build(SummonAltar.PrefabName, new Vector3(4.5f, 0f, 0f)).GetComponent<SummonAltar>();
         game.Run(0.5f);
         TestGame.Use(altar); game.Run(0.3f);
@@ -169,7 +128,7 @@ public class HousingTests
     public void ClaimingABedMakesTheChestUnderTheSameRoofPrivateHomeStorage()
     {
         using var game = new TestGame();
-        RegisterPieces();
+        TestGame.RegisterHousePieces();
         TestGame.Plugin.StartFamily();
         BuildRoom(Vector3.zero);
         var bed = Place("bed", new Vector3(-1.5f, 0f, 1.5f)).GetComponent<Bed>();
@@ -325,9 +284,9 @@ public class HousingTests
     public void AHomelessSettlerSurveysASiteWithAnAccessPathAndSetsDownItsConstructionStorage()
     {
         using var game = new TestGame();
-        RegisterPieces();
+        TestGame.RegisterHousePieces();
         TestGame.Plugin.StartFamily();
-        Daylight();
+        TestGame.Daylight();
         var settler = TestGame.Family.WelcomeSettler(0);
         settler.LastMealDay = TestGame.Plugin.WorldDays + 10;
         TestGame.Plugin.RefreshActors();
@@ -409,7 +368,7 @@ public class HousingTests
     {
         using var game = new TestGame();
         TestGame.Plugin.StartFamily();
-        Daylight();
+        TestGame.Daylight();
         var settler = TestGame.Family.WelcomeSettler(0);
         settler.LastMealDay = TestGame.Plugin.WorldDays + 10;
         TestGame.Plugin.RefreshActors();
@@ -444,7 +403,7 @@ public class HousingTests
     {
         using var game = new TestGame();
         TestGame.Plugin.StartFamily();
-        Daylight();
+        TestGame.Daylight();
         var settler = TestGame.Family.WelcomeSettler(0);
         TestGame.Plugin.RefreshActors();
         Drop("Wood", 20, new Vector3(3f, .2f, -6f));
@@ -464,7 +423,7 @@ public class HousingTests
         island.Stock.Add(new PackItem { Prefab = "Mushroom", Stack = 7 });
 
         game.Restart();
-        Daylight();
+        TestGame.Daylight();
         game.Run(6f);
         var again = IslandSettlements.For(TestGame.Family.People.Single(p => p.Id == settler.Id));
         Assert.NotNull(again);
@@ -480,7 +439,7 @@ public class HousingTests
     {
         using var game = new TestGame();
         TestGame.Plugin.StartFamily();
-        Daylight();
+        TestGame.Daylight();
         var family = TestGame.Family;
         var settler = family.WelcomeSettler(0);
         family.NextOfferingDay = 0;

@@ -358,7 +358,7 @@ public class PanelTests
     {
         using var game = new TestGame();
         TestGame.Plugin.StartFamily();
-        RegisterBed();
+        TestGame.RegisterHousePieces();
         TestGame.Build("bed", new Vector3(3f, 0f, 0f));
         TestGame.Build("piece_chest_wood", new Vector3(-3f, 0f, 0f));
         foreach (float x in new[] { -3f, 0f, 3f }) TestGame.Build("wood_beam", new Vector3(x, 3f, 0f));
@@ -509,20 +509,4 @@ public class PanelTests
     // The player picks an item up in the inventory panel, as the game's drag does.
     static void PickUp(ItemDrop.ItemData item, Inventory from) =>
         AccessTools.Method(typeof(InventoryGui), "SetupDragItem").Invoke(InventoryGui.instance, new object[] { item, from, 1 });
-
-    // The game's bed: a networked piece with a sleeping spot.
-    static void RegisterBed()
-    {
-        var holder = new GameObject("_TestPrefabs");
-        holder.SetActive(false);
-        var bed = new GameObject("bed");
-        bed.transform.SetParent(holder.transform, false);
-        bed.AddComponent<ZNetView>().m_persistent = true;
-        BoxCollider frame = bed.AddComponent<BoxCollider>();
-        frame.center = new Vector3(0f, 0.25f, 0f); frame.size = new Vector3(1f, 0.5f, 2f);
-        bed.AddComponent<Piece>().m_name = "$piece_bed";
-        bed.AddComponent<WearNTear>();
-        bed.AddComponent<Bed>();
-        ZNetScene.AddPrefab(bed);
-    }
 }

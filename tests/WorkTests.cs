@@ -12,7 +12,7 @@ public class WorkTests
     // It is daytime; the family is founded and one settler, fed, has arrived beside the player.
     static FamilyActor Settler(TestGame game)
     {
-        EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = 0.5f;
+        TestGame.Daylight();
         TestGame.Plugin.StartFamily();
         Person settler = TestGame.Family.WelcomeSettler(FamilyNames.Female, TestGame.Plugin.WorldDays);
         settler.LastMealDay = TestGame.Plugin.WorldDays;
