@@ -50,7 +50,7 @@ public sealed partial class FamilyActor : MonoBehaviour
     if (!chest) { q.Blocker = WorkStatus = "House work pauses until its notice board is available"; return true; }
     foreach (var cost in NoticeWork.Costs(q))
     {
-      int owned = Pack.GetInventory().GetAllItems().Where(i => FamilyGear.PrefabName(i) == cost.Key && i.m_customData.TryGetValue(BoardJobs.InputTag, out string owner) && owner == q.Id).Sum(i => i.m_stack);
+      int owned = Pack.GetInventory().GetAllItems().Where(i => FamilyGear.PrefabName(i) == cost.Key && NoticeWork.RecipeTag(i, BoardJobs.InputTag, q)).Sum(i => i.m_stack);
       int gathered = chest.GetInventory().GetAllItems().Where(i => FamilyGear.PrefabName(i) == cost.Key && NoticeStorage.Supply(i, q)).Sum(i => i.m_stack);
       // Units the worker carries as this request's board input and units already supplied to it in the
       // board chest both count against the cost.

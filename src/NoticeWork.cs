@@ -124,7 +124,7 @@ internal static class NoticeWork {
     foreach(VillageRequest q in Plugin.Family.Requests.Where(q=>q.AutoBuild && q.State=="Completed")) RegisterHouse(q);
     NoticeStorage.Capture();
   }
-  private static bool RecipeTag(ItemDrop.ItemData item,string tag,VillageRequest q)=>item.m_customData.TryGetValue(tag,out string id) && id==q.Id;
+  internal static bool RecipeTag(ItemDrop.ItemData item,string tag,VillageRequest q)=>item.m_customData.TryGetValue(tag,out string id) && id==q.Id;
   private static int RecipeHeld(FamilyActor actor,VillageRequest q,string item)=>actor.Pack.GetInventory().GetAllItems().Where(i=>FamilyGear.PrefabName(i)==item && RecipeTag(i,"dynasties.board.input",q)).Sum(i=>i.m_stack);
   internal static string RecipeStage(FamilyActor actor,VillageRequest q) {
     Inventory inv=actor.Pack.GetInventory();
