@@ -67,6 +67,16 @@ public class PanelTests
                 Assert.Contains(content, Shown("DynastiesFamilyPanel"));
             }
             Assert.Contains(TestGame.Family.Residents.First().Name + " was welcomed to the settlement.", Shown("DynastiesFamilyPanel"));
+            // A married couple: the tree names the spouse, and following the name moves the tree to them.
+            Person settler = TestGame.Family.Residents.First();
+            settler.Affection = 60;
+            TestGame.Family.Marry(settler);
+            TestGame.Click("History");
+            game.Run(0.1f);
+            TestGame.Click("Spouse: " + settler.Name);
+            game.Run(0.1f);
+            Assert.Contains("Spouse: " + TestGame.Family.Active.Name, Shown("DynastiesFamilyPanel"));
+            Assert.Contains("Return to your branch", Buttons());
 
             Assert.True(TestGame.Use(board.GetComponent<SettlementBoard>()));
             game.Run(0.1f);
