@@ -53,6 +53,15 @@ public class HousingTests
         return piece;
     }
 
+    // A chest placed outside the longhouse for a cottage plot, with the player beside it once the plug-in has seen it.
+    static GameObject PlotChest(TestGame game)
+    {
+        var chest = Place("piece_chest_wood", new Vector3(8f, 0f, 0f));
+        TestGame.Player.transform.position = new Vector3(5f, 0f, 2f);
+        game.Run(Settle);
+        return chest;
+    }
+
     // A closed 6 by 6 metre room around the centre: wooden walls and a flat roof at 2 metres.
     static void BuildRoom(Vector3 center)
     {
@@ -174,9 +183,7 @@ public class HousingTests
         var altar = FoundWithLonghouse(game);
         var settler = TestGame.Family.WelcomeSettler(0);
         TestGame.Plugin.RefreshActors();
-        var chest = Place("piece_chest_wood", new Vector3(8f, 0f, 0f));
-        TestGame.Player.transform.position = new Vector3(5f, 0f, 2f);
-        game.Run(Settle);
+        var chest = PlotChest(game);
         TestGame.Click("Construction"); game.Run(0.2f);
         TestGame.Click("Use for a three-bed cottage"); game.Run(0.5f);
         var plot = chest.GetComponent<CottagePlot>();
@@ -210,9 +217,7 @@ public class HousingTests
         var single = family.WelcomeSettler(1);
         for (int i = 0; i < 3; i++) family.People.Add(new Person { Name = "Child " + i, Age = 6 + i, ParentA = parent.Id });
         TestGame.Plugin.RefreshActors();
-        var first = Place("piece_chest_wood", new Vector3(8f, 0f, 0f));
-        TestGame.Player.transform.position = new Vector3(5f, 0f, 2f);
-        game.Run(Settle);
+        var first = PlotChest(game);
         TestGame.Click("Construction"); game.Run(0.2f);
         TestGame.Click("Use for a three-bed cottage"); game.Run(0.5f);
         var plot = first.GetComponent<CottagePlot>();
@@ -246,9 +251,7 @@ public class HousingTests
         FoundWithLonghouse(game);
         var settler = TestGame.Family.WelcomeSettler(0);
         TestGame.Plugin.RefreshActors();
-        var chest = Place("piece_chest_wood", new Vector3(8f, 0f, 0f));
-        TestGame.Player.transform.position = new Vector3(5f, 0f, 2f);
-        game.Run(Settle);
+        var chest = PlotChest(game);
         Cottage.Designate(chest.GetComponent<Container>(), false);
         game.Run(0.5f);
         var plot = chest.GetComponent<CottagePlot>();
