@@ -42,7 +42,8 @@ public static class GameContent
         foreach (var (name, token, health, stamina) in new[] { ("CookedDeerMeat", "$item_deer_meat_cooked", 35f, 12f),
             ("Raspberry", "$item_raspberries", 7f, 20f), ("Mushroom", "$item_mushroomcommon", 15f, 15f) })
             AddItem(name, token, ItemDrop.ItemData.ItemType.None, 50, 0.1f, itemMaterial, s => { s.m_food = health; s.m_foodStamina = stamina; });
-        AddItem("BeltStrength", "$item_beltstrength", ItemDrop.ItemData.ItemType.None, 1, 1f, itemMaterial);
+        AddItem("BeltStrength", "$item_beltstrength", ItemDrop.ItemData.ItemType.None, 1, 1f, itemMaterial,
+            s => s.m_equipStatusEffect = ScriptableObject.CreateInstance<StatusEffect>());
         AddItem("ArmorRagsChest", "$item_chest_rags", ItemDrop.ItemData.ItemType.Chest, 1, 5f, itemMaterial, s => { s.m_armor = 1f; s.m_useDurability = true; s.m_maxDurability = 200f; });
         AddItem("ArmorRagsLegs", "$item_legs_rags", ItemDrop.ItemData.ItemType.Legs, 1, 5f, itemMaterial, s => { s.m_armor = 1f; s.m_useDurability = true; s.m_maxDurability = 200f; });
         AddItem("Club", "$item_club", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 2f, itemMaterial, s => { s.m_skillType = Skills.SkillType.Clubs; s.m_damages.m_blunt = 12f; s.m_useDurability = true; });
@@ -94,6 +95,9 @@ public static class GameContent
         AddRecipe("PickaxeAntler", station, ("Wood", 10), ("HardAntler", 1));
         AddRecipe("ArmorRagsChest", station, ("LeatherScraps", 5));
         AddRecipe("ArmorRagsLegs", station, ("LeatherScraps", 5));
+        MoreItems(itemMaterial, station);
+        Farming(itemMaterial);
+        Stations(hammerPieces, wood, stone);
 
         GameObject player = PlayerPrefab(itemMaterial);
         // The networked object that keeps a zone's terrain edits.
@@ -103,6 +107,116 @@ public static class GameContent
         ZNetScene.AddPrefab(terrain);
 
         return StartScene(MainScene(player, terrain));
+    }
+
+    // Tools, weapons, armour, food and materials that residents use, ask for, hunt, cook and mine, the
+    // appearance's hair models, and the workbench recipes that residents craft from.
+    static void MoreItems(Material material, CraftingStation workbench)
+    {
+        foreach (var (name, token, stack, weight) in new[] {
+            ("RawMeat", "$item_meat_raw", 50, 1f), ("DeerMeat", "$item_deer_meat", 50, 1f), ("Coal", "$item_coal", 50, 2f),
+            ("CopperOre", "$item_copperore", 30, 10f), ("TinOre", "$item_tinore", 30, 10f), ("BreadDough", "$item_breaddough", 10, 1f) })
+            AddItem(name, token, ItemDrop.ItemData.ItemType.Material, stack, weight, material);
+        foreach (var (name, token, health, stamina) in new[] { ("CookedMeat", "$item_meat_cooked", 30f, 10f),
+            ("Honey", "$item_honey", 8f, 35f), ("Blueberries", "$item_blueberries", 8f, 25f), ("LoxPie", "$item_loxpie", 80f, 26f),
+            ("Bread", "$item_bread", 23f, 70f) })
+            AddItem(name, token, ItemDrop.ItemData.ItemType.None, 50, 0.2f, material, s => { s.m_food = health; s.m_foodStamina = stamina; });
+        foreach (var (name, token, chop, tier) in new[] { ("AxeFlint", "$item_axe_flint", 25f, 1), ("AxeBronze", "$item_axe_bronze", 35f, 2),
+            ("AxeIron", "$item_axe_iron", 45f, 3) })
+            AddItem(name, token, ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 2f, material,
+                s => { s.m_skillType = Skills.SkillType.Axes; s.m_damages.m_chop = chop; s.m_toolTier = tier; s.m_useDurability = true; s.m_maxDurability = 150f; });
+        AddItem("PickaxeIron", "$item_pickaxe_iron", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1, 2.5f, material,
+            s => { s.m_skillType = Skills.SkillType.Pickaxes; s.m_damages.m_pickaxe = 42f; s.m_toolTier = 3; s.m_useDurability = true; s.m_maxDurability = 200f; });
+        // A shield's armour is its block power in the stand-in's blocking.
+        AddItem("ShieldWood", "$item_shield_wood", ItemDrop.ItemData.ItemType.Shield, 1, 4f, material,
+            s => { s.m_skillType = Skills.SkillType.Blocking; s.m_armor = 10f; s.m_useDurability = true; s.m_maxDurability = 150f; });
+        AddItem("Bow", "$item_bow", ItemDrop.ItemData.ItemType.Bow, 1, 1f, material, s => { s.m_skillType = Skills.SkillType.Bows; s.m_ammoType = "$ammo_arrows";
+            s.m_damages.m_damage = 22f; s.m_useDurability = true; s.m_attack = new Attack { m_bowDraw = true, m_drawDurationMin = .8f, m_projectileVel = 60f }; });
+        AddItem("ArrowWood", "$item_arrow_wood", ItemDrop.ItemData.ItemType.Ammo, 100, 0.1f, material,
+            s => { s.m_ammoType = "$ammo_arrows"; s.m_damages.m_damage = 22f; });
+        foreach (var (name, token, type, armor) in new[] { ("ArmorLeatherChest", "$item_chest_leather", ItemDrop.ItemData.ItemType.Chest, 2f),
+            ("ArmorLeatherLegs", "$item_legs_leather", ItemDrop.ItemData.ItemType.Legs, 2f), ("ArmorIronChest", "$item_chest_iron", ItemDrop.ItemData.ItemType.Chest, 20f),
+            ("ArmorIronLegs", "$item_legs_iron", ItemDrop.ItemData.ItemType.Legs, 20f), ("CapeDeerHide", "$item_cape_deerhide", ItemDrop.ItemData.ItemType.Shoulder, 1f) })
+            AddItem(name, token, type, 1, 5f, material, s => { s.m_armor = armor; s.m_useDurability = true; s.m_maxDurability = armor * 100f; });
+        // Tools and the torch are of type None here, as the consumables above (see Register).
+        AddItem("Torch", "$item_torch", ItemDrop.ItemData.ItemType.None, 1, 1f, material, s => { s.m_useDurability = true; s.m_maxDurability = 20f; });
+        AddItem("Hoe", "$item_hoe", ItemDrop.ItemData.ItemType.None, 1, 5f, material, s => { s.m_skillType = Skills.SkillType.None; s.m_useDurability = true; });
+        foreach (var (name, token) in new[] { ("Hair1", "$customization_hair1"), ("Hair2", "$customization_hair2"), ("BeardNone", "$customization_beardnone") })
+            AddItem(name, token, ItemDrop.ItemData.ItemType.Customization, 1, 0f, material);
+        AddRecipe("Hoe", workbench, ("Wood", 5), ("Stone", 2));
+        AddRecipe("AxeFlint", workbench, ("Wood", 4), ("Flint", 6));
+
+        // The hoe's path: paints the ground as dirt.
+        Prefab("path").AddComponent<TerrainOp>().m_settings.m_paintType = TerrainModifier.PaintType.Dirt;
+    }
+
+    // The cultivator: it tills soil and plants each crop, its seeds grow into food and the crop itself into three seeds.
+    static void Farming(Material material)
+    {
+        AddItem("Turnip", "$item_turnip", ItemDrop.ItemData.ItemType.Material, 50, 0.3f, material);
+        AddItem("Onion", "$item_onion", ItemDrop.ItemData.ItemType.None, 50, 0.3f, material, s => { s.m_food = 13f; s.m_foodStamina = 40f; });
+        foreach (var (name, token) in new[] { ("TurnipSeeds", "$item_turnipseeds"), ("OnionSeeds", "$item_onionseeds") })
+            AddItem(name, token, ItemDrop.ItemData.ItemType.Material, 100, 0.1f, material);
+        GameObject cultivator = AddItem("Cultivator", "$item_cultivator", ItemDrop.ItemData.ItemType.None, 1, 5f, material,
+            s => { s.m_skillType = Skills.SkillType.None; s.m_useDurability = true; s.m_maxDurability = 200f; });
+        PieceTable table = Child(s_holder, "_CultivatorPieceTable").AddComponent<PieceTable>();
+        GameObject cultivate = Prefab("cultivate");
+        Piece till = cultivate.AddComponent<Piece>();
+        till.m_name = "$piece_cultivate"; till.m_icon = Icon("cultivate");
+        cultivate.AddComponent<TerrainOp>().m_settings.m_paintType = TerrainModifier.PaintType.Cultivate;
+        table.m_pieces.Add(cultivate);
+        foreach (string crop in new[] { "Carrot", "Turnip", "Onion" })
+            foreach (var (input, yield, amount) in new[] { (crop + "Seeds", crop, 1), (crop, crop + "Seeds", 3) })
+            {
+                GameObject picked = Prefab("Pickable_" + yield);
+                picked.AddComponent<ZNetView>().m_persistent = true;
+                Model(picked, material, new Vector3(0.3f, 0.4f, 0.3f));
+                Pickable pickable = picked.AddComponent<Pickable>();
+                pickable.m_itemPrefab = s_itemsByName[yield]; pickable.m_amount = amount;
+                ZNetScene.AddPrefab(picked);
+                GameObject seedling = Prefab("Plant_" + yield);
+                seedling.layer = LayerMask.NameToLayer("piece_nonsolid");
+                seedling.AddComponent<ZNetView>().m_persistent = true;
+                Model(seedling, material, new Vector3(0.2f, 0.2f, 0.2f));
+                Piece piece = seedling.AddComponent<Piece>();
+                piece.m_name = "$piece_plant_" + yield.ToLowerInvariant(); piece.m_icon = Icon(seedling.name); piece.m_resources = Costs(new[] { (input, 1) });
+                Plant plant = seedling.AddComponent<Plant>();
+                plant.m_growTime = 4000f; plant.m_growRadius = 0.5f; plant.m_grownPrefabs = new[] { picked };
+                plant.m_biome = Heightmap.Biome.Meadows | Heightmap.Biome.BlackForest | Heightmap.Biome.Plains;
+                ZNetScene.AddPrefab(seedling);
+                table.m_pieces.Add(seedling);
+            }
+        cultivator.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = table;
+    }
+
+    // Production stations: the cooking station over a fire, the oven with its own fuel, the fermenter and the beehive.
+    static void Stations(PieceTable hammerPieces, Material wood, Material stone)
+    {
+        ItemDrop Item(string name) => s_itemsByName[name].GetComponent<ItemDrop>();
+        Transform[] Slots(GameObject go, int count)
+        {
+            var slots = new Transform[count];
+            for (int i = 0; i < count; i++) slots[i] = Child(go, "slot" + i).transform;
+            return slots;
+        }
+        GameObject spit = AddPiece("piece_cookingstation", "$piece_cookingstation", Piece.PieceCategory.Crafting, wood, ("Wood", 2));
+        CookingStation cooking = spit.AddComponent<CookingStation>();
+        cooking.m_name = "$piece_cookingstation"; cooking.m_slots = Slots(spit, 2); cooking.m_fireCheckPoints = new[] { Child(spit, "FireCheck").transform };
+        cooking.m_overCookedItem = Item("Coal"); cooking.m_addFoodSwitch = Child(spit, "AddFood").AddComponent<Switch>();
+        foreach (var (raw, cooked) in new[] { ("RawMeat", "CookedMeat"), ("DeerMeat", "CookedDeerMeat") })
+            cooking.m_conversion.Add(new CookingStation.ItemConversion { m_from = Item(raw), m_to = Item(cooked), m_cookTime = 25f });
+        GameObject ovenPiece = AddPiece("piece_oven", "$piece_oven", Piece.PieceCategory.Crafting, stone, ("Stone", 15), ("FineWood", 4));
+        CookingStation oven = ovenPiece.AddComponent<CookingStation>();
+        oven.m_name = "$piece_oven"; oven.m_slots = Slots(ovenPiece, 4); oven.m_requireFire = false; oven.m_useFuel = true;
+        oven.m_fuelItem = Item("Wood"); oven.m_maxFuel = 10; oven.m_secPerFuel = 5000; oven.m_overCookedItem = Item("Coal");
+        oven.m_addFoodSwitch = Child(ovenPiece, "AddFood").AddComponent<Switch>(); oven.m_addFuelSwitch = Child(ovenPiece, "AddFuel").AddComponent<Switch>();
+        oven.m_conversion.Add(new CookingStation.ItemConversion { m_from = Item("BreadDough"), m_to = Item("Bread"), m_cookTime = 50f });
+        GameObject fermenter = AddPiece("fermenter", "$piece_fermenter", Piece.PieceCategory.Crafting, wood, ("FineWood", 30), ("Resin", 10));
+        fermenter.AddComponent<Fermenter>();
+        GameObject hive = AddPiece("piece_beehive", "$piece_beehive", Piece.PieceCategory.Misc, wood, ("Wood", 10));
+        Beehive bees = hive.AddComponent<Beehive>();
+        bees.m_honeyItem = Item("Honey"); bees.m_maxHoney = 4; bees.m_secPerUnit = 1200f;
+        hammerPieces.m_pieces.AddRange(new[] { spit, ovenPiece, fermenter, hive });
     }
 
     static GameObject Prefab(string name)
@@ -259,6 +373,7 @@ public static class GameContent
         world.AddComponent<ZNet>();
         ObjectDB db = world.AddComponent<ObjectDB>();
         db.m_items.AddRange(s_items); db.m_recipes.AddRange(s_recipes);
+        db.m_terrainOps.AddRange(s_holder.GetComponentsInChildren<TerrainOp>(true));
         world.AddComponent<Game>().m_playerPrefab = player;
         world.AddComponent<ZNetScene>();
         world.AddComponent<ZoneSystem>().m_terrainCompilerPrefab = terrain;
