@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using HarmonyLib;
 using UnityEngine;
 using Xunit;
 using ZalvaTor;
@@ -32,23 +31,6 @@ public class BoardTests
         var drop = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
         drop.GetComponent<ItemDrop>().m_itemData.m_stack = stack;
         return drop;
-    }
-
-    // Leather armour, as the game's data has it, for the slot of the given rag piece.
-    static void RegisterArmour(string name, string rags)
-    {
-        var source = ZNetScene.instance.GetPrefab(rags);
-        var item = new GameObject(name);
-        item.transform.SetParent(source.transform.parent, false);
-        item.AddComponent<ZNetView>().m_persistent = true;
-        var drop = item.AddComponent<ItemDrop>();
-        ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared, from = source.GetComponent<ItemDrop>().m_itemData.m_shared;
-        shared.m_name = "$item_" + name.ToLowerInvariant(); shared.m_itemType = from.m_itemType; shared.m_icons = from.m_icons;
-        shared.m_maxStackSize = 1; shared.m_weight = 5f; shared.m_armor = 6f; shared.m_useDurability = true; shared.m_maxDurability = 400f;
-        drop.m_itemData.m_durability = 400f; drop.m_itemData.m_dropPrefab = item;
-        ZNetScene.AddPrefab(item);
-        ObjectDB.instance.m_items.Add(item);
-        AccessTools.Method(typeof(ObjectDB), "UpdateRegisters").Invoke(ObjectDB.instance, null);
     }
 
     static int Count(Inventory inventory, string prefab) => VillageRequestRuntime.Count(inventory, prefab);
@@ -177,6 +159,39 @@ public class BoardTests
         Assert.Equal(0, Count(board.GetComponent<Container>().GetInventory(), "Wood"));
     }
 
+    // J17/J22/J23: a board job plants a food farm marker's crop: on ground the player tilled with the
+    // cultivator, a resident with her own cultivator plants the seeds supplied at the board.
+    [Fact]
+    public void AResidentPlantsAFarmMarkersCropForABoardJob()
+    {
+        using var game = new TestGame();
+        TestGame.Daylight();
+        TestGame.Plugin.StartFamily();
+        var farm = TestGame.Build(FarmMarker.FoodPrefab, new Vector3(6f, 0f, 0f)).GetComponent<FarmMarker>();
+        var till = ZNetScene.instance.GetPrefab("Cultivator").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces
+            .Single(p => p.GetComponent<TerrainOp>());
+        till.GetComponent<TerrainOp>().m_settings.m_paintRadius = 7f;
+        UnityEngine.Object.Instantiate(till, farm.transform.position, Quaternion.identity);
+        TestGame.Player.GetInventory().AddItem(ZNetScene.instance.GetPrefab("CarrotSeeds"), 5);
+        var board = BoardWithCoins(game, 20);
+        Assert.True(TestGame.Use(board));
+        game.Run(0.1f);
+        TestGame.Click("Create request"); game.Run(0.1f);
+        TestGame.Click("Plant"); game.Run(0.1f);
+        ClickStarting("Food farm"); game.Run(0.1f);
+        TestGame.Click("Next: payment and review"); game.Run(0.1f);
+        ClickStarting("Post request | reserve "); game.Run(0.1f);
+        var job = Assert.Single(TestGame.Family.Requests);
+        Assert.Equal(("Plant", "CarrotSeeds", 5), (job.Task, job.Item, job.Quantity));
+        TestGame.Click("Supply up to 5 $item_carrotseeds"); game.Run(0.1f);
+        TestGame.Plugin.Panel = false;
+
+        var worker = Spouse();
+        worker.Person.Wear("Tool", "Cultivator", 1); worker.ApplyGear();
+        Assert.True(RunUntil(game, () => job.Settled, 60f), "State " + job.State + ", status " + worker.WorkStatus);
+        Assert.Equal(5, SceneIndex.Get<Plant>().Count(p => FamilyFarming.At(p.transform.position) == farm));
+    }
+
     // J18: a resident's own help request and service offer; the player hires them at the board.
     [Fact]
     public void AResidentPostsTheirOwnRequestAndAnOfferThatThePlayerHiresAtTheBoard()
@@ -214,8 +229,6 @@ public class BoardTests
     {
         using var game = new TestGame();
         TestGame.Daylight();
-        RegisterArmour("ArmorLeatherChest", "ArmorRagsChest");
-        RegisterArmour("ArmorLeatherLegs", "ArmorRagsLegs");
         TestGame.Plugin.StartFamily();
         TestGame.Player.GetInventory().AddItem(ZNetScene.instance.GetPrefab("ArmorLeatherChest"), 1);
         var board = BoardWithCoins(game, 0);

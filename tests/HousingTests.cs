@@ -7,25 +7,6 @@ using ZalvaTor;
 
 public class HousingTests
 {
-    // The hoe, an item of the game that the plug-in's residents use for paths and ground work.
-    static void RegisterHoe()
-    {
-        var holder = new GameObject("_HousingItems");
-        holder.SetActive(false);
-        var go = new GameObject("Hoe");
-        go.transform.SetParent(holder.transform, false);
-        go.AddComponent<ZNetView>().m_persistent = true;
-        go.AddComponent<Rigidbody>();
-        var drop = go.AddComponent<ItemDrop>();
-        var shared = drop.m_itemData.m_shared;
-        shared.m_name = "$item_hoe"; shared.m_description = "$item_hoe_description"; shared.m_maxStackSize = 1; shared.m_weight = 5f;
-        shared.m_useDurability = true; shared.m_maxDurability = 100f;
-        drop.m_itemData.m_durability = 100f; drop.m_itemData.m_dropPrefab = go;
-        ObjectDB.instance.m_items.Add(go);
-        HarmonyLib.AccessTools.Method(typeof(ObjectDB), "UpdateRegisters").Invoke(ObjectDB.instance, null);
-        ZNetScene.AddPrefab(go);
-    }
-
     // Long enough for the plug-in's scene caches (3 s) and its home storage survey (every 2 s) to see a new piece.
     const float Settle = 5.5f;
 
@@ -315,7 +296,6 @@ public class HousingTests
     public void AnAccessPathCellIsPaintedIntoTheZoneTerrainDataWithTheSettlersOwnHoe()
     {
         using var game = new TestGame();
-        RegisterHoe();
         var (actor, plot) = SettlerWithStorage(game);
         var cell = VillageAccess.Read(plot).Cells.First(c => !c.Applied);
         var at = VillageAccess.Point(cell);

@@ -100,26 +100,12 @@ public class PersistenceTests
         Assert.Equal(patch.After, Convert.ToBase64String(TerrainCompilerAt(site).GetByteArray(ZDOVars.s_TCData)));
     }
 
-    // An oven as the game has it: fuelled, no fire needed, four slots, dough baking to bread, burnt to coal.
-    static CookingStation Oven()
-    {
-        ItemDrop Item(string name) { var go = new GameObject(name); go.SetActive(false); return go.AddComponent<ItemDrop>(); }
-        var oven = new GameObject("piece_oven");
-        oven.SetActive(false);
-        CookingStation station = oven.AddComponent<CookingStation>();
-        station.m_useFuel = true; station.m_requireFire = false; station.m_maxFuel = 10;
-        station.m_slots = Enumerable.Range(0, 4).Select(i => new GameObject("slot" + i).transform).ToArray();
-        station.m_conversion.Add(new CookingStation.ItemConversion { m_from = Item("BreadDough"), m_to = Item("Bread") });
-        station.m_overCookedItem = Item("Coal");
-        return station;
-    }
-
     // J31: an unloaded oven's saved state reads back as written, and a state the oven could not hold is refused.
     [Fact]
     public void AnUnloadedOvensSavedStateReadsBackAsWrittenAndImpossibleStatesAreRefused()
     {
         using var game = new TestGame();
-        CookingStation oven = Oven();
+        CookingStation oven = ZNetScene.instance.GetPrefab("piece_oven").GetComponent<CookingStation>();
         RemoteOvenState State() => new RemoteOvenState { Fuel = 3f, Clock = 1000, Slots = {
             new RemoteOvenSlot { Item = "BreadDough", Time = 5f, Reservation = Guid.NewGuid().ToString("N") },
             new RemoteOvenSlot { Item = "Bread", Time = 30f, Status = 1 }, new RemoteOvenSlot { Item = "Coal", Time = 70f, Status = 2 }, new RemoteOvenSlot() } };
@@ -524,25 +510,13 @@ public class PersistenceTests
         finally { SaveSystem.SetSessionFlags(SaveSystemSessionFlags.None); }
     }
 
-    // A sapling as the game has it: a networked piece that grows.
-    static GameObject Sapling()
-    {
-        var sapling = new GameObject("sapling_test");
-        sapling.SetActive(false);
-        sapling.AddComponent<ZNetView>().m_persistent = true;
-        sapling.AddComponent<Piece>();
-        sapling.AddComponent<Plant>();
-        ZNetScene.AddPrefab(sapling);
-        return sapling;
-    }
-
     // J31: an unloaded-household transaction with badly shaped world writes is refused before anything is written.
     [Fact]
     public void RemoteWorkWithBadlyShapedWorldWritesIsRefusedBeforeAnythingIsWritten()
     {
         using var game = new TestGame();
         Person worker = DistantSettler();
-        int sapling = Sapling().name.GetStableHashCode();
+        int sapling = "Plant_Carrot".GetStableHashCode();
         string wallet = RemoteTransactions.Json(RemoteTransactions.Capture(worker));
         Vector3 site = new Vector3(worker.X, worker.Y, worker.Z);
         RemotePatch Spawn() => new RemotePatch { Key = Guid.NewGuid().ToString("N"), Field = "spawn", Before = "absent", After = "present",
