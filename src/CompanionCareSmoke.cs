@@ -82,7 +82,7 @@ internal static class CompanionCareSmoke
             "Changed skin tone reaches the rendered body material.");
         var chest = Spawn("piece_chest_wood", Vector3.right).GetComponent<Container>();
         yield return new WaitForSeconds(.5f);
-        SceneIndex.Forget<Container>();
+        SceneIndex.Forget<Container>(); PlayerHomeStorage.Invalidate();
         var storage = chest.GetInventory(); storage.RemoveAll();
         ItemDrop.ItemData pulp = Test("LoxPie", 1), berries = Test("Raspberry", 1);
         storage.AddItem(pulp); storage.AddItem(berries);
