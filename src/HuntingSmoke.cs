@@ -85,6 +85,7 @@ namespace ZalvaTor
             resident.Brain.ClearTarget();
             resident.Pack.GetInventory().RemoveAll();
             person.Wear("Weapon", "Club", 1, "");
+            person.Wear("Chest", "ArmorLeatherChest", 1, ""); person.Wear("Legs", "ArmorLeatherLegs", 1, "");
             resident.ApplyGear();
             resident.transform.position = Ground(home);
             // The rigidbody is moved as well as the transform, so physics does not pull the hunter
