@@ -78,6 +78,7 @@ public static class GameContent
             (Piece.PieceCategory.BuildingWorkbench, "$hud_building"), (Piece.PieceCategory.BuildingStonecutter, "$hud_building2"), (Piece.PieceCategory.Furniture, "$hud_furniture") })
         { hammerPieces.m_categories.Add(category); hammerPieces.m_categoryLabels.Add(label); }
         hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = hammerPieces;
+        HousePieces(hammerPieces, wood, stone);
 
         // A boulder of the meadows: hit with a pickaxe, it breaks into stone.
         GameObject rock = Prefab("rock4");
@@ -103,6 +104,86 @@ public static class GameContent
         ZNetScene.AddPrefab(terrain);
 
         return StartScene(MainScene(player, terrain));
+    }
+
+    // The hammer's house pieces, furniture and stacks. Walls, posts and floors are boxes of their size around their
+    // pivot; gables and roofs rise from it; all are built near a workbench. The workbench needs a roof but no fire;
+    // the fire pit, while lit, warms and burns around it; the ward keeps the raven's guide point; building, breaking
+    // and fuelling make their (silent) sounds, and the fire its loop.
+    static void HousePieces(PieceTable hammerPieces, Material wood, Material stone)
+    {
+        GameObject Existing(string name) => s_holder.Find(name).gameObject;
+        AudioClip silence = AudioClip.Create("silence", 1, 1, 44100, false);
+        GameObject Sound(string name, GameObject parent = null)
+        {
+            GameObject sfx = parent ? Child(parent, name) : Prefab(name);
+            sfx.AddComponent<ZSFX>().m_audioClips = new[] { silence };
+            sfx.AddComponent<AudioSource>();
+            return sfx;
+        }
+        EffectList Effect(GameObject sfx) => new() { m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = sfx } } };
+        EffectList build = Effect(Sound("sound_build_wood")), broken = Effect(Sound("sound_break_wood"));
+        CraftingStation workbench = Existing("piece_workbench").GetComponent<CraftingStation>();
+        workbench.m_craftRequireFire = false;
+        var pieces = new List<GameObject>();
+        foreach (var (name, token, category, size, rise, cost) in new[] {
+            ("woodwall", "$piece_woodwall", Piece.PieceCategory.BuildingWorkbench, new Vector3(2f, 2f, .2f), 0f, 2),
+            ("wood_wall_half", "$piece_woodwallhalf", Piece.PieceCategory.BuildingWorkbench, new Vector3(2f, 1f, .2f), 0f, 1),
+            ("wood_wall_roof_a", "$piece_woodwallroof", Piece.PieceCategory.BuildingWorkbench, new Vector3(2f, 1f, .2f), .5f, 2),
+            ("wood_wall_roof_top", "$piece_woodwallrooftop", Piece.PieceCategory.BuildingWorkbench, new Vector3(2f, .5f, .2f), .25f, 2),
+            ("wood_pole", "$piece_woodpole", Piece.PieceCategory.BuildingWorkbench, new Vector3(.2f, 1f, .2f), 0f, 1),
+            ("wood_pole2", "$piece_woodpole2", Piece.PieceCategory.BuildingWorkbench, new Vector3(.2f, 2f, .2f), 0f, 2),
+            ("wood_floor", "$piece_woodfloor", Piece.PieceCategory.BuildingWorkbench, new Vector3(2f, .2f, 2f), 0f, 2),
+            ("wood_floor_1x1", "$piece_woodfloor1x1", Piece.PieceCategory.BuildingWorkbench, new Vector3(1f, .2f, 1f), 0f, 1),
+            ("wood_roof", "$piece_woodroof", Piece.PieceCategory.BuildingWorkbench, new Vector3(2f, 1f, 2f), .5f, 2),
+            ("wood_roof_top", "$piece_woodrooftop", Piece.PieceCategory.BuildingWorkbench, new Vector3(2f, .5f, 2f), .25f, 2),
+            ("wood_roof_45", "$piece_woodroof45", Piece.PieceCategory.BuildingWorkbench, new Vector3(2f, 2f, 2f), 1f, 2),
+            ("wood_door", "$piece_wooddoor", Piece.PieceCategory.BuildingWorkbench, new Vector3(2f, 2f, .2f), 0f, 4),
+            ("bed", "$piece_bed", Piece.PieceCategory.Furniture, new Vector3(1f, .5f, 2f), .25f, 8),
+            ("piece_table", "$piece_table", Piece.PieceCategory.Furniture, new Vector3(2f, 1f, 1f), .5f, 4),
+            ("piece_chair", "$piece_chair", Piece.PieceCategory.Furniture, new Vector3(.6f, 1f, .6f), .5f, 2) })
+        {
+            GameObject go = AddPiece(name, token, category, wood, ("Wood", cost));
+            GameObject model = go.transform.Find("model").gameObject;
+            model.layer = go.layer;
+            BoxCollider box = model.GetComponent<BoxCollider>();
+            box.center = new Vector3(0f, rise, 0f); box.size = size;
+            model.GetComponent<MeshFilter>().sharedMesh.bounds = new Bounds(box.center, size);
+            go.GetComponent<Piece>().m_craftingStation = workbench;
+            pieces.Add(go);
+        }
+        Existing("wood_door").AddComponent<Door>();
+        GameObject bed = Existing("bed");
+        bed.AddComponent<Bed>().m_spawnPoint = Child(bed, "spawnpoint").transform;
+        bed.GetComponent<Bed>().m_spawnPoint.localPosition = new Vector3(0f, .5f, 0f);
+        Existing("piece_chair").AddComponent<Chair>();
+        foreach (var (name, token, item) in new[] { ("wood_fine_stack", "$piece_woodfinestack", "FineWood"),
+            ("wood_core_stack", "$piece_woodcorestack", "RoundLog"), ("stone_pile", "$piece_stonepile", "Stone"), ("flint_pile", "$piece_flintpile", "Flint") })
+            pieces.Add(AddPiece(name, token, Piece.PieceCategory.Misc, item == "Stone" || item == "Flint" ? stone : wood, (item, 10)));
+        GameObject vault = AddPiece("piece_chest_blackmetal", "$piece_chestblackmetal", Piece.PieceCategory.Furniture, stone, ("FineWood", 10), ("Iron", 6));
+        Container container = vault.AddComponent<Container>();
+        container.m_name = "$piece_chestblackmetal"; container.m_width = 8; container.m_height = 4; container.m_bkg = Icon("chest_bkg");
+        container.m_checkGuardStone = true;
+        pieces.Add(vault);
+        hammerPieces.m_pieces.AddRange(pieces);
+        pieces.Add(Existing("wood_beam"));
+        foreach (GameObject piece in pieces)
+            if (piece.GetComponent<Piece>().m_category == Piece.PieceCategory.BuildingWorkbench || piece.name == "bed")
+            { piece.GetComponent<Piece>().m_placeEffect = build; piece.GetComponent<WearNTear>().m_destroyedEffect = broken; }
+
+        Fireplace fire = Existing("fire_pit").GetComponent<Fireplace>();
+        fire.m_fuelAddedEffects = Effect(Sound("sound_fire_fuel"));
+        fire.m_enabledObject = Child(fire.gameObject, "_enabled");
+        foreach (var (area, type, radius) in new[] { ("FireWarmth", EffectArea.Type.Heat, 3f), ("Burning", EffectArea.Type.Burning, .5f) })
+        {
+            GameObject go = Child(fire.m_enabledObject, area);
+            go.layer = LayerMask.NameToLayer("effect_area");
+            SphereCollider sphere = go.AddComponent<SphereCollider>();
+            sphere.isTrigger = true; sphere.radius = radius;
+            go.AddComponent<EffectArea>().m_type = type;
+        }
+        Sound("fire_loop", fire.m_enabledObject).GetComponent<AudioSource>().loop = true;
+        Child(Existing("guard_stone"), "GuidePoint").AddComponent<GuidePoint>();
     }
 
     static GameObject Prefab(string name)

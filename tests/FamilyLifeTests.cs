@@ -46,7 +46,6 @@ public class FamilyLifeTests
     static Vector3 Longhouse(TestGame game, int beds)
     {
         TestGame.Daylight();
-        TestGame.RegisterHousePieces();
         TestGame.Plugin.StartFamily();
         var start = TestGame.Player.transform.position;
         House(start, beds);

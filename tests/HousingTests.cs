@@ -32,7 +32,6 @@ public class HousingTests
     // A settler, carrying a hammer, an axe and wood, reserves a site of its own and sets down its storage.
     static (FamilyActor, CottagePlot) SettlerWithStorage(TestGame game)
     {
-        TestGame.RegisterHousePieces();
         TestGame.Plugin.StartFamily();
         TestGame.Daylight();
         var settler = TestGame.Family.WelcomeSettler(0);
@@ -67,8 +66,8 @@ public class HousingTests
     {
         for (int i = -2; i <= 2; i += 2)
         {
-            Place("woodwall", center + new Vector3(-3f, 0f, i), 90f); Place("woodwall", center + new Vector3(3f, 0f, i), 90f);
-            Place("woodwall", center + new Vector3(i, 0f, -3f)); Place("woodwall", center + new Vector3(i, 0f, 3f));
+            Place("woodwall", center + new Vector3(-3f, 1f, i), 90f); Place("woodwall", center + new Vector3(3f, 1f, i), 90f);
+            Place("woodwall", center + new Vector3(i, 1f, -3f)); Place("woodwall", center + new Vector3(i, 1f, 3f));
             for (int j = -2; j <= 2; j += 2) Place("wood_roof", center + new Vector3(i, 2f, j));
         }
     }
@@ -88,7 +87,6 @@ public class HousingTests
     // room as the longhouse on the Homes page.
     static (SummonAltar, Bed) LonghouseDraft(TestGame game)
     {
-        TestGame.RegisterHousePieces();
         var altar = TestGame.Build(SummonAltar.PrefabName, new Vector3(4.5f, 0f, 0f)).GetComponent<SummonAltar>();
         game.Run(0.5f);
         TestGame.Use(altar); game.Run(0.3f);
@@ -137,7 +135,6 @@ public class HousingTests
     public void ClaimingABedMakesTheChestUnderTheSameRoofPrivateHomeStorage()
     {
         using var game = new TestGame();
-        TestGame.RegisterHousePieces();
         TestGame.Plugin.StartFamily();
         BuildRoom(Vector3.zero);
         var bed = Place("bed", new Vector3(-1.5f, 0f, 1.5f)).GetComponent<Bed>();
@@ -287,7 +284,6 @@ public class HousingTests
     public void AHomelessSettlerSurveysASiteWithAnAccessPathAndSetsDownItsConstructionStorage()
     {
         using var game = new TestGame();
-        TestGame.RegisterHousePieces();
         TestGame.Plugin.StartFamily();
         TestGame.Daylight();
         var settler = TestGame.Family.WelcomeSettler(0);

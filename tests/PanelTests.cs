@@ -368,7 +368,6 @@ public class PanelTests
     {
         using var game = new TestGame();
         TestGame.Plugin.StartFamily();
-        TestGame.RegisterHousePieces();
         TestGame.Build("bed", new Vector3(3f, 0f, 0f));
         TestGame.Build("piece_chest_wood", new Vector3(-3f, 0f, 0f));
         foreach (float x in new[] { -3f, 0f, 3f }) TestGame.Build("wood_beam", new Vector3(x, 3f, 0f));

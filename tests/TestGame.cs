@@ -54,42 +54,6 @@ public sealed class TestGame : IDisposable
         return piece;
     }
 
-    // The hammer's pieces that homes and cottages are built from, registered as the game's data: each is a
-    // networked piece on the piece layer with a box model and a small wood cost; the bed has its spawn point.
-    public static void RegisterHousePieces()
-    {
-        var holder = new GameObject("_HousingPrefabs");
-        holder.SetActive(false);
-        var wood = ZNetScene.instance.GetPrefab("Wood").GetComponent<ItemDrop>();
-        foreach (var (name, size) in new[] { ("wood_pole", new Vector3(.2f, 1f, .2f)), ("wood_pole2", new Vector3(.2f, 2f, .2f)),
-            ("wood_floor_1x1", new Vector3(1f, .2f, 1f)), ("wood_floor", new Vector3(2f, .2f, 2f)), ("woodwall", new Vector3(2f, 2f, .2f)),
-            ("wood_wall_half", new Vector3(2f, 1f, .2f)), ("wood_wall_roof_a", new Vector3(2f, 1f, .2f)), ("wood_wall_roof_top", new Vector3(2f, 1f, .2f)),
-            ("wood_roof", new Vector3(2f, .2f, 2f)), ("wood_roof_top", new Vector3(2f, .2f, 2f)), ("wood_door", new Vector3(2f, 2f, .2f)), ("bed", new Vector3(1f, .5f, 2f)) })
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(holder.transform, false);
-            go.AddComponent<ZNetView>().m_persistent = true;
-            var model = new GameObject("model") { layer = LayerMask.NameToLayer("piece") };
-            model.transform.SetParent(go.transform, false);
-            var box = model.AddComponent<BoxCollider>();
-            box.center = new Vector3(0f, size.y / 2f, 0f); box.size = size;
-            model.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name, bounds = new Bounds(box.center, size) };
-            model.AddComponent<MeshRenderer>();
-            var piece = go.AddComponent<Piece>();
-            piece.m_name = "$piece_" + name; piece.m_resources = new[] { new Piece.Requirement { m_resItem = wood, m_amount = 2 } };
-            go.AddComponent<WearNTear>().m_new = model;
-            if (name == "wood_door") go.AddComponent<Door>();
-            if (name == "bed")
-            {
-                var spawn = new GameObject("spawnpoint").transform;
-                spawn.SetParent(go.transform, false); spawn.localPosition = new Vector3(0f, .5f, 0f);
-                go.AddComponent<Bed>().m_spawnPoint = spawn;
-                piece.m_comfort = 1;
-            }
-            ZNetScene.AddPrefab(go);
-        }
-    }
-
     /// <summary>The player uses the object (E, or Shift+E with alt), as the game's interaction does.</summary>
     public static bool Use(Component target, bool alt = false) =>
         (bool)target.GetType().GetMethod("Interact", new[] { typeof(Humanoid), typeof(bool), typeof(bool) })

@@ -124,5 +124,5 @@ public class EffectList
 public class ZSFX : MonoBehaviour
 {
     public bool m_playOnAwake = true;
-    public UnityEngine.Object[] m_audioClips = new UnityEngine.Object[0];
+    public AudioClip[] m_audioClips = new AudioClip[0];
 }

@@ -1,6 +1,6 @@
 // Stand-in for the game's fires and furniture (Fireplace, CookingStation and its Switch, Bed, Chair, Teleport,
 // Beehive, Door, Fermenter): fuel, cooking slots, owners, honey and door state live in each object's ZDO and
-// advance on the ZNet clock.
+// advance on the ZNet clock; a fire's enabled object (its flames, heat and burning areas) is shown while it burns.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,6 +16,7 @@ public class Fireplace : MonoBehaviour, Hoverable, Interactable
     public bool m_infiniteFuel;
     public ItemDrop m_fuelItem;
     public bool m_disableCoverCheck;
+    public GameObject m_enabledObject;
     public EffectList m_toggleOnEffects = new EffectList();
     public EffectList m_fuelAddedEffects = new EffectList();
     private ZNetView m_nview;
@@ -34,6 +35,7 @@ public class Fireplace : MonoBehaviour, Hoverable, Interactable
         if (Time.time < m_nextUpdate) return;
         m_nextUpdate = Time.time + 1f;
         UpdateFireplace();
+        if (m_enabledObject) m_enabledObject.SetActive(IsBurning());
     }
 
     // Burns fuel for the time since the last update, at one unit per m_secPerFuel seconds.
