@@ -110,10 +110,10 @@ public class HousingTests
         return altar;
     }
 
-    // J26: the player stands in a roofed room, designates it as the longhouse on the Homes page with its bed
-    // and chest, and a settler who arrives then has that bed reserved.
+    // J26, J24: the player stands in a roofed room, designates it as the longhouse on the Homes page with its bed
+    // and chest, and a settler who arrives then has that bed reserved, and sleeps in it at night by the lit fire.
     [Fact]
-    public void TheLonghouseDesignatedOnTheHomesPageGivesANewSettlerItsBed()
+    public void TheLonghouseDesignatedOnTheHomesPageGivesANewSettlerItsBedToSleepIn()
     {
         using var game = new TestGame();
         FoundWithLonghouse(game);
@@ -127,6 +127,13 @@ public class HousingTests
         game.Run(1.5f);
         Assert.Equal(longhouse.Beds[0].Key, settler.BedKey);
         Assert.True(settler.HasBed);
+
+        Place("fire_pit", new Vector3(1.5f, 0f, -1.5f));
+        settler.LastMealDay = TestGame.Plugin.WorldDays + 10;
+        EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = 0f;
+        var actor = TestGame.Plugin.Actors[settler.Id];
+        for (int i = 0; i < 30 && !actor.Sleeping; i++) game.Run(1f);
+        Assert.True(actor.Sleeping);
     }
 
     // J26: claiming a bed in a roofed room (E on the bed) makes the chest under the same roof the player's
@@ -171,8 +178,8 @@ public class HousingTests
     }
 
     // J27: on the Construction page the player designates a chest as a cottage plot, whose outline shows
-    // nearby; rotates it (which shows its preview) and approves it for a settler waiting for a home, whose home
-    // project it becomes.
+    // nearby and whose materials are listed; rotates it (which shows its preview) and approves it for a settler
+    // waiting for a home, whose home project it becomes.
     [Fact]
     public void ACottagePlotIsDesignatedRotatedPreviewedAndApprovedOnTheConstructionPage()
     {
@@ -187,6 +194,7 @@ public class HousingTests
         Assert.NotNull(plot);
         Assert.Equal(3, plot.BedCount);
         Assert.True(chest.GetComponent<CottagePlotBoundary>().Visible);
+        Assert.True(Shown("Remaining materials: 157 wood, 5 stone. Add wood to light the completed fire."));
         float yaw = plot.Rotation.eulerAngles.y;
 
         TestGame.Click("Rotate 90 degrees"); game.Run(0.2f);
