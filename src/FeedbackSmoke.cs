@@ -212,7 +212,7 @@ namespace ZalvaTor {
       player.transform.position = center;
       Place(actor, center + new Vector3(-.8f, .25f, .7f));
       yield return new WaitForSeconds(2f);
-      Settlement.Forget();
+      Settlement.Forget(); PlayerHomeStorage.Invalidate();
       // An empty status means the site is accepted.
       Check(Settlement.Status(home) == "", "Native cottage accepts two selected roofed chests: " + Settlement.Status(home));
       Settlement.Designate(home);

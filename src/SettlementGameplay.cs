@@ -358,8 +358,9 @@ internal static class SettlementSmoke
         HouseholdSite house = BuildHome("Test Oak House", start + Vector3.right * 18f, 3, false);
         yield return new WaitForSeconds(1f);
         Physics.SyncTransforms();
-        // Cached settlement lookups are cleared after building, so validation sees the new pieces.
-        Settlement.Forget();
+        // Cached settlement lookups and the home storage survey are renewed after building, so
+        // validation sees the new pieces.
+        Settlement.Forget(); PlayerHomeStorage.Invalidate();
         Require(Settlement.Status(communal) == "", "Longhouse not valid: " + Settlement.Status(communal));
         Settlement.Designate(communal);
         // The player is moved to the house before designation, which is expected to use the
