@@ -107,9 +107,9 @@ public static class GameContent
     }
 
     // The hammer's house pieces, furniture and stacks. Walls, posts and floors are boxes of their size around their
-    // pivot; gables and roofs rise from it; all are built near a workbench. The workbench needs a roof but no fire;
-    // the fire pit, while lit, warms and burns around it; the ward keeps the raven's guide point; building, breaking
-    // and fuelling make their (silent) sounds, and the fire its loop.
+    // pivot; gables and roofs rise from it; these and the furniture are built near a workbench, which needs a roof
+    // but no fire. The fire pit, while lit, warms and burns around it; the ward keeps the raven's guide point;
+    // building, breaking and fuelling make their (silent) sounds, and the fire its loop.
     static void HousePieces(PieceTable hammerPieces, Material wood, Material stone)
     {
         GameObject Existing(string name) => s_holder.Find(name).gameObject;
@@ -168,8 +168,7 @@ public static class GameContent
         hammerPieces.m_pieces.AddRange(pieces);
         pieces.Add(Existing("wood_beam"));
         foreach (GameObject piece in pieces)
-            if (piece.GetComponent<Piece>().m_category == Piece.PieceCategory.BuildingWorkbench || piece.name == "bed")
-            { piece.GetComponent<Piece>().m_placeEffect = build; piece.GetComponent<WearNTear>().m_destroyedEffect = broken; }
+        { piece.GetComponent<Piece>().m_placeEffect = build; piece.GetComponent<WearNTear>().m_destroyedEffect = broken; }
 
         Fireplace fire = Existing("fire_pit").GetComponent<Fireplace>();
         fire.m_fuelAddedEffects = Effect(Sound("sound_fire_fuel"));
