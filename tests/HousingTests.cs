@@ -13,7 +13,6 @@ public class HousingTests
     // A settler, carrying a hammer, an axe and wood, reserves a site of its own and sets down its storage.
     static (FamilyActor, CottagePlot) SettlerWithStorage(TestGame game)
     {
-        TestGame.RegisterHousePieces();
         TestGame.Plugin.StartFamily();
         TestGame.Daylight();
         var settler = TestGame.Family.WelcomeSettler(0);
@@ -48,8 +47,8 @@ public class HousingTests
     {
         for (int i = -2; i <= 2; i += 2)
         {
-            Place("woodwall", center + new Vector3(-3f, 0f, i), 90f); Place("woodwall", center + new Vector3(3f, 0f, i), 90f);
-            Place("woodwall", center + new Vector3(i, 0f, -3f)); Place("woodwall", center + new Vector3(i, 0f, 3f));
+            Place("woodwall", center + new Vector3(-3f, 1f, i), 90f); Place("woodwall", center + new Vector3(3f, 1f, i), 90f);
+            Place("woodwall", center + new Vector3(i, 1f, -3f)); Place("woodwall", center + new Vector3(i, 1f, 3f));
             for (int j = -2; j <= 2; j += 2) Place("wood_roof", center + new Vector3(i, 2f, j));
         }
     }
@@ -69,7 +68,6 @@ public class HousingTests
     // room as the longhouse on the Homes page.
     static (SummonAltar, Bed) LonghouseDraft(TestGame game)
     {
-        TestGame.RegisterHousePieces();
         var altar = TestGame.Build(SummonAltar.PrefabName, new Vector3(4.5f, 0f, 0f)).GetComponent<SummonAltar>();
         game.Run(0.5f);
         TestGame.Use(altar); game.Run(0.3f);
@@ -93,10 +91,10 @@ public class HousingTests
         return altar;
     }
 
-    // J26: the player stands in a roofed room, designates it as the longhouse on the Homes page with its bed
-    // and chest, and a settler who arrives then has that bed reserved.
+    // J26, J24: the player stands in a roofed room, designates it as the longhouse on the Homes page with its bed
+    // and chest, and a settler who arrives then has that bed reserved, and sleeps in it at night by the lit fire.
     [Fact]
-    public void TheLonghouseDesignatedOnTheHomesPageGivesANewSettlerItsBed()
+    public void TheLonghouseDesignatedOnTheHomesPageGivesANewSettlerItsBedToSleepIn()
     {
         using var game = new TestGame();
         FoundWithLonghouse(game);
@@ -110,6 +108,13 @@ public class HousingTests
         game.Run(1.5f);
         Assert.Equal(longhouse.Beds[0].Key, settler.BedKey);
         Assert.True(settler.HasBed);
+
+        Place("fire_pit", new Vector3(1.5f, 0f, -1.5f));
+        settler.LastMealDay = TestGame.Plugin.WorldDays + 10;
+        EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = 0f;
+        var actor = TestGame.Plugin.Actors[settler.Id];
+        for (int i = 0; i < 30 && !actor.Sleeping; i++) game.Run(1f);
+        Assert.True(actor.Sleeping);
     }
 
     // J26: claiming a bed in a roofed room (E on the bed) makes the chest under the same roof the player's
@@ -118,7 +123,6 @@ public class HousingTests
     public void ClaimingABedMakesTheChestUnderTheSameRoofPrivateHomeStorage()
     {
         using var game = new TestGame();
-        TestGame.RegisterHousePieces();
         TestGame.Plugin.StartFamily();
         BuildRoom(Vector3.zero);
         var bed = Place("bed", new Vector3(-1.5f, 0f, 1.5f)).GetComponent<Bed>();
@@ -155,8 +159,8 @@ public class HousingTests
     }
 
     // J27: on the Construction page the player designates a chest as a cottage plot, whose outline shows
-    // nearby; rotates it (which shows its preview) and approves it for a settler waiting for a home, whose home
-    // project it becomes.
+    // nearby and whose materials are listed; rotates it (which shows its preview) and approves it for a settler
+    // waiting for a home, whose home project it becomes.
     [Fact]
     public void ACottagePlotIsDesignatedRotatedPreviewedAndApprovedOnTheConstructionPage()
     {
@@ -171,6 +175,7 @@ public class HousingTests
         Assert.NotNull(plot);
         Assert.Equal(3, plot.BedCount);
         Assert.True(chest.GetComponent<CottagePlotBoundary>().Visible);
+        Assert.True(Shown("Remaining materials: 157 wood, 5 stone. Add wood to light the completed fire."));
         float yaw = plot.Rotation.eulerAngles.y;
 
         TestGame.Click("Rotate 90 degrees"); game.Run(0.2f);
@@ -268,7 +273,6 @@ public class HousingTests
     public void AHomelessSettlerSurveysASiteWithAnAccessPathAndSetsDownItsConstructionStorage()
     {
         using var game = new TestGame();
-        TestGame.RegisterHousePieces();
         TestGame.Plugin.StartFamily();
         TestGame.Daylight();
         var settler = TestGame.Family.WelcomeSettler(0);
