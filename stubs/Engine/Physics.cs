@@ -18,12 +18,14 @@ namespace UnityEngine
             LocalBox(out Vector3 c, out Vector3 e) ? WorldBox(c, e) : new Bounds(transform.position, Vector3.zero);
         // The shape's box in the transform's space; false when it has none.
         internal virtual bool LocalBox(out Vector3 center, out Vector3 extents) { center = extents = Vector3.zero; return false; }
+        // The parent chain maps points affinely: the corners are the mapped centre plus or minus its three mapped half axes.
         Bounds WorldBox(Vector3 c, Vector3 e)
         {
-            Bounds b = new(transform.TransformPoint(c), Vector3.zero);
-            for (int i = 0; i < 8; i++)
-                b.Encapsulate(transform.TransformPoint(c + new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z)));
-            return b;
+            Vector3 w = transform.TransformPoint(c);
+            Vector3 x = transform.TransformPoint(c + new Vector3(e.x, 0f, 0f)) - w, y = transform.TransformPoint(c + new Vector3(0f, e.y, 0f)) - w,
+                z = transform.TransformPoint(c + new Vector3(0f, 0f, e.z)) - w;
+            return new(w, 2f * new Vector3(Mathf.Abs(x.x) + Mathf.Abs(y.x) + Mathf.Abs(z.x), Mathf.Abs(x.y) + Mathf.Abs(y.y) + Mathf.Abs(z.y),
+                Mathf.Abs(x.z) + Mathf.Abs(y.z) + Mathf.Abs(z.z)));
         }
         public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
         public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
