@@ -79,14 +79,7 @@ public static class GameContent
         { hammerPieces.m_categories.Add(category); hammerPieces.m_categoryLabels.Add(label); }
         hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = hammerPieces;
 
-        // A boulder of the meadows: hit with a pickaxe, it breaks into stone.
-        GameObject rock = Prefab("rock4");
-        rock.AddComponent<ZNetView>().m_persistent = true;
-        Model(rock, stone, new Vector3(4f, 3f, 4f));
-        MineRock mineRock = rock.AddComponent<MineRock>();
-        mineRock.m_health = 50f; mineRock.m_areaRoot = rock.transform.Find("model").gameObject;
-        mineRock.m_dropItems.m_drops.Add(new DropTable.DropData { m_item = s_itemsByName["Stone"], m_stackMin = 6, m_stackMax = 10, m_weight = 1f });
-        ZNetScene.AddPrefab(rock);
+        WorldObjects(wood, stone, itemMaterial);
 
         AddRecipe("Hammer", null, ("Wood", 3), ("Stone", 2));
         AddRecipe("Club", null, ("Wood", 6));
@@ -103,6 +96,92 @@ public static class GameContent
         ZNetScene.AddPrefab(terrain);
 
         return StartScene(MainScene(player, terrain));
+    }
+
+    // The world's own objects near the spawn and beyond, and what grows where: the Meadows around the world's
+    // centre with their trees, bushes, pickables, boulders and deer, the Black Forest beyond 600 m; the start
+    // area around the spawn is kept clear. The log and stump names of the beech are placeholders.
+    const float StartArea = 40f;
+    static readonly List<ZoneVegetation> s_vegetation = new();
+    static void WorldObjects(Material wood, Material stone, Material itemMaterial)
+    {
+        foreach (var (name, token, type) in new[] { ("DeerMeat", "$item_deer_meat", ItemDrop.ItemData.ItemType.Material), ("RawMeat", "$item_boar_meat", ItemDrop.ItemData.ItemType.Material), ("TrophyBoar", "$item_trophy_boar", ItemDrop.ItemData.ItemType.Trophy), ("CopperOre", "$item_copperore", ItemDrop.ItemData.ItemType.Material) }) AddItem(name, token, type, 50, 1f, itemMaterial); // items the world drops
+        s_vegetation.Clear();
+        WorldGenerator.Biomes = (x, z) => new Vector2(x, z).magnitude > 600f ? Heightmap.Biome.BlackForest : Heightmap.Biome.Meadows;
+
+        // A beech: chopped down it leaves its stump and falls into a log, which breaks into wood.
+        GameObject log = WorldObject("Beech1_log", wood, new Vector3(0.8f, 0.8f, 6f));
+        TreeLog treeLog = log.AddComponent<TreeLog>();
+        treeLog.m_health = 30f; treeLog.m_dropWhenDestroyed.m_drops.Add(Drop("Wood", 8, 10));
+        GameObject stump = WorldObject("Beech1_stump", wood, new Vector3(1f, 0.6f, 1f));
+        stump.AddComponent<Destructible>().m_health = 20f;
+        stump.AddComponent<DropOnDestroyed>().m_dropWhenDestroyed.m_drops.Add(Drop("Wood", 1, 2));
+        GameObject beech = WorldObject("Beech1", wood, new Vector3(1f, 8f, 1f));
+        TreeBase tree = beech.AddComponent<TreeBase>();
+        tree.m_health = 30f; tree.m_logPrefab = log; tree.m_stubPrefab = stump;
+        Grows(beech, Heightmap.Biome.Meadows, 1, 2);
+        // Pickables: berries grow back; a mushroom or a branch is gone once picked.
+        foreach (var (name, item, respawn, biome) in new[] { ("RaspberryBush", "Raspberry", 300f, Heightmap.Biome.Meadows),
+            ("Pickable_Mushroom", "Mushroom", 0f, Heightmap.Biome.BlackForest),
+            ("Pickable_Branch", "Wood", 0f, Heightmap.Biome.Meadows | Heightmap.Biome.BlackForest) })
+        {
+            GameObject plant = WorldObject(name, wood, new Vector3(0.6f, 0.6f, 0.6f));
+            Pickable pickable = plant.AddComponent<Pickable>();
+            pickable.m_itemPrefab = s_itemsByName[item]; pickable.m_respawnTimeMinutes = respawn;
+            Grows(plant, biome, 0, 1);
+        }
+        // Boulders: hit with a pickaxe, each section breaks into stone (and ore).
+        GameObject rock = WorldObject("rock4", stone, new Vector3(4f, 3f, 4f));
+        MineRock5 boulder = rock.AddComponent<MineRock5>();
+        boulder.m_health = 50f; boulder.m_dropItems.m_drops.Add(Drop("Stone", 6, 10));
+        Grows(rock, Heightmap.Biome.Meadows, 0, 1);
+        GameObject smallRock = WorldObject("MineRock_Stone", stone, new Vector3(2f, 1.5f, 2f));
+        MineRock mineRock = smallRock.AddComponent<MineRock>();
+        mineRock.m_health = 30f; mineRock.m_areaRoot = smallRock.transform.Find("model").gameObject;
+        mineRock.m_dropItems.m_drops.Add(Drop("Stone", 3, 5));
+        Grows(smallRock, Heightmap.Biome.BlackForest, 0, 1);
+        GameObject copper = WorldObject("rock4_copper", stone, new Vector3(4f, 3f, 4f));
+        MineRock5 copperVein = copper.AddComponent<MineRock5>();
+        copperVein.m_health = 50f; copperVein.m_dropItems.m_dropMin = copperVein.m_dropItems.m_dropMax = 2; copperVein.m_dropItems.m_oneOfEach = true;
+        copperVein.m_dropItems.m_drops.AddRange(new[] { Drop("CopperOre", 2, 4), Drop("Stone", 2, 4) });
+        Grows(copper, Heightmap.Biome.BlackForest, 0, 1);
+        // Animals: deer graze in the meadows and flee when hurt; the boar, which fights back, is registered but not placed.
+        Grows(Creature("Deer", "$enemy_deer", 10f, typeof(AnimalAI), ("DeerMeat", 1, 2, 1f), ("DeerHide", 1, 2, 1f), ("TrophyDeer", 1, 1, 0.5f)),
+            Heightmap.Biome.Meadows, 0, 1);
+        Creature("Boar", "$enemy_boar", 10f, typeof(MonsterAI), ("RawMeat", 1, 2, 1f), ("LeatherScraps", 1, 2, 1f), ("TrophyBoar", 1, 1, 0.5f));
+    }
+
+    static GameObject WorldObject(string name, Material material, Vector3 size)
+    {
+        GameObject go = Prefab(name);
+        go.AddComponent<ZNetView>().m_persistent = true;
+        Model(go, material, size);
+        ZNetScene.AddPrefab(go);
+        return go;
+    }
+    static DropTable.DropData Drop(string item, int min, int max) =>
+        new() { m_item = s_itemsByName[item], m_stackMin = min, m_stackMax = max, m_weight = 1f };
+    static void Grows(GameObject prefab, Heightmap.Biome biome, int min, int max) =>
+        s_vegetation.Add(new ZoneVegetation { m_prefab = prefab, m_biome = biome, m_min = min, m_max = max });
+
+    // A wild animal of the given mind: a networked body on the character layer that drops its loot when it dies.
+    static GameObject Creature(string name, string token, float health, System.Type mind, params (string item, int min, int max, float chance)[] drops)
+    {
+        GameObject go = Prefab(name);
+        go.layer = LayerMask.NameToLayer("character");
+        go.AddComponent<ZNetView>().m_persistent = true;
+        go.AddComponent<Rigidbody>();
+        CapsuleCollider body = go.AddComponent<CapsuleCollider>();
+        body.center = new Vector3(0f, 0.6f, 0f); body.height = 1.2f; body.radius = 0.5f;
+        Character character = go.AddComponent<Character>();
+        character.m_name = token; character.m_faction = Character.Faction.AnimalsVeg; character.m_health = health;
+        go.AddComponent(mind);
+        go.AddComponent<ZSyncAnimation>();
+        CharacterDrop loot = go.AddComponent<CharacterDrop>();
+        foreach (var (item, min, max, chance) in drops)
+            loot.m_drops.Add(new CharacterDrop.Drop { m_prefab = s_itemsByName[item], m_amountMin = min, m_amountMax = max, m_chance = chance });
+        ZNetScene.AddPrefab(go);
+        return go;
     }
 
     static GameObject Prefab(string name)
@@ -261,7 +340,8 @@ public static class GameContent
         db.m_items.AddRange(s_items); db.m_recipes.AddRange(s_recipes);
         world.AddComponent<Game>().m_playerPrefab = player;
         world.AddComponent<ZNetScene>();
-        world.AddComponent<ZoneSystem>().m_terrainCompilerPrefab = terrain;
+        ZoneSystem zones = world.AddComponent<ZoneSystem>();
+        zones.m_terrainCompilerPrefab = terrain; zones.m_vegetation.AddRange(s_vegetation); zones.m_startAreaRadius = StartArea;
         world.AddComponent<EnvMan>();
         world.AddComponent<ClutterSystem>();
         world.AddComponent<Pathfinding>();

@@ -16,13 +16,14 @@ public class BoardTests
         return board;
     }
 
-    // The player's spouse: a household member who works at home and has eaten today.
+    // The player's spouse: a household member who works at home, has eaten today and carries two meals.
     static FamilyActor Spouse()
     {
         var family = TestGame.Family;
         var guest = family.Invite("Astrid", 0, -1, TestGame.Plugin.WorldDays);
         guest.Affection = 60; family.Marry(guest);
         guest.LastMealDay = TestGame.Plugin.WorldDays;
+        guest.Personal.Add(new PackItem { Prefab = "Raspberry", Stack = 2 });
         TestGame.Plugin.RefreshActors();
         return TestGame.Plugin.Actors[guest.Id];
     }

@@ -104,6 +104,7 @@ public class FamilyLifeTests
         var a = family.WelcomeSettler(FamilyNames.Male, 0);
         var b = family.WelcomeSettler(FamilyNames.Female, 1);
         a.LastMealDay = b.LastMealDay = TestGame.Plugin.WorldDays;
+        foreach (var p in new[] { a, b }) p.Personal.Add(new PackItem { Prefab = "Raspberry", Stack = 2 });
         TestGame.Plugin.RefreshActors();
         for (int i = 0; i < 6 && family.Bond(a, b) == null; i++) game.Run(1f);
         var bond = family.Bond(a, b);

@@ -39,6 +39,7 @@ public class HousingTests
         settler.LastMealDay = TestGame.Plugin.WorldDays + 10;
         foreach (var tool in new[] { "Hammer", "AxeStone" }) settler.Personal.Add(new PackItem { Prefab = tool });
         settler.Personal.Add(new PackItem { Prefab = "Wood", Stack = 10 });
+        settler.Personal.Add(new PackItem { Prefab = "Raspberry", Stack = 2 });
         TestGame.Plugin.RefreshActors();
         for (int i = 0; i < 60 && settler.HomeProject == ""; i++) game.Run(1f);
         var actor = TestGame.Plugin.Actors[settler.Id];
@@ -292,6 +293,7 @@ public class HousingTests
         TestGame.Daylight();
         var settler = TestGame.Family.WelcomeSettler(0);
         settler.LastMealDay = TestGame.Plugin.WorldDays + 10;
+        settler.Personal.Add(new PackItem { Prefab = "Raspberry", Stack = 2 });
         TestGame.Plugin.RefreshActors();
         Drop("Wood", 50, new Vector3(3f, .2f, 3f));
         Drop("Stone", 30, new Vector3(4f, .2f, 3f));

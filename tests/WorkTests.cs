@@ -21,13 +21,14 @@ public class WorkTests
         return TestGame.Plugin.Actors[settler.Id];
     }
 
-    // A settler married to the player: a member of the player's household, who follows freely and
-    // needs no home of her own.
+    // A settler married to the player: a member of the player's household, who follows freely,
+    // needs no home of her own and carries two meals, so she need not forage before work.
     static FamilyActor Wife(TestGame game)
     {
         FamilyActor actor = Settler(game);
         actor.Person.Affection = 60;
         TestGame.Family.Marry(actor.Person);
+        Assert.True(actor.PersonalInventory.AddItem(Item("Raspberry", 2)));
         return actor;
     }
 
@@ -62,7 +63,6 @@ public class WorkTests
         FamilyActor actor = Wife(game);
         Person wife = actor.Person;
         FamilyState family = TestGame.Family;
-        WorldGenerator.instance.GroundBiome = (x, z) => x > 30f ? Heightmap.Biome.BlackForest : Heightmap.Biome.Meadows;
 
         Assert.True(TestGame.Use(actor.GetComponent<Container>(), alt: true));
         TestGame.Click("Travel & equipment");
@@ -71,8 +71,8 @@ public class WorkTests
         Assert.Equal("Follow", wife.Order);
         Assert.Equal(("Meadows", "Travelling"), (wife.Expedition.Danger, wife.Expedition.State));
 
-        TestGame.Player.transform.position = new Vector3(60f, 0f, 0f);
-        actor.transform.position = new Vector3(61f, 0f, 0f);
+        TestGame.Player.transform.position = new Vector3(700f, 0f, 0f);
+        actor.transform.position = new Vector3(701f, 0f, 0f);
         game.Run(1.5f);
         Assert.Equal("Warned", wife.Expedition.State);
 
@@ -237,9 +237,8 @@ public class WorkTests
         FamilyActor actor = Wife(game);
         Person wife = actor.Person;
         wife.Courage = 0; wife.Ambition = "Security";
-        WorldGenerator.instance.GroundBiome = (x, z) => x > 30f ? Heightmap.Biome.BlackForest : Heightmap.Biome.Meadows;
-        TestGame.Player.transform.position = new Vector3(60f, 0f, 0f);
-        actor.transform.position = new Vector3(61f, 0f, 0f);
+        TestGame.Player.transform.position = new Vector3(700f, 0f, 0f);
+        actor.transform.position = new Vector3(701f, 0f, 0f);
 
         Assert.True(TestGame.Use(actor.GetComponent<Container>(), alt: true));
         TestGame.Click("Travel & equipment");

@@ -1,4 +1,4 @@
-// Stand-in for the game's creature minds (BaseAI, MonsterAI) and navigation (Pathfinding): they steer
+// Stand-in for the game's creature minds (BaseAI, MonsterAI, AnimalAI) and navigation (Pathfinding): they steer
 // their character straight at or away from points; there is no navigation mesh, paths are straight lines.
 using System.Collections.Generic;
 using System.Linq;
@@ -199,6 +199,41 @@ public class MonsterAI : BaseAI
         if (!MoveTo(dt, m_targetCreature.transform.position, reach * 0.9f, true)) return true;
         LookTowards(to);
         if (humanoid && m_attackTimer <= 0f && humanoid.StartAttack(m_targetCreature, false)) m_attackTimer = m_minAttackInterval;
+        return true;
+    }
+}
+
+// A wild animal: it wanders near where it spawned and, once hurt, runs from its attacker for m_timeToSafe seconds.
+public class AnimalAI : BaseAI
+{
+    public float m_timeToSafe = 4f;
+
+    private Character m_attacker;
+    private Vector3 m_spawnPoint;
+    private float m_fleeTimer;
+
+    protected override void Awake()
+    {
+        base.Awake();
+        m_spawnPoint = transform.position;
+    }
+
+    public override Character GetTargetCreature() => null;
+
+    protected internal override void OnDamaged(float damage, Character attacker)
+    {
+        base.OnDamaged(damage, attacker);
+        m_attacker = attacker;
+        m_fleeTimer = m_timeToSafe;
+    }
+
+    public override bool UpdateAI(float dt)
+    {
+        if (!base.UpdateAI(dt)) return false;
+        m_fleeTimer -= dt;
+        if (m_attacker && m_fleeTimer > 0f) return Flee(dt, m_attacker.transform.position);
+        SetAlerted(false);
+        RandomMovementArroundPoint(dt, m_spawnPoint, m_randomMoveRange, false);
         return true;
     }
 }

@@ -1,6 +1,7 @@
-// Stand-in for the game's world (ZoneSystem, ClutterSystem, EnvMan, WorldGenerator, Vector2i): 64 m zones whose
-// heightmaps (WorldTerrain.cs) follow a ground the host may set (flat at 0 and Meadows otherwise), global keys,
-// grass from the ground info, and the time of day from the network time.
+// Stand-in for the game's world (ZoneSystem, ZoneVegetation, ClutterSystem, EnvMan, WorldGenerator, Vector2i): 64 m
+// zones whose heightmaps (WorldTerrain.cs) follow a ground the host may set (flat at 0 and Meadows otherwise), the
+// vegetation the host lists placed once in each zone, global keys, grass from the ground info, and the time of day
+// from the network time.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -20,12 +21,14 @@ public struct Vector2i : IEquatable<Vector2i>
     public override string ToString() => "(" + x + ", " + y + ")";
 }
 
-// The world's ground before any edit. The host may set GroundHeight and GroundBiome (world x, z).
+// The world's ground before any edit. The host may set GroundHeight and GroundBiome (world x, z); Biomes, when set,
+// is the biome layout each new world's GroundBiome starts with.
 public class WorldGenerator
 {
     public static WorldGenerator instance;
+    public static Func<float, float, Heightmap.Biome> Biomes;
     public Func<float, float, float> GroundHeight;
-    public Func<float, float, Heightmap.Biome> GroundBiome;
+    public Func<float, float, Heightmap.Biome> GroundBiome = Biomes;
     public float GetHeight(float wx, float wy) => GroundHeight != null ? GroundHeight(wx, wy) : 0f;
     public Heightmap.Biome GetBiome(Vector3 point) => GetBiome(point.x, point.z);
     // With waterAlwaysOcean, ground more than oceanLevel under the water level is Ocean.
@@ -37,8 +40,21 @@ public class WorldGenerator
     }
 }
 
+// What grows in the world: each zone of the biome gets m_min..m_max of the prefab.
+[Serializable]
+public class ZoneVegetation
+{
+    public GameObject m_prefab;
+    public Heightmap.Biome m_biome;
+    public int m_min;
+    public int m_max = 1;
+}
+
 // Zones are 64 m squares centred on zone * 64. A zone's heightmap loads the first time a point in it is
-// looked up, and around the local player every frame; it stays loaded while the ZoneSystem lives.
+// looked up, and around the local player every frame; it stays loaded while the ZoneSystem lives. A server
+// generates each zone around the local player once for the life of the world (the world's save remembers it):
+// the vegetation goes at random points of the zone, drawn from the world's seed, on dry ground of its biome, at
+// least m_vegetationSpacing apart and not within m_startAreaRadius of the world's centre (the start area).
 public class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
@@ -48,7 +64,12 @@ public class ZoneSystem : MonoBehaviour
     public int m_activeArea = 2;
     // The networked terrain-edit object (a ZNetView and a TerrainComp), registered by the host in ZNetScene.
     public GameObject m_terrainCompilerPrefab;
+    public List<ZoneVegetation> m_vegetation = new();
+    public float m_vegetationSpacing = 4f;
+    public float m_startAreaRadius;
     readonly Dictionary<Vector2i, Heightmap> m_zones = new();
+    readonly HashSet<Vector2i> m_generatedZones = new();
+    List<Vector2i> m_savedZones = new();
     readonly Dictionary<string, string> m_globalKeys = new();
     List<string> m_savedKeys = new();
     int m_solidRayMask;
@@ -73,7 +94,30 @@ public class ZoneSystem : MonoBehaviour
         Vector2i zone = GetZone(Player.m_localPlayer.transform.position);
         for (int y = -m_activeArea; y <= m_activeArea; y++)
             for (int x = -m_activeArea; x <= m_activeArea; x++)
-                LoadZone(new Vector2i(zone.x + x, zone.y + y));
+            {
+                var id = new Vector2i(zone.x + x, zone.y + y);
+                LoadZone(id);
+                if (ZNet.instance && ZNet.instance.IsServer() && ZNetScene.instance && m_generatedZones.Add(id)) PlaceVegetation(id);
+            }
+    }
+
+    void PlaceVegetation(Vector2i zone)
+    {
+        int seed = ZNet.instance.GetWorld()?.m_seedName.GetStableHashCode() ?? 0;
+        var random = new System.Random(seed ^ zone.x * 73856093 ^ zone.y * 19349663);
+        var placed = new List<Vector3>();
+        Vector3 center = GetZonePos(zone);
+        foreach (ZoneVegetation vegetation in m_vegetation)
+            for (int count = random.Next(vegetation.m_min, vegetation.m_max + 1); count > 0; count--)
+            {
+                var p = center + new Vector3((float)(random.NextDouble() - 0.5) * ZoneSize, 0f, (float)(random.NextDouble() - 0.5) * ZoneSize);
+                float yaw = (float)random.NextDouble() * 360f;
+                p.y = WorldGenerator.instance.GetHeight(p.x, p.z);
+                if (!vegetation.m_prefab || (WorldGenerator.instance.GetBiome(p.x, p.z) & vegetation.m_biome) == 0 || p.y < m_waterLevel
+                    || new Vector2(p.x, p.z).magnitude < m_startAreaRadius || placed.Exists(q => Vector3.Distance(p, q) < m_vegetationSpacing)) continue;
+                placed.Add(p);
+                Instantiate(vegetation.m_prefab, p, Quaternion.Euler(0f, yaw, 0f));
+            }
     }
 
     public static Vector2i GetZone(Vector3 point) =>
@@ -113,22 +157,29 @@ public class ZoneSystem : MonoBehaviour
     }
     public bool GetGlobalKey(string name, out string value) => m_globalKeys.TryGetValue(name, out value);
 
-    // Saving takes the keys here, on the main thread; the world writer then writes them with WritePrepared
-    // and, when the world loads, hands them back to Load.
+    // Saving takes the keys and the generated zones here, on the main thread; the world writer then writes them
+    // with WritePrepared and, when the world loads, hands them back to Load.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void PrepareSave() =>
+    public void PrepareSave()
+    {
         m_savedKeys = m_globalKeys.Select(k => k.Value == "" ? k.Key : k.Key + " " + k.Value).ToList();
+        m_savedZones = m_generatedZones.ToList();
+    }
     internal void WritePrepared(ZPackage pkg)
     {
         pkg.Write(m_savedKeys.Count);
         foreach (string key in m_savedKeys) pkg.Write(key);
+        pkg.Write(m_savedZones.Count);
+        foreach (Vector2i zone in m_savedZones) { pkg.Write(zone.x); pkg.Write(zone.y); }
     }
     internal void Load(ZPackage pkg)
     {
         m_globalKeys.Clear();
+        m_generatedZones.Clear();
         if (pkg.Size() == 0) return;
         int count = pkg.ReadInt();
         for (int i = 0; i < count; i++) SetGlobalKey(pkg.ReadString());
+        for (count = pkg.ReadInt(); count > 0; count--) m_generatedZones.Add(new Vector2i(pkg.ReadInt(), pkg.ReadInt()));
     }
 }
 
