@@ -73,7 +73,7 @@ internal static class FamilyWoodcutting {
             // Room for a batch of 10 is required per product. A single free slot is not enough to
             // start cutting.
             sample.m_stack = 10;
-            return FamilyWork.CollectAmount(actor, sample, wholeHarvest: false) >= 10;
+            return FamilyWork.CollectAmount(actor, sample, wholeHarvest: true) >= 10;
         });
     }
     internal static Component? Target(FamilyActor actor) {
@@ -113,7 +113,7 @@ internal static class FamilyWoodcutting {
             if (sample == null) continue;
             sample.m_stack = 10;
             if (FamilyWork.CarryRoom(actor, sample) < 10) return $"Pack cannot carry another 10 {resource} - unload supplies";
-            if (FamilyWork.CollectAmount(actor, sample, wholeHarvest: false) < 10) return FamilyStockpile.Near(Settlement.HomeFor(actor.Person), resource).Length == 0 ? FamilyStockpile.MissingReason(Settlement.HomeFor(actor.Person), resource) : $"{resource} stockpile needs 10 free, unreserved spaces before more timber is cut";
+            if (FamilyWork.CollectAmount(actor, sample, wholeHarvest: true) < 10) return FamilyStockpile.Near(Settlement.HomeFor(actor.Person), resource).Length == 0 ? FamilyStockpile.MissingReason(Settlement.HomeFor(actor.Person), resource) : $"{resource} stockpile needs 10 free, unreserved spaces before more timber is cut";
         }
         return "No usable storage for this timber's drops";
     }

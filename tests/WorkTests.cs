@@ -176,6 +176,29 @@ public class WorkTests
         Assert.Equal(5, actor.PersonalCoins);
     }
 
+    // J23: a woodcutter takes a 6-Wood request from the board, fells the nearest of the world's beeches
+    // inside a logging marker (a whole harvest, though fewer than ten are still needed), chops its log
+    // and delivers the wood.
+    [Fact]
+    public void AResidentFellsOneOfTheWorldsTreesForASmallWoodRequest()
+    {
+        using var game = new TestGame();
+        FamilyActor actor = Wife(game);
+        actor.Person.Wear("Weapon", "AxeStone", 1); actor.ApplyGear();
+        foreach (Pickable plant in SceneIndex.Get<Pickable>()) ZNetScene.instance.Destroy(plant.gameObject); // picked already
+        TreeBase tree = SceneIndex.Get<TreeBase>().OrderBy(t => t.transform.position.magnitude).First();
+        TestGame.Build(SettlementBoard.MarkerPrefab, tree.transform.position + Vector3.right * 3f - TestGame.Player.transform.position);
+        var board = TestGame.Build(SettlementBoard.Prefab, new Vector3(3f, 0f, 0f)).GetComponent<SettlementBoard>();
+        Assert.True(TestGame.Player.GetInventory().AddItem(Item("Coins", 6)));
+        game.Run(3f);
+        VillageRequest request = VillageRequestRuntime.Post(board, board.GetComponent<Container>(), "Wood", 6, "Coins", 6);
+
+        for (int second = 0; second < 90 && request.State != "Completed"; second++) game.Run(1f);
+        Assert.False(tree);
+        Assert.Equal(("Completed", 6), (request.State, request.Delivered));
+        Assert.Equal(6, VillageRequestRuntime.Count(board.GetComponent<Container>().GetInventory(), "Wood"));
+    }
+
     // J24: a hungry resident eats from her own possessions, then feeds the home's low fire from the
     // wood in her pack (at most five at a time).
     [Fact]
