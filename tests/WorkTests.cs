@@ -21,13 +21,14 @@ public class WorkTests
         return TestGame.Plugin.Actors[settler.Id];
     }
 
-    // A settler married to the player: a member of the player's household, who follows freely and
-    // needs no home of her own.
+    // A settler married to the player: a member of the player's household, who follows freely,
+    // needs no home of her own and carries two meals, so she need not forage before work.
     static FamilyActor Wife(TestGame game)
     {
         FamilyActor actor = Settler(game);
         actor.Person.Affection = 60;
         TestGame.Family.Marry(actor.Person);
+        Assert.True(actor.PersonalInventory.AddItem(Item("Raspberry", 2)));
         return actor;
     }
 
@@ -62,7 +63,6 @@ public class WorkTests
         FamilyActor actor = Wife(game);
         Person wife = actor.Person;
         FamilyState family = TestGame.Family;
-        WorldGenerator.instance.GroundBiome = (x, z) => x > 30f ? Heightmap.Biome.BlackForest : Heightmap.Biome.Meadows;
 
         Assert.True(TestGame.Use(actor.GetComponent<Container>(), alt: true));
         TestGame.Click("Travel & equipment");
@@ -71,8 +71,8 @@ public class WorkTests
         Assert.Equal("Follow", wife.Order);
         Assert.Equal(("Meadows", "Travelling"), (wife.Expedition.Danger, wife.Expedition.State));
 
-        TestGame.Player.transform.position = new Vector3(60f, 0f, 0f);
-        actor.transform.position = new Vector3(61f, 0f, 0f);
+        TestGame.Player.transform.position = new Vector3(700f, 0f, 0f);
+        actor.transform.position = new Vector3(701f, 0f, 0f);
         game.Run(1.5f);
         Assert.Equal("Warned", wife.Expedition.State);
 
@@ -176,6 +176,29 @@ public class WorkTests
         Assert.Equal(5, actor.PersonalCoins);
     }
 
+    // J23: a woodcutter takes a 6-Wood request from the board, fells the nearest of the world's beeches
+    // inside a logging marker (a whole harvest, though fewer than ten are still needed), chops its log
+    // and delivers the wood.
+    [Fact]
+    public void AResidentFellsOneOfTheWorldsTreesForASmallWoodRequest()
+    {
+        using var game = new TestGame();
+        FamilyActor actor = Wife(game);
+        actor.Person.Wear("Weapon", "AxeStone", 1); actor.ApplyGear();
+        foreach (Pickable plant in SceneIndex.Get<Pickable>()) ZNetScene.instance.Destroy(plant.gameObject); // picked already
+        TreeBase tree = SceneIndex.Get<TreeBase>().OrderBy(t => t.transform.position.magnitude).First();
+        TestGame.Build(SettlementBoard.MarkerPrefab, tree.transform.position + Vector3.right * 3f - TestGame.Player.transform.position);
+        var board = TestGame.Build(SettlementBoard.Prefab, new Vector3(3f, 0f, 0f)).GetComponent<SettlementBoard>();
+        Assert.True(TestGame.Player.GetInventory().AddItem(Item("Coins", 6)));
+        game.Run(3f);
+        VillageRequest request = VillageRequestRuntime.Post(board, board.GetComponent<Container>(), "Wood", 6, "Coins", 6);
+
+        for (int second = 0; second < 90 && request.State != "Completed"; second++) game.Run(1f);
+        Assert.False(tree);
+        Assert.Equal(("Completed", 6), (request.State, request.Delivered));
+        Assert.Equal(6, VillageRequestRuntime.Count(board.GetComponent<Container>().GetInventory(), "Wood"));
+    }
+
     // J24: a hungry resident eats from her own possessions, then feeds the home's low fire from the
     // wood in her pack (at most five at a time).
     [Fact]
@@ -237,9 +260,8 @@ public class WorkTests
         FamilyActor actor = Wife(game);
         Person wife = actor.Person;
         wife.Courage = 0; wife.Ambition = "Security";
-        WorldGenerator.instance.GroundBiome = (x, z) => x > 30f ? Heightmap.Biome.BlackForest : Heightmap.Biome.Meadows;
-        TestGame.Player.transform.position = new Vector3(60f, 0f, 0f);
-        actor.transform.position = new Vector3(61f, 0f, 0f);
+        TestGame.Player.transform.position = new Vector3(700f, 0f, 0f);
+        actor.transform.position = new Vector3(701f, 0f, 0f);
 
         Assert.True(TestGame.Use(actor.GetComponent<Container>(), alt: true));
         TestGame.Click("Travel & equipment");
