@@ -477,9 +477,9 @@ namespace ZalvaTor
                 if (current != null)
                 {
                     JsonConvert.DeserializeObject<VillageRequest>(after.Request).Validate();
-                    // Populate with Reuse updates the registered request object in place, so other
-                    // holders of that reference see the change.
-                    JsonConvert.PopulateObject(after.Request, current, new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Reuse });
+                    // Populate updates the registered request object in place, so other holders of
+                    // that reference see the change; Replace gives its lists the saved contents.
+                    JsonConvert.PopulateObject(after.Request, current, new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace });
                 }
                 if (DynastyPlugin.Instance.Actors.TryGetValue(owner.Id, out FamilyActor actor) && actor)
                     { actor.ReloadRemoteProperty(); actor.ApplyGear(); }
@@ -517,7 +517,7 @@ namespace ZalvaTor
             p.RemoteWorkState = after.Node; p.RemoteJobState = after.Job; p.RemoteOffersState = after.Offers;
             p.HomeProject = after.HomeProject;
             p.X = after.X; p.Y = after.Y; p.Z = after.Z;
-            if (request != null) JsonConvert.PopulateObject(after.Request, request, new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Reuse });
+            if (request != null) JsonConvert.PopulateObject(after.Request, request, new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace });
             DynastyPlugin.Instance.Persist(null);
         }
         /// <summary>

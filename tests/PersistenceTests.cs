@@ -37,8 +37,34 @@ public class PersistenceTests
         request.Cancel();
         TestGame.Family.Requests.Add(request);
         game.Run(3f);
-        Assert.Equal(1, request.Paid);
+        Assert.Equal((1, 1), (request.Paid, request.Escrow.Sum(i => i.Stack)));
         Assert.Equal(1, worker.Personal.Where(i => i.Prefab == "Coins").Sum(i => i.Stack));
+    }
+
+    // J31: a resident who took a Flint delivery at the board works it while the player is far away: the
+    // delivery completes, she is paid, and the dynasty loads again after a restart.
+    [Fact]
+    public void AnUnloadedResidentCompletesABoardDeliveryAndIsPaid()
+    {
+        using var game = new TestGame();
+        TestGame.Daylight();
+        TestGame.Plugin.StartFamily();
+        Person worker = TestGame.Family.WelcomeSettler(FamilyNames.Female);
+        worker.LastMealDay = TestGame.Plugin.WorldDays;
+        var board = TestGame.Build(SettlementBoard.Prefab, new Vector3(0f, 0f, 2f)).GetComponent<SettlementBoard>();
+        TestGame.Player.GetInventory().AddItem(ZNetScene.instance.GetPrefab("Coins"), 12);
+        ItemDrop.DropItem(ZNetScene.instance.GetPrefab("Flint").GetComponent<ItemDrop>().m_itemData, 6, TestGame.Player.transform.position + new Vector3(6f, 0f, -4f), Quaternion.identity);
+        TestGame.Plugin.RefreshActors();
+        game.Run(3.1f);
+        var request = VillageRequestRuntime.Post(board, board.GetComponent<Container>(), "Flint", 6, "Coins", 12);
+        Assert.True(RequestEmployment.Accept(TestGame.Plugin.Actors[worker.Id], request, out string why), why);
+        game.Run(2f);
+        TestGame.Player.transform.position += new Vector3(1000f, 0f, 0f);
+        game.Run(20f);
+        Assert.Equal(("Completed", 12, 0), (request.State, request.Paid, request.Escrow.Count));
+        Assert.Equal(12, worker.Personal.Where(i => i.Prefab == "Coins").Sum(i => i.Stack));
+        game.Restart();
+        Assert.Contains(TestGame.Family.Requests, q => q.Id == request.Id && q.State == "Completed");
     }
 
     // The game's own terrain edit (a levelling, paving TerrainOp) at a point, kept by its zone's compiler.
