@@ -112,13 +112,10 @@ public sealed class SettlementBoard : MonoBehaviour, Hoverable, Interactable
             Vector3.Distance(user.transform.position, transform.position) > 6f) return false;
 
         DynastyPlugin plugin = DynastyPlugin.Instance;
-        // The game's alt flag or either Shift key opens the Work page. A plain use opens this
-        // board's requests.
-        if (alt || Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift))
-        {
-            plugin.GetComponent<FamilyPanel>().SwitchPage("Work"); plugin.Panel = true;
-        }
-        else plugin.GetComponent<FamilyPanel>().OpenRequests(this);
+        // A use opens this board's panel on its requests; the game's alt flag or either Shift key
+        // opens it on the Work areas page.
+        plugin.GetComponent<FamilyPanel>().OpenRequests(this);
+        if (alt || Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift)) plugin.GetComponent<FamilyPanel>().SwitchPage("Work areas");
         return true;
     }
 

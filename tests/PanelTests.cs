@@ -41,7 +41,7 @@ public class PanelTests
         Assert.Equal(person.HealthFraction, back.Body.GetHealthPercentage(), 3);
     }
 
-    // J10: the altar and a board open the panel; each page they offer builds its own content, no exception.
+    // J10: the altar and a board (E, Shift+E) open the panel; each page they offer builds its own content, no exception.
     [Fact]
     public void TheAltarAndTheBoardOpenThePanelAndEachPageShowsItsOwnContent()
     {
@@ -82,6 +82,15 @@ public class PanelTests
             game.Run(0.1f);
             Assert.Contains("Notice board", Shown("DynastiesFamilyPanel"));
             Assert.Contains("No requests here yet. Create a request or choose another view.", Shown("DynastiesFamilyPanel"));
+            // Shift+E opens the board's Work areas, whose tabs reach Settings; the altar's Arrivals stays shut here.
+            Assert.True(TestGame.Use(board.GetComponent<SettlementBoard>(), alt: true));
+            game.Run(0.1f);
+            Assert.Contains("Mining areas", Shown("DynastiesFamilyPanel"));
+            TestGame.Click("Settings");
+            game.Run(0.1f);
+            TestGame.Plugin.GetComponent<FamilyPanel>().SwitchPage("Arrivals");
+            game.Run(0.1f);
+            Assert.Contains("Settlement settings", Shown("DynastiesFamilyPanel"));
         });
         Assert.DoesNotContain("Exception", log);
     }
