@@ -146,7 +146,6 @@ public sealed class SummonArrival : MonoBehaviour
          // Registered before the visual is built, so a failed plan or exception must remove it
          // again.
          Plugin.Actors[person.Id] = _actor;
-         _actor.ApplyGear();
          _actor.Body.HideHandItems(false, true);
          _actor.SetArrivalSuspended(true);
          _actor.Activity = "Arriving with the Valkyrie";

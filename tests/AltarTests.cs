@@ -63,7 +63,7 @@ public class AltarTests
         Assert.Contains(message, Assert.Throws<InvalidOperationException>(action).Message);
 
     // J13: at the designated altar the player pays the offering on the Arrivals page; a settler answers,
-    // and a Valkyrie carries them down beside the altar.
+    // and a Valkyrie carries them down beside the altar, wearing one starter kit.
     [Fact]
     public void AnOfferingAtTheAltarBringsASettlerWhomAValkyrieSetsDownBesideIt()
     {
@@ -86,8 +86,9 @@ public class AltarTests
         Assert.Same(settler, arrival.Passenger.Person);
         game.Run(8f);
         Assert.False(settler.ArrivalPending);
-        var landed = TestGame.Plugin.Actors[settler.Id].transform.position;
-        Assert.InRange(Vector3.Distance(landed, altar.transform.position), 2.5f, 7.5f);
+        var landed = TestGame.Plugin.Actors[settler.Id];
+        Assert.InRange(Vector3.Distance(landed.transform.position, altar.transform.position), 2.5f, 7.5f);
+        Assert.Equal(new[] { "ArmorRagsChest", "ArmorRagsLegs", "Club" }, landed.Body.GetInventory().GetAllItems().Select(i => i.m_dropPrefab.name).OrderBy(n => n));
     }
 
     // J13: an offering that cannot go ahead (no designated altar, a covered landing, missing goods, a bad
