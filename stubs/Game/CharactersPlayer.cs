@@ -383,11 +383,12 @@ public class PlayerController : MonoBehaviour
     {
         if (!m_character) m_character = GetComponent<Player>();
         if (!m_character || !ReferenceEquals(Player.m_localPlayer, m_character)) return;
-        if (!TakeInput()) { m_character.SetMoveDir(Vector3.zero); m_character.SetRun(false); }
+        if (!TakeInput(false)) { m_character.SetMoveDir(Vector3.zero); m_character.SetRun(false); }
     }
 
+    // Asked for movement or (look) for the camera; either stops while the inventory shows.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private bool TakeInput() => !InventoryGui.IsVisible();
+    private bool TakeInput(bool look) => !InventoryGui.IsVisible();
 }
 
 public class Valkyrie : MonoBehaviour
