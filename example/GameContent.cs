@@ -245,6 +245,12 @@ public static class GameContent
         go.AddComponent<Skills>();
         go.AddComponent<ZSyncAnimation>();
         go.AddComponent<Talker>();
+        // The Valkyrie that carries a new character down: an animated bird, and under it the attach point where
+        // the rider hangs.
+        GameObject valkyrie = Prefab("Valkyrie");
+        Child(valkyrie, "Visual", typeof(Animator)).transform.localPosition = new Vector3(0f, 2f, 0f);
+        valkyrie.AddComponent<Valkyrie>().m_attachPoint = Child(valkyrie, "attach").transform;
+        player.m_valkyrie = new SoftReferenceableAssets.SoftReference<GameObject>(valkyrie);
         ZNetScene.AddPrefab(go);
         return go;
     }

@@ -35,21 +35,6 @@ public class AltarTests
 
     static void GiveOffering() { foreach (var (prefab, amount, _) in Offering.Recipe) Give(prefab, amount); }
 
-    // The game's Valkyrie (the player's m_valkyrie asset), which carries newcomers down: a bird with an
-    // attach point under it.
-    static void GiveValkyrie()
-    {
-        var holder = new GameObject("_Valkyrie");
-        holder.SetActive(false);
-        var bird = new GameObject("Valkyrie");
-        bird.transform.SetParent(holder.transform, false);
-        var valkyrie = bird.AddComponent<Valkyrie>();
-        valkyrie.m_attachPoint = new GameObject("attach").transform;
-        valkyrie.m_attachPoint.SetParent(bird.transform, false);
-        valkyrie.m_attachPoint.localPosition = new Vector3(0f, -1f, 0f);
-        TestGame.Player.m_valkyrie = new SoftReferenceableAssets.SoftReference<GameObject>(bird);
-    }
-
     // A resident welcomed by the family's own path and given a body near the player.
     static FamilyActor Settle(TestGame game, int model = 0)
     {
@@ -69,7 +54,6 @@ public class AltarTests
     {
         using var game = new TestGame();
         var altar = Found(game);
-        GiveValkyrie();
         GiveOffering();
         Assert.True(TestGame.Use(altar));
         game.Run(0.5f);

@@ -251,7 +251,7 @@ public class BoardTests
         TestGame.Plugin.StartFamily();
         var family = TestGame.Family;
         var settler = family.WelcomeSettler(0, TestGame.Plugin.WorldDays);
-        settler.Affection = 30; settler.LastMealDay = TestGame.Plugin.WorldDays;
+        settler.Affection = 30;
         TestGame.Plugin.RefreshActors();
         var actor = TestGame.Plugin.Actors[settler.Id];
         game.Run(3.1f);
@@ -263,7 +263,7 @@ public class BoardTests
 
         int due = ExpeditionTrust.Daily(settler, family.ActiveId, "Meadows", WageTreasury.Daily);
         chest.GetInventory().AddItem(ZNetScene.instance.GetPrefab("Coins"), 2 * due);
-        EnvMan.instance.m_dayLengthSec = 10;
+        EnvMan.instance.m_dayLengthSec = 10; settler.LastMealDay = TestGame.Plugin.WorldDays;
         TestGame.Plugin.GetComponent<CompanionConversation>().OpenCommands(actor); game.Run(0.1f);
         ClickStarting("Would you follow me?"); game.Run(0.1f);
         TestGame.Click("Up to Meadows — " + due + " Coins/day"); game.Run(0.1f);

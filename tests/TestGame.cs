@@ -31,6 +31,7 @@ public sealed class TestGame : IDisposable
         Host.Run(1f);
         if (!enterWorld) return;
         Host.EnterWorld(_character, _world);
+        do Host.Run(Host.Step); while (Player.InIntro()); // a new character first rides the Valkyrie down
         Host.Run(2f);
     }
 
