@@ -22,8 +22,9 @@ public static class Host
     }
 
     // As a player picking them in the start menu: the character and the world are loaded if they are on
-    // disk, else created; the world is hosted as a closed local server and the main scene loads.
-    public static void EnterWorld(string character, string worldName)
+    // disk, else created; the world is hosted as a local server, closed unless open (the menu's "Start
+    // server"), and the main scene loads.
+    public static void EnterWorld(string character, string worldName, bool open = false)
     {
         var profile = new PlayerProfile(character, FileHelpers.FileSource.Local);
         bool known = profile.Load();
@@ -48,7 +49,7 @@ public static class Host
         }
         Game.SetProfile(character, FileHelpers.FileSource.Local);
         ZNet.m_onlineBackend = OnlineBackendType.None;
-        ZNet.SetServer(true, false, false, world.m_name, "", world);
+        ZNet.SetServer(true, open, false, world.m_name, "", world);
         ZNet.ResetServerHost();
         AccessTools.Method(typeof(FejdStartup), "LoadMainScene").Invoke(FejdStartup.instance, null);
     }

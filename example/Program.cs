@@ -1,8 +1,8 @@
 // The start: the game's process on the stand-in. It sets the game folder, registers the game's content, loads
 // the plug-in as BepInEx does, shows the start menu, enters a character and a world as a player would (the
 // plug-in's -dynasties-smoke runner does that itself), runs frames, saves as on logout and quits.
-// Arguments: --root <dir> (default ./game), --character <name>, --world <name>, --seconds <n>; every argument
-// stays on the command line, where the plug-in reads its own -dynasties-* flags.
+// Arguments: --root <dir> (default ./game), --character <name>, --world <name>, --server (host the world open),
+// --seconds <n>; every argument stays on the command line, where the plug-in reads its own -dynasties-* flags.
 using System;
 using System.Globalization;
 using System.IO;
@@ -18,7 +18,7 @@ public static class Program
 
         Host.Start(root);
         Host.Run(1f); // a second on the start menu
-        if (Array.IndexOf(args, "-dynasties-smoke") < 0) Host.EnterWorld(character, world);
+        if (Array.IndexOf(args, "-dynasties-smoke") < 0) Host.EnterWorld(character, world, Array.IndexOf(args, "--server") >= 0);
         Host.Run(seconds);
         Host.Save();
         Host.Quit();

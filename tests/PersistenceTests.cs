@@ -419,37 +419,29 @@ public class PersistenceTests
         Assert.Throws<InvalidOperationException>(() => SoloWorldFamilies.Select(data, DynastyPlugin.SaveKey, 5));
     }
 
-    // J32: hosted play is opt-in; turned on, the host signs its player in, founds the village in its own store
-    // and serves it back, and its pieces open once the village is ready.
+    // J32: a world hosted open (the start's --server) gets no village until hosted play is turned on; then the
+    // host signs its player in, founds the village in its own store and serves it back, and its pieces open.
     [Fact]
     public void HostedVillagesAreOptInAndTheHostServesItsOwnVillageFromItsStore()
     {
-        using var game = new TestGame();
+        using var game = new TestGame(server: true);
         HostedVillageNetwork network = TestGame.Plugin.Network;
         var altar = TestGame.Build(SummonAltar.PrefabName, new Vector3(2f, 0f, 0f)).GetComponent<SummonAltar>();
-        TestGame.Plugin.StartFamily();
         Assert.False(network.Enabled);
-        Assert.False(network.Networked);
-        Assert.NotNull(TestGame.Family);
-        try
-        {
-            ZNet.SetServer(true, true, false, "Hosted", "", ZNet.instance.GetWorld());
-            TestGame.Plugin.Attach(TestGame.Player);
-            Assert.True(network.Networked);
-            Assert.False(TestGame.Plugin.IsSupported);
-            Assert.Null(TestGame.Family);
+        Assert.True(network.Networked);
+        Assert.False(TestGame.Plugin.IsSupported);
+        Assert.Null(TestGame.Family);
 
-            TestGame.Plugin.Config["Multiplayer", "EnableHostedAlpha"].BoxedValue = true;
-            TestGame.Plugin.Attach(TestGame.Player);
-            game.Run(0.5f);
-            Assert.Equal("", TestGame.Plugin.LoadError);
-            Assert.True(network.Ready);
-            Assert.NotNull(TestGame.Family);
-            string store = Path.Combine(BepInEx.Paths.ConfigPath, "ZalvaTor", "server-villages", ZNet.instance.GetWorldUID() + ".villages.json");
-            Assert.Contains(network.VillageId, File.ReadAllText(store));
-            Assert.True(TestGame.Use(altar));
-        }
-        finally { ZNet.SetServer(true, false, false, "", "", ZNet.instance.GetWorld()); }
+        TestGame.Plugin.Config["Multiplayer", "EnableHostedAlpha"].BoxedValue = true;
+        TestGame.Plugin.Attach(TestGame.Player);
+        game.Run(0.5f);
+        Assert.Equal("", TestGame.Plugin.LoadError);
+        Assert.True(network.Ready);
+        TestGame.Plugin.StartFamily();
+        Assert.NotNull(TestGame.Family);
+        string store = Path.Combine(BepInEx.Paths.ConfigPath, "ZalvaTor", "server-villages", ZNet.instance.GetWorldUID() + ".villages.json");
+        Assert.Contains(network.VillageId, File.ReadAllText(store));
+        Assert.True(TestGame.Use(altar));
     }
 
     // J32: the host's village store recovers a damaged file, keeps it aside, and refuses broken registries.

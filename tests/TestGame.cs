@@ -17,10 +17,11 @@ public sealed class TestGame : IDisposable
 {
     public readonly string Root = Path.Combine(Path.GetTempPath(), "zalvator-tests", Guid.NewGuid().ToString("N"));
     readonly string _character, _world;
+    readonly bool _server;
 
-    public TestGame(bool enterWorld = true, string character = "Founder", string world = "Meadows")
+    public TestGame(bool enterWorld = true, string character = "Founder", string world = "Meadows", bool server = false)
     {
-        _character = character; _world = world;
+        _character = character; _world = world; _server = server;
         Begin(enterWorld);
     }
 
@@ -30,7 +31,7 @@ public sealed class TestGame : IDisposable
         Host.Start(Root);
         Host.Run(1f);
         if (!enterWorld) return;
-        Host.EnterWorld(_character, _world);
+        Host.EnterWorld(_character, _world, _server);
         do Host.Run(Host.Step); while (Player.InIntro()); // a new character first rides the Valkyrie down
         Host.Run(2f);
     }
