@@ -248,7 +248,9 @@ public static class GameContent
         // The Valkyrie that carries a new character down: an animated bird, and under it the attach point where
         // the rider hangs.
         GameObject valkyrie = Prefab("Valkyrie");
-        Child(valkyrie, "Visual", typeof(Animator)).transform.localPosition = new Vector3(0f, 2f, 0f);
+        GameObject bird = Child(valkyrie, "Visual", typeof(Animator));
+        bird.transform.localPosition = new Vector3(0f, 2f, 0f);
+        Child(bird, "body").AddComponent<SkinnedMeshRenderer>().sharedMaterial = material;
         valkyrie.AddComponent<Valkyrie>().m_attachPoint = Child(valkyrie, "attach").transform;
         player.m_valkyrie = new SoftReferenceableAssets.SoftReference<GameObject>(valkyrie);
         ZNetScene.AddPrefab(go);
