@@ -160,9 +160,9 @@ internal static class ArrivalSmoke
                 { "Arrival Longhouse", site + Vector3.right * 15f, 4, true });
         yield return null;
         // Forget is called after every change to homes or beds and before Status or an offer is
-        // checked.
+        // checked; the home storage survey is renewed too, so the new chests are classified.
         Settlement.Forget();
-        FamilyHome.Forget();
+        FamilyHome.Forget(); PlayerHomeStorage.Invalidate();
         Require(Settlement.Status(home) == "",
             "Test longhouse invalid: " + Settlement.Status(home));
         f.Designate(home);
@@ -368,7 +368,7 @@ internal static class ArrivalSmoke
                 { "Arrival Family Home", site - Vector3.right * 15f, 3,
                   false });
         yield return null;
-        Settlement.Forget();
+        Settlement.Forget(); PlayerHomeStorage.Invalidate();
         Require(Settlement.Status(familyHome) == "",
             "Family-home fixture invalid.");
         f.Designate(familyHome);
