@@ -433,8 +433,7 @@ internal static class ArrivalSmoke
              "both pregnancy entry points share reservations, and childbirth " +
              "starts recovery.");
 
-        plugin.GetComponent<FamilyPanel>().SwitchPage("Homes");
-        plugin.Panel = true;
+        plugin.GetComponent<FamilyPanel>().OpenAltar(altar);
         yield return null;
         yield return null;
         SettlementSmoke.CapturePanel(plugin,
