@@ -35,21 +35,6 @@ public class AltarTests
 
     static void GiveOffering() { foreach (var (prefab, amount, _) in Offering.Recipe) Give(prefab, amount); }
 
-    // The game's Valkyrie (the player's m_valkyrie asset), which carries newcomers down: a bird with an
-    // attach point under it.
-    static void GiveValkyrie()
-    {
-        var holder = new GameObject("_Valkyrie");
-        holder.SetActive(false);
-        var bird = new GameObject("Valkyrie");
-        bird.transform.SetParent(holder.transform, false);
-        var valkyrie = bird.AddComponent<Valkyrie>();
-        valkyrie.m_attachPoint = new GameObject("attach").transform;
-        valkyrie.m_attachPoint.SetParent(bird.transform, false);
-        valkyrie.m_attachPoint.localPosition = new Vector3(0f, -1f, 0f);
-        TestGame.Player.m_valkyrie = new SoftReferenceableAssets.SoftReference<GameObject>(bird);
-    }
-
     // A resident welcomed by the family's own path and given a body near the player.
     static FamilyActor Settle(TestGame game, int model = 0)
     {
@@ -63,13 +48,12 @@ public class AltarTests
         Assert.Contains(message, Assert.Throws<InvalidOperationException>(action).Message);
 
     // J13: at the designated altar the player pays the offering on the Arrivals page; a settler answers,
-    // and a Valkyrie carries them down beside the altar.
+    // and a Valkyrie carries them down beside the altar, wearing one starter kit.
     [Fact]
     public void AnOfferingAtTheAltarBringsASettlerWhomAValkyrieSetsDownBesideIt()
     {
         using var game = new TestGame();
         var altar = Found(game);
-        GiveValkyrie();
         GiveOffering();
         Assert.True(TestGame.Use(altar));
         game.Run(0.5f);
@@ -86,8 +70,9 @@ public class AltarTests
         Assert.Same(settler, arrival.Passenger.Person);
         game.Run(8f);
         Assert.False(settler.ArrivalPending);
-        var landed = TestGame.Plugin.Actors[settler.Id].transform.position;
-        Assert.InRange(Vector3.Distance(landed, altar.transform.position), 2.5f, 7.5f);
+        var landed = TestGame.Plugin.Actors[settler.Id];
+        Assert.InRange(Vector3.Distance(landed.transform.position, altar.transform.position), 2.5f, 7.5f);
+        Assert.Equal(new[] { "ArmorRagsChest", "ArmorRagsLegs", "Club" }, landed.Body.GetInventory().GetAllItems().Select(i => i.m_dropPrefab.name).OrderBy(n => n));
     }
 
     // J13: an offering that cannot go ahead (no designated altar, a covered landing, missing goods, a bad

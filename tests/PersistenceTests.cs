@@ -37,8 +37,34 @@ public class PersistenceTests
         request.Cancel();
         TestGame.Family.Requests.Add(request);
         game.Run(3f);
-        Assert.Equal(1, request.Paid);
+        Assert.Equal((1, 1), (request.Paid, request.Escrow.Sum(i => i.Stack)));
         Assert.Equal(1, worker.Personal.Where(i => i.Prefab == "Coins").Sum(i => i.Stack));
+    }
+
+    // J31: a resident who took a Flint delivery at the board works it while the player is far away: the
+    // delivery completes, she is paid, and the dynasty loads again after a restart.
+    [Fact]
+    public void AnUnloadedResidentCompletesABoardDeliveryAndIsPaid()
+    {
+        using var game = new TestGame();
+        TestGame.Daylight();
+        TestGame.Plugin.StartFamily();
+        Person worker = TestGame.Family.WelcomeSettler(FamilyNames.Female);
+        worker.LastMealDay = TestGame.Plugin.WorldDays;
+        var board = TestGame.Build(SettlementBoard.Prefab, new Vector3(0f, 0f, 2f)).GetComponent<SettlementBoard>();
+        TestGame.Player.GetInventory().AddItem(ZNetScene.instance.GetPrefab("Coins"), 12);
+        ItemDrop.DropItem(ZNetScene.instance.GetPrefab("Flint").GetComponent<ItemDrop>().m_itemData, 6, TestGame.Player.transform.position + new Vector3(6f, 0f, -4f), Quaternion.identity);
+        TestGame.Plugin.RefreshActors();
+        game.Run(3.1f);
+        var request = VillageRequestRuntime.Post(board, board.GetComponent<Container>(), "Flint", 6, "Coins", 12);
+        Assert.True(RequestEmployment.Accept(TestGame.Plugin.Actors[worker.Id], request, out string why), why);
+        game.Run(2f);
+        TestGame.Player.transform.position += new Vector3(1000f, 0f, 0f);
+        game.Run(20f);
+        Assert.Equal(("Completed", 12, 0), (request.State, request.Paid, request.Escrow.Count));
+        Assert.Equal(12, worker.Personal.Where(i => i.Prefab == "Coins").Sum(i => i.Stack));
+        game.Restart();
+        Assert.Contains(TestGame.Family.Requests, q => q.Id == request.Id && q.State == "Completed");
     }
 
     // The game's own terrain edit (a levelling, paving TerrainOp) at a point, kept by its zone's compiler.
@@ -379,37 +405,29 @@ public class PersistenceTests
         Assert.Throws<InvalidOperationException>(() => SoloWorldFamilies.Select(data, DynastyPlugin.SaveKey, 5));
     }
 
-    // J32: hosted play is opt-in; turned on, the host signs its player in, founds the village in its own store
-    // and serves it back, and its pieces open once the village is ready.
+    // J32: a world hosted open (the start's --server) gets no village until hosted play is turned on; then the
+    // host signs its player in, founds the village in its own store and serves it back, and its pieces open.
     [Fact]
     public void HostedVillagesAreOptInAndTheHostServesItsOwnVillageFromItsStore()
     {
-        using var game = new TestGame();
+        using var game = new TestGame(server: true);
         HostedVillageNetwork network = TestGame.Plugin.Network;
         var altar = TestGame.Build(SummonAltar.PrefabName, new Vector3(2f, 0f, 0f)).GetComponent<SummonAltar>();
-        TestGame.Plugin.StartFamily();
         Assert.False(network.Enabled);
-        Assert.False(network.Networked);
-        Assert.NotNull(TestGame.Family);
-        try
-        {
-            ZNet.SetServer(true, true, false, "Hosted", "", ZNet.instance.GetWorld());
-            TestGame.Plugin.Attach(TestGame.Player);
-            Assert.True(network.Networked);
-            Assert.False(TestGame.Plugin.IsSupported);
-            Assert.Null(TestGame.Family);
+        Assert.True(network.Networked);
+        Assert.False(TestGame.Plugin.IsSupported);
+        Assert.Null(TestGame.Family);
 
-            TestGame.Plugin.Config["Multiplayer", "EnableHostedAlpha"].BoxedValue = true;
-            TestGame.Plugin.Attach(TestGame.Player);
-            game.Run(0.5f);
-            Assert.Equal("", TestGame.Plugin.LoadError);
-            Assert.True(network.Ready);
-            Assert.NotNull(TestGame.Family);
-            string store = Path.Combine(BepInEx.Paths.ConfigPath, "ZalvaTor", "server-villages", ZNet.instance.GetWorldUID() + ".villages.json");
-            Assert.Contains(network.VillageId, File.ReadAllText(store));
-            Assert.True(TestGame.Use(altar));
-        }
-        finally { ZNet.SetServer(true, false, false, "", "", ZNet.instance.GetWorld()); }
+        TestGame.Plugin.Config["Multiplayer", "EnableHostedAlpha"].BoxedValue = true;
+        TestGame.Plugin.Attach(TestGame.Player);
+        game.Run(0.5f);
+        Assert.Equal("", TestGame.Plugin.LoadError);
+        Assert.True(network.Ready);
+        TestGame.Plugin.StartFamily();
+        Assert.NotNull(TestGame.Family);
+        string store = Path.Combine(BepInEx.Paths.ConfigPath, "ZalvaTor", "server-villages", ZNet.instance.GetWorldUID() + ".villages.json");
+        Assert.Contains(network.VillageId, File.ReadAllText(store));
+        Assert.True(TestGame.Use(altar));
     }
 
     // J32: the host's village store recovers a damaged file, keeps it aside, and refuses broken registries.
