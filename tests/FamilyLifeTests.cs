@@ -98,14 +98,15 @@ public class FamilyLifeTests
     public void SettledResidentsWhoMeetOftenEnoughMarryAndAskForAHome()
     {
         using var game = new TestGame();
-        Longhouse(game, 2);
+        // The player stands aside, out of the way between the two.
+        TestGame.Player.transform.position = Longhouse(game, 2) + new Vector3(2.5f, 0f, -1f);
         var family = TestGame.Family;
         var a = family.WelcomeSettler(FamilyNames.Male, 0);
         var b = family.WelcomeSettler(FamilyNames.Female, 1);
         a.LastMealDay = b.LastMealDay = TestGame.Plugin.WorldDays;
         foreach (var p in new[] { a, b }) p.Personal.Add(new PackItem { Prefab = "Raspberry", Stack = 2 });
         TestGame.Plugin.RefreshActors();
-        for (int i = 0; i < 6 && family.Bond(a, b) == null; i++) game.Run(1f);
+        for (int i = 0; i < 8 && family.Bond(a, b) == null; i++) game.Run(1f);
         var bond = family.Bond(a, b);
         Assert.Equal(1, bond.Meetings);
         Assert.False(family.Married(a));
