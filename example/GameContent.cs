@@ -29,7 +29,7 @@ public static class GameContent
 
         foreach (var (name, token, stack, weight) in new[] {
             ("Wood", "$item_wood", 50, 2f), ("Stone", "$item_stone", 50, 2f), ("Flint", "$item_flint", 50, 1f),
-            ("RoundLog", "$item_roundlog", 50, 2f), ("Iron", "$item_iron", 30, 1f), ("FineWood", "$item_finewood", 50, 2f), ("Resin", "$item_resin", 50, 0.3f),
+            ("RoundLog", "$item_roundlog", 50, 2f), ("Iron", "$item_iron", 30, 10f), ("FineWood", "$item_finewood", 50, 2f), ("Resin", "$item_resin", 50, 0.3f),
             ("Coins", "$item_coins", 999, 0.01f), ("GreydwarfEye", "$item_greydwarfeye", 50, 0.2f),
             ("LeatherScraps", "$item_leatherscraps", 50, 0.5f), ("DeerHide", "$item_deerhide", 50, 1f),
             ("HardAntler", "$item_hardantler", 50, 1f), ("GoblinTotem", "$item_goblintotem", 50, 0.1f),
@@ -212,6 +212,16 @@ public static class GameContent
         hammerPieces.m_pieces.AddRange(new[] { spit, ovenPiece, fermenter, hive });
     }
 
+    // A silent sound (the art is missing) as a prefab, or as a child of the given object, and the effect list that plays it.
+    static GameObject Sound(string name, GameObject parent = null)
+    {
+        GameObject sfx = parent ? Child(parent, name) : Prefab(name);
+        sfx.AddComponent<ZSFX>().m_audioClips = new[] { AudioClip.Create("silence", 1, 1, 44100, false) };
+        sfx.AddComponent<AudioSource>();
+        return sfx;
+    }
+    static EffectList Effect(GameObject sfx) => new() { m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = sfx } } };
+
     // The hammer's house pieces, furniture and stacks. Walls, posts and floors are boxes of their size around their
     // pivot; gables and roofs rise from it; these and the furniture are built near a workbench, which needs a roof
     // but no fire. The fire pit, while lit, warms and burns around it; the ward keeps the raven's guide point;
@@ -219,15 +229,6 @@ public static class GameContent
     static void HousePieces(PieceTable hammerPieces, Material wood, Material stone)
     {
         GameObject Existing(string name) => s_holder.Find(name).gameObject;
-        AudioClip silence = AudioClip.Create("silence", 1, 1, 44100, false);
-        GameObject Sound(string name, GameObject parent = null)
-        {
-            GameObject sfx = parent ? Child(parent, name) : Prefab(name);
-            sfx.AddComponent<ZSFX>().m_audioClips = new[] { silence };
-            sfx.AddComponent<AudioSource>();
-            return sfx;
-        }
-        EffectList Effect(GameObject sfx) => new() { m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = sfx } } };
         EffectList build = Effect(Sound("sound_build_wood")), broken = Effect(Sound("sound_break_wood"));
         CraftingStation workbench = Existing("piece_workbench").GetComponent<CraftingStation>();
         workbench.m_craftRequireFire = false;
@@ -489,7 +490,7 @@ public static class GameContent
         ragdoll.AddComponent<ZNetView>();
         ragdoll.AddComponent<Ragdoll>();
         Body(ragdoll, material);
-        ragdoll.transform.Find("Visual/Hips").gameObject.AddComponent<Rigidbody>();
+        foreach (Transform bone in ragdoll.transform.Find("Visual/Hips").GetComponentsInChildren<Transform>(true)) bone.gameObject.AddComponent<Rigidbody>();
         ZNetScene.AddPrefab(ragdoll);
         GameObject tombstone = Prefab("Player_tombstone");
         tombstone.AddComponent<ZNetView>().m_persistent = true;
@@ -511,7 +512,9 @@ public static class GameContent
         player.m_eye = Child(go, "EyePos").transform;
         player.m_eye.localPosition = new Vector3(0f, 1.6f, 0f);
         player.m_tombstone = tombstone;
-        player.m_deathEffects = new EffectList { m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = ragdoll } } };
+        player.m_deathEffects = Effect(ragdoll);
+        player.m_pickupEffects = Effect(Sound("sfx_pickup")); player.m_dropEffects = Effect(Sound("sfx_drop"));
+        player.m_skillLevelupEffects = Effect(Sound("sfx_skillup"));
         equipment.m_playerComponent = player;
         go.AddComponent<PlayerController>();
         go.AddComponent<Skills>();

@@ -524,9 +524,9 @@ internal static class FuneralSmoke
         // chest.
         chest.GetComponent<Piece>().SetCreator(Player.m_localPlayer.GetPlayerID(), default);
         yield return new WaitForSeconds(1f);
-        // Forget clears the cached household lookups so the newly spawned bed, chest and hearth
+        // Forget and Invalidate clear the cached household lookups so the newly spawned bed, chest and hearth
         // are found.
-        FamilyHome.Forget();
+        FamilyHome.Forget(); PlayerHomeStorage.Invalidate();
 
         // Claiming a bed, keeping it, and no one else being able to take it.
         var claimed = FamilyHome.ClaimBed(keeper, plugin.Home, f);

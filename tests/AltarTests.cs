@@ -512,6 +512,7 @@ public class AltarTests
             game.Run(0.1f);
         }
         Assert.Equal("Burning", person.Remains);
+        Assert.Equal("", FamilyAudio.Audit()); // every family sound comes from the game's own effects
         game.Run(31f);
         Assert.Equal("Ashes", person.Remains);
         Assert.Single(Object.FindObjectsByType<RemainsInteraction>(FindObjectsSortMode.None));
