@@ -108,7 +108,8 @@ public static class GameContent
     {
         foreach (var (name, token, stack, weight) in new[] {
             ("RawMeat", "$item_meat_raw", 50, 1f), ("DeerMeat", "$item_deer_meat", 50, 1f), ("Coal", "$item_coal", 50, 2f),
-            ("CopperOre", "$item_copperore", 30, 10f), ("TinOre", "$item_tinore", 30, 10f), ("BreadDough", "$item_breaddough", 10, 1f) })
+            ("CopperOre", "$item_copperore", 30, 10f), ("TinOre", "$item_tinore", 30, 10f), ("BreadDough", "$item_breaddough", 10, 1f),
+            ("Guck", "$item_guck", 50, 1f) })
             AddItem(name, token, ItemDrop.ItemData.ItemType.Material, stack, weight, material);
         foreach (var (name, token, health, stamina) in new[] { ("CookedMeat", "$item_meat_cooked", 30f, 10f),
             ("Honey", "$item_honey", 8f, 35f), ("Blueberries", "$item_blueberries", 8f, 25f), ("LoxPie", "$item_loxpie", 80f, 26f),
