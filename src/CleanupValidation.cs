@@ -165,7 +165,7 @@ public sealed class CleanupValidation : MonoBehaviour {
       worker.GetComponent<Rigidbody>().position = worker.transform.position;
       // Cached container and home lookups are cleared so the test chest and moved worker are seen.
       SceneIndex.Forget<Container>();
-      FamilyHome.Forget();
+      FamilyHome.Forget(); PlayerHomeStorage.Invalidate();
       var pack = NativeFixture.Require(worker.Pack, "copied worker pack");
       var inventory = pack.GetInventory();
       // The worker's own cargo is cloned and cleared so the fixture counts start at zero, then
@@ -193,6 +193,7 @@ public sealed class CleanupValidation : MonoBehaviour {
         copy.GetComponent<Piece>().SetCreator(player.GetPlayerID(), new PlatformUserID());
         // One frame per copy so each instance can initialise before the household check.
         yield return null;
+        SceneIndex.Forget<Container>(); PlayerHomeStorage.Invalidate();
         var copied = copy.GetComponent<Container>();
         Require(FamilyHome.IsHouseholdChest(copied, false), "Native container supported: " + originals[i].name);
       }
@@ -235,7 +236,7 @@ public sealed class CleanupValidation : MonoBehaviour {
     chest.transform.position = homePosition + Vector3.right * 3f;
     // Caches are cleared after moving the chest so it is found at its new home position.
     SceneIndex.Forget<Container>();
-    FamilyHome.Forget();
+    FamilyHome.Forget(); PlayerHomeStorage.Invalidate();
     Require(FamilyHome.IsHouseholdChest(chestComponent, false), "Native wood chest is accessible storage.");
     player.transform.position = chest.transform.position;
     Cottage.Designate(chestComponent, true);
