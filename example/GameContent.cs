@@ -490,7 +490,8 @@ public static class GameContent
         ragdoll.AddComponent<ZNetView>();
         ragdoll.AddComponent<Ragdoll>();
         Body(ragdoll, material);
-        foreach (Transform bone in ragdoll.transform.Find("Visual/Hips").GetComponentsInChildren<Transform>(true)) bone.gameObject.AddComponent<Rigidbody>();
+        foreach (Transform bone in ragdoll.transform.Find("Visual/Hips").GetComponentsInChildren<Transform>(true))
+        { bone.gameObject.AddComponent<Rigidbody>(); bone.gameObject.AddComponent<SphereCollider>().radius = .1f; }
         ZNetScene.AddPrefab(ragdoll);
         GameObject tombstone = Prefab("Player_tombstone");
         tombstone.AddComponent<ZNetView>().m_persistent = true;
