@@ -79,9 +79,9 @@ internal static class AuditSmoke
             // nearest-chest search has to pass it over.
             for (var i = 0; i < inventory.GetWidth() * inventory.GetHeight(); i++)
                 Require(inventory.AddItem(FamilyGear.Build(new GearSlot { Prefab = "Club" })), "Could not fill test chest.");
-            // The cached chest choice is cleared first so the lookup sees the chest that was just
-            // filled.
-            FamilyHome.Forget();
+            // The cached chest choice and the home storage survey are renewed first so the lookup
+            // sees the chests that were just built and filled.
+            FamilyHome.Forget(); PlayerHomeStorage.Invalidate();
             Require(FamilyHome.NearestChest(here, here, actor) == backup, "Full nearest chest blocked available storage.");
             inventory.RemoveItem(inventory.GetAllItems()[0]);
             var fit = raspberry.Clone();
@@ -125,8 +125,11 @@ internal static class AuditSmoke
                     // next lookup.
                     FamilyStockpile.Forget();
                 }
-                var ground = ItemDrop.DropItem(data, 1, here, Quaternion.identity);
+                // Dropped out of the player's pickup reach, as a fresh drop can be picked up only
+                // after the game's half-second pickup delay.
+                var ground = ItemDrop.DropItem(data, 1, here + Vector3.back * 4f, Quaternion.identity);
                 fixtures.Add(ground.gameObject);
+                yield return new WaitForSeconds(.5f);
                 FamilyWork.Forget();
                 Require(FamilyWork.LooseSupplies(here, here, null, false) != null, "Loose supplies not detected.");
                 Require(FamilyWork.Gather(actor, ground) && FamilyWork.CarryingSupplies(actor), name + " not gathered.");
