@@ -340,9 +340,16 @@ public static class GameContent
         copperVein.m_dropItems.m_drops.AddRange(new[] { Drop("CopperOre", 2, 4), Drop("Stone", 2, 4) });
         Grows(copper, Heightmap.Biome.BlackForest, 0, 1);
         // Animals: deer graze in the meadows and flee when hurt; the boar, which fights back, is registered but not placed.
-        Grows(Creature("Deer", "$enemy_deer", 10f, typeof(AnimalAI), ("DeerMeat", 1, 2, 1f), ("DeerHide", 1, 2, 1f), ("TrophyDeer", 1, 1, 0.5f)),
+        Grows(Creature("Deer", "$enemy_deer", 10f, typeof(AnimalAI), typeof(Character), ("DeerMeat", 1, 2, 1f), ("DeerHide", 1, 2, 1f), ("TrophyDeer", 1, 1, 0.5f)),
             Heightmap.Biome.Meadows, 0, 1);
-        Creature("Boar", "$enemy_boar", 10f, typeof(MonsterAI), ("RawMeat", 1, 2, 1f), ("LeatherScraps", 1, 2, 1f), ("TrophyBoar", 1, 1, 0.5f));
+        Creature("Boar", "$enemy_boar", 10f, typeof(MonsterAI), typeof(Character), ("RawMeat", 1, 2, 1f), ("LeatherScraps", 1, 2, 1f), ("TrophyBoar", 1, 1, 0.5f));
+        // The troll: a forest humanoid that fights with its bare fists (the attack's name is a placeholder); registered
+        // but not placed.
+        ItemDrop fists = Prefab("Troll_fists").AddComponent<ItemDrop>();
+        fists.m_itemData.m_shared.m_damages.m_blunt = 60f;
+        fists.m_itemData.m_shared.m_attack = new Attack { m_attackRange = 2.5f, m_attackHitTime = 1f, m_attackDuration = 2f };
+        Humanoid troll = Creature("Troll", "$enemy_troll", 600f, typeof(MonsterAI), typeof(Humanoid)).GetComponent<Humanoid>();
+        troll.m_faction = Character.Faction.ForestMonsters; troll.m_unarmedWeapon = fists;
     }
 
     static GameObject WorldObject(string name, Material material, Vector3 size)
@@ -358,8 +365,8 @@ public static class GameContent
     static void Grows(GameObject prefab, Heightmap.Biome biome, int min, int max) =>
         s_vegetation.Add(new ZoneVegetation { m_prefab = prefab, m_biome = biome, m_min = min, m_max = max });
 
-    // A wild animal of the given mind: a networked body on the character layer that drops its loot when it dies.
-    static GameObject Creature(string name, string token, float health, System.Type mind, params (string item, int min, int max, float chance)[] drops)
+    // A wild animal of the given mind and kind: a networked body on the character layer that drops its loot when it dies.
+    static GameObject Creature(string name, string token, float health, System.Type mind, System.Type kind, params (string item, int min, int max, float chance)[] drops)
     {
         GameObject go = Prefab(name);
         go.layer = LayerMask.NameToLayer("character");
@@ -367,7 +374,7 @@ public static class GameContent
         go.AddComponent<Rigidbody>();
         CapsuleCollider body = go.AddComponent<CapsuleCollider>();
         body.center = new Vector3(0f, 0.6f, 0f); body.height = 1.2f; body.radius = 0.5f;
-        Character character = go.AddComponent<Character>();
+        Character character = (Character)go.AddComponent(kind);
         character.m_name = token; character.m_faction = Character.Faction.AnimalsVeg; character.m_health = health;
         go.AddComponent(mind);
         go.AddComponent<ZSyncAnimation>();
