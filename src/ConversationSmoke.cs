@@ -53,6 +53,8 @@ namespace ZalvaTor
             actor.GetComponent<Rigidbody>().isKinematic = true;
             p.Order = "Home";
             p.RecoverySeconds = 0f;
+            // Fed today, so a meal need does not take the place of the request in the summary.
+            p.LastMealDay = plugin.WorldDays;
             actor.Body.SetHealth(actor.Body.GetMaxHealth());
             plugin.Panel = false;
             InventoryGui.instance.Hide();
