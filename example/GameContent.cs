@@ -334,11 +334,18 @@ public static class GameContent
         mineRock.m_health = 30f; mineRock.m_areaRoot = smallRock.transform.Find("model").gameObject;
         mineRock.m_dropItems.m_drops.Add(Drop("Stone", 3, 5));
         Grows(smallRock, Heightmap.Biome.BlackForest, 0, 1);
+        // A copper deposit is whole until the first hit breaks it into chunks (their name is a placeholder) that hold the ore.
         GameObject copper = WorldObject("rock4_copper", stone, new Vector3(4f, 3f, 4f));
-        MineRock5 copperVein = copper.AddComponent<MineRock5>();
+        copper.AddComponent<Destructible>().m_spawnWhenDamaged = WorldObject("rock4_copper_broken", stone, new Vector3(4f, 3f, 4f));
+        MineRock5 copperVein = copper.GetComponent<Destructible>().m_spawnWhenDamaged.AddComponent<MineRock5>();
         copperVein.m_health = 50f; copperVein.m_dropItems.m_dropMin = copperVein.m_dropItems.m_dropMax = 2; copperVein.m_dropItems.m_oneOfEach = true;
         copperVein.m_dropItems.m_drops.AddRange(new[] { Drop("CopperOre", 2, 4), Drop("Stone", 2, 4) });
         Grows(copper, Heightmap.Biome.BlackForest, 0, 1);
+        // A tin deposit (its name is a placeholder), registered but not placed: mined, it breaks into tin ore and stone.
+        GameObject tin = WorldObject("tin_deposit", stone, new Vector3(2f, 1f, 2f));
+        MineRock tinRock = tin.AddComponent<MineRock>();
+        tinRock.m_health = 40f; tinRock.m_areaRoot = tin.transform.Find("model").gameObject;
+        tinRock.m_dropItems.m_drops.AddRange(new[] { Drop("TinOre", 1, 2), Drop("Stone", 1, 2) });
         // Animals: deer graze in the meadows and flee when hurt; the boar, which fights back, is registered but not placed.
         Grows(Creature("Deer", "$enemy_deer", 10f, typeof(AnimalAI), typeof(Character), ("DeerMeat", 1, 2, 1f), ("DeerHide", 1, 2, 1f), ("TrophyDeer", 1, 1, 0.5f)),
             Heightmap.Biome.Meadows, 0, 1);
