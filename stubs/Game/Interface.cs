@@ -235,6 +235,7 @@ public class InventoryGui : MonoBehaviour
     public void Hide()
     {
         m_visible = false;
+        if (m_currentContainer) m_currentContainer.SetInUse(false);
         m_currentContainer = null;
         m_container.gameObject.SetActive(false);
         SetupDragItem(null, null, 1);
