@@ -177,12 +177,12 @@ namespace ZalvaTor
                 // The integration fixture is detached from rock support rules.
                 if (deposit is MineRock5 fixtureRock) fixtureRock.m_supportCheck = false;
                 yield return null;
-                // Scene caches are cleared so the new marker, rock and household lookups are
-                // rebuilt with the fixtures included.
+                // Scene caches and the home storage survey are renewed so the new marker, rock and
+                // household lookups are rebuilt with the fixtures included.
                 SceneIndex.Forget<MiningMarker>();
                 SceneIndex.Forget<MineRock>();
                 SceneIndex.Forget<MineRock5>();
-                FamilyHome.Forget(); FamilyStockpile.Forget(); FamilyWork.Forget();
+                FamilyHome.Forget(); FamilyStockpile.Forget(); FamilyWork.Forget(); PlayerHomeStorage.Invalidate();
                 var whole = deposit.GetComponentsInChildren<Collider>().First(c => c.enabled && !c.isTrigger && FamilyMining.Health(c) > 0);
                 // Puts the actor half a unit beyond the collider's +X face. With extents.x = 2,
                 // that is 2.5 units from the centre.
