@@ -173,7 +173,7 @@ internal static class FamilyMining
         if (index < 0) return 0;
         // MineRock stores the health of each area in the ZDO under Health plus the area index. The
         // component's base health is the default.
-        if (rock is MineRock old) return old.GetComponent<ZNetView>().GetZDO().GetFloat("Health" + index, old.GetHealth());
+        if (rock is MineRock old) return old.GetComponent<ZNetView>().GetZDO()?.GetFloat("Health" + index, old.GetHealth()) ?? 0;
         object area = AccessTools.Method(typeof(MineRock5), "GetHitArea").Invoke(rock, new object[] { index });
         return area == null ? 0 : (float)AccessTools.Field(area.GetType(), "m_health").GetValue(area);
     }

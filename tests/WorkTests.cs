@@ -361,6 +361,20 @@ public class WorkTests
         Assert.Null(FamilyMining.Target(actor));
     }
 
+    // J23: a rock broken by a blow has no health left for the mining rules, though the engine removes it only at the
+    // frame's end.
+    [Fact]
+    public void ARockBrokenThisFrameHasNoHealthLeft()
+    {
+        using var game = new TestGame();
+        GameObject rock = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("MineRock_Stone"), new Vector3(0f, 0f, 12f), Quaternion.identity);
+        game.Run(0.5f);
+        Collider section = rock.GetComponentInChildren<Collider>();
+        Assert.Equal(30f, FamilyMining.Health(section));
+        ZNetScene.instance.Destroy(rock);
+        Assert.Equal(0f, FamilyMining.Health(section));
+    }
+
     // J23: what a resident picks up of a loose stack: haul batches of fifty resources (not for
     // stonecutters), the weight she can still carry, all the loot she can carry, and at home no more
     // than her household storage can take.
