@@ -11,7 +11,7 @@ public class HousingTests
     const float Settle = 5.5f;
 
     // A settler, carrying a hammer, an axe and wood, reserves a site of its own and sets down its storage.
-    static (FamilyActor, CottagePlot) SettlerWithStorage(TestGame game)
+    internal static (FamilyActor, CottagePlot) SettlerWithStorage(TestGame game)
     {
         TestGame.Plugin.StartFamily();
         TestGame.Daylight();

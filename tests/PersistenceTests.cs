@@ -23,6 +23,20 @@ public class PersistenceTests
         return settler;
     }
 
+    // J31: a settler who leads the village plans an altar and a board beside their home, and works on from
+    // that saved plan while the player is far away.
+    [Fact]
+    public void AnUnloadedVillageLeaderWorksOnFromThePlannedAltarAndBoard()
+    {
+        using var game = new TestGame();
+        Person settler = HousingTests.SettlerWithStorage(game).Item1.Person;
+        TestGame.Player.transform.position += new Vector3(1000f, 0f, 0f);
+        game.Run(10f);
+        RemoteHome home = RemoteCottages.Read(settler);
+        Assert.Equal(2, home.Community.Count);
+        Assert.NotEqual("Preparing my home while away", home.Status);
+    }
+
     // J31: a settler away from the player collects a wage owed from a contract's escrow on their own.
     [Fact]
     public void AnUnloadedWorkerCollectsAWageOwedToThemAsTimePasses()
