@@ -220,6 +220,19 @@ public class WorkTests
         Assert.InRange(hearth.GetFloat(ZDOVars.s_fuel), fuel + 4.9f, fuel + 5f);
     }
 
+    // J24: a hungry resident with nothing to eat picks a raspberry from one of the world's bushes and eats it.
+    [Fact]
+    public void AHungryResidentPicksARaspberryFromABushAndEatsIt()
+    {
+        using var game = new TestGame();
+        FamilyActor actor = Settler(game);
+        Pickable bush = TestGame.Build("RaspberryBush", new Vector3(3f, 0f, 0f)).GetComponent<Pickable>();
+        actor.Person.LastMealDay = -100;
+        game.Run(10f);
+        Assert.True(bush.GetPicked());
+        Assert.InRange(actor.Person.LastMealDay, 0d, TestGame.Plugin.WorldDays);
+    }
+
     // J25: in conversation the player trades personal goods with a resident: four Coins for two of
     // her Flint, at their reference prices, reviewed and then confirmed.
     [Fact]

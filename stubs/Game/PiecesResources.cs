@@ -97,11 +97,13 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
     public bool GetPicked() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_picked, false);
     public bool CanBePicked() => m_itemPrefab && m_nview != null && m_nview.IsValid() && !GetPicked();
 
-    // Picking drops the yield beside the plant.
+    // Picking drops the yield beside the plant, on a random side just outside its colliders.
     public bool Interact(Humanoid character, bool repeat, bool alt)
     {
         if (repeat || !CanBePicked()) return false;
         ItemDrop drop = m_itemPrefab.GetComponent<ItemDrop>();
+        Bounds plant = new Bounds(transform.position, Vector3.zero);
+        foreach (Collider solid in GetComponentsInChildren<Collider>()) plant.Encapsulate(solid.bounds);
         if (drop != null)
         {
             ItemDrop.ItemData item = drop.m_itemData.Clone();
@@ -110,7 +112,9 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
             while (left > 0)
             {
                 int stack = Mathf.Min(left, Mathf.Max(1, item.m_shared.m_maxStackSize));
-                ItemDrop.DropItem(item, stack, transform.position + Vector3.up * 0.2f + UnityEngine.Random.insideUnitSphere * 0.2f, Quaternion.identity);
+                Vector3 side = UnityEngine.Random.insideUnitSphere; side.y = 0f;
+                ItemDrop.DropItem(item, stack, new Vector3(plant.center.x, transform.position.y + 0.2f, plant.center.z) +
+                    side.normalized * (new Vector2(plant.extents.x, plant.extents.z).magnitude + 0.2f), Quaternion.identity);
                 left -= stack;
             }
         }
