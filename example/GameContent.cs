@@ -262,8 +262,9 @@ public static class GameContent
         }
         Existing("wood_door").AddComponent<Door>();
         GameObject bed = Existing("bed");
-        bed.AddComponent<Bed>().m_spawnPoint = Child(bed, "spawnpoint").transform;
-        bed.GetComponent<Bed>().m_spawnPoint.localPosition = new Vector3(0f, .5f, 0f);
+        Transform spawnPoint = Child(bed, "spawnpoint").transform;
+        spawnPoint.localPosition = new Vector3(0f, .5f, 0f);
+        bed.AddComponent<Bed>().m_spawnPoint = spawnPoint;
         Existing("piece_chair").AddComponent<Chair>();
         foreach (var (name, token, item) in new[] { ("wood_fine_stack", "$piece_woodfinestack", "FineWood"),
             ("wood_core_stack", "$piece_woodcorestack", "RoundLog"), ("stone_pile", "$piece_stonepile", "Stone"), ("flint_pile", "$piece_flintpile", "Flint") })
@@ -337,8 +338,9 @@ public static class GameContent
         Grows(smallRock, Heightmap.Biome.BlackForest, 0, 1);
         // A copper deposit is whole until the first hit breaks it into chunks (their name is a placeholder) that hold the ore.
         GameObject copper = WorldObject("rock4_copper", stone, new Vector3(4f, 3f, 4f));
-        copper.AddComponent<Destructible>().m_spawnWhenDamaged = WorldObject("rock4_copper_broken", stone, new Vector3(4f, 3f, 4f));
-        MineRock5 copperVein = copper.GetComponent<Destructible>().m_spawnWhenDamaged.AddComponent<MineRock5>();
+        GameObject copperBroken = WorldObject("rock4_copper_broken", stone, new Vector3(4f, 3f, 4f));
+        copper.AddComponent<Destructible>().m_spawnWhenDamaged = copperBroken;
+        MineRock5 copperVein = copperBroken.AddComponent<MineRock5>();
         copperVein.m_health = 50f; copperVein.m_dropItems.m_dropMin = copperVein.m_dropItems.m_dropMax = 2; copperVein.m_dropItems.m_oneOfEach = true;
         copperVein.m_dropItems.m_drops.AddRange(new[] { Drop("CopperOre", 2, 4), Drop("Stone", 2, 4) });
         Grows(copper, Heightmap.Biome.BlackForest, 0, 1);
