@@ -56,6 +56,7 @@ public static class GameContent
         GameObject workbench = AddPiece("piece_workbench", "$piece_workbench", Piece.PieceCategory.Crafting, wood, ("Wood", 10));
         CraftingStation station = workbench.AddComponent<CraftingStation>();
         station.m_name = "$piece_workbench"; station.m_roofCheckPoint = Child(workbench, "roof_check").transform;
+        station.m_roofCheckPoint.localPosition = new Vector3(0f, 1.5f, 0f); // above the bench, where its roof is checked
         GameObject beam = AddPiece("wood_beam", "$piece_woodbeam", Piece.PieceCategory.BuildingWorkbench, wood, ("Wood", 2));
         GameObject woodStack = AddPiece("wood_stack", "$piece_woodstack", Piece.PieceCategory.Misc, wood, ("Wood", 10));
         GameObject sign = AddPiece("sign", "$piece_sign", Piece.PieceCategory.Furniture, wood, ("FineWood", 1));
@@ -434,6 +435,7 @@ public static class GameContent
         go.AddComponent<ZNetView>().m_persistent = true;
         go.AddComponent<Rigidbody>();
         Model(go, material, new Vector3(0.4f, 0.2f, 0.4f));
+        go.layer = go.transform.Find("model").gameObject.layer = LayerMask.NameToLayer("item"); // items lie on the game's item layer
         ItemDrop drop = go.AddComponent<ItemDrop>();
         ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
         shared.m_name = token; shared.m_description = token + "_description"; shared.m_itemType = type;

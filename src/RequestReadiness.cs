@@ -126,7 +126,7 @@ internal static class RequestReadiness {
       // A worker already assigned to this accepted request skips drops once CollectAmount reports
       // nothing more is needed. Other residents may still claim those drops.
       if ((request.State == "Accepted" && request.Worker == actor.Person.Id
-              && FamilyWork.CollectAmount(actor, drop.m_itemData) <= 0)
+              && FamilyWork.CollectAmount(actor, drop.m_itemData, false) <= 0)
           || !Carriable(drop.m_itemData, 1)
           || !Usable(drop, "Gather", drop.transform.position)) continue;
       target = drop;
@@ -243,11 +243,12 @@ internal static class RequestReadiness {
     if (request.Item == "RawMeat" || request.Item == "DeerMeat") {
       if (priority == "Hunt" && FamilyHunting.Ready(actor)) {
         // Prey qualifies only if its drop table can yield the requested meat with a chance above
-        // zero. Dead and tamed creatures are always skipped.
+        // zero, nearest first. Dead and tamed creatures are always skipped.
         foreach (var creature in Character.GetAllCharacters().Where(c =>
             c && FamilyHunting.IsPrey(c) && !c.IsDead() && !c.IsTamed()
             && c.GetComponent<CharacterDrop>()?.m_drops.Any(d =>
-                d.m_prefab && d.m_prefab.name == request.Item && d.m_chance > 0) == true)) {
+                d.m_prefab && d.m_prefab.name == request.Item && d.m_chance > 0) == true)
+            .OrderBy(c => Vector3.Distance(actor.transform.position, c.transform.position))) {
           if (!Usable(creature, "Hunt", creature.transform.position)) continue;
           target = creature;
           chore = "Hunt";

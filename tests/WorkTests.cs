@@ -32,6 +32,20 @@ public class WorkTests
         return actor;
     }
 
+    // The wife in leather armour with a bow and twenty arrows (the player's gifts), beside a notice board,
+    // and the player has the coins to fund a request there.
+    static FamilyActor Hunter(TestGame game, out SettlementBoard board)
+    {
+        FamilyActor actor = Wife(game);
+        actor.Person.Wear("Chest", "ArmorLeatherChest"); actor.Person.Wear("Legs", "ArmorLeatherLegs"); actor.Person.Wear("Weapon", "Bow");
+        actor.ApplyGear();
+        Assert.True(actor.Pack.GetInventory().AddItem(Item("ArrowWood", 20)));
+        board = TestGame.Build(SettlementBoard.Prefab, new Vector3(3f, 0f, 0f)).GetComponent<SettlementBoard>();
+        Assert.True(TestGame.Player.GetInventory().AddItem(Item("Coins", 4)));
+        game.Run(3f);
+        return actor;
+    }
+
     // A stack of a registered item, as the game makes one from its prefab.
     static ItemDrop.ItemData Item(string prefab, int stack)
     {
@@ -197,6 +211,74 @@ public class WorkTests
         Assert.False(tree);
         Assert.Equal(("Completed", 6), (request.State, request.Delivered));
         Assert.Equal(6, VillageRequestRuntime.Count(board.GetComponent<Container>().GetInventory(), "Wood"));
+    }
+
+    // J23: a hunter in leather with a bow and arrows takes a board Hunt request for one DeerMeat, shoots
+    // the nearest of the world's deer and delivers its meat for her pay.
+    [Fact]
+    public void AHunterShootsTheNearestWorldDeerForAHuntRequestAndDeliversTheMeat()
+    {
+        using var game = new TestGame();
+        FamilyActor actor = Hunter(game, out SettlementBoard board);
+        Character nearest = Character.GetAllCharacters().Where(FamilyHunting.IsPrey)
+            .OrderBy(c => Vector3.Distance(actor.transform.position, c.transform.position)).First();
+        VillageRequest request = VillageRequestRuntime.Post(board, board.GetComponent<Container>(), "DeerMeat", 1, "Coins", 4, hunt: true);
+
+        for (int second = 0; second < 300 && request.State != "Completed"; second++) game.Run(1f);
+        Assert.True(nearest.IsDead());
+        Assert.Equal(("Completed", 1), (request.State, request.Delivered));
+        Assert.Equal(1, VillageRequestRuntime.Count(board.GetComponent<Container>().GetInventory(), "DeerMeat"));
+        Assert.Equal(4, actor.PersonalCoins);
+    }
+
+    // J23: a hunter who already carries all the meat her request still needs leaves a leftover meat drop
+    // lying beside her and delivers.
+    [Fact]
+    public void AHunterCarryingTheNeededMeatLeavesTheLeftoverDropAndDelivers()
+    {
+        using var game = new TestGame();
+        FamilyActor actor = Hunter(game, out SettlementBoard board);
+        VillageRequest request = VillageRequestRuntime.Post(board, board.GetComponent<Container>(), "DeerMeat", 1, "Coins", 4, hunt: true);
+        for (int second = 0; second < 10 && request.State == "Open"; second++) game.Run(1f);
+        Assert.Equal(("Accepted", actor.Person.Id), (request.State, request.Worker));
+        Assert.True(actor.Pack.GetInventory().AddItem(Item("DeerMeat", 1)));
+        ItemDrop leftover = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("DeerMeat"), actor.transform.position + new Vector3(1.5f, 0f, 0f), Quaternion.identity).GetComponent<ItemDrop>();
+
+        for (int second = 0; second < 60 && request.State != "Completed"; second++) game.Run(1f);
+        Assert.Equal(("Completed", 1), (request.State, request.Delivered));
+        Assert.True(leftover);
+    }
+
+    // J23: a resident following the player pulls a drop lying beside her, out of the player's reach, into her pack.
+    [Fact]
+    public void AResidentFollowingThePlayerPullsInADropBesideHer()
+    {
+        using var game = new TestGame();
+        FamilyActor actor = Wife(game);
+        actor.Person.Order = "Follow";
+        Transform player = TestGame.Player.transform;
+        actor.transform.position = player.position - player.forward * 2f;
+        ItemDrop drop = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("DeerHide"), player.position - player.forward * 3.5f, Quaternion.identity).GetComponent<ItemDrop>();
+        game.Run(1.5f);
+        Assert.False(drop);
+        Assert.Equal(1, VillageRequestRuntime.Count(actor.Pack.GetInventory(), "DeerHide"));
+    }
+
+    // J24: a resident with a worn pickaxe walks to the player's workbench under a roof and repairs it there.
+    [Fact]
+    public void AResidentRepairsHerWornPickaxeAtARoofedWorkbench()
+    {
+        using var game = new TestGame();
+        FamilyActor actor = Wife(game);
+        actor.Person.Wear("Weapon", "PickaxeAntler"); actor.ApplyGear();
+        ItemDrop.ItemData pickaxe = actor.Body.GetInventory().GetAllItems().Single(i => i.m_dropPrefab.name == "PickaxeAntler");
+        pickaxe.m_durability = pickaxe.GetMaxDurability() * .15f;
+        for (int x = -1; x <= 1; x++)
+            for (int z = -1; z <= 1; z++) TestGame.Build("wood_roof", new Vector3(6f + x * 2f, 3f, z * 2f));
+        TestGame.Build("piece_workbench", new Vector3(6f, 0f, 0f));
+
+        for (int second = 0; second < 30 && pickaxe.m_durability < pickaxe.GetMaxDurability(); second++) game.Run(1f);
+        Assert.Equal(pickaxe.GetMaxDurability(), pickaxe.m_durability);
     }
 
     // J24: a hungry resident eats from her own possessions, then feeds the home's low fire from the
