@@ -109,9 +109,9 @@ internal static IEnumerator Run()
  yield return null;
  var crewName="disabledstoragecrew";
  var candidate=ZNetScene.instance.GetPrefab("Wood");
- var others=state.People.Where(p=>!p.Developmentally).Take(3).ToArray();
+ var others=state.People.Where(p=>!p.Developmentally&&p!=home).Take(3).ToArray();
  // When fewer than three eligible residents exist, stub people make up the crew.
- if(others.Length<3)others=state.People.Concat(new[]{new Person{Name="crew a",Home="Test",Center="Test",Parents="a / b"},
+ if(others.Length<3)others=state.People.Where(p=>p!=home).Concat(new[]{new Person{Name="crew a",Home="Test",Center="Test",Parents="a / b"},
    new Person{Name="crew b",Home="Test",Center="Test",Parents="c / d"},
    new Person{Name="crew c",Home="Test",Center="Test",Parents="e / f"}}).Take(3).ToArray();
  foreach(var slot in home.Household!=""?state.People.Where(p=>p.HomeSite==home.HomeSite&&p.BuildingHome):state.People)
@@ -135,7 +135,7 @@ internal static IEnumerator Run()
  plugin.ActorActive.Add(AutonomousHousing.Site(home.Name)==0?"Yard":"Nest");plugin.ActorActive.Add("Daily");
  yield return new WaitForSeconds(7);
  var selected=nativeInventory.GetAllItems().FirstOrDefault(i=>i.m_quality==item.m_quality);
- var crewSeconds=string.Join(",",others.Select(o=>state.People.First(p=>p.Name==o.Name).CrewSeconds.ToString()));
+ var crewSeconds=string.Join(",",others.Select(o=>(state.People.FirstOrDefault(p=>p.Name==o.Name)??o).CrewSeconds.ToString()));
  var diagnosticPath=System.IO.Path.Combine(BepInEx.Paths.BepInExRootPath,"dynasties-storage-boundary.txt");
  // Expects 16 wood: 19 after the first withdrawal, less 3 drawn by the crew.
  System.IO.File.AppendAllText(diagnosticPath,
