@@ -33,7 +33,7 @@ public sealed class CleanupValidation : MonoBehaviour {
     if (!RemovedContentMigration.IsolatedTest) yield break;
     // Truncates any report left by an earlier run; every later write appends.
     File.WriteAllText(Report, "Isolated cleanup validation started.\n");
-    var run = Run();
+    var run = Flatten(Run());
     for (; ; ) {
       object current;
       try {
@@ -48,6 +48,18 @@ public sealed class CleanupValidation : MonoBehaviour {
       // The yield stays outside the try block because C# forbids yield return inside a try that
       // has a catch clause.
       yield return current;
+    }
+  }
+
+  /// <summary>
+  /// Steps nested enumerators inline so their throws also surface through the caller's MoveNext.
+  /// </summary>
+  static IEnumerator Flatten(IEnumerator routine) {
+    while (routine.MoveNext()) {
+      if (routine.Current is IEnumerator nested) {
+        var inner = Flatten(nested);
+        while (inner.MoveNext()) yield return inner.Current;
+      } else yield return routine.Current;
     }
   }
 
