@@ -103,7 +103,7 @@ internal static class CompanionSmoke {
             Pass("Monster targets and damages companion; companion auto-defends and damages monster.");
 
             // Remove the opportunity to re-fight after measuring retreat away from danger.
-            ai.enabled = false; enemy!.SetMoveDir(Vector3.zero);
+            if (enemy) { ai.enabled = false; enemy!.SetMoveDir(Vector3.zero); }
             yield return new WaitForSeconds(2f);
             // Health set to 25 should trigger retreat; the check reads the activity text for
             // "retreat" or "safety".
