@@ -190,7 +190,7 @@ public sealed partial class FamilyPanel : MonoBehaviour
                     var needed = request.AutoBuild
                         ? kv.Value
                         : request.Task == "Recipe" && NoticeWork.Recipe(request) is { } recipe
-                            ? kv.Value * ((request.Quantity - request.Delivered) / Math.Max(1, recipe.m_amount))
+                            ? kv.Value * ((request.Quantity - request.Delivered + Math.Max(1, recipe.m_amount) - 1) / Math.Max(1, recipe.m_amount))
                             : kv.Value * (request.Quantity - request.Delivered);
                     var container = VillageRequestRuntime.Chest(request);
                     // Only items that NoticeStorage.Supply accepts for this request and that match
