@@ -280,7 +280,7 @@ internal static class BoardServicesValidation {
   actor.Pack.GetInventory().RemoveAll(); actor.PersonalInventory.RemoveAll();
   var fire = Spawn("fire_pit", pos + new Vector3(12, 0, 0)).GetComponent<Fireplace>();
   // The fire pit starts empty so the refuel job has real work to do.
-  fire.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_fuel, 0);
+  fire.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_fuel, 0f);
   Stock(chest.GetInventory(), "Wood", 8);
 
   yield return new WaitForSeconds(3);

@@ -211,7 +211,7 @@ namespace ZalvaTor {
                 zdo.Set("cottage.part", Array.IndexOf(Cottage.SettlerParts, part));
                 // Five units of fuel is enough for the 5 s check that the hearth is actually
                 // burning.
-                zdo.Set(ZDOVars.s_fuel, 5);
+                zdo.Set(ZDOVars.s_fuel, 5f);
                 SceneIndex.Clear();
                 yield return new WaitForSeconds(5f);
                 Check(hearth.GetComponent<Fireplace>().IsBurning(), "Restore missing destructive-test hearth using native materials and actual flame");
