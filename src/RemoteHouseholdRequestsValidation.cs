@@ -85,7 +85,7 @@ namespace ZalvaTor {
                     "Fresh process preserves exact household spending and worker earnings");
                 // Recover must succeed while the request is still registered exactly once; a
                 // recovery that re-registered the contract would fail the count.
-                Check(family.Requests.Count(q => q.Id == saved) == 1 && BoardTransferRecovery.Recover(),
+                Check(BoardTransferRecovery.Recover() && family.Requests.Count(q => q.Id == saved) == 1,
                     "New-contract journal and native board receipt recover without duplicate registration");
                 Check(savedWorker.Pack.Where(i => i.Prefab == "Raspberry").Select(FamilyGear.Build).Where(i => i != null && i.m_customData.ContainsKey("household.private.cargo")).Sum(i => i.m_stack) == 2,
                     "Original tagged private worker food survives restart");
