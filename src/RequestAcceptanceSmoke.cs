@@ -17,6 +17,7 @@ internal static class RequestAcceptanceSmoke
         File.WriteAllText(report, "Native request readiness.\n");
         // Freezes every actor so none walks, targets or claims the request while conditions are
         // staged; only the selected actor's state is changed below.
+        var frozen = plugin.Actors.Values.Select(a => (Actor: a, On: a.enabled, Thinks: a.Brain.enabled, Kinematic: a.GetComponent<Rigidbody>().isKinematic)).ToArray();
         foreach (var actor in plugin.Actors.Values)
         { actor.enabled = false; actor.Brain.enabled = false; actor.Brain.ClearTarget(); actor.GetComponent<Rigidbody>().isKinematic = true; }
         var selected = plugin.Actors.Values.Single(a => a.Person.Name == "Material purchase seller");
@@ -173,6 +174,8 @@ internal static class RequestAcceptanceSmoke
             player.transform.position = playerLocation;
             player.GetComponent<Rigidbody>().position = playerLocation;
             player.m_autoPickupRange = previousPickup;
+            foreach (var (frozenActor, on, thinks, kinematic) in frozen)
+            { frozenActor.enabled = on; frozenActor.Brain.enabled = thinks; frozenActor.GetComponent<Rigidbody>().isKinematic = kinematic; }
             family.Requests.Clear(); family.Requests.AddRange(previousRequests);
             // The Unity null check skips objects that are already destroyed.
             foreach (var created in made) if (created) ZNetScene.instance.Destroy(created);
