@@ -99,7 +99,7 @@ internal static class ResidentDepartures
         // A blocker skips to the next candidate by advancing the cursor a full 384 step.
         if (blocked != "") { p.DepartureStatus = blocked; cursor += 384; return; }
         if (!plugin.Actors.TryGetValue(p.Id, out var actor) || actor == null || actor.Recovering ||
-            !actor.Brain.CanSocialize) return;
+            !actor.Brain.CanSocialize) { cursor += 384; return; }
         // The search is centred on the current home. It falls back to the saved origin, then to
         // where the actor stands.
         var origin = family.HomeOf(p) is { } old ? Settlement.Position(old) :
