@@ -46,7 +46,6 @@ namespace ZalvaTor
             actor.SavePack();
             var idol=FamilyGear.Build(new PackItem{Prefab="Dynasties_SoulIdol"});
             Check(player.GetInventory().AddItem(idol),"Native empty idol fixture fits player inventory");
-            SoulIdol.Bind(idol,fixture);
 
             // The session flags are swapped through reflection so a bind can be tried while the
             // native character writer reports loading; the bind must throw and leave no trace.
