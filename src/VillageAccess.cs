@@ -170,7 +170,8 @@ internal static class VillageAccess
             {
                 // Every cell is checked at its own centre, not just the centreline; one failing
                 // cell rejects the whole candidate.
-                if (!Surface(new Vector3(x + .5f, entry.y, z + .5f), site, out Vector3 ground)) { centeredDry = false; break; }
+                Vector3 near = sampled.OrderBy(p => Vector2.Distance(new Vector2(p.x, p.z), new Vector2(x + .5f, z + .5f))).First();
+                if (!Surface(new Vector3(x + .5f, near.y, z + .5f), site, out Vector3 ground)) { centeredDry = false; break; }
                 // A cell that already carries a native road is marked applied so it is never
                 // repainted.
                 candidate.Cells.Add(new AccessCell { X = x, Z = z, Y = ground.y, Applied = VillageRoads.At(ground + Vector3.up * .1f) });
