@@ -36,6 +36,11 @@ internal static class VillageLifeSmoke
             throw new Exception("Home fixture terrain missing");
         var at = terrain.point;
         var fixture = new List<GameObject>();
+        Person partner = null;
+        HouseholdSite home = null;
+        bool debugTimeBefore = EnvMan.instance.m_debugTimeOfDay;
+        try
+        {
         // Fixture pieces are credited to the local player, so networked village piece checks still
         // allow them, and wear is switched off so they cannot break during the test. Every piece
         // is tracked for cleanup.
@@ -78,7 +83,7 @@ internal static class VillageLifeSmoke
         // the one second wait.
         Physics.SyncTransforms();
         yield return new WaitForSeconds(1f);
-        HouseholdSite home = VillageLife.DesignateHere(true);
+        home = VillageLife.DesignateHere(true);
         Pass(home.Beds.Count == 2 && home.Storage.Count() == 1,
              "Direct world home designation reserves nearby native roofed beds and storage.");
         p.LastMealDay = plugin.WorldDays;
@@ -87,7 +92,7 @@ internal static class VillageLifeSmoke
         VillageLife.Refresh(actor);
         Pass(p.HomeComfort >= 4 && p.Happiness == 100,
              "A simple roofed bed and bench give comfort four and full happiness without luxury.");
-        var partner = new Person
+        partner = new Person
         {
             Name = "Village test partner", Age = 26f, Model = 1 - p.Model, Happiness = 100
         };
@@ -228,12 +233,18 @@ internal static class VillageLifeSmoke
         IEnumerator householdFood = HouseholdFoodSmoke.Run(actor, other, home, at, Place, report);
         while (householdFood.MoveNext())
             yield return householdFood.Current;
+        }
+        finally
+        {
         // The temporary partner, its bonds, the home and all fixture pieces are removed before the
         // original state is restored.
-        if (plugin.Actors.TryGetValue(partner.Id, out FamilyActor fixturePartner) && fixturePartner) fixturePartner.Despawn();
-        plugin.Actors.Remove(partner.Id);
-        family.People.Remove(partner);
-        family.Bonds.RemoveAll(b => b.A == partner.Id || b.B == partner.Id);
+        if (partner != null)
+        {
+            if (plugin.Actors.TryGetValue(partner.Id, out FamilyActor fixturePartner) && fixturePartner) fixturePartner.Despawn();
+            plugin.Actors.Remove(partner.Id);
+            family.People.Remove(partner);
+            family.Bonds.RemoveAll(b => b.A == partner.Id || b.B == partner.Id);
+        }
         p.Spouse = originalSpouse;
         p.HouseholdId = originalHouse;
         p.Works = wasWorking;
@@ -248,6 +259,8 @@ internal static class VillageLifeSmoke
         actor.transform.position = actorBefore;
         actor.GetComponent<Rigidbody>().position = actorBefore;
         Settlement.Forget();
+        EnvMan.instance.m_debugTimeOfDay = debugTimeBefore;
+        }
         File.AppendAllText(report, "VILLAGE_LIFE_NATIVE_PASSED\n");
     }
 }
