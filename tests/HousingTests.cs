@@ -385,6 +385,36 @@ public class HousingTests
         Assert.False(InventoryGui.IsVisible());
     }
 
+    // J29: of two residents who leave, one is recovering from a blow and the other waits for her infant
+    // to walk; once the infant walks, her household's search for a site goes on although the first is
+    // still recovering.
+    [Fact]
+    public void ARecoveringLeaverDoesNotHoldBackAnotherDeparture()
+    {
+        using var game = new TestGame();
+        TestGame.Plugin.StartFamily();
+        TestGame.Daylight();
+        var recovering = TestGame.Family.WelcomeSettler(FamilyNames.Male, 0);
+        var mother = TestGame.Family.WelcomeSettler(FamilyNames.Female, 1);
+        var infant = new Person { Name = "Infant", Age = 1, ParentA = mother.Id };
+        TestGame.Family.People.Add(infant);
+        foreach (var p in new[] { recovering, mother })
+        {
+            p.LastMealDay = TestGame.Plugin.WorldDays + 10;
+            p.Mistreatment = DepartureRules.LeaveThreshold; p.LastMistreatment = TestGame.Family.PlayedSeconds;
+        }
+        recovering.RecoverySeconds = 600f;
+        TestGame.Plugin.RefreshActors();
+        const string waiting = "Waiting until our youngest child can walk";
+        game.Run(5f);
+        Assert.StartsWith(waiting, mother.DepartureStatus);
+
+        infant.Age = 4;
+        game.Run(5f);
+        Assert.DoesNotContain(waiting, mother.DepartureStatus);
+        Assert.True(recovering.RecoverySeconds > 0f);
+    }
+
     // J30: in conversation the player asks a free settler to establish an independent settlement; its state
     // is saved with the world and read back in the next session.
     [Fact]
