@@ -1,8 +1,0 @@
-using UnityEngine;
-
-namespace ZalvaTor
-{
-    public sealed partial class FamilyPanel : MonoBehaviour
-    {
-    }
-}
