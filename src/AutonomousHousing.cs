@@ -47,7 +47,7 @@ namespace ZalvaTor
         internal static Vector3 Workshop(AutonomousHomeSite s)
             =>Ground(Center(s)+Rotation(s)*new Vector3((s.FamilyHome?3:2)+5,0,0));
         internal static Piece[] SeedPieces(AutonomousHomeSite s)
-            =>SceneIndex.Get<Piece>().Where(p=>p&&((Component)p).GetComponent<ZNetView>() is ZNetView v
+            =>SceneIndex.Get<Piece>().Where(p=>p&&p.GetComponent<ZNetView>() is ZNetView v
                 && v.IsValid()&&v.GetZDO().GetString(Seed,"")==s.Id).ToArray();
         /// <summary>
         /// Unlike the hearth check, building work is also refused at night.
@@ -74,7 +74,7 @@ namespace ZalvaTor
             CottagePlot p=SceneIndex.Get<CottagePlot>().FirstOrDefault(x=>x&&x.Autonomous&&x.Completed&&x.Id==home.Id);
             // Only a hearth with no fuel left counts as cold; a fueled hearth returns null.
             return p?p.Built().Select(x=>x.GetComponent<Fireplace>()).FirstOrDefault(f=>f
-                &&((Component)f).GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_fuel,0)<=0):null;
+                &&f.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_fuel,0)<=0):null;
         }
         // Require a complete, supported starter whose walk points are reachable from its entrance.
         private static bool SafeColdStarter(HouseholdSite home)
@@ -83,7 +83,7 @@ namespace ZalvaTor
             if(!plot)return false;var built=plot.Built();
             // Every planned part must be standing, and any part that needs support must report
             // having it; the support check is read through reflection.
-            if(built.Length!=plot.Parts.Length||built.Any(p=>{var w=((Component)p).GetComponent<WearNTear>();return w!=null&&w.m_supports&&
+            if(built.Length!=plot.Parts.Length||built.Any(p=>{var w=p.GetComponent<WearNTear>();return w!=null&&w.m_supports&&
                 !(bool)AccessTools.Method(typeof(WearNTear),"HaveSupport").Invoke(w,null);}))return false;
             // Walk routes are tested from a grounded point two metres in front of the entrance.
             Vector3 entry=Ground(plot.Center+plot.Rotation*new Vector3(plot.EntranceX,0,plot.Front-2));
@@ -133,15 +133,15 @@ namespace ZalvaTor
             // First try to move into the nearest empty, safe and reachable home.
             foreach(var own in f.Homes.Where(h=>!h.Longhouse&&!f.Occupants(h).Any()
                 &&f.ExpectedChildren(h)==0&&f.CanMoveAutonomousHousehold(h,p))
-                .OrderBy(h=>Vector3.Distance(Settlement.Position(h),((Component)a).transform.position)))
+                .OrderBy(h=>Vector3.Distance(Settlement.Position(h),a.transform.position)))
             {
                 // Homes farther than 40m, flagged, bound to a player bed, unreachable, or with
                 // unusable beds (unless a safe cold starter) are skipped.
-                if(Vector3.Distance(Settlement.Position(own),((Component)a).transform.position)>40
+                if(Vector3.Distance(Settlement.Position(own),a.transform.position)>40
                     ||Settlement.Status(own)!=""||Settlement.PlayerBedKey(own)!=""
                     ||(own.Beds.Any(b=>{var bd=Settlement.ResolveBed(b);return bd==null||!FamilyHome.CanSleep(bd);})
                        &&!SafeColdStarter(own))
-                    ||!Cottage.WalkRoute(((Component)a).transform.position,Settlement.Position(own))
+                    ||!Cottage.WalkRoute(a.transform.position,Settlement.Position(own))
                     ||!f.MoveAutonomousHousehold(own,p))continue;
                 // False here means no build is needed because the household moved into an existing
                 // home.
@@ -150,7 +150,7 @@ namespace ZalvaTor
 
             HouseholdSite originHome=f.HomeOf(p);
             Vector3 origin=originHome!=null?Settlement.Position(originHome):p.HasHomeOrigin
-                ?new Vector3(p.HomeOriginX,p.HomeOriginY,p.HomeOriginZ):((Component)a).transform.position;
+                ?new Vector3(p.HomeOriginX,p.HomeOriginY,p.HomeOriginZ):a.transform.position;
             // An independent village that may still relocate searches a wider area.
             bool independentBroad=p.IndependentVillage!=""&&ResidentDepartures.CanRelocateUnbuilt(a);
             var offsets=independentBroad?IndependentOffsets:NearOffsets;
@@ -219,21 +219,21 @@ namespace ZalvaTor
                     &&(c.ParentA==p.Id||c.ParentB==p.Id)),Partner=f.Married(p)?p.Spouse:"",Yaw=angle};
             var table=SceneIndex.Get<CraftingStation>().Where(c=>c&&
                 c.m_name==Recipe("Hoe").m_craftingStation.m_name&&Usable(c)&&
-                Vector3.Distance(((Component)c).transform.position,hub)<=40
-                &&PrivateArea.CheckAccess(((Component)c).transform.position,0,false,false)
-                &&Cottage.WalkRoute(((Component)a).transform.position,((Component)c).transform.position))
-                .OrderBy(c=>Vector3.Distance(((Component)c).transform.position,origin)).FirstOrDefault();
+                Vector3.Distance(c.transform.position,hub)<=40
+                &&PrivateArea.CheckAccess(c.transform.position,0,false,false)
+                &&Cottage.WalkRoute(a.transform.position,c.transform.position))
+                .OrderBy(c=>Vector3.Distance(c.transform.position,origin)).FirstOrDefault();
             if(table)
-            {((Component)table).GetComponent<ZNetView>().ClaimOwnership();s.Workbench=Settlement.Fixture(table).Key;}
+            {table.GetComponent<ZNetView>().ClaimOwnership();s.Workbench=Settlement.Fixture(table).Key;}
 
             string issue=Survey(s,out _);
             // The storage anchor must also be walkable from the resident's current position.
-            if(issue!=""||!Cottage.WalkRoute(((Component)a).transform.position,AnchorPoint(s)))
+            if(issue!=""||!Cottage.WalkRoute(a.transform.position,AnchorPoint(s)))
             {
                 a.WorkStatus=issue!=""?issue:"Looking for a reachable home entrance";
                 return true;
             }
-            string access=VillageAccess.Survey(s,((Component)a).transform.position,out var newPath);
+            string access=VillageAccess.Survey(s,a.transform.position,out var newPath);
             if(access!=""){a.WorkStatus=access;return true;}
             s.Access=newPath;
             p.HomeSite=s;p.Intention="Gathering tools and materials for my "+(s.FamilyHome?"family home":"starter home");
@@ -325,9 +325,9 @@ namespace ZalvaTor
 
         internal static CraftingStation Station(FamilyActor a,CraftingStation required,int level,bool usable)
             =>SceneIndex.Get<CraftingStation>().Where(c=>c&&c.m_name==required.m_name&&c.GetLevel(true)>=level
-                && PrivateArea.CheckAccess(((Component)c).transform.position,0,false,false)
-                && Vector3.Distance(((Component)c).transform.position,((Component)a).transform.position)<=30
-                && (!usable||Usable(c))).OrderBy(c=>Vector3.Distance(((Component)c).transform.position,((Component)a).transform.position)).FirstOrDefault();
+                && PrivateArea.CheckAccess(c.transform.position,0,false,false)
+                && Vector3.Distance(c.transform.position,a.transform.position)<=30
+                && (!usable||Usable(c))).OrderBy(c=>Vector3.Distance(c.transform.position,a.transform.position)).FirstOrDefault();
         internal static bool Usable(CraftingStation station)
         {
             if(station.m_craftRequireRoof)
@@ -368,13 +368,13 @@ namespace ZalvaTor
         {
             var pieces=SeedPieces(s);
             return Enumerable.Range(0,WorkshopParts.Length).Where(i=>!pieces.Any(p=>
-                ((Component)p).GetComponent<ZNetView>().GetZDO().GetInt(SeedPart,-1)==i+1)).DefaultIfEmpty(-1).First();
+                p.GetComponent<ZNetView>().GetZDO().GetInt(SeedPart,-1)==i+1)).DefaultIfEmpty(-1).First();
         }
 
         private static string Next(FamilyActor a,CottagePlot plot,out bool tool,
             out int index,out Vector3 point)
         {
-            tool=true;index=-1;point=((Component)a).transform.position;
+            tool=true;index=-1;point=a.transform.position;
             // Order: hammer, stone-tier axe, storage chest, workshop parts, tools the plot needs,
             // then a missing workbench near the next part.
             if(!HasTool(a,"Hammer"))return "Hammer";
@@ -399,8 +399,8 @@ namespace ZalvaTor
                 var next=plot.Parts[plot.Remaining()[0]];
                 var need=ZNetScene.instance.GetPrefab(next.Prefab).GetComponent<Piece>().m_craftingStation;
                 if(need&&!SceneIndex.Get<CraftingStation>().Any(c=>c&&c.m_name==need.m_name&&
-                    Vector3.Distance(((Component)c).transform.position,plot.Center+plot.Rotation*next.At)<=c.m_rangeBuild
-                    &&PrivateArea.CheckAccess(((Component)c).transform.position,0,false,false)))
+                    Vector3.Distance(c.transform.position,plot.Center+plot.Rotation*next.At)<=c.m_rangeBuild
+                    &&PrivateArea.CheckAccess(c.transform.position,0,false,false)))
                 {index=WorkshopParts.Length+1;point=Ground(plot.Center+plot.Rotation*new Vector3(0,0,plot.HalfSize+2));return "piece_workbench";}
             }
             return"";
@@ -430,17 +430,17 @@ namespace ZalvaTor
                         var b=Site(a).Workbench!=""?SceneIndex.Get<CraftingStation>().FirstOrDefault(
                             c=>c&&Settlement.Key(c)==Site(a).Workbench&&c.m_name==req.m_name
                             &&c.GetLevel(true)>=recipe.GetRequiredStationLevel(1)&&Usable(c)
-                            &&PrivateArea.CheckAccess(((Component)c).transform.position,0,false,false)):Station(a,req,recipe.GetRequiredStationLevel(1),true);
+                            &&PrivateArea.CheckAccess(c.transform.position,0,false,false)):Station(a,req,recipe.GetRequiredStationLevel(1),true);
                         if(!b){a.WorkStatus="I need a sheltered usable workbench to craft "+item;return("",null,null);}
-                        return("HomeCraft",b,((Component)b).transform.position);
+                        return("HomeCraft",b,b.transform.position);
                     }
-                    return("HomeCraft",a,((Component)a).transform.position);
+                    return("HomeCraft",a,a.transform.position);
                 }
                 // Shelter pieces (index 2 and up) are built standing inside the shelter, at its
                 // local (-1,-1.3), using the bench as source.
                 bool shelterPart=index>1&&index<=WorkshopParts.Length;
                 CraftingStation bench=shelterPart?SeedPieces(Site(a)).FirstOrDefault(
-                    p=>((Component)p).GetComponent<ZNetView>().GetZDO().GetInt(SeedPart,-1)==1)?.GetComponent<CraftingStation>():null;
+                    p=>p.GetComponent<ZNetView>().GetZDO().GetInt(SeedPart,-1)==1)?.GetComponent<CraftingStation>():null;
                 return("HomeBootstrap",bench?(Component)bench:a,
                     shelterPart?Ground(Workshop(Site(a))+Rotation(Site(a))*new Vector3(-1,0,-1.3f)):point);
             }
@@ -457,12 +457,12 @@ namespace ZalvaTor
         }
         internal static Fireplace ColdHearth(CottagePlot plot)
             =>!plot||plot.Completed||plot.Remaining().Length>0?null:plot.Built().Select(p=>p.GetComponent<Fireplace>())
-                .FirstOrDefault(f=>f&&((Component)f).GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_fuel,0)<=0);
+                .FirstOrDefault(f=>f&&f.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_fuel,0)<=0);
         internal static bool Light(FamilyActor a,Fireplace fire)
         {
             CottagePlot plot=CottageProcurement.For(a);
             if(!HearthEligible(a)||(ColdHearth(plot)!=fire&&OwnColdHearth(a)!=fire)
-                || Vector3.Distance(((Component)a).transform.position,((Component)fire).transform.position)>2.1f)return false;
+                || Vector3.Distance(a.transform.position,fire.transform.position)>2.1f)return false;
             Settlement.Fixture(fire);
             return BoardTransferRecovery.Execute(a,null,fire,()=>
             {
@@ -509,7 +509,7 @@ namespace ZalvaTor
             {
                 if(!ResidentDepartures.OwnContainer(a,chest))return false;
                 if(!FamilyHome.IsHouseholdChest(chest,false))return false;
-                var completedCottage=((Component)chest).GetComponent<CottagePlot>();
+                var completedCottage=chest.GetComponent<CottagePlot>();
                 // Storage of another household's completed autonomous home is off limits.
                 if(completedCottage!=null&&completedCottage.Autonomous&&completedCottage.Completed
                     &&completedCottage.PartnerA!=a.Person.Id&&completedCottage.PartnerB!=a.Person.Id
@@ -520,29 +520,29 @@ namespace ZalvaTor
         // A drop must not be buried in structures, must end a path nearby and be in clear line from there.
         private static bool ReachableDrop(FamilyActor a,ItemDrop drop)
         {
-            Vector3 at = ((Component)drop).transform.position;
+            Vector3 at = drop.transform.position;
             int structureMask = LayerMask.GetMask("piece","Default","static_solid");
             // A drop with structure around its capsule counts as buried.
             if (Physics.OverlapCapsule(at + Vector3.up * .35f, at + Vector3.up * 1.5f, .25f,
                 structureMask, QueryTriggerInteraction.Ignore).Any(c =>
                 !c.GetComponentInParent<Character>() && !c.GetComponentInParent<ItemDrop>()))return false;
             var path=new List<Vector3>();
-            if(!Pathfinding.instance.GetPath(((Component)a).transform.position,at,path,Pathfinding.AgentType.Humanoid,true,true,false)
+            if(!Pathfinding.instance.GetPath(a.transform.position,at,path,Pathfinding.AgentType.Humanoid,true,true,false)
                 || path.Count==0 || Vector3.Distance(path.Last(),at)>1.5f)return false;
             // A line hit on the drop or the resident itself still counts as clear.
             return !Physics.Linecast(path.Last()+Vector3.up*.8f,at+Vector3.up*.1f,out var clearanceHit,
                 structureMask|LayerMask.GetMask("terrain"),QueryTriggerInteraction.Ignore)
-                || clearanceHit.transform.IsChildOf(((Component)drop).transform)
-                || clearanceHit.transform.IsChildOf(((Component)a).transform);
+                || clearanceHit.transform.IsChildOf(drop.transform)
+                || clearanceHit.transform.IsChildOf(a.transform);
         }
 
         private static bool ChestReachable(FamilyActor actor,Container chest)
         {
-            Vector3 target = FamilyHome.ContainerPoint(chest,((Component)actor).transform.position);
+            Vector3 target = FamilyHome.ContainerPoint(chest,actor.transform.position);
             // When the container point equals the chest position no access point was found.
-            if (target == ((Component)chest).transform.position) return false;
+            if (target == chest.transform.position) return false;
             var path=new List<Vector3>();
-            return Pathfinding.instance.GetPath(((Component)actor).transform.position,target,path,Pathfinding.AgentType.Humanoid,true,true,false)
+            return Pathfinding.instance.GetPath(actor.transform.position,target,path,Pathfinding.AgentType.Humanoid,true,true,false)
                 && path.Count>0 && Vector3.Distance(path[path.Count-1],target)<=.5f;
         }
 
@@ -554,7 +554,7 @@ namespace ZalvaTor
                 && !d.IsPiece() && !d.InTar() && d.CanPickup(false)
                 && FamilyGear.PrefabName(d.m_itemData)==prefab
                 && Room(a,d.m_itemData,10)>0 && ReachableDrop(a,d))
-                .OrderBy(d=>Vector3.Distance(((Component)a).transform.position,((Component)d).transform.position)).FirstOrDefault();
+                .OrderBy(d=>Vector3.Distance(a.transform.position,d.transform.position)).FirstOrDefault();
             if(drop) {
                 return ("HomePickup",drop,drop.transform.position);
             }
@@ -562,19 +562,19 @@ namespace ZalvaTor
                 .Where(c=>c&&a.CanTryChore("HomeSupply",c)&&SourceAllowed(a,c)
                     && c.GetInventory().GetAllItems().Any(i=>FamilyGear.PrefabName(i)==prefab
                         &&!BoardJobs.Reserved(i)&&Room(a,i,10)>0) && ChestReachable(a,c))
-                .OrderBy(c=>Vector3.Distance(((Component)a).transform.position,((Component)c).transform.position)).FirstOrDefault();
+                .OrderBy(c=>Vector3.Distance(a.transform.position,c.transform.position)).FirstOrDefault();
             if(chest) {
-                var chestPoint = FamilyHome.ContainerPoint(chest,((Component)a).transform.position);
+                var chestPoint = FamilyHome.ContainerPoint(chest,a.transform.position);
                 return ("HomeSupply",chest,chestPoint);
             }
             var harvest=SceneIndex.Get<Pickable>()
                 .Where(p=>p&&a.CanTryChore("HomeHarvest",p)&&!p.GetPicked()&&p.m_itemPrefab
-                    &&p.m_itemPrefab.name==prefab&&!((Component)p).GetComponent<Piece>()
-                    && SourceAllowed(a,p)&&Cottage.WalkRoute(((Component)a).transform.position,((Component)p).transform.position))
-                .OrderBy(p=>Vector3.Distance(((Component)a).transform.position,((Component)p).transform.position)).FirstOrDefault();
+                    &&p.m_itemPrefab.name==prefab&&!p.GetComponent<Piece>()
+                    && SourceAllowed(a,p)&&Cottage.WalkRoute(a.transform.position,p.transform.position))
+                .OrderBy(p=>Vector3.Distance(a.transform.position,p.transform.position)).FirstOrDefault();
             if(harvest)
             {
-                return("HomeHarvest",harvest,((Component)harvest).transform.position);
+                return("HomeHarvest",harvest,harvest.transform.position);
             }
             // Timber is only used for wood or resin and needs at least a stone-tier axe.
             if((prefab=="Wood"||prefab=="Resin")&&VillageBarter.HasTool(a,"Axe",0))
@@ -582,10 +582,10 @@ namespace ZalvaTor
                 var timber=TimberSources()
                     .Where(t=>FamilyWoodcutting.Products(t.gameObject).Contains(prefab)
                         && TimberAllowed(a,t) && a.CanTryChore("HomeTimber",t)
-                        && Cottage.WalkRoute(((Component)a).transform.position,
-                            FamilyWoodcutting.WorkPoint(t,((Component)a).transform.position)))
-                    .OrderBy(t=>t is TreeBase?1:0).ThenBy(t=>Vector3.Distance(((Component)a).transform.position,t.transform.position)).FirstOrDefault();
-                if(timber){return("HomeTimber",timber,FamilyWoodcutting.WorkPoint(timber,((Component)a).transform.position));}
+                        && Cottage.WalkRoute(a.transform.position,
+                            FamilyWoodcutting.WorkPoint(t,a.transform.position)))
+                    .OrderBy(t=>t is TreeBase?1:0).ThenBy(t=>Vector3.Distance(a.transform.position,t.transform.position)).FirstOrDefault();
+                if(timber){return("HomeTimber",timber,FamilyWoodcutting.WorkPoint(timber,a.transform.position));}
             }
             a.WorkStatus="Gathering "+prefab+" for my home - no reachable permitted supply";
             return("",null,null);
@@ -607,7 +607,7 @@ namespace ZalvaTor
                 new PackItem{Prefab="Wood",Stack=10}))>=10;
         }
         private static bool SmallTimber(Component timber)
-            =>timber is Destructible d && !d.GetComponent<Piece>() && !((Component)d)
+            =>timber is Destructible d && !d.GetComponent<Piece>() && !d
                     .GetComponent<Pickable>() && Utils.GetPrefabName(d.gameObject)
                     .IndexOf("small",StringComparison.OrdinalIgnoreCase)>=0
                 && FamilyWoodcutting.Products(timber.gameObject).Contains("Wood");
@@ -629,7 +629,7 @@ namespace ZalvaTor
         internal static bool Fetch(FamilyActor a,Container chest)
         {
             string need=Wanted(a);if(need==""||!SourceAllowed(a,chest)
-                || !FamilyHome.CanReachContainer(((Component)a).transform.position,chest))return false;
+                || !FamilyHome.CanReachContainer(a.transform.position,chest))return false;
             return BoardTransferRecovery.ExecuteProperty(a,chest,()=>
             {ItemDrop.ItemData item=chest.GetInventory().GetAllItems().FirstOrDefault(
                     i=>FamilyGear.PrefabName(i)==need && !BoardJobs.Reserved(i));if(item==null)return 0;
@@ -644,7 +644,7 @@ namespace ZalvaTor
         {
             if(!Eligible(a)||Site(a)==null)return false;
             var plan=Plan(a,CottageProcurement.For(a));
-            if(plan.Need!="HomeCraft"||!plan.Source||Vector3.Distance(((Component)a).transform.position,plan.Point.Value)>2.1f)return false;
+            if(plan.Need!="HomeCraft"||!plan.Source||Vector3.Distance(a.transform.position,plan.Point.Value)>2.1f)return false;
             bool tool;int index;Vector3 point;string prefab=Next(a,CottageProcurement.For(a),out tool,out index,out point);
             if(!tool)return false;NativeTransactionAcknowledgements.RequireSaveable();
             var recipe=Recipe(prefab);
@@ -661,7 +661,7 @@ namespace ZalvaTor
 
         internal static Vector3 NextPoint(FamilyActor a)
         {
-            if(Site(a)==null)return((Component)a).transform.position;
+            if(Site(a)==null)return a.transform.position;
             int index;Vector3 point;bool tool;Next(a,CottageProcurement.For(a),out tool,out index,out point);
             return index>1&&index<=WorkshopParts.Length?Ground(Workshop(Site(a))
                 +Rotation(Site(a))*new Vector3(-1,0,-1.3f)):point;
@@ -673,7 +673,7 @@ namespace ZalvaTor
             CottagePlot plot=CottageProcurement.For(a);
             var plan=Plan(a,plot);
             int index;bool tool;Vector3 at;
-            if(plan.Need!="HomeBootstrap"||Vector3.Distance(((Component)a).transform.position,plan.Point.Value)>2.1f)return false;
+            if(plan.Need!="HomeBootstrap"||Vector3.Distance(a.transform.position,plan.Point.Value)>2.1f)return false;
             string prefab=Next(a,plot,out tool,out index,out at);
             // Tools are crafted elsewhere; this only places pieces whose costs are held.
             if(tool||prefab==""||Missing(a,Costs(prefab))!="")return false;

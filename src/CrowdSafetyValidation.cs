@@ -153,8 +153,8 @@ namespace ZalvaTor
                 Check(left.BurningStep(Vector3.left, 2f), "Swept body movement detects the lit campfire before entering it");
                 var firelessDirection = left.RespectPersonalSpace(Vector3.left);
                 Check(!left.BurningStep(firelessDirection, 1f), "Ordinary movement never chooses a step into the lit fire");
-                Vector3 safe = new Vector3(((Component)fire).transform.position.x + 2f, origin.y + .05f,
-                    ((Component)fire).transform.position.z);
+                Vector3 safe = new Vector3(fire.transform.position.x + 2f, origin.y + .05f,
+                    fire.transform.position.z);
                 Place(left.Body, safe);
                 yield return new WaitForSeconds(.5f);
                 // A spot 2 units from the fire centre must be both within hearth-service reach and

@@ -113,8 +113,8 @@ namespace ZalvaTor
                 Vector3 forward = (home - site).normalized;
                 board = Place("Dynasties_NoticeBoard", site + Vector3.right * 4f);
                 chest = Place("piece_chest_wood", site + forward * 2.5f);
-                ((Component)player).transform.position = board.transform.position + Vector3.back * 2f;
-                ((Component)player).GetComponent<Rigidbody>().position = ((Component)player).transform.position;
+                player.transform.position = board.transform.position + Vector3.back * 2f;
+                player.GetComponent<Rigidbody>().position = player.transform.position;
                 ((Humanoid)player).GetInventory().AddItem(FamilyGear.Build(new PackItem { Prefab = "Raspberry", Stack = 2 }));
                 SceneIndex.Clear();
                 Physics.SyncTransforms();
@@ -159,9 +159,9 @@ namespace ZalvaTor
                 // Wood already carried is recorded, so the later check proves the delivery did not
                 // consume the worker's own cargo.
                 int preservedCargo = VillageRequestRuntime.Count(actor.Pack.GetInventory(), "Wood");
-                ((Component)actor).transform.position = site;
-                ((Component)actor).GetComponent<Rigidbody>().position = site;
-                ((Component)actor).GetComponent<Rigidbody>().isKinematic = false;
+                actor.transform.position = site;
+                actor.GetComponent<Rigidbody>().position = site;
+                actor.GetComponent<Rigidbody>().isKinematic = false;
                 // Clears any pending social state, chore and route, so the first decision after
                 // re-enabling starts fresh.
                 actor.SocialUntil = 0; actor.SocialPartner = null;
@@ -174,8 +174,8 @@ namespace ZalvaTor
                 Vector3 foreign = site + Vector3.right * 15f;
                 CottagePlot.Ground(foreign, out float foreignY);
                 foreign.y = foreignY + 0.1f;
-                ((Component)player).transform.position = foreign;
-                ((Component)player).GetComponent<Rigidbody>().position = foreign;
+                player.transform.position = foreign;
+                player.GetComponent<Rigidbody>().position = foreign;
                 Physics.SyncTransforms();
                 Inventory stored = chest.GetComponent<Container>().GetInventory();
                 // Fills every free slot with nonstacking axes. Each add must succeed, or the
@@ -212,8 +212,8 @@ namespace ZalvaTor
                         nextTick = Time.realtimeSinceStartup + 5f;
                         File.AppendAllText(report, "TICK " + posted.State + " delivered=" + posted.Delivered +
                             " role=" + person.WorkPriority + " chore=" + actor.Chore + " position=" +
-                            ((Component)actor).transform.position + " chest=" + chest.transform.position + " distance=" +
-                            Vector3.Distance(((Component)actor).transform.position, chest.transform.position) + " path=" + actor.ChorePathClear() +
+                            actor.transform.position + " chest=" + chest.transform.position + " distance=" +
+                            Vector3.Distance(actor.transform.position, chest.transform.position) + " path=" + actor.ChorePathClear() +
                             " status=" + actor.WorkStatus + "\n");
                     }
                     yield return new WaitForSeconds(0.2f);
@@ -274,8 +274,8 @@ namespace ZalvaTor
                     // produce Meetings == 1.
                     family.Bonds.RemoveAll(b => b.A == person.Id && b.B == neighbour.Person.Id || b.B == person.Id && b.A == neighbour.Person.Id);
                     neighbour.Person.Order = "Home"; neighbour.Chore = "";
-                    ((Component)neighbour).transform.position = ((Component)actor).transform.position + Vector3.right * 2f;
-                    ((Component)neighbour).GetComponent<Rigidbody>().position = ((Component)neighbour).transform.position;
+                    neighbour.transform.position = actor.transform.position + Vector3.right * 2f;
+                    neighbour.GetComponent<Rigidbody>().position = neighbour.transform.position;
                     // Both residents are marked fed and relieved for today and their social timers
                     // are cleared. Needs or cooldowns therefore cannot block the meeting under
                     // test.
@@ -301,8 +301,8 @@ namespace ZalvaTor
                     // Complete real meetings are the one supported way for ordinary
                     // residents to become a courting couple. Do not set affection,
                     // spouse or household fields directly and call this native.
-                    var courtPlace = ((Component)actor).transform.position;
-                    var courtNeighbour = ((Component)neighbour).transform.position;
+                    var courtPlace = actor.transform.position;
+                    var courtNeighbour = neighbour.transform.position;
                     double oldDays = family.PlayedSeconds; var oldHistory = family.History.ToArray();
                     string oldPersonJson = JsonConvert.SerializeObject(person);
                     string oldNeighbourJson = JsonConvert.SerializeObject(neighbour.Person);
@@ -316,10 +316,10 @@ namespace ZalvaTor
                         person.HouseholdId = neighbour.Person.HouseholdId = site2.Id; person.BedKey = neighbour.Person.BedKey = "";
                         person.HasBed = neighbour.Person.HasBed = false;
                         Bed bed = Settlement.ResolveBed(site2.Beds[0]);
-                        ((Component)actor).transform.position = ((Component)bed).transform.position + ((Component)bed).transform.forward;
-                        ((Component)actor).GetComponent<Rigidbody>().position = ((Component)actor).transform.position;
-                        ((Component)neighbour).transform.position = ((Component)actor).transform.position + ((Component)bed).transform.right * 1.2f;
-                        ((Component)neighbour).GetComponent<Rigidbody>().position = ((Component)neighbour).transform.position;
+                        actor.transform.position = bed.transform.position + bed.transform.forward;
+                        actor.GetComponent<Rigidbody>().position = actor.transform.position;
+                        neighbour.transform.position = actor.transform.position + bed.transform.right * 1.2f;
+                        neighbour.GetComponent<Rigidbody>().position = neighbour.transform.position;
                         Physics.SyncTransforms(); FamilyHome.Forget();
                         // Runs at most 30 social ticks, each advancing played time by 60 seconds
                         // so the relationship cooldown can lapse between meetings. It stops as
@@ -357,8 +357,8 @@ namespace ZalvaTor
                     }
                     finally
                     {
-                        ((Component)actor).transform.position = courtPlace; ((Component)actor).GetComponent<Rigidbody>().position = courtPlace;
-                        ((Component)neighbour).transform.position = courtNeighbour; ((Component)neighbour).GetComponent<Rigidbody>().position = courtNeighbour;
+                        actor.transform.position = courtPlace; actor.GetComponent<Rigidbody>().position = courtPlace;
+                        neighbour.transform.position = courtNeighbour; neighbour.GetComponent<Rigidbody>().position = courtNeighbour;
                         family.PlayedSeconds = oldDays; family.History.Clear(); family.History.AddRange(oldHistory);
                         Person p1 = JsonConvert.DeserializeObject<Person>(oldPersonJson), p2 = JsonConvert.DeserializeObject<Person>(oldNeighbourJson);
                         // Public fields are copied back into the existing Person objects rather
@@ -374,8 +374,8 @@ namespace ZalvaTor
                     // also drops the test bond.
                     family.Bonds = JsonConvert.DeserializeObject<List<CompanionBond>>(oldBonds);
                     neighbour.Person.LastMealDay = oldNeighbourMeal; neighbour.Person.LastReliefDay = oldNeighbourRelief;
-                    neighbour.Person.Order = oldNeighbourOrder; neighbour.Chore = oldNeighbourChore; ((Component)neighbour).transform.position = oldNeighbour;
-                    ((Component)neighbour).GetComponent<Rigidbody>().position = oldNeighbour;
+                    neighbour.Person.Order = oldNeighbourOrder; neighbour.Chore = oldNeighbourChore; neighbour.transform.position = oldNeighbour;
+                    neighbour.GetComponent<Rigidbody>().position = oldNeighbour;
                     foreach (KeyValuePair<FamilyActor, (float time, FamilyActor partner)> old in oldSocial) { old.Key.SocialUntil = old.Value.time; old.Key.SocialPartner = old.Value.partner; }
                 }
 
@@ -400,10 +400,10 @@ namespace ZalvaTor
                 // reason as the courtship restore: other holders keep their reference.
                 foreach (FieldInfo f in typeof(Person).GetFields()) f.SetValue(person, f.GetValue(saved));
                 actor.ApplyGear(); actor.SavePersonal(); actor.SavePack();
-                ((Component)actor).transform.position = originalActor;
-                ((Component)actor).GetComponent<Rigidbody>().position = originalActor;
-                ((Component)player).transform.position = originalPlayer;
-                ((Component)player).GetComponent<Rigidbody>().position = originalPlayer;
+                actor.transform.position = originalActor;
+                actor.GetComponent<Rigidbody>().position = originalActor;
+                player.transform.position = originalPlayer;
+                player.GetComponent<Rigidbody>().position = originalPlayer;
                 player.m_autoPickupRange = originalRange;
                 // Removes only requests whose ids were not present before the run, which drops the
                 // posted delivery.
