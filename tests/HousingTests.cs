@@ -295,6 +295,26 @@ public class HousingTests
         Assert.Equal(site.Access.Cells.Count, VillageAccess.Read(plot).Cells.Count);
     }
 
+    // J28: a home site at the foot of a slope gets an access path up to the arrival point on a plateau twelve
+    // metres above it.
+    [Fact]
+    public void AnAccessPathClimbsASlopeToTheArrivalPoint()
+    {
+        using var game = new TestGame();
+        TestGame.Plugin.StartFamily();
+        var start = TestGame.Player.transform.position;
+        WorldGenerator.instance.GroundHeight = (x, z) => Mathf.Clamp((start.x - 5f - x) * .3f, 0f, 12f);
+        foreach (var map in UnityEngine.Object.FindObjectsByType<Heightmap>(FindObjectsSortMode.None)) map.Regenerate();
+        var site = new AutonomousHomeSite { X = start.x + 10f, Z = start.z, OriginX = start.x - 60f, OriginY = 12f, OriginZ = start.z - 6f };
+
+        string issue; VillageAccessPlan plan;
+        // Each try sets up the terrain data of one more zone that the path crosses, as the settler's retries do.
+        for (int i = 0; (issue = VillageAccess.Survey(site, new Vector3(site.X, 0f, site.Z), out plan)) != "" && i < 5; i++) game.Run(.5f);
+        Assert.Equal("", issue);
+        Assert.Equal("Arrival or previous home approach", plan.Destination);
+        Assert.Contains(plan.Cells, c => c.Y > 10f);
+    }
+
     // J28: a settler who has reserved a site and set down its storage needs its own hoe for its access path;
     // with one, a step of its work paints the first cell into the zone's saved terrain data (read and written
     // through RemoteTerrainData), and the ground there reads as a road with its height unchanged.
