@@ -33,12 +33,16 @@ public sealed class CleanupValidation : MonoBehaviour {
     if (!RemovedContentMigration.IsolatedTest) yield break;
     // Truncates any report left by an earlier run; every later write appends.
     File.WriteAllText(Report, "Isolated cleanup validation started.\n");
-    var run = Flatten(Run());
-    for (; ; ) {
-      object current;
+    // Nested enumerators are pushed and stepped here rather than handed to Unity, so their throws
+    // also reach the catch below.
+    var steps = new Stack<IEnumerator>();
+    steps.Push(Run());
+    while (steps.Count > 0) {
+      bool more;
+      object current = null;
       try {
-        if (!run.MoveNext()) break;
-        current = run.Current;
+        more = steps.Peek().MoveNext();
+        if (more) current = steps.Peek().Current;
       } catch (Exception error) {
         File.AppendAllText(Report, "FAILED " + error + "\n");
         Debug.LogError(error);
@@ -47,19 +51,9 @@ public sealed class CleanupValidation : MonoBehaviour {
       }
       // The yield stays outside the try block because C# forbids yield return inside a try that
       // has a catch clause.
-      yield return current;
-    }
-  }
-
-  /// <summary>
-  /// Steps nested enumerators inline so their throws also surface through the caller's MoveNext.
-  /// </summary>
-  static IEnumerator Flatten(IEnumerator routine) {
-    while (routine.MoveNext()) {
-      if (routine.Current is IEnumerator nested) {
-        var inner = Flatten(nested);
-        while (inner.MoveNext()) yield return inner.Current;
-      } else yield return routine.Current;
+      if (!more) steps.Pop();
+      else if (current is IEnumerator nested) steps.Push(nested);
+      else yield return current;
     }
   }
 
