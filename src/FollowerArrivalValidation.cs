@@ -217,11 +217,11 @@ internal static class FollowerArrivalValidation
         }
         finally
         {
-            // Cleanup runs even when a check throws, so the fixture resident and walls never stay
-            // in the saved world.
+            // Cleanup and quit run even when a check throws, so the fixture resident and walls never
+            // stay in the saved world.
             Cleanup();
+            Application.Quit();
         }
-        Application.Quit();
 
         void Cleanup()
         {

@@ -435,8 +435,8 @@ public class HousingTests
         Assert.True(recovering.RecoverySeconds > 0f);
     }
 
-    // J30: in conversation the player asks a free settler to establish an independent settlement; its state
-    // is saved with the world and read back in the next session.
+    // J30: in conversation the player asks a free settler to establish an independent settlement; the Travel
+    // page pauses it, and its state is saved with the world and read back in the next session.
     [Fact]
     public void AnIslandSettlementFoundedInConversationIsSavedWithTheWorld()
     {
@@ -459,6 +459,9 @@ public class HousingTests
         var island = IslandSettlements.For(settler);
         Assert.NotNull(island);
         Assert.Equal(island.Id, settler.IslandId);
+        TestGame.Click("Travel & equipment"); game.Run(0.3f);
+        TestGame.Click("Pause this household"); game.Run(0.3f);
+        Assert.True(island.Paused);
         island.Stock.Add(new PackItem { Prefab = "Mushroom", Stack = 7 });
 
         game.Restart();
@@ -469,6 +472,7 @@ public class HousingTests
         Assert.NotSame(island, again);
         Assert.Equal(island.Id, again.Id);
         Assert.Equal(7, again.Count("Mushroom"));
+        Assert.True(again.Paused);
     }
 
     // J30: founding a settlement is refused for a married settler and where no food, or no wood and stone,
